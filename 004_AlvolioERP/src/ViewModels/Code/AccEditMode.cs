@@ -1,0 +1,6 @@
+/*
+ * Edit modes None, New and Edit; None is the zero default.
+ */
+namespace Alvolio.ERP.ViewModels.Code;
+
+public enum AccEditMode { None, New, Edit }

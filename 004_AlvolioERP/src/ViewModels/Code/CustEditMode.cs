@@ -1,0 +1,6 @@
+/*
+ * Only New and Edit; New is zero, so defaults read as New.
+ */
+namespace Alvolio.ERP.ViewModels.Code;
+
+public enum CustEditMode { New, Edit }

@@ -1,0 +1,10 @@
+/*
+ * Edit modes None, New and Edit; None is the zero default.
+ */
+namespace Alvolio.ERP.ViewModels.Code;
+
+public enum ProdEditMode {
+    None,
+    New,
+    Edit
+}

@@ -1,0 +1,1 @@
+namespace Alvolio.ERP.ViewModels.Doc;

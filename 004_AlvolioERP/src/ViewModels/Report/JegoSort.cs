@@ -1,0 +1,6 @@
+/*
+ * Four sort keys; Code is zero and is the default value.
+ */
+namespace Alvolio.ERP.ViewModels.Report;
+
+public enum JegoSort { Code, Gubun, Name, Location }

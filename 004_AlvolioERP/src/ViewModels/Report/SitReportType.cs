@@ -1,0 +1,6 @@
+/*
+ * Three report types; Sum is zero and is the default value.
+ */
+namespace Alvolio.ERP.ViewModels.Report;
+
+public enum SitReportType { Sum, Purchase, Sales }

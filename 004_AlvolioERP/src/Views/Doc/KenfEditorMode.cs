@@ -1,0 +1,6 @@
+/*
+ * Editor modes Add, Edit and Copy; Add is the zero default.
+ */
+namespace Alvolio.ERP.Views.Doc;
+
+public enum KenfEditorMode { Add, Edit, Copy }

@@ -1,0 +1,16 @@
+/*
+ * Code-behind for the tracking-number import page; it only builds the XAML-defined grid.
+ */
+namespace Alvolio.ERP.Views.Doc
+{
+    /// <summary>
+    /// 송장등록 페이지.
+    /// </summary>
+    public partial class OrderTrackingImportPage
+    {
+        public OrderTrackingImportPage()
+        {
+            InitializeComponent();
+        }
+    }
+}
