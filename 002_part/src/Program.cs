@@ -88,10 +88,10 @@ internal class Program
             var relative = Path.GetRelativePath(extractDir, src);
             var dst = Path.Combine(installDir, relative);
 
-            // ValdaRix.exe 자신은 건드리지 않음 (현재 실행 중)
-            if (string.Equals(relative, "ValdaRix.exe", StringComparison.OrdinalIgnoreCase))
+            // 업데이트 프로그램 자신은 건드리지 않음 (현재 실행 중)
+            if (string.Equals(relative, Path.GetFileName(Environment.ProcessPath), StringComparison.OrdinalIgnoreCase))
             {
-                Log($"[건너뜀] ValdaRix.exe (실행 중인 파일)");
+                Log($"[건너뜀] {relative} (실행 중인 파일)");
                 continue;
             }
 
