@@ -21,7 +21,7 @@ public static class DxfR12Writer
     private static string LayerName(Layer layer) => layer switch
     {
         Layer.Struct => "STRUCT", Layer.Ground => "GROUND", Layer.Center => "CENTER",
-        Layer.Dim => "DIM", _ => "TEXT",
+        Layer.Dim => "DIM", Layer.Vent => "VENT", _ => "TEXT",
     };
 
     public static string Build(DrawingSheet sheet, HouseParams p, string typeName, string bigo, DateTime today)
@@ -44,16 +44,16 @@ public static class DxfR12Writer
         L("9", "$EXTMAX"); L("10", Fmt(eMaxX)); L("20", Fmt(eMaxY)); L("30", "0");
         L("0", "ENDSEC");
 
-        // 선종: 실선만. 도면층: STRUCT/GROUND/CENTER/DIM/TEXT
+        // 선종: 실선만. 도면층: STRUCT/GROUND/CENTER/DIM/VENT/TEXT
         L("0", "SECTION"); L("2", "TABLES");
         // The table count of 1 must match the single LTYPE entry that follows.
         L("0", "TABLE"); L("2", "LTYPE"); L("70", "1");
         L("0", "LTYPE"); L("2", "CONTINUOUS"); L("70", "64"); L("3", "Solid line"); L("72", "65"); L("73", "0"); L("40", "0");
         L("0", "ENDTAB");
-        // The count of 5 matches the five layers in the loop; keep both in step when a layer is
+        // The count of 6 matches the six layers in the loop; keep both in step when a layer is
         // added.
-        L("0", "TABLE"); L("2", "LAYER"); L("70", "5");
-        foreach (var (name, color) in new[] {("STRUCT","7"),("GROUND","3"),("CENTER","8"),("DIM","5"),("TEXT","7")})
+        L("0", "TABLE"); L("2", "LAYER"); L("70", "6");
+        foreach (var (name, color) in new[] {("STRUCT","7"),("GROUND","3"),("CENTER","8"),("DIM","5"),("VENT","1"),("TEXT","7")})
         { L("0", "LAYER"); L("2", name); L("70", "64"); L("62", color); L("6", "CONTINUOUS"); }
         L("0", "ENDTAB");
         L("0", "ENDSEC");

@@ -23,7 +23,7 @@ public static class ExplodeRules
     public const double WindOut = 1.5;
 
     /// <summary>단계별 분해 오프셋.</summary>
-    public static (double Ox, double Oy, double Oz) Offset(Part part, Pt3 a, HouseParams p, double t)
+    public static (double DX, double DY, double DZ) Offset(Part part, Pt3 a, HouseParams p, double t = 1.0)
     {
         // t is the explode progress from 0 (assembled) to 1 (fully separated); every offset scales
         // linearly with it, so t=0.5 gives a cover lift of 1.5 m.
