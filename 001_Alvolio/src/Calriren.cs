@@ -19,6 +19,13 @@ namespace Alvolio
         public const char cx  = '\x11';
         public const char cx2 = '\x0E';
         public const char cx3 = '\x12';
+        // 레코드 구분 문자 (MTIG 회사변경/단가변경 패킷): Rec10 = 행 감싸기, Rec12 = 열, Rec14 = 문장 끝
+        public const char Rec10 = '\x10';
+        public const char Rec12 = '\x12';
+        public const char Rec14 = '\x0E';
+
+        /// <summary>마지막 보고서 열기 방식 (1 = OpenReport, 그 외 = ReadyReport).</summary>
+        public static int CalrirenLastReport { get; set; }
 
         public static readonly string   Password = FromBase64("QwBIAEEATgBHAEUATQBFAA==");
         public static readonly Encoding EucKr    = RegisterEucKr();
@@ -289,6 +296,16 @@ namespace Alvolio
             var s = obj.ToString() ?? "";
             if (s == "") return 0;
             return int.TryParse(s, out int n) ? n : 0;
+        }
+
+        // ── Function CalrirenLng ────────────────────────────
+        /// <summary>null/"" → 0, 숫자 → long.</summary>
+        public static long CalrirenLng(object obj)
+        {
+            if (obj is null || Convert.IsDBNull(obj)) return 0;
+            var s = obj.ToString() ?? "";
+            if (s == "") return 0;
+            return long.TryParse(s, out long n) ? n : 0;
         }
 
         // ── Function CalrirenDec ─────────────────────────────

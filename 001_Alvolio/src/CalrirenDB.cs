@@ -220,14 +220,14 @@ namespace Alvolio
         }
 
         // Command 타임아웃을 지정할 수 있는 오버로드 (기본 30초 → 늘려야 하는 쿼리용)
-        public static async Task<DataTable> DtAsync(string sql, int commandTimeoutSec,
+        public static async Task<DataTable> DtAsync(string sql, int timeout,
             CancellationToken ct = default, params (string name, object? value)[] prms)
         {
             await using var conn = await OpenAndPrepareAsync(ct);
             await using var cmd = new MySqlCommand(sql, conn);
             // Applies only to this command, in seconds. Opening the connection and the SET
             // statement keep the default timeout.
-            cmd.CommandTimeout = commandTimeoutSec;
+            cmd.CommandTimeout = timeout;
             foreach (var (name, value) in prms)
                 cmd.Parameters.AddWithValue(name, value);
             var dt = new DataTable();

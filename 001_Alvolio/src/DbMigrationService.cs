@@ -170,6 +170,7 @@ public class DbMigrationService
             // Integration SQL runs on every migration whatever the starting version, so its
             // statements must tolerate existing objects.
             await ExecSqlsAsync(KenfSchemaV99.MySQL, progress);
+            await ExecSqlsAsync(ErpReadSchema.MySQL, progress);
 
             // The version is written only after all steps and is reached even when individual
             // statements failed, since those are counted rather than thrown.
@@ -228,6 +229,7 @@ public class DbMigrationService
                 // count as skips so rerunning a step is harmless; matching on digits can also
                 // catch unrelated messages containing them.
                 bool isExists = msg.Contains("Duplicate column") || msg.Contains("already exists") || msg.Contains("1060") || msg.Contains("1061") || msg.Contains("1050");
+                isExists |= ex is MySqlConnector.MySqlException { Number: 1060 or 1061 or 1050 };
                 var sqlPreview = sql.Length > 200 ? sql[..200] + "..." : sql;
                 if (isExists)
                 {

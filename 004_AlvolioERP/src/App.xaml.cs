@@ -14,7 +14,6 @@ using Alvolio.ERP.Services;
 using Microsoft.Extensions.Hosting;
 using Alvolio.ERP.Services.License;
 using Alvolio.ERP.Views.Code;
-using Alvolio.ERP.Services.Navigation;
 using Alvolio.ERP.Views.Dialogs;
 using Alvolio.ERP.ViewModels;
 using Alvolio.ERP.ViewModels.Etc;
@@ -23,7 +22,7 @@ using Alvolio.ERP.ViewModels.Setup;
 using Alvolio.ERP.ViewModels.Code;
 using Alvolio.ERP.ViewModels.Doc;
 using Alvolio.ERP.ViewModels.Report;
-using Alvolio.ERP.ViewModels.House;
+//PENDING using Alvolio.ERP.ViewModels.House;
 using Alvolio.ERP.Views.Shell;
 using Alvolio.ERP.Views.Splash;
 using Alvolio.ERP.Views.Login;
@@ -109,7 +108,7 @@ public partial class App : System.Windows.Application
                 s.AddSingleton<UpdateService>();
                 s.AddSingleton<StartupService>();
                 s.AddSingleton<StylePresetService>();		
-                s.AddSingleton<HouseDbService>();
+                //PENDING s.AddSingleton<HouseDbService>();
                 s.AddSingleton<CidListenerService>();
                 s.AddSingleton<CmdListenerService>();
 
@@ -122,8 +121,8 @@ public partial class App : System.Windows.Application
                 s.AddTransient<TabPlaceholderViewModel>();
 				
 				// etc
-				s.AddTransient<OrderStatsViewModel>();
-				s.AddTransient<PackStatsViewModel>();
+				//PENDING s.AddTransient<OrderStatsViewModel>();
+				//PENDING s.AddTransient<PackStatsViewModel>();
 				
 				// setup
 				s.AddTransient<PasswordChangeViewModel>();
@@ -132,101 +131,101 @@ public partial class App : System.Windows.Application
 				s.AddTransient<SupplierEnvViewModel>();
                 s.AddTransient<PgSetViewModel>();
 				s.AddTransient<PermissionViewModel>();
-				s.AddTransient<PrintFormManageViewModel>();
+				//PENDING s.AddTransient<PrintFormManageViewModel>();
 				
 				// code
-				s.AddTransient<CustomerViewModel>();
-				s.AddTransient<CustomerHubViewModel>();
+				//PENDING s.AddTransient<CustomerViewModel>();
+				//PENDING s.AddTransient<CustomerHubViewModel>();
 				s.AddTransient<GgssEditViewModel>();
-				s.AddTransient<ProductHubViewModel>();
+				//PENDING s.AddTransient<ProductHubViewModel>();
 				// Interface-to-implementation mappings, so anyone asking for the interface gets a
 				// new concrete instance each time.
-				s.AddTransient<IImgSangRepository, ImgSangRepository>();
+				//PENDING s.AddTransient<IImgSangRepository, ImgSangRepository>();
 				s.AddTransient<IFileService, FileService>();
-				s.AddTransient<ProductViewModel>();
-				s.AddTransient<DamViewModel>();
-				s.AddTransient<AccoViewModel>();
+				//PENDING s.AddTransient<ProductViewModel>();
+				//PENDING s.AddTransient<DamViewModel>();
+				//PENDING s.AddTransient<AccoViewModel>();
 				s.AddTransient<GubuViewModel>();
 
 				// doc
-				s.AddTransient<KenfViewModel>();
-				s.AddTransient<KenfSearchViewModel>();
-				s.AddTransient<JumuViewModel>();
-				s.AddTransient<JumuSearchViewModel>();
-				s.AddTransient<MtigViewModel>();
-				s.AddTransient<MtigSearchViewModel>();
-				s.AddTransient<MitgViewModel>();
-				s.AddTransient<MitgSearchViewModel>();
-				s.AddTransient<HenViewModel>();
+				//PENDING s.AddTransient<KenfViewModel>();
+				//PENDING s.AddTransient<KenfSearchViewModel>();
+				//PENDING s.AddTransient<JumuViewModel>();
+				//PENDING s.AddTransient<JumuSearchViewModel>();
+				//PENDING s.AddTransient<MtigViewModel>();
+				//PENDING s.AddTransient<MtigSearchViewModel>();
+				//PENDING s.AddTransient<MitgViewModel>();
+				//PENDING s.AddTransient<MitgSearchViewModel>();
+				//PENDING s.AddTransient<HenViewModel>();
 				s.AddTransient<Hen2ViewModel>();
-				s.AddTransient<MssgViewModel>();
-				s.AddTransient<MssgSearchViewModel>();
-				s.AddTransient<MsccViewModel>();
-				s.AddTransient<MsccSearchViewModel>();
-				s.AddTransient<SetgViewModel>();
-				s.AddTransient<SetgSearchViewModel>();
-				s.AddTransient<SetaViewModel>();
-				s.AddTransient<SetaSearchViewModel>();
+				//PENDING s.AddTransient<MssgViewModel>();
+				//PENDING s.AddTransient<MssgSearchViewModel>();
+				//PENDING s.AddTransient<MsccViewModel>();
+				//PENDING s.AddTransient<MsccSearchViewModel>();
+				//PENDING s.AddTransient<SetgViewModel>();
+				//PENDING s.AddTransient<SetgSearchViewModel>();
+				//PENDING s.AddTransient<SetaViewModel>();
+				//PENDING s.AddTransient<SetaSearchViewModel>();
 
 				// reports
-				s.AddTransient<TsangReportViewModel>();
-				s.AddTransient<Gemt2ReportViewModel>();
-				s.AddTransient<BsuReportViewModel>();
-				s.AddTransient<SitReportViewModel>();
-				s.AddTransient<WegaReportViewModel>();
-				s.AddTransient<JegoReportViewModel>();
-				s.AddTransient<JjgReportViewModel>();
-				s.AddTransient<JanReportViewModel>();
-				s.AddTransient<HanReportViewModel>();
-				s.AddTransient<GejungReportViewModel>();
-				s.AddTransient<JlistReportViewModel>();
-				s.AddTransient<Hen2ReportViewModel>();
-				s.AddTransient<DsumReportViewModel>();
-				s.AddTransient<HsumReportViewModel>();
-				s.AddTransient<PnlReportViewModel>();
-				s.AddTransient<BsReportViewModel>();
-				s.AddTransient<GemiReportViewModel>();
-				s.AddTransient<VatReportViewModel>();
-				s.AddTransient<SgemReportViewModel>();
+				//PENDING s.AddTransient<TsangReportViewModel>();
+				//PENDING s.AddTransient<Gemt2ReportViewModel>();
+				//PENDING s.AddTransient<BsuReportViewModel>();
+				//PENDING s.AddTransient<SitReportViewModel>();
+				//PENDING s.AddTransient<WegaReportViewModel>();
+				//PENDING s.AddTransient<JegoReportViewModel>();
+				//PENDING s.AddTransient<JjgReportViewModel>();
+				//PENDING s.AddTransient<JanReportViewModel>();
+				//PENDING s.AddTransient<HanReportViewModel>();
+				//PENDING s.AddTransient<GejungReportViewModel>();
+				//PENDING s.AddTransient<JlistReportViewModel>();
+				//PENDING s.AddTransient<Hen2ReportViewModel>();
+				//PENDING s.AddTransient<DsumReportViewModel>();
+				//PENDING s.AddTransient<HsumReportViewModel>();
+				//PENDING s.AddTransient<PnlReportViewModel>();
+				//PENDING s.AddTransient<BsReportViewModel>();
+				//PENDING s.AddTransient<GemiReportViewModel>();
+				//PENDING s.AddTransient<VatReportViewModel>();
+				//PENDING s.AddTransient<SgemReportViewModel>();
 				s.AddTransient<SiguReportViewModel>();
-				s.AddTransient<SuReportViewModel>();
+				//PENDING s.AddTransient<SuReportViewModel>();
 				s.AddTransient<IboReportViewModel>();
 				
 				// order
-				s.AddTransient<OrderExcelImportViewModel>();
-				s.AddTransient<OrderManageViewModel>();
-				s.AddTransient<OrderManageSearchViewModel>();
-				s.AddTransient<OrderInvoiceExportViewModel>();
+				//PENDING s.AddTransient<OrderExcelImportViewModel>();
+				//PENDING s.AddTransient<OrderManageViewModel>();
+				//PENDING s.AddTransient<OrderManageSearchViewModel>();
+				//PENDING s.AddTransient<OrderInvoiceExportViewModel>();
 				s.AddTransient<OrderTrackingImportViewModel>();
-				s.AddTransient<OrderSiteExportViewModel>();
-				s.AddTransient<OrderShippingFeeViewModel>();
+				//PENDING s.AddTransient<OrderSiteExportViewModel>();
+				//PENDING s.AddTransient<OrderShippingFeeViewModel>();
 				s.AddTransient<PCallViewModel>();
-				s.AddTransient<BarPrintViewModel>();
+				//PENDING s.AddTransient<BarPrintViewModel>();
 				s.AddTransient<BoPrintViewModel>();
-				s.AddTransient<ProductOrderViewModel>();
+				//PENDING s.AddTransient<ProductOrderViewModel>();
 				
 				// dev
 				s.AddTransient<UiSamplerViewModel>();
 				
 				// setup
-				s.AddTransient<StyleSettingsViewModel>();
+				//PENDING s.AddTransient<StyleSettingsViewModel>();
 				
 				// store
-				s.AddTransient<LocationViewModel>();
+				//PENDING s.AddTransient<LocationViewModel>();
 				
-				s.AddTransient<StorageStockViewModel>();
+				//PENDING s.AddTransient<StorageStockViewModel>();
 
 				// product
-				s.AddTransient<ProductEditViewModel>();
+				//PENDING s.AddTransient<ProductEditViewModel>();
 
 				// customer
-				s.AddTransient<CustomerEditViewModel>();
+				//PENDING s.AddTransient<CustomerEditViewModel>();
 				
 				// Lookup
-				s.AddTransient<LookupMainViewModel>();
+				//PENDING s.AddTransient<LookupMainViewModel>();
 
 				// OpsDashboard
-				s.AddTransient<OpsDashboardViewModel>();
+				//PENDING s.AddTransient<OpsDashboardViewModel>();
 
 				s.AddTransient<VserEditorViewModel>();				
 				s.AddTransient<VserSearchViewModel>();				
@@ -235,7 +234,7 @@ public partial class App : System.Windows.Application
 				s.AddTransient<CalendarViewModel>();				
 
 				// House
-				s.AddTransient<HouseViewModel>();
+				//PENDING s.AddTransient<HouseViewModel>();
 
                 // Views
                 s.AddSingleton<SplashWindow>();
@@ -244,7 +243,7 @@ public partial class App : System.Windows.Application
                 // each resolve creates a new window.
                 s.AddSingleton<LoginWindow>();
                 s.AddSingleton<MainWindow>();
-				s.AddTransient<SangJJAnalysisWindow>();
+				//PENDING s.AddTransient<SangJJAnalysisWindow>();
             })
             .Build();
 

@@ -1,4 +1,3 @@
-using Alvolio.Common.Print;
 using System.Linq;
 
 namespace Alvolio.Windows.WPF.Print;

@@ -270,7 +270,7 @@ public static class PrintFormRenderer
         // Structural / image items.
         if (item.PiGu == 91 || item.PiGu == 92 || item.PiGu == 90 || item.PiGu == 99)
         {
-            double x = baseX + (double)item.PiXx;
+            double xi = baseX + (double)item.PiXx;
             if (item.PiGu == 91) // Horizontal line — stroke from (X,Y) to (X2,Y2)
             {
                 if (item.PiX2.HasValue && item.PiY2.HasValue
@@ -280,7 +280,7 @@ public static class PrintFormRenderer
                     // the line keeps its length when the item moves with a row.
                     double x2 = (double)item.PiX2.Value, y2 = yMm + (double)(item.PiY2.Value - item.PiYy);
                     double lw = (double)item.PiSz > 0 ? (double)item.PiSz / 10.0 : 0.5;
-                    DrawLine(canvas, x, yMm, x2, y2, Dip(lw));
+                    DrawLine(canvas, xi, yMm, x2, y2, Dip(lw));
                 }
             }
             else if (item.PiGu == 92) // Rectangle
@@ -292,13 +292,13 @@ public static class PrintFormRenderer
                     if (w > 0 && h > 0)
                     {
                         double lw = (double)item.PiSz > 0 ? (double)item.PiSz / 10.0 : 0.5;
-                        DrawRect(canvas, x, yMm, w, h, lw);
+                        DrawRect(canvas, xi, yMm, w, h, lw);
                     }
                 }
             }
             else
             {
-                SchemaDrawImage(canvas, item, x, yMm);
+                SchemaDrawImage(canvas, item, xi, yMm);
             }
             return;
         }

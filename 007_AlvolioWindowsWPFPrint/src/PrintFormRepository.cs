@@ -265,10 +265,11 @@ public static class PrintFormRepository
     /// <summary>요소 1건 INSERT. pi_id는 AUTO_INCREMENT로 자동 생성.</summary>
     public static async Task<PrintFormItem> InsertItemAsync(PrintFormItem it)
     {
-        await CalrirenDB.ExecuteAsync(
+        var dt = await CalrirenDB.DtAsync(
             """
             INSERT INTO printform_item (pf_type,pf_code,pi_area,pi_no,pi_gu,pi_txt,pi_xx,pi_yy,pi_cnt,pi_fnt,pi_sz,pi_bold,pi_x2,pi_y2,pi_wi,pi_bs,pi_h,pi_w)
-            VALUES (@type,@code,@area,@no,@gu,@txt,@xx,@yy,@cnt,@fnt,@sz,@bold,@x2,@y2,@wi,@bs,@h,@w)
+            VALUES (@type,@code,@area,@no,@gu,@txt,@xx,@yy,@cnt,@fnt,@sz,@bold,@x2,@y2,@wi,@bs,@h,@w);
+            SELECT LAST_INSERT_ID() AS pi_id
             """,
             ("@type", it.PfType), ("@code", it.PfCode),
             ("@area", it.PiArea), ("@no", it.PiNo.HasValue ? (object)it.PiNo.Value : System.DBNull.Value),
@@ -284,9 +285,8 @@ public static class PrintFormRepository
             ("@w", it.PiW.HasValue ? (object)it.PiW.Value : System.DBNull.Value));
 
         // 삽입 후 pi_id 회수 (LAST_INSERT_ID).
-        var dt = await CalrirenDB.DtAsync("SELECT LAST_INSERT_ID() AS pi_id");
-        // LAST_INSERT_ID() is per connection in MySQL, so this only returns the new pi_id if CalrirenDB
-        // runs both statements on the same connection.
+        // LAST_INSERT_ID() is per connection in MySQL and CalrirenDB opens a new connection per call,
+        // so it is selected in the same command as the INSERT.
         it.PiId = Calriren.CalrirenInt(dt.Rows[0]["pi_id"]);
         return it;
     }

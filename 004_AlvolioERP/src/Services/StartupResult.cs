@@ -1,8 +1,6 @@
 /*
  * Four startup outcomes; Ok is zero, so an unset result reads as Ok.
  */
-using Microsoft.Extensions.Hosting;
-using Alvolio.ERP.ViewModels.Shell;
 
 namespace Alvolio.ERP.Services;
 

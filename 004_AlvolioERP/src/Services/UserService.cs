@@ -7,7 +7,6 @@
  * SetPwdHashAsync or UpdateUserInfoAsync changes anything.
  */
 using System.Data;
-using Alvolio.Security;
 
 namespace Alvolio.ERP.Services;
 

@@ -4,9 +4,11 @@
  * lookup through the generated change hooks. LoadAsync runs both lookups in turn under the busy
  * flag. Each lookup writes only its own name and never throws.
  */
+using System.Data;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Alvolio;
+using Alvolio.ERP.Services;
 
 namespace Alvolio.ERP.ViewModels
 {
@@ -89,6 +91,82 @@ namespace Alvolio.ERP.ViewModels
             catch
             {
                 StorageName = "(DB 연결 대기)";
+            }
+        }
+
+        /// <summary>
+        /// Checks UserId/Password against rbac_users (login_id, pwd_hash via CryptoService.Verify)
+        /// or, for a user not mirrored yet, userpass (id/pw stored WCnvt-encoded). On success fills
+        /// AppState, saves the INI keys read by the constructor, mirrors the user into rbac_users and
+        /// loads its permissions; on failure sets ErrorMessage and returns false.
+        /// </summary>
+        public async Task<bool> LoginAsync(AppState appState, UserService users, PermissionService perm)
+        {
+            ErrorMessage = "";
+            if (string.IsNullOrWhiteSpace(UserId)) { ErrorMessage = "사용자 ID를 입력하세요."; return false; }
+            IsBusy = true;
+            try
+            {
+                int code = -1;
+                string name = "", gu = "", hash = "", pw = "";
+                var rb = await CalrirenDB.DtAsync(
+                    "SELECT user_code, name, IFNULL(pwd_hash,'') AS pwd_hash, is_master FROM rbac_users WHERE login_id = @id AND enabled = 1",
+                    ("@id", (object)UserId));
+                if (rb.Rows.Count > 0)
+                {
+                    code = Calriren.CalrirenInt(rb.Rows[0]["user_code"]);
+                    name = Calriren.CalrirenNull(rb.Rows[0]["name"]);
+                    hash = Calriren.CalrirenNull(rb.Rows[0]["pwd_hash"]);
+                    if (Calriren.CalrirenInt(rb.Rows[0]["is_master"]) == 1) gu = "M";
+                }
+                foreach (DataRow r in (await CalrirenDB.DtAsync("SELECT code, id, pw, name, gu FROM userpass")).Rows)
+                {
+                    int c = Calriren.CalrirenInt(r["code"]);
+                    if (code >= 0 ? c != code : Calriren.WCnvt(Calriren.CalrirenNull(r["id"])) != UserId) continue;
+                    code = c;
+                    name = Calriren.CalrirenNull(r["name"]);
+                    gu = Calriren.CalrirenNull(r["gu"]);
+                    pw = Calriren.WCnvt(Calriren.CalrirenNull(r["pw"]));
+                    break;
+                }
+                if (code >= 0 && hash == "" && rb.Rows.Count == 0)
+                    hash = await CalrirenDB.ScalarAsync(
+                        "SELECT IFNULL(pwd_hash,'') FROM rbac_users WHERE user_code = @c", ("@c", (object)code));
+
+                bool ok = code >= 0 && (hash != ""
+                    ? CryptoService.Verify(Password, hash)
+                    : pw != "Err" && pw != "" && pw == Password);
+                if (!ok) { ErrorMessage = "ID 또는 비밀번호가 올바르지 않습니다."; return false; }
+
+                appState.UserId      = UserId;
+                appState.UserCode    = code.ToString();
+                appState.UserName    = name;
+                appState.CompanyNo   = CompanyNo;
+                appState.CompanyName = CompanyName;
+                appState.StorageNo   = StorageNo;
+                appState.StorageName = StorageName;
+                appState.PassGu      = gu;
+                appState.AuthFlag    = gu;
+                appState.IsMaster    = gu is "M" or "m" or "ⓜ";
+
+                CalrirenIni.Set("USER", "LAST_ID", RememberId ? UserId : "");
+                CalrirenIni.Set("DATABASE", "Company", CompanyNo);
+                CalrirenIni.Set("DATABASE", "Storage", StorageNo);
+
+                int rbacUserId = await users.EnsureRbacUserAsync(code, name, gu, UserId);
+                await perm.LoadAsync(rbacUserId);
+                await perm.RefreshLockBaseDateAsync();
+                Password = "";
+                return true;
+            }
+            catch (Exception ex)
+            {
+                ErrorMessage = "로그인 오류: " + ex.Message;
+                return false;
+            }
+            finally
+            {
+                IsBusy = false;
             }
         }
 

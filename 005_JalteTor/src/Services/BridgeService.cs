@@ -32,10 +32,10 @@ public sealed class BridgeService
     private SceneKey? _lastScene;                  // 마지막으로 브릿지에 보낸 장면
     private bool _argsInvalidNotified;             // 인자 오류 한 번만 (재시도 때마다 안 뜨게)
 
-    public BridgeService(Action<string> postJson, IHouseCatalog db,
+    public BridgeService(Action<string> post, IHouseCatalog catalog,
                          House3DRequest? link, bool argsInvalid, Action closeWindow)
     {
-        _postJson = postJson; _db = db; _link = link; _argsInvalid = argsInvalid;
+        _postJson = post; _db = catalog; _link = link; _argsInvalid = argsInvalid;
         _closeWindow = closeWindow;
         _dimsTimer = new System.Windows.Threading.DispatcherTimer
             { Interval = TimeSpan.FromMilliseconds(200) };

@@ -4,7 +4,6 @@ using System.Text.Json;
 using Alvolio.House.Cad;
 using Alvolio.House.Cad.Geometry;
 using Alvolio.House.Cad.Geometry3D;
-using Alvolio.House.Cad.Geometry3D.PartMap;
 using Alvolio.House.Cad.Mesh;
 using Alvolio.House.Cad.Quantity;
 using Alvolio.House.Cad.Views;
@@ -57,7 +56,7 @@ public static class HouseSceneBuilder
 
         // 우레탄(Part 7)은 3D 에서 색·불투명도를 주려고 실제 면 메시를 덧칠한다.
         var urethane = new Mesh3D();
-        foreach (var f in model.Faces.Where(f => f.Part == Part.BottomUrethane))
+        foreach (var f in model.Faces.Where(f => f.Part == Part.Cover))
             urethane.Append(FaceMesher.Build(f));
 
         var map = PartMap.Rows(lines, p.Code).ToDictionary(r => r.Part);
@@ -97,7 +96,7 @@ public static class HouseSceneBuilder
             foreach (var part in System.Enum.GetValues<Part>())
             {
                 byPart.TryGetValue(part, out var segs);
-                var hasMesh = part == Part.BottomUrethane && urethane.Vertices.Count > 0;
+                var hasMesh = part == Part.Cover && urethane.Vertices.Count > 0;
                 // A part with no segments and no urethane mesh is omitted entirely. The viewer
                 // sees only parts that have geometry.
                 if (segs is null && !hasMesh) continue;
@@ -171,9 +170,9 @@ public static class HouseSceneBuilder
             if (urethane.Vertices.Count > 0)
             {
                 // The cover uses a single offset taken at the origin, not one per vertex.
-                var off = ExplodeRules.Offset(Part.BottomUrethane, new Pt3(0, 0, 0), p, 1d);
+                var off = ExplodeRules.Offset(Part.Cover, new Pt3(0, 0, 0), p, 1d);
                 w.WriteStartObject();
-                w.WriteStartArray("off"); Num(w, off.X); Num(w, off.Y); Num(w, off.Z); w.WriteEndArray();
+                w.WriteStartArray("off"); Num(w, off.DX); Num(w, off.DY); Num(w, off.DZ); w.WriteEndArray();
                 w.WriteStartArray("pos");
                 foreach (var v in urethane.Vertices)
                 {

@@ -500,7 +500,7 @@ public partial class ProductEditViewModel : DirtyTrackingViewModel
     {
         int sno = StorageNo;
         var cUno = $"{curCode}{(char)0x12}{sno}{(char)0x12}0{(char)0x12}0";
-        return $"{cUno}{(char)0x0E}";
+        return $"SANG{(char)0x11}320{(char)0x11}D{(char)0x11}{cUno}{(char)0x0E}";
     }
 
     private static string EscVal(string s) => string.IsNullOrEmpty(s) ? "" : s.Replace("'", "''");

@@ -1194,7 +1194,7 @@ public partial class ProductHubViewModel : DirtyTrackingViewModel, IProductLocat
         int sno = StorageNo;
         const char RS = '\u0012';
         string d10 = $"{curCode}{RS}{sno}{RS}0{RS}0";
-        string packet = "" + d10 + "\u000E";
+        string packet = "SANG\u0011320\u0011D\u0011" + d10 + "\u000E";
         return packet;
     }
 

@@ -296,7 +296,7 @@ public partial class Hen2ViewModel : ObservableObject
             "회계전표 삭제", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
             return;
 
-        string packet = "" + id;
+        string packet = "HEN2" + Sep + "520" + Sep + "D" + Sep + id;
         IsBusy = true;
         try
         {

@@ -311,7 +311,7 @@ public partial class HenViewModel : DirtyTrackingViewModel
 
         const char RS = '\x12';
         string[] parms = [date, "9", "0"];
-        var packet = "" + string.Join(RS, parms);
+        var packet = "HEN\x11510\x11D\x11" + string.Join(RS, parms);
 
         IsBusy = true;
         try

@@ -1790,7 +1790,7 @@ public partial class KenfViewModel : DirtyTrackingViewModel
             return;
         }
         // 패킷: kcode + Chr(18) + code, 터미네이터 '\x0E'.
-        var pkt = string.Concat(string.Join('\x12', curKcode, code), "\x0E");
+        var pkt = string.Concat("KENF\x11410\x11G\x11", string.Join('\x12', curKcode, code), "\x0E");
         if (MessageBox.Show($"현재 명세 단가를 [{Cname}] 업체단가(ggss)로 저장하시겠습니까?",
                 "업체단가저장", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) != MessageBoxResult.Yes)
             return;

@@ -567,7 +567,7 @@ public partial class MtigViewModel : Alvolio.ERP.Services.DirtyTrackingViewModel
         if (_tcp == null || _connection == null || !_connection.IsServerReady) return;
 
         string mday = Mday.ToString("yyyy-MM-dd");
-        string packet = "" + mday + "\u0012" + No1.ToString() + "";
+        string packet = "MTIG\u0011410\u0011P\u0011" + mday + "\u0012" + No1.ToString() + "";
         try
         {
             _pendingTcs = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);

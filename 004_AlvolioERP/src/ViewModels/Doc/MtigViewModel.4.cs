@@ -52,7 +52,7 @@ public partial class MtigViewModel : DirtyTrackingViewModel
         string[] parts = ["21", _origMday, No1.ToString(), "0", code.ToString(), EscVal(Xkey), Com.ToString(), Cno.ToString()];
         string pkt = string.Join(sep, parts);
         string gu = $"B\u0012{newMday}";  // 변경 후의 mday로 no1 조회
-        string full = $"{pkt}\u000E{gu}\u000E";
+        string full = $"MTIG\u0011410\u0011B\u0011{pkt}\u000E{gu}\u000E";
 
         try
         {
@@ -310,7 +310,7 @@ public partial class MtigViewModel : DirtyTrackingViewModel
         string by   = '\u0012'.ToString();
         string body = string.Join(by, ["21", mday, No1.ToString(), "0", Calriren.CalrirenInt(CodeText).ToString(),
             EscVal(Xkey), Com.ToString(), Cno.ToString()]);
-        return $"{body}\u000E";
+        return $"MTIG\u0011410\u0011D\u0011{body}\u000E";
     }
 
     private static string EscVal(string? s)

@@ -78,7 +78,7 @@ public partial class MtigViewModel : DirtyTrackingViewModel
         var mday = Mday.ToString("yyyy-MM-dd");
         var body = string.Join("\u0012", "21", mday, No1.ToString(), "0",
             Calriren.CalrirenInt(CodeText).ToString(), EscVal(Xkey), target.Com.ToString(), Cno.ToString());
-        var packet = body + "\u000E";
+        var packet = "MTIG\u0011410\u0011C\u0011" + body + "\u000E";
 
         IsBusy = true;
         try
@@ -159,7 +159,7 @@ public partial class MtigViewModel : DirtyTrackingViewModel
         var mday = Mday.ToString("yyyy-MM-dd");
         var body = string.Join("\u0012", "21", mday, No1.ToString(), "0",
             code.ToString(), EscVal(Xkey), Com.ToString(), Cno.ToString());
-        var packet = body + "\u000E";
+        var packet = "MTIG\u0011410\u0011G\u0011" + body + "\u000E";
 
         IsBusy = true;
         try

@@ -16,7 +16,7 @@ using Alvolio;
 using WpfApp = System.Windows.Application;
 using WpfKey = System.Windows.Input.Key;
 using Alvolio.ERP.Common.Navigation;
-using Wpf.Ui.Input;
+using System.Windows.Input;
 using Microsoft.Win32;
 using Alvolio.Utils;
 using Alvolio.Utils.Json;

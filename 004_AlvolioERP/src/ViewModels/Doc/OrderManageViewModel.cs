@@ -19,7 +19,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Alvolio.ERP.Models;
 using Alvolio.ERP.Services;
-using MessageBox = Wpf.Ui.Controls.MessageBox;
+using MessageBox = System.Windows.MessageBox;
 
 namespace Alvolio.ERP.ViewModels.Doc
 {

@@ -481,7 +481,7 @@ public partial class SetaViewModel : DirtyTrackingViewModel
     {
         string knoCalc = string.IsNullOrEmpty(Kno) ? Mday.ToString("yyMM") : Kno;
         string unitHeader = string.Join(COL, Mgu, knoCalc, Sno.ToString(), Mday.ToString("yyyy-MM-dd"));
-        return $"{unitHeader}{GS}";
+        return $"SEG{FS}550{FS}D{FS}{unitHeader}{GS}";
     }
 
     // ── 서버 응답 처리 ────────────────────────────────────────

@@ -370,7 +370,7 @@ public partial class SangJJAnalysisWindow : Window
         string qry = $"insert into sangc (scode,cno,cjj,cgu,cmm)";
         string zlz = string.Join('\u0012'.ToString(), new[] { "(", _scode.ToString(), _cno.ToString(),
                                                                cjj.ToString(), cgu.ToString(), cmm.ToString(), ")" });
-        return $"{data}{'\u0012'}{'\u0011'}{qry}{'\u000e'}{zlz}{'\u000e'}";
+        return $"SANG{'\u0011'}320{'\u0011'}U{'\u0011'}{data}{'\u000e'}{qry}{'\u000e'}{zlz}{'\u000e'}";
     }
 
     // ══════════════════ ChartMain 그래프 ══════════════════

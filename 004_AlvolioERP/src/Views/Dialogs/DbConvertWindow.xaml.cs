@@ -72,8 +72,8 @@ public partial class DbConvertWindow : Window
         }
         catch { dbVer = 1.0; }
 
-        TxVersion.Text = $"DB{dbVer}  →  DB9.9  으로 변환";
-        AddLog($"현재 버전: {dbVer}  →  목표 버전: 9.9");
+        TxVersion.Text = $"DB{dbVer}  →  DB{DbMigrationService.NEWVER}  으로 변환";
+        AddLog($"현재 버전: {dbVer}  →  목표 버전: {DbMigrationService.NEWVER}");
 
         DbMigrationService service = new();
         // Progress<T> created on the UI thread posts each report back to that thread, so the
@@ -85,7 +85,7 @@ public partial class DbConvertWindow : Window
         }));
 
         SetProgress(100);
-        AddLog("작업 완료 — DB 버전 9.9 으로 업데이트됨");
+        AddLog($"작업 완료 — DB 버전 {DbMigrationService.NEWVER} 으로 업데이트됨");
         AddLog($"SQL 실행: {result.ExecCount}건 / 이미존재: {result.SkipCount}건 / 오류: {result.ErrorCount}건");
         TxStatus.Text = "작업 완료";
 

@@ -10,6 +10,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Alvolio.ERP.Data;
 using Alvolio.ERP.Services;
 using Alvolio.ERP.Services.License;
+using Alvolio.License.Client.Models.Enums;
 using Alvolio.ERP.ViewModels;
 using Alvolio.ERP.Views.Login;
 using System.IO;
@@ -34,7 +35,7 @@ namespace Alvolio.ERP.Views.Splash
         /// This is the database version this build expects. Stored versions below it are converted,
         /// and versions above it go through the update path.
         /// </summary>
-        private const double NEWVER = 9.9;
+        private static double NEWVER => CalrirenDB.IsMdb ? 9.9 : DbMigrationService.NEWVER_D;
         private int    _photoIndex;
         /// <summary>
         /// Picks which of the two stacked image layers receives the next photo; the other layer
@@ -157,7 +158,7 @@ namespace Alvolio.ERP.Views.Splash
 
             var report = await _startup.RunAsync(progress);
 
-            if (report.Result != StartupResult.Success)
+            if (report.Result != StartupResult.Ok)
             {
                 _vm.HasError  = true;
                 _vm.ErrorText = report.Message;
@@ -171,19 +172,17 @@ namespace Alvolio.ERP.Views.Splash
             _vm.Percent    = 68;
             _vm.StatusText = "라이선스 확인 중...";
             var curVer = _updateSvc.GetCurrentVersion();
-            var (licOk, licReason, licMsg) = await _licSvc.CheckAsync(curVer);
-            // Both grace states show the message and then stop the application.
-            if (licReason == LicenseStatusReason.InGracePeriod
-                || licReason == LicenseStatusReason.GraceExpired)
+            var (licOk, licStatus, licMsg) = await _licSvc.CheckAsync(curVer);
+            // A refused licence shows the message and then stops the application.
+            if (!licOk)
             {
                 System.Windows.MessageBox.Show(licMsg, "라이선스 오류",
                     MessageBoxButton.OK, MessageBoxImage.Error);
                 System.Windows.Application.Current.Shutdown();
                 return;
             }
-            // InGraceDevMode lets startup continue but first marks the shared AppState as
-            // read-only.
-            if (licReason == LicenseStatusReason.InGraceDevMode)
+            // Grace lets startup continue but first marks the shared AppState as read-only.
+            if (licStatus == (int)LicenseStatus.Grace)
             {
                 App.GetService<AppState>().IsLicenseReadOnly = true;
                 System.Windows.MessageBox.Show(
@@ -316,17 +315,26 @@ namespace Alvolio.ERP.Views.Splash
                     ? await CalrirenDB.MdbDtAsync("SELECT ver FROM ver WHERE code=1")
                     : await CalrirenDB.DtAsync("SELECT ver FROM ver");
 
-                // An empty ver table, or any error while reading it, skips the version check and
-                // lets startup continue.
-                if (dt.Rows.Count == 0) return true;
+                // An empty ver table, or an error while reading it (no ver table), is version 1.0
+                // on MySQL, as DbMigrationService reads it, so a fresh database is converted. On
+                // MDB it skips the version check and lets startup continue.
+                if (dt.Rows.Count == 0)
+                {
+                    if (CalrirenDB.IsMdb) return true;
+                    ver = 1.0;
+                }
                 // A value that does not parse leaves ver at 0, which skips both the conversion
                 // branch and the newer-version branch.
-                double.TryParse(dt.Rows[0]["ver"]?.ToString() ?? "0",
+                else double.TryParse(dt.Rows[0]["ver"]?.ToString() ?? "0",
                     System.Globalization.NumberStyles.Any,
                     System.Globalization.CultureInfo.InvariantCulture,
                     out ver);
             }
-            catch { return true; }
+            catch
+            {
+                if (CalrirenDB.IsMdb) return true;
+                ver = 1.0;
+            }
 
             // ver < NEWVER 이면 DB 구조 변환
             if (ver < NEWVER && ver > 0)
