@@ -131,7 +131,7 @@ public partial class App : System.Windows.Application
 				s.AddTransient<SupplierEnvViewModel>();
                 s.AddTransient<PgSetViewModel>();
 				s.AddTransient<PermissionViewModel>();
-				//PENDING s.AddTransient<PrintFormManageViewModel>();
+				s.AddTransient<PrintFormManageViewModel>();
 				
 				// code
 				//PENDING s.AddTransient<CustomerViewModel>();
@@ -208,7 +208,7 @@ public partial class App : System.Windows.Application
 				s.AddTransient<UiSamplerViewModel>();
 				
 				// setup
-				//PENDING s.AddTransient<StyleSettingsViewModel>();
+				s.AddTransient<StyleSettingsViewModel>();
 				
 				// store
 				//PENDING s.AddTransient<LocationViewModel>();

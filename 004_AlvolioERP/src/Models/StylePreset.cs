@@ -59,4 +59,6 @@ public class StylePreset
     public string KpiColorMargin { get; set; } = "#6A1B9A";
     public string ChartHeaderBg { get; set; } = "#3A6EA5";
     public string ChartBtnBg { get; set; } = "#5588BB";
+
+    public StylePreset Clone() => (StylePreset)MemberwiseClone();
 }

@@ -19,7 +19,7 @@ using Alvolio.ERP.ViewModels.Etc;
 using Alvolio.ERP.ViewModels.Report;
 using Alvolio.ERP.ViewModels.Setup;
 using Alvolio.ERP.Views.Code;
-//PENDING using Alvolio.ERP.Views.Dev;
+using Alvolio.ERP.Views.Dev;
 using Alvolio.ERP.Views.Doc;
 //PENDING using Alvolio.ERP.Views.Etc;
 //PENDING using Alvolio.ERP.Views.House;
@@ -104,15 +104,15 @@ public partial class MainViewModel : ObservableObject
         //PENDING ["ST_PACK"]     = (() => new PackStatsPage(), typeof(PackStatsViewModel)),
         //PENDING ["H_HOUSE"]     = (() => new HousePage(), typeof(HouseViewModel)),
         // 환경설정 (SETUP)
-        //PENDING ["S_STYLE"]     = (() => new StyleSettingsPage(), null),
-        //PENDING ["S_PWCHG"]     = (() => new PasswordChangePage(), typeof(PasswordChangeViewModel)),
-        //PENDING ["S_PWADM"]     = (() => new PasswordAdminPage(), typeof(PasswordAdminViewModel)),
-        //PENDING ["S_PERM"]      = (() => new PermissionPage(), typeof(PermissionViewModel)),
-        //PENDING ["S_SUPPLIER"]  = (() => new SupplierEnvPage(), typeof(SupplierEnvViewModel)),
-        //PENDING ["S_PGSET"]     = (() => new PgSetPage(), typeof(PgSetViewModel)),
-        //PENDING ["S_PRTFORM"]   = (() => new PrintFormManagePage(), typeof(PrintFormManageViewModel)),
-        //PENDING ["S_UPDATE"]    = (() => new SUpdatePage(), typeof(SUpdateViewModel)),
-        //PENDING ["DEV_UI"]      = (() => new UiSamplerPage(), typeof(UiSamplerViewModel)),
+        ["S_STYLE"]     = (() => new StyleSettingsPage(), null),
+        ["S_PWCHG"]     = (() => new PasswordChangePage(), typeof(PasswordChangeViewModel)),
+        ["S_PWADM"]     = (() => new PasswordAdminPage(), typeof(PasswordAdminViewModel)),
+        ["S_PERM"]      = (() => new PermissionPage(), typeof(PermissionViewModel)),
+        ["S_SUPPLIER"]  = (() => new SupplierEnvPage(), typeof(SupplierEnvViewModel)),
+        ["S_PGSET"]     = (() => new PgSetPage(), typeof(PgSetViewModel)),
+        ["S_PRTFORM"]   = (() => new PrintFormManagePage(), typeof(PrintFormManageViewModel)),
+        ["S_UPDATE"]    = (() => new SUpdatePage(), typeof(SUpdateViewModel)),
+        ["DEV_UI"]      = (() => new UiSamplerPage(), typeof(UiSamplerViewModel)),
     };
 
     private readonly IServiceProvider _services;

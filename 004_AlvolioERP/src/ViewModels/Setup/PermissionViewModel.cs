@@ -46,6 +46,7 @@ public partial class PermissionViewModel : ObservableObject
     /// they are written, so other screens see the change without reading the database again.
     /// </summary>
     private readonly AppState _appState;
+    private readonly List<int> _deletedUserIds = [];
 
     /// <summary>
     /// Created on first read of PermissionsView; until then, filter-change handlers that call
@@ -260,6 +261,7 @@ public partial class PermissionViewModel : ObservableObject
 
     private async Task LoadUsersAsync()
     {
+        _deletedUserIds.Clear();
         // The LEFT JOINs keep users that have no role, and GROUP BY folds a user with several
         // roles into one row; role_id and role_name are each taken with MIN, so a user holding
         // role ids 2 and 5 shows role 2.
@@ -390,6 +392,11 @@ public partial class PermissionViewModel : ObservableObject
 
     private async Task SaveUsersAsync()
     {
+        foreach (var id in _deletedUserIds)
+        {
+            await CalrirenDB.ExecuteAsync("DELETE FROM rbac_user_roles WHERE user_id=@id", ("@id", (object)id));
+            await CalrirenDB.ExecuteAsync("DELETE FROM rbac_users WHERE user_id=@id", ("@id", (object)id));
+        }
         foreach (var u in Users)
         {
             // Timestamp in MySQL DATETIME literal form, using the local clock of this PC.
@@ -531,11 +538,12 @@ public partial class PermissionViewModel : ObservableObject
         => Users.Add(new UserRow { Name = "신규사용자", Enabled = true });
 
     /// <summary>
-    /// Removes the row only from the in-memory Users list; no database statement runs here.
+    /// Removes the row from Users; a saved user is deleted from the database by the next save.
     /// </summary>
     private void DeleteUser()
     {
         if (SelectedUser is null) return;
+        if (SelectedUser.UserId != 0) _deletedUserIds.Add(SelectedUser.UserId);
         Users.Remove(SelectedUser);
         SelectedUser = null;
     }

@@ -4,8 +4,6 @@
  */
 using CommunityToolkit.Mvvm.ComponentModel;
 using Alvolio.ERP.Services;
-using Alvolio.ERP.Services.Printing;
-using Alvolio.Windows.WPF.ViewModel;
 
 namespace Alvolio.ERP.ViewModels.Setup;
 

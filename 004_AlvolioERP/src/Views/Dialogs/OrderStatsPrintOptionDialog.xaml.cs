@@ -38,7 +38,7 @@ namespace Alvolio.ERP.Views.Dialogs
             InitializeComponent();
 
             // 저장된 설정으로 라디오버튼 초기화
-            if (sumPos == SumPosition.Each)
+            if (sumPos == SumPosition.EachPage)
                 RbSumEach.IsChecked = true;
             else
                 RbSumLast.IsChecked = true;
@@ -69,7 +69,7 @@ namespace Alvolio.ERP.Views.Dialogs
             if (Vm == null || RbSumEach == null) return;
             // Both buttons of the group share this handler, so the state of RbSumEach alone
             // decides the value.
-            Vm.SumPos = RbSumEach.IsChecked == true ? SumPosition.Each : SumPosition.Last;
+            Vm.SumPos = RbSumEach.IsChecked == true ? SumPosition.EachPage : SumPosition.LastPage;
         }
 
         private void Sort_Checked(object sender, RoutedEventArgs e)

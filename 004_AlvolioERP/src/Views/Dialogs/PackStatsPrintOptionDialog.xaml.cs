@@ -42,7 +42,7 @@ public partial class PackStatsPrintOptionDialog : Window
         InitializeComponent();
 
         // RadioButton UI에 저장값 반영
-        if (sumPos == PackStatsPrintOptionViewModel.SumPosition.EachTop)
+        if (sumPos == PackStatsPrintOptionViewModel.SumPosition.EachPage)
             RbSumEach.IsChecked = true;
         else
             RbSumLast.IsChecked = true;
@@ -64,8 +64,8 @@ public partial class PackStatsPrintOptionDialog : Window
     {
         if (Vm == null || RbSumEach == null) return;
         Vm.SumPos = RbSumEach.IsChecked == true
-            ? PackStatsPrintOptionViewModel.SumPosition.EachTop
-            : PackStatsPrintOptionViewModel.SumPosition.AllAtEnd;
+            ? PackStatsPrintOptionViewModel.SumPosition.EachPage
+            : PackStatsPrintOptionViewModel.SumPosition.LastPage;
     }
 
     /// <summary>

@@ -5,7 +5,6 @@ using CommunityToolkit.Mvvm.Messaging;
 using Alvolio.ERP.Infrastructure;
 using Alvolio.ERP.Models;
 using Alvolio.ERP.Models.Messages;
-using Alvolio.ERP.Windows;
 using Alvolio.ERP.Views.Code;
 
 namespace Alvolio.ERP.Views.Dialogs;

@@ -178,9 +178,9 @@ public partial class OrderStatsPage : UserControl
         string? statusCode = vm.UseStatusFilter && vm.SelectedStatus != null ? vm.SelectedStatus.Display : null;
 
         // The document is rendered first, but it is shown only when the dialog's result is
-        // Preview.
+        // Print.
         var doc = OrderStatsPrintRenderer.Render(vm.Rows, ownerLabel, vm.StartDate, vm.EndDate, dlg.Vm, shopCode, statusCode);
-        if (dlg.UserResult == PrintUserResult.Preview)
+        if (dlg.UserResult == OrderStatsPrintOptionDialog.Result.Print)
         {
             var pvw = new PrintPreviewWindow(doc, "주문배송집계") { Owner = Window.GetWindow(this) };
             pvw.ShowDialog();

@@ -105,7 +105,7 @@ public static class OrderStatsPrintRenderer
         var cv = cw;
 
         PrintDraw.DrawFormTitle(cv, 10, 190, 9, "주문배송집계", 15, "B");
-        PrintDraw.DrawDoubleLineColor(cv, 70, 140, 16, linePt: 0.5, gapMm: 3);
+        PrintDraw.DrawDoubleLineColor(cv, 70, 140, 16, stroke: 0.5, gapMm: 3);
         PrintDraw.DrawText(cv, 13, 29, subTitle, 9.5, "L");
         PrintDraw.DrawText(cv, 170, 29, $"Page = {pageNo}", 10, "R");
 
@@ -139,7 +139,7 @@ public static class OrderStatsPrintRenderer
                 // anything else to L.
                 var al = Align[i] == "right" ? "R" : (Align[i] == "center" ? "M" : "L");
                 var brush = colError[i] ? System.Windows.Media.Brushes.Red : null;
-                PrintDraw.DrawText(cv, x + 1, innerY + 1.2, values[i], 8.5, al, 0, brush: brush);
+                PrintDraw.DrawText(cv, x + 1, innerY + 1.2, values[i], 8.5, al, 0, color: brush);
                 x += Cw[i];
             }
             innerY += 6;
@@ -149,7 +149,7 @@ public static class OrderStatsPrintRenderer
         double sumY = dataY + RowsPerPage * 6;
         // With All, totals print on every page; with LastPage, only on the last one. Any other
         // SumPos draws no totals, and sumY then stays at 268 mm for the continuation box.
-        if (sumPos == OrderStatsPrintOptionViewModel.SumPosition.All
+        if (sumPos == OrderStatsPrintOptionViewModel.SumPosition.EachPage
             || (sumPos == OrderStatsPrintOptionViewModel.SumPosition.LastPage && isLastPage))
         {
             // The first two data columns (12 + 40 mm) merge into one 52 mm label cell, so the six
@@ -160,25 +160,25 @@ public static class OrderStatsPrintRenderer
                                sumCw, sumLabels, 10, "");
 
             // 데이터에서 합계 계산 또는 Sum 행 사용
-            decimal Sn = sumPos == OrderStatsPrintOptionViewModel.SumPosition.All
+            decimal Sn = sumPos == OrderStatsPrintOptionViewModel.SumPosition.EachPage
                 ? rows.Sum(r => r.Cn)
                 : (sumRow?.Cn ?? 0m);
             // With All, each figure is a subtotal of this page's rows only: a page whose rows have
             // Tsg 1,000 and 2,500 prints 3,500. With LastPage, each figure comes from the summary
             // row.
-            decimal Stsg = sumPos == OrderStatsPrintOptionViewModel.SumPosition.All
+            decimal Stsg = sumPos == OrderStatsPrintOptionViewModel.SumPosition.EachPage
                 ? rows.Sum(r => r.Tsg)
                 : (sumRow?.Tsg ?? 0m);
-            decimal Stbg1 = sumPos == OrderStatsPrintOptionViewModel.SumPosition.All
+            decimal Stbg1 = sumPos == OrderStatsPrintOptionViewModel.SumPosition.EachPage
                 ? rows.Sum(r => r.Tbg1)
                 : (sumRow?.Tbg1 ?? 0m);
-            decimal Stbg2 = sumPos == OrderStatsPrintOptionViewModel.SumPosition.All
+            decimal Stbg2 = sumPos == OrderStatsPrintOptionViewModel.SumPosition.EachPage
                 ? rows.Sum(r => r.Tbg2)
                 : (sumRow?.Tbg2 ?? 0m);
-            decimal Sscn = sumPos == OrderStatsPrintOptionViewModel.SumPosition.All
+            decimal Sscn = sumPos == OrderStatsPrintOptionViewModel.SumPosition.EachPage
                 ? rows.Sum(r => r.Scn)
                 : (sumRow?.Scn ?? 0m);
-            decimal Stsu = sumPos == OrderStatsPrintOptionViewModel.SumPosition.All
+            decimal Stsu = sumPos == OrderStatsPrintOptionViewModel.SumPosition.EachPage
                 ? rows.Sum(r => r.Tsu)
                 : (sumRow?.Tsu ?? 0m);
 
@@ -189,9 +189,9 @@ public static class OrderStatsPrintRenderer
             for (int i = 0; i < sumValues.Length; i++)
             {
                 PrintDraw.DrawText(cv, sumValX + 1, sumY + 1.2, PrintAmount.NumOrBlank(sumValues[i]), 8.5, "R", 0,
-                    weight: "B",
+                    fontBIU: "B",
                     // 합계 행도 음수(에러)는 빨강.
-                    brush: sumValues[i] < 0 ? System.Windows.Media.Brushes.Red : null);
+                    color: sumValues[i] < 0 ? System.Windows.Media.Brushes.Red : null);
                 sumValX += sumCw[i + 1];
             }
             // Moving down 6 mm puts the continuation box below the totals row, so the box lands at

@@ -140,9 +140,9 @@ public partial class PackStatsPage : UserControl
         var doc = PackStatsPrintRenderer.Render(vm.Rows, ownerLabel,
             vm.StartDate, vm.EndDate, optDlg.Vm, shopLabel, statusLabel);
 
-        // The document is rendered before the dialog's choice is checked, and only the Preview
+        // The document is rendered before the dialog's choice is checked, and only the Print
         // result opens a window here.
-        if (optDlg.UserResult == PrintOptionResult.Preview)
+        if (optDlg.UserResult == PackStatsPrintOptionDialog.Result.Print)
         {
             var preview = new Views.Doc.PrintPreviewWindow(doc, "포장상품집계")
                 { Owner = Window.GetWindow(this) };

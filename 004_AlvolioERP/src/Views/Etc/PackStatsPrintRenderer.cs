@@ -139,7 +139,7 @@ public static class PackStatsPrintRenderer
             {
                 var align = Align[c] == "right" ? "R" : Align[c] == "center" ? "M" : "L";
                 DrawText(canvas, x + 1, y + 1.2, values[c], 8.5, align,
-                         fg: neg[c] ? Brushes.Red : null);
+                         color: neg[c] ? Brushes.Red : null);
                 x += Cw[c];
             }
         }
@@ -148,7 +148,7 @@ public static class PackStatsPrintRenderer
         top = dStart + 38 * 6;
 
         // 합계행
-        if (sumPos == PackStatsPrintOptionViewModel.SumPosition.Every ||
+        if (sumPos == PackStatsPrintOptionViewModel.SumPosition.EachPage ||
             (sumPos == PackStatsPrintOptionViewModel.SumPosition.LastPage && isLastPage))
         {
             // The first cell spans code plus name (12+50=62) and the rest match Cw, so each total
@@ -160,16 +160,16 @@ public static class PackStatsPrintRenderer
 
             // With Every, each page sums only its own rows, giving a per-page subtotal. With
             // LastPage, the stored summary row is used instead, or 0 if there is none.
-            decimal totalOrd = sumPos == PackStatsPrintOptionViewModel.SumPosition.Every
+            decimal totalOrd = sumPos == PackStatsPrintOptionViewModel.SumPosition.EachPage
                              ? rows.Sum(r => r.Cn)
                              : sumRow?.Cn ?? 0;
-            decimal totalSku = sumPos == PackStatsPrintOptionViewModel.SumPosition.Every
+            decimal totalSku = sumPos == PackStatsPrintOptionViewModel.SumPosition.EachPage
                              ? rows.Sum(r => r.Scn)
                              : sumRow?.Scn ?? 0;
-            decimal totalPk  = sumPos == PackStatsPrintOptionViewModel.SumPosition.Every
+            decimal totalPk  = sumPos == PackStatsPrintOptionViewModel.SumPosition.EachPage
                              ? rows.Sum(r => r.Pcn)
                              : sumRow?.Pcn ?? 0;
-            decimal totalPu  = sumPos == PackStatsPrintOptionViewModel.SumPosition.Every
+            decimal totalPu  = sumPos == PackStatsPrintOptionViewModel.SumPosition.EachPage
                              ? rows.Sum(r => r.Psu)
                              : sumRow?.Psu ?? 0;
 
@@ -180,7 +180,7 @@ public static class PackStatsPrintRenderer
             for (int c = 0; c < sv.Length; c++)
             {
                 DrawText(canvas, tx2 + 1, top + 1.2, PrintAmount.NumOrBlank(sv[c]), 8.5, "R", 0, "B",
-                         fg: sv[c] < 0 ? Brushes.Red : null);
+                         color: sv[c] < 0 ? Brushes.Red : null);
                 tx2 += sumW[c + 1];
             }
 
