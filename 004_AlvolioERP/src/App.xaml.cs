@@ -108,7 +108,7 @@ public partial class App : System.Windows.Application
                 s.AddSingleton<UpdateService>();
                 s.AddSingleton<StartupService>();
                 s.AddSingleton<StylePresetService>();		
-                //PENDING s.AddSingleton<HouseDbService>();
+                s.AddSingleton<HouseDbService>();
                 s.AddSingleton<CidListenerService>();
                 s.AddSingleton<CmdListenerService>();
 

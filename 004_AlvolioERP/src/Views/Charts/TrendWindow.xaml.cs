@@ -64,6 +64,10 @@ public partial class TrendWindow : Window
 
     private void Load(TrendDataSource data)
     {
+        // Series that all ask for columns start in column mode (before _data is set, so the
+        // Checked handler does not build twice).
+        if (data.Series.Count > 0 && data.Series.All(s => s.ChartType == TrendChartType.Column))
+            RbColumn.IsChecked = true;
         _data = data;
         // The title stays on PrimaryYAxis while pie mode removes the axis, so it returns when the
         // axis is added back.

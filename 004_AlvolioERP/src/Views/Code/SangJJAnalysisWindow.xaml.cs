@@ -149,8 +149,8 @@ public partial class SangJJAnalysisWindow : Window
             m0: m0,
             d0: d0,
             y0: y0,
-            useCut: Check1.IsChecked == true,
-            removeOutlier: CkIqr.IsChecked == true);
+            includeXtXi: Check1.IsChecked == true,
+            applyIqr: CkIqr.IsChecked == true);
 
         var rr = SangJJCalc.Calc(tsan, param);
 
