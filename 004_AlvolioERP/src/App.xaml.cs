@@ -192,10 +192,10 @@ public partial class App : System.Windows.Application
 				s.AddTransient<IboReportViewModel>();
 				
 				// order
-				//PENDING s.AddTransient<OrderExcelImportViewModel>();
+				s.AddTransient<OrderExcelImportViewModel>();
 				//PENDING s.AddTransient<OrderManageViewModel>();
 				//PENDING s.AddTransient<OrderManageSearchViewModel>();
-				//PENDING s.AddTransient<OrderInvoiceExportViewModel>();
+				s.AddTransient<OrderInvoiceExportViewModel>();
 				s.AddTransient<OrderTrackingImportViewModel>();
 				//PENDING s.AddTransient<OrderSiteExportViewModel>();
 				//PENDING s.AddTransient<OrderShippingFeeViewModel>();

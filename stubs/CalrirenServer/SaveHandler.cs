@@ -91,9 +91,10 @@ public static class SaveHandler
                         return key;
                 }
                 var assigned = new Dictionary<string, (string Old, string New)>();
+                var headKey = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 int written = 0;
                 foreach (var body in p.Skip(3))
-                    written += await ApplyBodyAsync(conn, tx, kind, body, gu, assigned);
+                    written += await ApplyBodyAsync(conn, tx, kind, body, gu, assigned, headKey);
                 if (written == 0) throw new InvalidOperationException("저장할 내용 없음");
                 // 새 번호는 키에서 처음 나오는 원래 값 자리에
                 var k = (string[])key.Clone();
@@ -241,14 +242,14 @@ public static class SaveHandler
     /// rows are written over their primary key, keeping the columns the packet does not name.
     /// </summary>
     private static async Task<int> ApplyBodyAsync(MySqlConnection conn, MySqlTransaction tx, Kind kind, string body, string gu,
-        Dictionary<string, (string Old, string New)> assigned)
+        Dictionary<string, (string Old, string New)> assigned, Dictionary<string, string> headKey)
     {
         var seg = body.Split(SS);
         Table? first = null;
-        Dictionary<string, string> headKey = new(StringComparer.OrdinalIgnoreCase);
         Table? t = null;
         string verb = "";
         string[] cols = [];
+        int flag = -1;
         var cleared = new HashSet<string>();
         int written = 0;
         for (int s = 1; s < seg.Length; s++)
@@ -259,18 +260,22 @@ public static class SaveHandler
                 verb = m.Groups[1].Value.ToLowerInvariant();
                 t = await DescribeAsync(conn, tx, m.Groups[2].Value.ToLowerInvariant());
                 cols = m.Groups[3].Value.Split(',').Select(c => c.Trim()).ToArray();
+                // ck (ORD AX/UX lines): each row's A/U mark, not a column of the table
+                flag = Array.FindIndex(cols, c => c.Equals("ck", StringComparison.OrdinalIgnoreCase) && !t.Cols.Contains(c));
+                if (flag >= 0) cols = cols.Where((_, i) => i != flag).ToArray();
                 continue;
             }
             if (t == null || !seg[s].StartsWith('(')) continue;
             var raw = seg[s].Split(CS);
-            var vals = raw.Skip(1).Take(raw.Length - 2).ToArray();
+            var vals = raw.Skip(1).Take(raw.Length - 2).Where((_, i) => i != flag).ToArray();
             if (vals.Length != cols.Length)
                 throw new InvalidOperationException($"{t.Name}: 칼럼 {cols.Length}개, 값 {vals.Length}개");
 
             if (verb == "update")
             {
-                // update t (cols) + 값: 키(=패킷 키, t 의 기본키 순)의 행을 고침
-                var k = body.Split(SS)[0].Split(CS);
+                // update t (cols) + 값: 키(=패킷 키, t 의 기본키 순)의 행을 고침; 행이 기본키를 모두 담으면 그 행의 키
+                var k = t.Pk.All(c => cols.Contains(c, StringComparer.OrdinalIgnoreCase))
+                    ? t.Pk.Select(c => ValueOf(cols, vals, c)).ToArray() : body.Split(SS)[0].Split(CS);
                 var set = string.Join(",", cols.Select((c, i) => $"{c}=@p{i}"));
                 var where = string.Join(" AND ", t.Pk.Select((c, i) => $"{c}=@p{cols.Length + i}"));
                 await RunAsync(conn, tx, $"UPDATE {t.Name} SET {set} WHERE {where}",
@@ -287,7 +292,12 @@ public static class SaveHandler
                 // 머리 테이블이 행 테이블(jepo)이면 종류의 키 범위를 통째로 바꾼다
                 first = t;
                 cleared.Add(t.Name);
-                await DeleteAsync(conn, tx, kind, body.Split(SS)[0].Split(CS));
+                // 뒤 본문(ORD 의 ORDBG/OSP 절)이면 앞 본문 머리 키의 행만 바꾼다
+                var scope = headKey.Keys.Where(c => t.Cols.Contains(c)).ToList();
+                if (scope.Count > 0)
+                    await RunAsync(conn, tx, $"DELETE FROM {t.Name}{Where(scope, 0)}", scope.Select(c => (object?)headKey[c]).ToList());
+                else
+                    await DeleteAsync(conn, tx, kind, body.Split(SS)[0].Split(CS));
             }
             if (first == null)
             {

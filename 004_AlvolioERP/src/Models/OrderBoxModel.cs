@@ -84,13 +84,13 @@ public partial class OrderBoxModel : ObservableObject
     }
 
     /// <summary>
-    /// Any row whose ProductStatus is not Normal counts, so HasProductWarning is true exactly when
+    /// Any row whose ProductStatus is not Ok counts, so HasProductWarning is true exactly when
     /// WarningCount is above 0.
     /// </summary>
     public bool HasProductWarning =>
-        Items.Any(i => i.ProductStatus != ProductStatus.Normal);
+        Items.Any(i => i.ProductStatus != ProductStatus.Ok);
     public int WarningCount =>
-        Items.Count(i => i.ProductStatus != ProductStatus.Normal);
+        Items.Count(i => i.ProductStatus != ProductStatus.Ok);
 
     // ── 머리행 상태 표시 (개별/통합 행 모두) ──
     // StateLabel/StateBrush는 개별 주문·통합그룹 머리행 모두 HeaderState를

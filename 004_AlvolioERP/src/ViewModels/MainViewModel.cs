@@ -65,9 +65,9 @@ public partial class MainViewModel : ObservableObject
         //PENDING ["LOOKUP_MAIN"] = (() => new LookupMainPage(), typeof(LookupMainViewModel)),
         ["LOOKUP_SER"]  = (() => new VserSearchPage(), typeof(VserSearchViewModel)),
         // 주문배송
-        //PENDING ["O_XLIN"]      = (() => new OrderExcelImportPage(), typeof(OrderExcelImportViewModel)),
+        ["O_XLIN"]      = (() => new OrderExcelImportPage(), typeof(OrderExcelImportViewModel)),
         //PENDING ["O_MAIN"]      = (() => new OrderManageSearchPage(), typeof(OrderManageSearchViewModel)),
-        //PENDING ["O_XLOUT"]     = (() => new OrderInvoiceExportPage(), typeof(OrderInvoiceExportViewModel)),
+        ["O_XLOUT"]     = (() => new OrderInvoiceExportPage(), typeof(OrderInvoiceExportViewModel)),
         ["O_TRACK"]     = (() => new OrderTrackingImportPage(), typeof(OrderTrackingImportViewModel)),
         //PENDING ["O_SITE"]      = (() => new OrderSiteExportPage(), typeof(OrderSiteExportViewModel)),
         //PENDING ["O_FEE"]       = (() => new OrderShippingFeePage(), typeof(OrderShippingFeeViewModel)),

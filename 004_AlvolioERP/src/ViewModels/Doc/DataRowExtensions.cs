@@ -27,6 +27,13 @@ internal static class DataRowExtensions
     return Calriren.CalrirenDec(r[col]);
   }
 
+  public static int? IntOrNull(this DataRow r, string col)
+  {
+    if (!r.Table.Columns.Contains(col) || r[col] == DBNull.Value)
+      return null;
+    return Convert.ToInt32(r[col]);
+  }
+
   public static long? LongOrNull(this DataRow r, string col)
   {
     if (!r.Table.Columns.Contains(col) || r[col] == DBNull.Value)

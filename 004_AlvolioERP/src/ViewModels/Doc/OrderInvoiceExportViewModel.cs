@@ -17,6 +17,7 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using Alvolio.ERP.Models;
 using Alvolio.ERP.Services;
+using af = Alvolio.ERP.ViewModels.Doc.DataRowExtensions;
 
 namespace Alvolio.ERP.ViewModels.Doc;
 

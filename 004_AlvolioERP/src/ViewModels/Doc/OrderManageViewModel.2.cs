@@ -260,7 +260,7 @@ namespace Alvolio.ERP.ViewModels.Doc
                         Ock       = thisNo1,              SName = Calriren.CalrirenNull(r["sname"]),
                         Kug       = Calriren.CalrirenNull(r["kug"]), Ksc  = Calriren.CalrirenInt(r["ksc"]),
                         Psu       = psu,
-                        CkLabel   = boh(Calriren.CalrirenInt(r["bg"])),
+                        CkLabel   = OrderStateText(Calriren.CalrirenInt(r["bg"])),
                         BulkSum   = bulkSum,  WeightSum = weightSum,
                         Bkx  = Calriren.CalrirenDec(r["bkx"]), Bky  = Calriren.CalrirenDec(r["bky"]),
                         Bkz  = Calriren.CalrirenDec(r["bkz"]),  Bulk = bulk, Bper = bper, Weight = weight,
@@ -454,19 +454,19 @@ namespace Alvolio.ERP.ViewModels.Doc
             bool iInsOb  = _iObgChg == 1 || _iObnoChg == 1 || IsNew;
 
             // G = xkey + header flags
-            string g = $"{boi(Xkey)}{US}{GereCode}{US}{(iUpOsan ? 1 : 0)}{US}{(iInsOb ? 1 : 0)}";
+            string g = $"{EscapeQuotes(Xkey)}{US}{GereCode}{US}{(iUpOsan ? 1 : 0)}{US}{(iInsOb ? 1 : 0)}";
 
             string ordValues = string.Join(US, new[] {
                 "(",
-                boi(Xkey),
-                boj(SelectedOrderState?.Code ?? 0), boj(IsMtig ? 1 : 0),
-                boi(Jdate), boi(Kdate), boj(IsPaid ? 1 : 0),
-                boi(Jname), boi(Jtel), boi(Bname), boi(Btel), boi(Bzip), boi(Bjuso),
-                boj(Osg), boj(Obg1), boj(Obg2),
-                boj(SelectedShipKind?.Code ?? 0),
-                boi(Bmsg), boi(Bno),
-                boj(GereCode), boj(Oig), boj(Hg), boi(Bigo),
-                boi(OXkey), boj(OPcode), boj(OSgu), boj(OSgem), boj(OBgem),
+                EscapeQuotes(Xkey),
+                ToStringOrZero(SelectedOrderState?.Code ?? 0), ToStringOrZero(IsMtig ? 1 : 0),
+                EscapeQuotes(Jdate), EscapeQuotes(Kdate), ToStringOrZero(IsPaid ? 1 : 0),
+                EscapeQuotes(Jname), EscapeQuotes(Jtel), EscapeQuotes(Bname), EscapeQuotes(Btel), EscapeQuotes(Bzip), EscapeQuotes(Bjuso),
+                ToStringOrZero(Osg), ToStringOrZero(Obg1), ToStringOrZero(Obg2),
+                ToStringOrZero(SelectedShipKind?.Code ?? 0),
+                EscapeQuotes(Bmsg), EscapeQuotes(Bno),
+                ToStringOrZero(GereCode), ToStringOrZero(Oig), ToStringOrZero(Hg), EscapeQuotes(Bigo),
+                EscapeQuotes(OXkey), ToStringOrZero(OPcode), ToStringOrZero(OSgu), ToStringOrZero(OSgem), ToStringOrZero(OBgem),
                 ")"
             });
 
@@ -492,23 +492,23 @@ namespace Alvolio.ERP.ViewModels.Doc
                 string row;
                 if (iUpOsan)
                 {
-                    string scode = o.Scode.HasValue ? boj(o.Scode.Value) : "Null";
+                    string scode = o.Scode.HasValue ? ToStringOrZero(o.Scode.Value) : "Null";
                     row = string.Join(US, new[] {
                         "(",
-                        boi(o.Okey), boi(Xkey),
-                        boi(o.Osna), boi(o.Osku),
-                        boj(o.Osu), boj(o.Otg), boj(o.Osu * o.Otg),
-                        boi(o.Osc), scode,
-                        boi(o.Sg1), boj(o.Ock), boj(o.Cno),
-                        boi(o.Obno), boi(o.Bigo),
-                        boi(o.Ogu1), boi(o.Ogu2), boi(o.Ogu3), boi(o.Ogu4), boi(o.Ogu5), boi(o.Ogu6),
-                        boi(o.Ogu),
+                        EscapeQuotes(o.Okey), EscapeQuotes(Xkey),
+                        EscapeQuotes(o.Osna), EscapeQuotes(o.Osku),
+                        ToStringOrZero(o.Osu), ToStringOrZero(o.Otg), ToStringOrZero(o.Osu * o.Otg),
+                        EscapeQuotes(o.Osc), scode,
+                        EscapeQuotes(o.Sg1), ToStringOrZero(o.Ock), ToStringOrZero(o.Cno),
+                        EscapeQuotes(o.Obno), EscapeQuotes(o.Bigo),
+                        EscapeQuotes(o.Ogu1), EscapeQuotes(o.Ogu2), EscapeQuotes(o.Ogu3), EscapeQuotes(o.Ogu4), EscapeQuotes(o.Ogu5), EscapeQuotes(o.Ogu6),
+                        EscapeQuotes(o.Ogu),
                         ")"
                     });
                 }
                 else
                 {
-                    row = string.Join(US, new[] { "(", boi(o.Okey), boi(o.Sg1), boj(o.Ock), ")" });
+                    row = string.Join(US, new[] { "(", EscapeQuotes(o.Okey), EscapeQuotes(o.Sg1), ToStringOrZero(o.Ock), ")" });
                 }
                 sb.Append(row).Append(RS);
             }
@@ -532,11 +532,11 @@ namespace Alvolio.ERP.ViewModels.Doc
                 {
                     obRow = string.Join(US, new[] {
                         "(",
-                        boi(Xkey), boj(obgNo), boi(ob.Gcode),
-                        boj(ob.Igu ? 1 : 0), boj(ob.Bsgem), boi(ob.Bdate),
-                        boj(ob.Bgem1), boj(ob.Bgem2), boj(ob.Bgem), boj(ob.Bex), boj(ob.Bsu),
-                        boi(ob.Bgu1), boi(ob.Bgu2), boi(ob.Bgu3), boi(ob.Bgu4),
-                        boi(ob.Bgu5), boi(ob.Bgu6), boi(ob.Bgu), boi(ob.Obno), boi(ob.Bigo),
+                        EscapeQuotes(Xkey), ToStringOrZero(obgNo), EscapeQuotes(ob.Gcode),
+                        ToStringOrZero(ob.Igu ? 1 : 0), ToStringOrZero(ob.Bsgem), EscapeQuotes(ob.Bdate),
+                        ToStringOrZero(ob.Bgem1), ToStringOrZero(ob.Bgem2), ToStringOrZero(ob.Bgem), ToStringOrZero(ob.Bex), ToStringOrZero(ob.Bsu),
+                        EscapeQuotes(ob.Bgu1), EscapeQuotes(ob.Bgu2), EscapeQuotes(ob.Bgu3), EscapeQuotes(ob.Bgu4),
+                        EscapeQuotes(ob.Bgu5), EscapeQuotes(ob.Bgu6), EscapeQuotes(ob.Bgu), EscapeQuotes(ob.Obno), EscapeQuotes(ob.Bigo),
                         ")"
                     });
                 }
@@ -544,11 +544,11 @@ namespace Alvolio.ERP.ViewModels.Doc
                 {
                     obRow = string.Join(US, new[] {
                         "(",
-                        boi(Xkey), boj(obgNo), boi(ob.Gcode),
-                        boj(ob.Igu ? 1 : 0), boj(ob.Bsgem), boi(ob.Bdate),
-                        boj(ob.Bgem1), boj(ob.Bgem2), boj(ob.Bgem), boj(ob.Bsu),
-                        boi(ob.Bgu1), boi(ob.Bgu2), boi(ob.Bgu3), boi(ob.Bgu4),
-                        boi(ob.Bgu5), boi(ob.Bgu6), boi(ob.Bgu), boi(ob.Bigo),
+                        EscapeQuotes(Xkey), ToStringOrZero(obgNo), EscapeQuotes(ob.Gcode),
+                        ToStringOrZero(ob.Igu ? 1 : 0), ToStringOrZero(ob.Bsgem), EscapeQuotes(ob.Bdate),
+                        ToStringOrZero(ob.Bgem1), ToStringOrZero(ob.Bgem2), ToStringOrZero(ob.Bgem), ToStringOrZero(ob.Bsu),
+                        EscapeQuotes(ob.Bgu1), EscapeQuotes(ob.Bgu2), EscapeQuotes(ob.Bgu3), EscapeQuotes(ob.Bgu4),
+                        EscapeQuotes(ob.Bgu5), EscapeQuotes(ob.Bgu6), EscapeQuotes(ob.Bgu), EscapeQuotes(ob.Bigo),
                         ")"
                     });
                 }
@@ -563,8 +563,8 @@ namespace Alvolio.ERP.ViewModels.Doc
                 foreach (var r in _pendingOspRows)
                 {
                     string row = string.Join(US, new[] {
-                        "(", boi(r.Okey), boj(r.Scode), boj(r.Sn), boi(r.Xkey), boj(r.No1),
-                        boj(r.Ksc), r.Ss.ToString("0.###"), r.Osu.ToString("0.###"),
+                        "(", EscapeQuotes(r.Okey), ToStringOrZero(r.Scode), ToStringOrZero(r.Sn), EscapeQuotes(r.Xkey), ToStringOrZero(r.No1),
+                        ToStringOrZero(r.Ksc), r.Ss.ToString("0.###"), r.Osu.ToString("0.###"),
                         r.Psu.ToString("0.###"), "", ")"
                     });
                     sb.Append(row).Append(RS);

@@ -148,8 +148,8 @@ public partial class OrderManageViewModel : ObservableObject
                 osan.Ock = nextOck;
             }
             AddOrdbgRow(sg1, shipName, nextOck, bsu: 1,
-                g3PerBox: bin.Box.Ofgem, dateStr: dateStr,
-                ofname: bin.Box.Ofname, obn: bin.Box.Obn, obname: bin.Box.Obname);
+                g3PerBox: bin.Box.Value.Ofgem, dateStr: dateStr,
+                ofname: bin.Box.Value.Ofname, obn: bin.Box.Value.Obn, obname: bin.Box.Value.Obname);
             nextOck++;
         }
 

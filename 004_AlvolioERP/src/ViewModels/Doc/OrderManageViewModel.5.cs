@@ -11,12 +11,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Alvolio;
 using Alvolio.ERP.Common;
-using Alvolio.ERP.Data.Sync;
-using Alvolio.ERP.Handler;
 using Alvolio.ERP.Models;
-using Alvolio.ERP.ViewModels.Base;
 using Alvolio.ERP.Views;
-using Alvolio.ERP.Views.Doc.Dialogs;
 using Alvolio.Windows;
 using System;
 using System.Collections.Generic;
@@ -210,10 +206,10 @@ public partial class OrderManageViewModel : ObservableObject
                 o.Ock = nextOck;
 
             AddOrdbgRow(sg1, shipName, nextOck, 1,
-                bin.Box.Ofgem, dateStr,
-                bin.Box.Ofname,
-                bin.Box.Obn,
-                bin.Box.Obname);
+                bin.Box.Value.Ofgem, dateStr,
+                bin.Box.Value.Ofname,
+                bin.Box.Value.Obn,
+                bin.Box.Value.Obname);
 
             // Rows come from the whole group, filtered by bin membership, so every osp of an osan
             // lands in the same box. An osan that BinPackOspBestFitAsync left out of every bin

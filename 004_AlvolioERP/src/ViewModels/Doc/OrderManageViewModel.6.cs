@@ -15,7 +15,6 @@ using System.Threading.Tasks;
 using Alvolio.ERP.Models;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Alvolio.ERP.Helpers;
 using Alvolio.ERP.Views.Dialogs;
 
 namespace Alvolio.ERP.ViewModels.Doc;

@@ -167,35 +167,35 @@ public partial class OrderSiteExportViewModel : ObservableObject
                 // is never checked.
                 Rows.Add(new OrdSiteRow
                 {
-                    Xkey   = dr.Str("xkey"),
-                    Bex    = dr.Int("bex"),
-                    Gcode  = dr.Int("code"),
-                    Jdate  = dr.Str("jdate"),
-                    Okey   = dr.Str("okey"),
-                    Obno   = dr.Str("obno"),
-                    GName  = dr.Str("name"),
-                    Jname  = dr.Str("jname"),
-                    Jtel   = dr.Str("jtel"),
-                    Bname  = dr.Str("bname"),
-                    Btel   = dr.Str("btel"),
-                    Bjuso  = dr.Str("bjuso"),
-                    Scode  = dr.LngOrNull("scode"),
-                    Sname  = dr.Str("sname"),
-                    Kug    = dr.Str("kug"),
-                    Osc    = dr.Str("osc"),
-                    Osna   = dr.Str("osna"),
-                    Osku   = dr.Str("osku"),
-                    Ogu1   = dr.Str("ogu1"),
-                    Ogu2   = dr.Str("ogu2"),
-                    Ogu3   = dr.Str("ogu3"),
+                    Xkey   = dr.S("xkey"),
+                    Bex    = dr.I("bex"),
+                    Gcode  = dr.I("code"),
+                    Jdate  = dr.S("jdate"),
+                    Okey   = dr.S("okey"),
+                    Obno   = dr.S("obno"),
+                    GName  = dr.S("name"),
+                    Jname  = dr.S("jname"),
+                    Jtel   = dr.S("jtel"),
+                    Bname  = dr.S("bname"),
+                    Btel   = dr.S("btel"),
+                    Bjuso  = dr.S("bjuso"),
+                    Scode  = dr.LongOrNull("scode"),
+                    Sname  = dr.S("sname"),
+                    Kug    = dr.S("kug"),
+                    Osc    = dr.S("osc"),
+                    Osna   = dr.S("osna"),
+                    Osku   = dr.S("osku"),
+                    Ogu1   = dr.S("ogu1"),
+                    Ogu2   = dr.S("ogu2"),
+                    Ogu3   = dr.S("ogu3"),
                     No1    = dr.IntOrNull("no1"),
-                    Bdate  = dr.Str("bdate"),
-                    Bgu4   = dr.Str("bgu4"),
-                    Sg1    = dr.Str("sg1"),
-                    Bsu    = dr.Int("bsu"),
+                    Bdate  = dr.S("bdate"),
+                    Bgu4   = dr.S("bgu4"),
+                    Sg1    = dr.S("sg1"),
+                    Bsu    = dr.I("bsu"),
                     IsSelected = dr.IntOrNull("no1") != null
-                        && !string.IsNullOrEmpty(dr.Str("obno"))
-                        && (noPromo || dr.Int("bex") != 3)
+                        && !string.IsNullOrEmpty(dr.S("obno"))
+                        && (noPromo || dr.I("bex") != 3)
                 });
             }
             // Counts are set once here. Checkbox clicks must call RefreshCount to keep

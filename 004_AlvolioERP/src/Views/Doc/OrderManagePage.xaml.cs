@@ -313,7 +313,7 @@ namespace Alvolio.ERP.Views.Doc
                 mainVm.OpenTab(barTabKey, "바코드 라벨 인쇄");
 
                 var tab = mainVm.Tabs.FirstOrDefault(t => t.Key == barTabKey);
-                if (tab?.Content is BarPrintViewModel barVm)
+                if ((tab?.Content as FrameworkElement)?.DataContext is BarPrintViewModel barVm)
                 {
                     await barVm.LoadAsync();
                 }

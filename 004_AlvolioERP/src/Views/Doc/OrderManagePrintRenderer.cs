@@ -307,15 +307,14 @@ public static class OrderManagePrintRenderer
         // --- 표 그리기 ---
         PrintDraw.DrawBoxB(
             c,
-            L:    10,
-            T:    Yn,
-            H:    RowH,
+            x1Mm:    10,
+            y1Mm:    Yn,
+            rowHeightMm: RowH,
             rows: Nc,
-            StrokeW:   StrokeW,
-            ColWidths: ColWidths,
-            ColHeaders: ColHeaders,
-            fontSize: 10,
-            fontFamily: "");   // 기본 PrintStyle 폰트 사용
+            strokeW:   StrokeW,
+            colWidths: ColWidths,
+            headers: ColHeaders,
+            fontSize: 10);   // 기본 PrintStyle 폰트 사용
 
         // --- 데이터 행 ---
         int li = 0;   // 현재 행 인덱스 (0부터)
@@ -378,7 +377,7 @@ public static class OrderManagePrintRenderer
     /// </summary>
     private static void DrawFirstPageHeader(Canvas c, DataRow r1, string tit)
     {
-        PrintDraw.DrawFormTitle(c, 10, 190, 17, tit);
+        PrintDraw.DrawFormTitle(c, 10, 190, 17, tit, 16, "B");
         PrintDraw.DrawLine(c, 65, 25, 135, 25, 6);   // 제목 밑줄
 
         PrintDraw.DrawText(c, 25,  35,  "주문일", 11, "M");
@@ -412,7 +411,9 @@ public static class OrderManagePrintRenderer
         PrintDraw.DrawText(c, 136, 45, btel, 11);
 
         // 주문정보 표 박스 — 외곽 굵은 박스 x10~200, y35~70.
-        PrintDraw.DrawRect(c, 10, 35, 190, 35, 3, drawTopLine: false);
+        PrintDraw.DrawLine(c, 10, 35, 10, 70, 3);
+        PrintDraw.DrawLine(c, 200, 35, 200, 70, 3);
+        PrintDraw.DrawLine(c, 10, 70, 200, 70, 3);
         PrintDraw.DrawLine(c, 10, 40, 200, 40, 1);
         PrintDraw.DrawLine(c, 10, 45, 200, 45, 1);
         PrintDraw.DrawLine(c, 10, 50, 200, 50, 1);
@@ -427,7 +428,7 @@ public static class OrderManagePrintRenderer
     /// </summary>
     private static void DrawRestPageHeader(Canvas c, string tit, int pageNo)
     {
-        PrintDraw.DrawFormTitle(c, 10, 190, 17, tit);
+        PrintDraw.DrawFormTitle(c, 10, 190, 17, tit, 16, "B");
         PrintDraw.DrawLine(c, 65, 25, 135, 25, 6);   // 제목 밑줄
         PrintDraw.DrawText(c, 175, 31, $"Page : {pageNo}", 9, "L");
     }
@@ -556,13 +557,15 @@ public static class OrderManagePrintRenderer
     {
         const string ff = "";
         var bigo = Calriren.CalrirenNull(r1["bigo"]);
-        PrintDraw.DrawText(c, 15, iy + 2,  "비", 10, "L", explicitFontFamily: ff);
-        PrintDraw.DrawText(c, 15, iy + 12, "고", 10, "L", explicitFontFamily: ff);
+        PrintDraw.DrawText(c, 15, iy + 2,  "비", 10, "L", fontFamily: ff);
+        PrintDraw.DrawText(c, 15, iy + 12, "고", 10, "L", fontFamily: ff);
         PrintDraw.DrawTextW(c, 22, iy + 1, bigo, 9, 116);   // 비고 본문
-        PrintDraw.DrawText(c, 145, iy + 2, "담", 10, "L", explicitFontFamily: ff);
-        PrintDraw.DrawText(c, 145, iy + 7, "당", 10, "L", explicitFontFamily: ff);
-        PrintDraw.DrawText(c, 145, iy + 12, "자", 10, "L", explicitFontFamily: ff);
-        PrintDraw.DrawRect(c, 10, iy, 190, 20, 3, drawTopLine: false);
+        PrintDraw.DrawText(c, 145, iy + 2, "담", 10, "L", fontFamily: ff);
+        PrintDraw.DrawText(c, 145, iy + 7, "당", 10, "L", fontFamily: ff);
+        PrintDraw.DrawText(c, 145, iy + 12, "자", 10, "L", fontFamily: ff);
+        PrintDraw.DrawLine(c, 10, iy, 10, iy + 20, 3);
+        PrintDraw.DrawLine(c, 200, iy, 200, iy + 20, 3);
+        PrintDraw.DrawLine(c, 10, iy + 20, 200, iy + 20, 3);
         PrintDraw.DrawLine(c, 20, iy, 20, iy + 20, 1);
         // The thick divider at 140 mm separates the remarks text (22–138 mm) from the stacked
         // label at 145 mm.

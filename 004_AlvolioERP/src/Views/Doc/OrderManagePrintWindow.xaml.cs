@@ -120,7 +120,7 @@ public partial class OrderManagePrintWindow : Window
     {
         // The view model gets the options first, so the preview uses the values on screen now.
         ApplySettingsToViewModel();
-        await _vm.PreviewAsync();
+        await _vm.PrintAsync(_vm.PrintForm);
     }
 
     private void BtnSaveSettings_Click(object sender, RoutedEventArgs e)
