@@ -115,13 +115,13 @@ public static class SaveHandler
     /// <summary>
     /// MTIG slip operations on key mgu␒mday␒no1␒0␒code␒xkey␒com␒cno: B date change (body ␎B␒new
     /// date; the slip gets the next number of that date), C company change (com), G the slip's
-    /// unit prices become the customer's contract prices (ggss), P printed mark (key mday␒no1).
+    /// unit prices become the customer's contract prices (ggss), P printed mark (key mday␒no1, then mgu when not 21).
     /// </summary>
     private static async Task<string[]> MtigAsync(MySqlConnection conn, MySqlTransaction tx, string gu, string[] key, string body)
     {
         if (gu == "P")
         {
-            int n = await RunAsync(conn, tx, "UPDATE mtig SET prtck=1 WHERE mgu=21 AND mday=@p0 AND no1=@p1", [key[0], key.ElementAtOrDefault(1)]);
+            int n = await RunAsync(conn, tx, "UPDATE mtig SET prtck=1 WHERE mgu=@p2 AND mday=@p0 AND no1=@p1", [key[0], key.ElementAtOrDefault(1), key.ElementAtOrDefault(2) ?? "21"]);
             if (n == 0) throw new InvalidOperationException("전표 없음");
             return key;
         }

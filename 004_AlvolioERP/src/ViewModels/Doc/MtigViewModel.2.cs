@@ -12,9 +12,7 @@ using System.Data;
 using System.Windows;
 using Alvolio.ERP.Models;
 using Alvolio.ERP.Services;
-using Alvolio.ERP.Ui.Overlays;
 using Alvolio.ERP.ViewModels.Code;
-using Alvolio.ERP.ViewModels.Master;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Alvolio.ERP.Helpers;
@@ -786,32 +784,32 @@ public partial class MtigViewModel : DirtyTrackingViewModel
         row.Sname  = s.Sname;
         row.Kug    = s.Kug;
         row.Unit   = s.Unit;
-        row.Ig     = s.Ig;
+        row.Ig     = (decimal)s.Ig;
         decimal tg; string priceInfo;
         // Priority order: a customer-specific price wins even for grade 11; grade 11 then forces
         // the cost, grades 1 to 9 use the grade price, and every other grade uses Tg. For example,
         // grade 3 without a customer price gives PriceBySg(3), and grade 0 or 10 gives s.Tg.
         if (s.HasGgssPrice)
         {
-            tg        = s.Ggem;
+            tg        = (decimal)s.Ggem;
             priceInfo = "업체단가(D)";
         }
         else if (CustomerSg == 11)
         {
             // sg=11: 원가 강제
-            tg        = s.Ig;
+            tg        = (decimal)s.Ig;
             priceInfo = "원가(매입강제)";
         }
         else if (CustomerSg is >= 1 and <= 9)
         {
             // 거래처 SG 별 단가
-            tg        = s.PriceBySg(CustomerSg);
+            tg        = (decimal)s.PriceBySg(CustomerSg);
             priceInfo = $"단가{CustomerSg}";
         }
         else
         {
             // 그 외 → 기본 tg(매출가)
-            tg        = s.Tg;
+            tg        = (decimal)s.Tg;
             priceInfo = "매출가";
         }
         row.Tg     = tg;

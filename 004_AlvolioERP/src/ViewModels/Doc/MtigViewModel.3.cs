@@ -548,8 +548,8 @@ public partial class MtigViewModel : Alvolio.ERP.Services.DirtyTrackingViewModel
 
             var vm = SelectedPrintForm != null
                 ? MtigPrintRenderer.RenderFromSchema(this, SelectedPrintForm, title)
-                : MtigPrintRenderer.Render(this, title, formIndex, formTopMm: 0, formLeftMm: 0);
-            var win = new PrintPreviewWindow(vm, "매출/입금", onPrintConfirmed: MarkPrintedAsync, customerName: Cname)
+                : MtigPrintRenderer.Render(this, title, formIndex, offsetY: 0, offsetX: 0);
+            var win = new PrintPreviewWindow(vm, "매출/입금", onPrinted: MarkPrintedAsync, defaultFileBaseName: Cname)
             {
                 Owner = System.Windows.Application.Current?.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive)
             };

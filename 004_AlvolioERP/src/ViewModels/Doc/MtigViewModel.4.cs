@@ -81,82 +81,6 @@ public partial class MtigViewModel : DirtyTrackingViewModel
         finally              { _pendingTcs = null; _pendingGu = ""; }
     }
 
-    /// <summary>회사변경: 서버로 회사 목록 조회 → 팝업 → 회사 코드 변경.</summary>
-    [RelayCommand]
-    public async Task CompanyChangeAsync()
-    {
-        if (!RequireServer()) return;
-        if (_config?.MtigCompanyChange != true) { StatusText = "현재 전표에서 회사변경이 비활성화되어 있습니다."; return; }
-
-        string by = Calriren.Rec12.ToString();
-        string p  = $"21{by}{Gu}";
-        string full = $"{Calriren.Rec10}{p}{Calriren.Rec10}CH{Calriren.Rec10}{p}{Calriren.Rec10}{Calriren.Rec14}";
-
-        try
-        {
-            _pendingTcs = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-            _pendingGu  = $"21{Calriren.Rec12}{Mday:yyyy-MM-dd}{Calriren.Rec12}{No1}";
-            await _tcp.SendAsync(full);
-            var completed = await Task.WhenAny(_pendingTcs.Task, Task.Delay(6000));
-            if (!ReferenceEquals(completed, _pendingTcs.Task)) { StatusText = "⚠️ 서버 응답 시간초과 (회사 목록 조회)"; return; }
-
-            string resp = await _pendingTcs.Task;
-            if (resp == "NODATA") { StatusText = "변경 가능한 회사가 없습니다."; return; }
-            if (resp.StartsWith("E:")) { StatusText = $"❌ 회사 목록 조회 오류: {resp[2..]}"; return; }
-            if (!resp.StartsWith("O:")) { StatusText = "⚠️ 알 수 없는 응답 (회사 목록)"; return; }
-
-            // 파싱: O:sav6^sav7^sav8^sav9^sav17^sav17a
-            string[] parts = resp[2..].Split(Calriren.Rec12);
-            if (parts.Length < 6) { StatusText = "⚠️ 회사 목록 형식 오류"; return; }
-            var items = new List<MtigCompanyItem>();
-            for (int i = 0; i + 5 < parts.Length; i += 6)
-                items.Add(new MtigCompanyItem(
-                    int.TryParse(parts[i], out int c)   ? c   : 0,
-                    int.TryParse(parts[i+1], out int cn) ? cn  : 0,
-                    parts[i+2],
-                    parts[i+3],
-                    parts[i+4],
-                    parts[i+5]));
-
-            // 선택 팝업
-            MtigCompanyItem? selected = ShowCompanyPickerDialog(items);
-            if (selected is null) return;
-
-            // 같은 회사 재선택 시 무시
-            if (selected.Com == Com && selected.Cno == Cno) return;
-
-            // 회사변경 패킷
-            string gu = $"21{Calriren.Rec12}{Mday:yyyy-MM-dd}{Calriren.Rec12}{No1}{Calriren.Rec12}{Calriren.CalrirenInt(CodeText)}";
-            string body = string.Join(Calriren.Rec12.ToString(), [selected.Com.ToString(), selected.Cno.ToString()]);
-            string pkt  = $"MTIG{Calriren.Rec12}520{Calriren.Rec12}{gu}{Calriren.Rec14}companychange{Calriren.Rec12}{body}{Calriren.Rec14}";
-
-            _pendingTcs = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-            _pendingGu  = gu;
-            await _tcp.SendAsync(pkt);
-            var completed2 = await Task.WhenAny(_pendingTcs.Task, Task.Delay(10000));
-            if (!ReferenceEquals(completed2, _pendingTcs.Task)) { StatusText = "⚠️ 서버 응답 시간초과 (회사변경)"; return; }
-
-            string resp2 = await _pendingTcs.Task;
-            if (resp2.StartsWith("O:"))
-            {
-                Com = selected.Com; Cno = selected.Cno; ComText = selected.Com.ToString();
-                CompanyButtonToolTip = $"{selected.Com} [{selected.Cno}] {selected.Bzname}";
-                HeaderTitle = $"{selected.Sname} <매출전표>";
-                HeaderColor = [$"#{selected.AbColor}", $"#{selected.BbColor}", $"#{selected.CdColor}"];
-                StatusText = $"회사변경 완료: {selected.Sname}";
-            }
-            else
-            {
-                string msg = resp2.Length > 2 ? resp2[2..] : "오류";
-                StatusText = msg == "ITEMEXIST" ? "변경 전 상품에 대한 회사변경 불가"
-                           : msg == "NOAUTH"    ? "관리자(0) 외에는 변경 불가"
-                           : $"❌ 회사변경 실패: {msg}";
-            }
-        }
-        catch (Exception ex) { StatusText = $"회사변경 예외: {ex.Message}"; }
-        finally              { _pendingTcs = null; _pendingGu = ""; }
-    }
-
     private static MtigCompanyItem? ShowCompanyPickerDialog(List<MtigCompanyItem> companies)
     {
         MtigCompanyItem? selected = null;
@@ -214,41 +138,6 @@ public partial class MtigViewModel : DirtyTrackingViewModel
         listBox.MouseDoubleClick += (_, _) => { selected = listBox.SelectedItem as MtigCompanyItem; dlg.DialogResult = true; };
         dlg.ShowDialog();
         return selected;
-    }
-
-    /// <summary>가격저장: 세부 단가(tg, ig, rgb)를 서버로 송출.</summary>
-    [RelayCommand]
-    public async Task SavePriceAsync()
-    {
-        if (!RequireServer()) return;
-        if (_config?.MtigPriceChange != true) { StatusText = "현재 전표에서 가격저장이 비활성화되어 있습니다."; return; }
-        if (Items.Count == 0) { StatusText = "저장할 품목이 없습니다."; return; }
-
-        string by = Calriren.Rec12.ToString();
-        var sb = new System.Text.StringBuilder();
-        sb.Append($"MTIG{Calriren.Rec12}510{Calriren.Rec12}21{Calriren.Rec12}{Mday:yyyy-MM-dd}{Calriren.Rec12}{No1}{Calriren.Rec12}{Calriren.CalrirenInt(CodeText)}{Calriren.Rec14}");
-        sb.Append($"pricechange{Calriren.Rec12}(");
-        System.Text.StringBuilder items = new();
-        foreach (var it in Items.Where(IsItemValid))
-        {
-            if (items.Length > 0) items.Append(Calriren.Rec12);
-            items.Append($"{Calriren.Rec10}\"21\"{Calriren.Rec12}\"{Mday:yyyy-MM-dd}\"{Calriren.Rec12}\"{No1}\"{Calriren.Rec12}\"{it.No2}\"{Calriren.Rec12}\"{it.Tg:0.##}\"{Calriren.Rec12}\"{it.Ig:0.##}\"{Calriren.Rec12}\"{it.Rgb ?? "FFFFFF"}\"{Calriren.Rec10}");
-        }
-        sb.Append(items).Append($"){Calriren.Rec14}");
-
-        string gu = $"21{Calriren.Rec12}{Mday:yyyy-MM-dd}{Calriren.Rec12}{No1}";
-        try
-        {
-            _pendingTcs = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-            _pendingGu  = gu;
-            await _tcp.SendAsync(sb.ToString());
-            var completed = await Task.WhenAny(_pendingTcs.Task, Task.Delay(8000));
-            if (!ReferenceEquals(completed, _pendingTcs.Task)) { StatusText = "⚠️ 서버 응답 시간초과 (가격저장)"; return; }
-            string result = await _pendingTcs.Task;
-            StatusText = result.StartsWith("O:") ? $"가격저장 완료 → {result[2..]}" : $"❌ 가격저장 실패: {result}";
-        }
-        catch (Exception ex) { StatusText = $"가격저장 예외: {ex.Message}"; }
-        finally              { _pendingTcs = null; _pendingGu = ""; }
     }
 
     /// <summary>기간저장: 보류 안내.</summary>

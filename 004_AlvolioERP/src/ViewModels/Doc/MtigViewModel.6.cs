@@ -9,7 +9,6 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Alvolio.ERP.Domain.ApiModels;
 using Alvolio.ERP.Infrastructure;
 using Alvolio.ERP.Services;
 using Alvolio.ERP.ViewModels.Code;
@@ -22,15 +21,6 @@ public partial class MtigViewModel : DirtyTrackingViewModel
     // ──────────────────────────────────────────────────────────────
     // 리스트
     // ──────────────────────────────────────────────────────────────
-    public ObservableCollection<MtigListRow> Rows { get; } = [];
-
-    /// <summary>
-    /// Selecting a row loads that record by its Mday and No1. The load is not awaited, so the
-    /// setter returns before the record is filled in.
-    /// </summary>
-    [ObservableProperty]
-    private MtigListRow? _selectedRow;
-
     partial void OnSelectedRowChanged(MtigListRow? value)
     {
         // A cleared selection loads nothing, and the editor keeps its current contents.
@@ -42,12 +32,6 @@ public partial class MtigViewModel : DirtyTrackingViewModel
     // ──────────────────────────────────────────────────────────────
     // 기본 정보
     // ──────────────────────────────────────────────────────────────
-    [ObservableProperty]
-    public partial int Cno { get; set; }
-
-    [ObservableProperty]
-    public partial WarehouseItem? SelectedWarehouse { get; set; }
-
     partial void OnSelectedWarehouseChanged(WarehouseItem? value)
     {
         // Skipped while Loading, so filling in a record neither overwrites Cno nor marks the
@@ -149,142 +133,10 @@ public partial class MtigViewModel : DirtyTrackingViewModel
     // 제품 설정 연동
     // ──────────────────────────────────────────────────────────────
 
-    [ObservableProperty]
-    public partial TsanItem? SelectedItem { get; set; }
-
     partial void OnSelectedItemChanged(TsanItem? value)
     {
         // HasSelectedItem is derived from SelectedItem, so its binding is refreshed on every
         // change.
         OnPropertyChanged(nameof(HasSelectedItem));
     }
-
-    // ──────────────────────────────────────────────────────────────
-    // 상태바
-    // ──────────────────────────────────────────────────────────────
-    [ObservableProperty]
-    public partial string StatusText { get; set; }
-
-    [ObservableProperty]
-    public partial int RecordCount { get; set; }
-
-    [ObservableProperty]
-    public partial bool IsBusy { get; set; }
-
-    [ObservableProperty]
-    public partial bool IsPrintLocked { get; set; }
-
-    // ──────────────────────────────────────────────────────────────
-    // 원가 / 편집 모드
-    // ──────────────────────────────────────────────────────────────
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CostColumnVisibility))]
-    public partial bool ShowCost { get; set; } = false;
-
-    /// <summary>
-    /// Switching to the embedded editor changes the list pane, splitter, search header and status
-    /// bar layout, so each of those bindings is notified.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ListColumnWidth))]
-    [NotifyPropertyChangedFor(nameof(SplitterColumnWidth))]
-    [NotifyPropertyChangedFor(nameof(ListPaneVisibility))]
-    [NotifyPropertyChangedFor(nameof(SearchHeaderVisibility))]
-    [NotifyPropertyChangedFor(nameof(StatusBarVisibility))]
-    public partial bool IsEmbeddedEditor { get; set; }
-
-    // ──────────────────────────────────────────────────────────────
-    // 출력 설정
-    // ──────────────────────────────────────────────────────────────
-    [ObservableProperty]
-    public partial bool PrintShowPrevBalance { get; set; }
-
-    [ObservableProperty]
-    public partial bool PrintShow2LineItem { get; set; }
-
-    [ObservableProperty]
-    public partial bool PrintShowStamp { get; set; }
-
-    [ObservableProperty]
-    public partial bool PrintShowSupplierName { get; set; }
-
-    [ObservableProperty]
-    public partial bool PrintShowDate { get; set; }
-
-    [ObservableProperty]
-    public partial bool PrintShowPrice { get; set; }
-
-    [ObservableProperty]
-    public partial bool PrintShowBarcode { get; set; }
-
-    [ObservableProperty]
-    public partial bool PrintShowTel { get; set; }
-
-    [ObservableProperty]
-    public partial bool PrintShowGuide { get; set; }
-
-    [ObservableProperty]
-    public partial string GuideText { get; set; } = string.Empty;
-
-    [ObservableProperty]
-    public partial string SelectedPrintTitle { get; set; } = string.Empty;
-
-    [ObservableProperty]
-    public partial PrintFormEntry? SelectedPrintTemplate { get; set; }
-
-    /// <summary>지정된 출력 서식</summary>
-    [ObservableProperty]
-    public partial PrintForm? SelectedPrintForm { get; set; }
-
-    // ──────────────────────────────────────────────────────────────
-    // 커맨드
-    // ──────────────────────────────────────────────────────────────
-    [RelayCommand]
-    private async Task RefreshAsync() => await LoadListAsync();
-
-    /// <summary>
-    /// Each command with CanExecute is enabled only while its permission or state check allows it.
-    /// </summary>
-    [RelayCommand(CanExecute = nameof(CanNewPerm))]
-    private async Task NewAsync() => await NewRecordAsync();
-
-    [RelayCommand]
-    private async Task LookupCustomerAsync() => await LookupCustomerByCodeAsync();
-
-    [RelayCommand]
-    private void AddRow() => AddGoodsRow();
-
-    [RelayCommand]
-    private void RemoveRow() => RemoveGoodsRow();
-
-    [RelayCommand]
-    private void InsertRow() => InsertGoodsRow();
-
-    [RelayCommand]
-    private void RestoreRow() => RestoreGoodsRow();
-
-    /// <summary>
-    /// Setting Dcg fires the discount handler, which recomputes Hms with the new Dcg. Starting from
-    /// Hms 12000 and Dcg 0, Dcg becomes 12000 and Hms becomes 0.
-    /// </summary>
-    [RelayCommand]
-    private void AutoPay() => Dcg = Hms;
-
-    [RelayCommand(CanExecute = nameof(CanSavePerm))]
-    private async Task SaveAsync() => await SaveRecordAsync();
-
-    [RelayCommand(CanExecute = nameof(CanDelete))]
-    private async Task DeleteAsync() => await DeleteRecordAsync();
-
-    [RelayCommand(CanExecute = nameof(CanPrintPerm))]
-    private void OpenPrintWindow() => OpenPrintWindowCore();
-
-    /// <summary>
-    /// Both commands pass the current TaxCode to overloads that take it.
-    /// </summary>
-    [RelayCommand]
-    private async Task CompanyChangeAsync() => await CompanyChangeAsync(TaxCode);
-
-    [RelayCommand]
-    private async Task SavePriceAsync() => await SavePriceAsync(TaxCode);
 }

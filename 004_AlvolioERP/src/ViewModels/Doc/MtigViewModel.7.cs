@@ -6,12 +6,10 @@ using System.Windows;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ERP.Models;
 using Microsoft.Win32;
 using Alvolio.ERP.Models;
 using Alvolio.ERP.Services;
 using Alvolio.ERP.ViewModels.Code;
-using Alvolio.ERP.ViewModels.Sale;
 
 namespace Alvolio.ERP.ViewModels.Doc;
 
@@ -34,6 +32,12 @@ public partial class MtigViewModel : DirtyTrackingViewModel
     };
 
     // ───────────── 다른회사 화면보기 (회사변경) ─────────────
+
+    [RelayCommand]
+    public Task CompanyChangeAsync() => ChangeCompanyAsync();
+
+    [RelayCommand]
+    public Task SavePriceAsync() => SaveCompanyUnitPriceAsync();
 
     private async Task ChangeCompanyAsync()
     {

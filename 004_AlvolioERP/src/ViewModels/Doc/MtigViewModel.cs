@@ -4,7 +4,7 @@
  * warehouse combo, then the company combo, then the list, in that order. Line item changes go
  * through OnItemsChanged and OnItemPropertyChanged into Recalculate and the dirty flag. Header
  * property changes reach the dirty flag through the OnPropertyChanged override, which skips
- * display-only names. While Mode is NotSelected, no change marks the form dirty.
+ * display-only names. While Mode is None, no change marks the form dirty.
  */
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -179,7 +179,7 @@ namespace Alvolio.ERP.ViewModels.Doc
                 switch (Mode)
                 {
                     // New and Edit each get a distinct solid brush, and a fresh brush is built on
-                    // every read. NotSelected returns a transparent brush, and ModeBadgeVisibility
+                    // every read. None returns a transparent brush, and ModeBadgeVisibility
                     // collapses the badge in that case too.
                     case EditMode.New: return new SolidColorBrush(Color.FromRgb(25, 118, 210));
                     case EditMode.Edit: return new SolidColorBrush(Color.FromRgb(245, 124, 0));
@@ -188,7 +188,7 @@ namespace Alvolio.ERP.ViewModels.Doc
             }
         }
 
-        public Visibility ModeBadgeVisibility => Mode != EditMode.NotSelected ? Visibility.Visible : Visibility.Collapsed;
+        public Visibility ModeBadgeVisibility => Mode != EditMode.None ? Visibility.Visible : Visibility.Collapsed;
 
         /// <summary>
         /// Public wrapper so callers outside the class can mark the form dirty through the base
@@ -296,7 +296,7 @@ namespace Alvolio.ERP.ViewModels.Doc
             // Totals are recalculated on every collection change. The form is marked dirty only
             // when a statement is selected or being created.
             Recalculate();
-            if (Mode != EditMode.NotSelected) TouchDirty();
+            if (Mode != EditMode.None) TouchDirty();
         }
 
         // 품목 행 속성 변동 — Su/Tg/Ig 변경 시 합계 재계산
@@ -307,9 +307,9 @@ namespace Alvolio.ERP.ViewModels.Doc
             if (e.PropertyName == "Su" || e.PropertyName == "Tg" || e.PropertyName == "Ig")
             {
                 Recalculate();
-                if (Mode != EditMode.NotSelected) TouchDirty();
+                if (Mode != EditMode.None) TouchDirty();
             }
-            else if (!Loading && Mode != EditMode.NotSelected) TouchDirty();
+            else if (!Loading && Mode != EditMode.None) TouchDirty();
             // 품목 입력 시 빈 행 자동 추가
             if (e.PropertyName == "Scode" || e.PropertyName == "Sname" || e.PropertyName == "Kug" || e.PropertyName == "Su" || e.PropertyName == "Tg")
                 Alvolio.ERP.Helpers.GridAutoExpand.AutoAddIfNeeded(Items, sender, () => new TsanItem { No1 = Items.Count + 1, Prt = 1, Cno = Cno }, it => !IsItemValid(it));
@@ -317,13 +317,13 @@ namespace Alvolio.ERP.ViewModels.Doc
         /// <summary>
         /// Calls the base first so bindings see the change before the dirty check. It then stops
         /// when Loading is set, when the name is null (an all-properties notification) or when Mode
-        /// is NotSelected.
+        /// is None.
         /// </summary>
         protected override void OnPropertyChanged(System.ComponentModel.PropertyChangedEventArgs e)
         {
             base.OnPropertyChanged(e);
             if (Loading || e.PropertyName == null) return;
-            if (Mode == EditMode.NotSelected) return;
+            if (Mode == EditMode.None) return;
             switch (e.PropertyName)
             {
                 // These names cover search, status, computed totals, badges and selection state,

@@ -14,7 +14,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
-using Calriren = Alvolio.ERP.Core.CalrirenDb;
+using Calriren = Alvolio.Calriren;
 using Alvolio.ERP.ViewModels;
 using Alvolio.ERP.ViewModels.Doc;
 using Alvolio.ERP.Views.Dialogs;
@@ -340,15 +340,15 @@ public partial class MitgPage : UserControl
         var dlg = Alvolio.ERP.Views.Code.GgssEditWindow.ShowDialog(
             owner: Window.GetWindow(this),
             vm: ggssVm,
-            mas: mas,
+            code: mas,
             scode: (int)scode,
-            mname: vm.Cname,
+            gereName: vm.Cname,
             sname: item!.Sname,
             kug: item.Kug,
-            currentPrice: currentPrice,
-            currentMemo: currentMemo,
-            isFirst: !isFirst,
-            gcode: 0);
+            gem: currentPrice,
+            mday: currentMemo,
+            isNew: !isFirst,
+            sg: 0);
 
         // Only a true result from the dialog updates the status line.
         if (dlg)

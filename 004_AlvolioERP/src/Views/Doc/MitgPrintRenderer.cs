@@ -469,7 +469,7 @@ public static class MitgPrintRenderer
 
     private static void DrawCutLine(Canvas c)
     {
-        DrawDividerLine(c, DividerKind.Dot, 147.8, 0, 0, 1, null);
+        DrawDividerLine(c, DividerKind.Cut, 147.8, 0, 0, 1, null);
     }
 
     /// <summary>

@@ -381,7 +381,7 @@ public partial class MitgSearchPage : UserControl
         Func<Task>? onPostPrint = vmList.Count > 0
             ? async () => { foreach (var v in vmList) await v.MarkPrintedAsync(); }
             : null;
-        var printWindow = new PrintPreviewWindow(combinedDoc, "매입/지급", onPostPrint: onPostPrint)
+        var printWindow = new PrintPreviewWindow(combinedDoc, "매입/지급", onPrinted: onPostPrint)
         {
             Owner = Window.GetWindow(this)
         };
@@ -443,7 +443,7 @@ public partial class MitgSearchPage : UserControl
             // taken from Rows, the same collection that filled the table.
             ExcelExportService.Export(dlg.FileName, "매 입 / 지 급 조 회",
                 $"{System.DateTime.Now:yyyy-MM-dd}  출력", $"총 {vm.Rows.Count}건",
-                t, cols, wrapText: false);
+                t, cols);
             if (MessageBox.Show($"저장 완료:\n{dlg.FileName}\n\n지금 열까요?", "엑셀 출력",
                 MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)
                 ExcelExportService.OpenFile(dlg.FileName);

@@ -379,7 +379,7 @@ public static class MtigPrintRenderer
         }
 
         // 제목
-        PrintDraw.DrawText(canvas, xx: 83, yMm: yy + 21, text: SpaceTitle(title), fontSize: 15, align: "L", marginPt: 0, bits: "", brushObj: null, fontName: FamG);
+        PrintDraw.DrawText(canvas, xMm: 83, yMm: yy + 21, text: SpaceTitle(title), fontSize: 15, align: "L", boxH: 0, fontBIU: "", color: null, fontFamily: FamG);
 
         // 공급자정보(PrintShowSupplierName일 때), x=123mm 기준
         if (vm.PrintShowSupplierName)
@@ -387,22 +387,22 @@ public static class MtigPrintRenderer
             // MtigBindHeader.Get returns the text for each supplier cell from a field number; the
             // y values +31, +39.5, +48 and +56.5 mm are the same row lines that DrawTitleBox draws
             // for form 1, so each value lands in its labelled cell.
-            PrintDraw.DrawTextW(canvas, xx: 123, yMm: yy + 31, text: Infrastructure.MtigBindHeader.Get(70, vm, null, pageNo, title), fontSize: 12, widthMm: 50, heightMm: 8.5, marginMm: 5, bits: "", align: "L", brush: null, fontName: FamG);
-            PrintDraw.DrawTextW(canvas, xx: 123, yMm: yy + 39.5, text: Infrastructure.MtigBindHeader.Get(71, vm, null, pageNo, title), fontSize: 11, widthMm: 36, heightMm: 8.5, marginMm: 5, bits: "", align: "L", brush: null, fontName: FamG);
-            PrintDraw.DrawTextW(canvas, xx: 168, yMm: yy + 39.5, text: Infrastructure.MtigBindHeader.Get(72, vm, null, pageNo, title), fontSize: 11, widthMm: 30, heightMm: 8.5, marginMm: 5, bits: "", align: "L", brush: null, fontName: FamG);
-            PrintDraw.DrawTextW(canvas, xx: 123, yMm: yy + 48, text: Infrastructure.MtigBindHeader.Get(73, vm, null, pageNo, title), fontSize: 11, widthMm: 70, heightMm: 8.5, marginMm: 5, bits: "", align: "L", brush: null, fontName: FamG);
+            PrintDraw.DrawTextW(canvas, xMm: 123, yMm: yy + 31, text: Infrastructure.MtigBindHeader.Get(70, vm, null, pageNo, title), fontSize: 12, boxW: 50, boxH: 8.5, minFont: 5, fontBIU: "", align: "L", color: null, fontFamily: FamG);
+            PrintDraw.DrawTextW(canvas, xMm: 123, yMm: yy + 39.5, text: Infrastructure.MtigBindHeader.Get(71, vm, null, pageNo, title), fontSize: 11, boxW: 36, boxH: 8.5, minFont: 5, fontBIU: "", align: "L", color: null, fontFamily: FamG);
+            PrintDraw.DrawTextW(canvas, xMm: 168, yMm: yy + 39.5, text: Infrastructure.MtigBindHeader.Get(72, vm, null, pageNo, title), fontSize: 11, boxW: 30, boxH: 8.5, minFont: 5, fontBIU: "", align: "L", color: null, fontFamily: FamG);
+            PrintDraw.DrawTextW(canvas, xMm: 123, yMm: yy + 48, text: Infrastructure.MtigBindHeader.Get(73, vm, null, pageNo, title), fontSize: 11, boxW: 70, boxH: 8.5, minFont: 5, fontBIU: "", align: "L", color: null, fontFamily: FamG);
             // The last supplier row shows one pair of fields when PrintShowTel is off and another
             // pair when it is on, matching the two label sets DrawTitleBox chooses with the same
             // flag.
             if (!vm.PrintShowTel)
             {
-                PrintDraw.DrawTextW(canvas, xx: 123, yMm: yy + 56.5, text: Infrastructure.MtigBindHeader.Get(74, vm, null, pageNo, title), fontSize: 11, widthMm: 26, heightMm: 8.5, marginMm: 5, bits: "", align: "L", brush: null, fontName: FamG);
-                PrintDraw.DrawTextW(canvas, xx: 159.5, yMm: yy + 56.5, text: Infrastructure.MtigBindHeader.Get(75, vm, null, pageNo, title), fontSize: 11, widthMm: 26, heightMm: 8.5, marginMm: 5, bits: "", align: "L", brush: null, fontName: FamG);
+                PrintDraw.DrawTextW(canvas, xMm: 123, yMm: yy + 56.5, text: Infrastructure.MtigBindHeader.Get(74, vm, null, pageNo, title), fontSize: 11, boxW: 26, boxH: 8.5, minFont: 5, fontBIU: "", align: "L", color: null, fontFamily: FamG);
+                PrintDraw.DrawTextW(canvas, xMm: 159.5, yMm: yy + 56.5, text: Infrastructure.MtigBindHeader.Get(75, vm, null, pageNo, title), fontSize: 11, boxW: 26, boxH: 8.5, minFont: 5, fontBIU: "", align: "L", color: null, fontFamily: FamG);
             }
             else
             {
-                PrintDraw.DrawTextW(canvas, xx: 123, yMm: yy + 56.5, text: Infrastructure.MtigBindHeader.Get(76, vm, null, pageNo, title), fontSize: 11, widthMm: 26, heightMm: 8.5, marginMm: 5, bits: "", align: "L", brush: null, fontName: FamG);
-                PrintDraw.DrawTextW(canvas, xx: 159.5, yMm: yy + 56.5, text: Infrastructure.MtigBindHeader.Get(79, vm, null, pageNo, title), fontSize: 11, widthMm: 26, heightMm: 8.5, marginMm: 5, bits: "", align: "L", brush: null, fontName: FamG);
+                PrintDraw.DrawTextW(canvas, xMm: 123, yMm: yy + 56.5, text: Infrastructure.MtigBindHeader.Get(76, vm, null, pageNo, title), fontSize: 11, boxW: 26, boxH: 8.5, minFont: 5, fontBIU: "", align: "L", color: null, fontFamily: FamG);
+                PrintDraw.DrawTextW(canvas, xMm: 159.5, yMm: yy + 56.5, text: Infrastructure.MtigBindHeader.Get(79, vm, null, pageNo, title), fontSize: 11, boxW: 26, boxH: 8.5, minFont: 5, fontBIU: "", align: "L", color: null, fontFamily: FamG);
             }
         }
 
@@ -412,7 +412,7 @@ public static class MtigPrintRenderer
             : "   ";
         // The slip number is padded to three digits with "D3", so 7 prints as "007"; a zero or
         // negative No1 prints three spaces instead.
-        PrintDraw.DrawTextW(canvas, xx: 43, yMm: yy + 25, text: no1Text, fontSize: 10, widthMm: 15, heightMm: 0, marginMm: 5, bits: "", align: "L", brush: null, fontName: FamG);
+        PrintDraw.DrawTextW(canvas, xMm: 43, yMm: yy + 25, text: no1Text, fontSize: 10, boxW: 15, boxH: 0, minFont: 5, fontBIU: "", align: "L", color: null, fontFamily: FamG);
 
         // 주문처(xkey 있으면 배송지 전화, 없으면 업체 전화/팩스)
         if (!string.IsNullOrEmpty(vm.Xkey))
@@ -422,14 +422,14 @@ public static class MtigPrintRenderer
             // When Xkey is set the delivery phone from OrdPrintTel replaces the customer's own
             // numbers; only without Xkey, and only with PrintShowTel on, are Tel, HTel and Fax
             // printed.
-            PrintDraw.DrawTextW(canvas, xx: 62, yMm: yy + 31, text: deliveryTel, fontSize: 8, widthMm: 73, heightMm: 4, marginMm: 5, bits: "", align: "M", brush: null, fontName: FamG);
+            PrintDraw.DrawTextW(canvas, xMm: 62, yMm: yy + 31, text: deliveryTel, fontSize: 8, boxW: 73, boxH: 4, minFont: 5, fontBIU: "", align: "M", color: null, fontFamily: FamG);
         }
         else if (vm.PrintShowTel)
         {
             // Null numbers become empty strings, so a customer with only Tel set prints as
             // "Tel:123,  Fax:".
             var tel = $"Tel:{vm.Tel ?? ""},{vm.HTel ?? ""}  Fax:{vm.Fax ?? ""}";
-            PrintDraw.DrawTextW(canvas, xx: 62, yMm: yy + 31, text: tel, fontSize: 8, widthMm: 73, heightMm: 4, marginMm: 5, bits: "", align: "M", brush: null, fontName: FamG);
+            PrintDraw.DrawTextW(canvas, xMm: 62, yMm: yy + 31, text: tel, fontSize: 8, boxW: 73, boxH: 4, minFont: 5, fontBIU: "", align: "M", color: null, fontFamily: FamG);
         }
 
         // 거래처상호
@@ -445,7 +445,7 @@ public static class MtigPrintRenderer
             cnameSource = vm.Cname;
         }
         var cname = cnameSource ?? "";
-        PrintDraw.DrawTextW(canvas, xx: 60, yMm: yy + 37, text: cname, fontSize: 13, widthMm: 55, heightMm: 0, marginMm: 5, bits: "B", align: "M", brush: null, fontName: FamG);
+        PrintDraw.DrawTextW(canvas, xMm: 60, yMm: yy + 37, text: cname, fontSize: 13, boxW: 55, boxH: 0, minFont: 5, fontBIU: "B", align: "M", color: null, fontFamily: FamG);
 
         // 일자
         if (vm.PrintShowDate)
@@ -456,9 +456,9 @@ public static class MtigPrintRenderer
             var yyyy = vm.Mday.Year.ToString();
             var mm = vm.Mday.Month.ToString("D2");
             var dd = vm.Mday.Day.ToString("D2");
-            PrintDraw.DrawTextW(canvas, xx: 60+1.5, yMm: yy + 54, text: yyyy, fontSize: 11, widthMm: 12, heightMm: 0, marginMm: 5, bits: "", align: "L", brush: null, fontName: FamG);
-            PrintDraw.DrawTextW(canvas, xx: 78, yMm: yy + 54, text: mm, fontSize: 11, widthMm: 8, heightMm: 0, marginMm: 5, bits: "", align: "L", brush: null, fontName: FamG);
-            PrintDraw.DrawTextW(canvas, xx: 89.5, yMm: yy + 54, text: dd, fontSize: 11, widthMm: 8, heightMm: 0, marginMm: 5, bits: "", align: "L", brush: null, fontName: FamG);
+            PrintDraw.DrawTextW(canvas, xMm: 60+1.5, yMm: yy + 54, text: yyyy, fontSize: 11, boxW: 12, boxH: 0, minFont: 5, fontBIU: "", align: "L", color: null, fontFamily: FamG);
+            PrintDraw.DrawTextW(canvas, xMm: 78, yMm: yy + 54, text: mm, fontSize: 11, boxW: 8, boxH: 0, minFont: 5, fontBIU: "", align: "L", color: null, fontFamily: FamG);
+            PrintDraw.DrawTextW(canvas, xMm: 89.5, yMm: yy + 54, text: dd, fontSize: 11, boxW: 8, boxH: 0, minFont: 5, fontBIU: "", align: "L", color: null, fontFamily: FamG);
         }
 
         // 합계 금액(첫 장만, 공급가액+부가세)
@@ -470,8 +470,8 @@ public static class MtigPrintRenderer
             var total = vm.Gs + vm.Vat;
             var moana = Calriren.CalrirenHan(total, "한글");
             var fmt = $"₩{total:#,0}.-";
-            PrintDraw.DrawTextW(canvas, xx: 50, yMm: yy + 67, text: moana, fontSize: 12, widthMm: 90, heightMm: 0, marginMm: 5, bits: "", align: "L", brush: null, fontName: FamG);
-            PrintDraw.DrawText(canvas, xx: 181, yMm: yy + 67, text: fmt, fontSize: 12, align: "R", marginPt: 0, bits: "", brushObj: null, fontName: FamG);
+            PrintDraw.DrawTextW(canvas, xMm: 50, yMm: yy + 67, text: moana, fontSize: 12, boxW: 90, boxH: 0, minFont: 5, fontBIU: "", align: "L", color: null, fontFamily: FamG);
+            PrintDraw.DrawText(canvas, xMm: 181, yMm: yy + 67, text: fmt, fontSize: 12, align: "R", boxH: 0, fontBIU: "", color: null, fontFamily: FamG);
         }
 
         // 본체 행
@@ -490,7 +490,7 @@ public static class MtigPrintRenderer
             // 행이 모자라면 마지막 행 다음에 이하여백 표시
         {
             double emptyY = Pp + (slice.Count * RowH);
-            PrintDraw.DrawTextW(canvas, xx: 105, yMm: yy + emptyY, text: "※ 이 하 여 백 ※", fontSize: 9, widthMm: 160, heightMm: 0, marginMm: 5, bits: "", align: "M", brush: null, fontName: FamG);
+            PrintDraw.DrawTextW(canvas, xMm: 105, yMm: yy + emptyY, text: "※ 이 하 여 백 ※", fontSize: 9, boxW: 160, boxH: 0, minFont: 5, fontBIU: "", align: "M", color: null, fontFamily: FamG);
         }
 
         if (!isLast)
@@ -498,7 +498,7 @@ public static class MtigPrintRenderer
             // On every page but the last, the carry-over notice goes at a fixed yy + 132.4 mm,
             // just below the body, in place of the footer totals.
             double afterY = 132.4;
-            PrintDraw.DrawTextW(canvas, xx: 105, yMm: yy + afterY, text: "※ 후  면  계  속 ※", fontSize: 9, widthMm: 160, heightMm: 0, marginMm: 5, bits: "", align: "M", brush: null, fontName: FamG);
+            PrintDraw.DrawTextW(canvas, xMm: 105, yMm: yy + afterY, text: "※ 후  면  계  속 ※", fontSize: 9, boxW: 160, boxH: 0, minFont: 5, fontBIU: "", align: "M", color: null, fontFamily: FamG);
         }
 
         if (isLast && vm.PrintShowPrice)
@@ -514,7 +514,7 @@ public static class MtigPrintRenderer
             // The guide text is drawn only for the upper copy, whose yy is -3 mm, putting it at
             // 141 mm between the two copies; the tolerance compare avoids exact equality on
             // doubles.
-            PrintDraw.DrawTextW(canvas, xx: 20, yMm: yy + 144, text: vm.GuideText, fontSize: 12, widthMm: 175, heightMm: 0, marginMm: 5, bits: "B", align: "L", brush: null, fontName: FamG);
+            PrintDraw.DrawTextW(canvas, xMm: 20, yMm: yy + 144, text: vm.GuideText, fontSize: 12, boxW: 175, boxH: 0, minFont: 5, fontBIU: "B", align: "L", color: null, fontFamily: FamG);
         }
     }
 
@@ -526,18 +526,18 @@ public static class MtigPrintRenderer
         if (!showBarcode)
             // 바코드 미표시: 품명/규격을 별도 칸으로
         {
-            PrintDraw.DrawTextW(c, xx: 26, yMm: y, text: item.Sname ?? "", fontSize: 8.5, widthMm: 43, heightMm: 0, marginMm: 5, bits: "", align: "L", brush: null, fontName: FamG);
-            PrintDraw.DrawTextW(c, xx: 69, yMm: y, text: item.Kug ?? "", fontSize: 8.5, widthMm: 45, heightMm: 0, marginMm: 5, bits: "", align: "L", brush: null, fontName: FamG);
-            PrintDraw.DrawTextW(c, xx: 114, yMm: y, text: item.Unit ?? "", fontSize: 8.5, widthMm: 19, heightMm: 0, marginMm: 5, bits: "", align: "M", brush: null, fontName: FamG);
-            PrintDraw.DrawTextW(c, xx: 133, yMm: y, text: item.Su != 0 ? item.Su.ToString("#,0.##") : "", fontSize: 8.5, widthMm: 14, heightMm: 0, marginMm: 5, bits: "", align: "R", brush: null, fontName: FamG);
+            PrintDraw.DrawTextW(c, xMm: 26, yMm: y, text: item.Sname ?? "", fontSize: 8.5, boxW: 43, boxH: 0, minFont: 5, fontBIU: "", align: "L", color: null, fontFamily: FamG);
+            PrintDraw.DrawTextW(c, xMm: 69, yMm: y, text: item.Kug ?? "", fontSize: 8.5, boxW: 45, boxH: 0, minFont: 5, fontBIU: "", align: "L", color: null, fontFamily: FamG);
+            PrintDraw.DrawTextW(c, xMm: 114, yMm: y, text: item.Unit ?? "", fontSize: 8.5, boxW: 19, boxH: 0, minFont: 5, fontBIU: "", align: "M", color: null, fontFamily: FamG);
+            PrintDraw.DrawTextW(c, xMm: 133, yMm: y, text: item.Su != 0 ? item.Su.ToString("#,0.##") : "", fontSize: 8.5, boxW: 14, boxH: 0, minFont: 5, fontBIU: "", align: "R", color: null, fontFamily: FamG);
             if (showPrice)
             {
-                PrintDraw.DrawTextW(c, xx: 158, yMm: y, text: item.Tg != 0 ? item.Tg.ToString("#,0.##") : "", fontSize: 8.5, widthMm: 25, heightMm: 0, marginMm: 5, bits: "", align: "R", brush: null, fontName: FamG);
+                PrintDraw.DrawTextW(c, xMm: 158, yMm: y, text: item.Tg != 0 ? item.Tg.ToString("#,0.##") : "", fontSize: 8.5, boxW: 25, boxH: 0, minFont: 5, fontBIU: "", align: "R", color: null, fontFamily: FamG);
                 // The line amount is quantity times unit price formatted with no decimals. For
                 // example Su = 2.5 and Tg = 1,234 give 3,085.0 and print as "3,085"; a zero result
                 // prints as empty.
                 var gongVal = item.Su * item.Tg;
-                PrintDraw.DrawTextW(c, xx: 188, yMm: y, text: gongVal != 0 ? gongVal.ToString("#,0") : "", fontSize: 8.5, widthMm: 28, heightMm: 0, marginMm: 5, bits: "", align: "R", brush: null, fontName: FamG);
+                PrintDraw.DrawTextW(c, xMm: 188, yMm: y, text: gongVal != 0 ? gongVal.ToString("#,0") : "", fontSize: 8.5, boxW: 28, boxH: 0, minFont: 5, fontBIU: "", align: "R", color: null, fontFamily: FamG);
             }
 
             // Returning here keeps the barcode layout below from also drawing over the same row.
@@ -545,21 +545,21 @@ public static class MtigPrintRenderer
         }
 
         // 바코드 표시: 바코드(x=26) + 품명/규격(x=69) + 단위(x=114) + 수량(x=133) + 단가(x=158) + 공급가액(x=188)
-        PrintDraw.DrawTextW(c, xx: 26, yMm: y, text: item.Bar ?? "", fontSize: 8.5, widthMm: 40, heightMm: 0, marginMm: 5, bits: "", align: "L", brush: null, fontName: FamG);
+        PrintDraw.DrawTextW(c, xMm: 26, yMm: y, text: item.Bar ?? "", fontSize: 8.5, boxW: 40, boxH: 0, minFont: 5, fontBIU: "", align: "L", color: null, fontFamily: FamG);
         // 품명+규격
         var combinedSpec = (item.Sname + (string.IsNullOrEmpty(item.Kug) ? "" : " " + item.Kug)).TrimEnd();
         // Name and spec are joined with one space only when the spec is non-empty, then trailing
         // spaces are trimmed, so an item with spec only still begins with its name text.
-        PrintDraw.DrawTextW(c, xx: 69, yMm: y, text: combinedSpec, fontSize: 8.5, widthMm: 40, heightMm: 0, marginMm: 5, bits: "", align: "L", brush: null, fontName: FamG);
+        PrintDraw.DrawTextW(c, xMm: 69, yMm: y, text: combinedSpec, fontSize: 8.5, boxW: 40, boxH: 0, minFont: 5, fontBIU: "", align: "L", color: null, fontFamily: FamG);
         // The unit column is narrower (10 mm) in the barcode layout than in the plain one (19 mm),
         // though both start at x = 114 mm.
-        PrintDraw.DrawTextW(c, xx: 114, yMm: y, text: item.Unit ?? "", fontSize: 8.5, widthMm: 10, heightMm: 0, marginMm: 5, bits: "", align: "M", brush: null, fontName: FamG);
-        PrintDraw.DrawTextW(c, xx: 133, yMm: y, text: item.Su != 0 ? item.Su.ToString("#,0.##") : "", fontSize: 8.5, widthMm: 14, heightMm: 0, marginMm: 5, bits: "", align: "R", brush: null, fontName: FamG);
+        PrintDraw.DrawTextW(c, xMm: 114, yMm: y, text: item.Unit ?? "", fontSize: 8.5, boxW: 10, boxH: 0, minFont: 5, fontBIU: "", align: "M", color: null, fontFamily: FamG);
+        PrintDraw.DrawTextW(c, xMm: 133, yMm: y, text: item.Su != 0 ? item.Su.ToString("#,0.##") : "", fontSize: 8.5, boxW: 14, boxH: 0, minFont: 5, fontBIU: "", align: "R", color: null, fontFamily: FamG);
         if (showPrice)
         {
-            PrintDraw.DrawTextW(c, xx: 158, yMm: y, text: item.Tg != 0 ? item.Tg.ToString("#,0.##") : "", fontSize: 8.5, widthMm: 25, heightMm: 0, marginMm: 5, bits: "", align: "R", brush: null, fontName: FamG);
+            PrintDraw.DrawTextW(c, xMm: 158, yMm: y, text: item.Tg != 0 ? item.Tg.ToString("#,0.##") : "", fontSize: 8.5, boxW: 25, boxH: 0, minFont: 5, fontBIU: "", align: "R", color: null, fontFamily: FamG);
             var gongVal = item.Su * item.Tg;
-            PrintDraw.DrawTextW(c, xx: 188, yMm: y, text: gongVal != 0 ? gongVal.ToString("#,0") : "", fontSize: 8.5, widthMm: 28, heightMm: 0, marginMm: 5, bits: "", align: "R", brush: null, fontName: FamG);
+            PrintDraw.DrawTextW(c, xMm: 188, yMm: y, text: gongVal != 0 ? gongVal.ToString("#,0") : "", fontSize: 8.5, boxW: 28, boxH: 0, minFont: 5, fontBIU: "", align: "R", color: null, fontFamily: FamG);
         }
     }
 
@@ -571,15 +571,15 @@ public static class MtigPrintRenderer
         {
             // The remark shares the yy+131 mm row with the amounts and is drawn only when it has
             // non-blank text.
-            PrintDraw.DrawTextW(c, xx: 37, yMm: yy + 131, text: vm.Bigo, fontSize: 9, widthMm: 130, heightMm: 6, marginMm: 5, bits: "", align: "L", brush: null, fontName: FamG);
+            PrintDraw.DrawTextW(c, xMm: 37, yMm: yy + 131, text: vm.Bigo, fontSize: 9, boxW: 130, boxH: 6, minFont: 5, fontBIU: "", align: "L", color: null, fontFamily: FamG);
         }
 
         // 공급가액 / 세액 / 합계
-        PrintDraw.DrawTextW(c, xx: 106, yMm: yy + 131, text: vm.Gs.ToString("#,0"), fontSize: 11, widthMm: 44, heightMm: 6, marginMm: 5, bits: "", align: "R", brush: null, fontName: FamG);
+        PrintDraw.DrawTextW(c, xMm: 106, yMm: yy + 131, text: vm.Gs.ToString("#,0"), fontSize: 11, boxW: 44, boxH: 6, minFont: 5, fontBIU: "", align: "R", color: null, fontFamily: FamG);
         // VAT prints empty when zero, while the supply amount and the total always print, so a
         // tax-free slip shows "0"-free VAT cell next to filled amounts.
-        PrintDraw.DrawTextW(c, xx: 144, yMm: yy + 131, text: vm.Vat != 0 ? vm.Vat.ToString("#,0") : "", fontSize: 11, widthMm: 38, heightMm: 6, marginMm: 5, bits: "", align: "R", brush: null, fontName: FamG);
-        PrintDraw.DrawTextW(c, xx: 188, yMm: yy + 131, text: (vm.Gs + vm.Vat).ToString("#,0"), fontSize: 11, widthMm: 41, heightMm: 6, marginMm: 5, bits: "", align: "R", brush: null, fontName: FamG);
+        PrintDraw.DrawTextW(c, xMm: 144, yMm: yy + 131, text: vm.Vat != 0 ? vm.Vat.ToString("#,0") : "", fontSize: 11, boxW: 38, boxH: 6, minFont: 5, fontBIU: "", align: "R", color: null, fontFamily: FamG);
+        PrintDraw.DrawTextW(c, xMm: 188, yMm: yy + 131, text: (vm.Gs + vm.Vat).ToString("#,0"), fontSize: 11, boxW: 41, boxH: 6, minFont: 5, fontBIU: "", align: "R", color: null, fontFamily: FamG);
 
         // 전일잔액 (전일잔액=현잔액[Hms]-(공급가액+세액)+입금액[Ig]+할인[Dcg], 입금액은 Ig>0 있을 때만)
         if (vm.PrintShowPrevBalance)
@@ -588,11 +588,11 @@ public static class MtigPrintRenderer
             // plus the payment and discount. For example Hms = 500,000, total 110,000, Ig = 50,000
             // and Dcg = 0 give 440,000.
             var calcPrevBalance = vm.Hms - (vm.Gs + vm.Vat) + vm.Ig + vm.Dcg;
-            PrintDraw.DrawTextW(c, xx: 26, yMm: yy + 139, text: $"전일잔액 : {calcPrevBalance:#,0}", fontSize: 11, widthMm: 78, heightMm: 0, marginMm: 5, bits: "", align: "L", brush: null, fontName: FamG);
+            PrintDraw.DrawTextW(c, xMm: 26, yMm: yy + 139, text: $"전일잔액 : {calcPrevBalance:#,0}", fontSize: 11, boxW: 78, boxH: 0, minFont: 5, fontBIU: "", align: "L", color: null, fontFamily: FamG);
             // The payment amount is printed only when Ig is positive; otherwise the label is shown
             // with no figure.
-            PrintDraw.DrawTextW(c, xx: 107, yMm: yy + 139, text: (vm.Ig > 0 ? $"입 금 액 : {vm.Ig:#,0}" : "입 금 액 :"), fontSize: 11, widthMm: 78, heightMm: 0, marginMm: 5, bits: "", align: "M", brush: null, fontName: FamG);
-            PrintDraw.DrawTextW(c, xx: 188, yMm: yy + 139, text: $"현 잔 액 : {vm.Hms:#,0}", fontSize: 11, widthMm: 78, heightMm: 0, marginMm: 5, bits: "", align: "R", brush: null, fontName: FamG);
+            PrintDraw.DrawTextW(c, xMm: 107, yMm: yy + 139, text: (vm.Ig > 0 ? $"입 금 액 : {vm.Ig:#,0}" : "입 금 액 :"), fontSize: 11, boxW: 78, boxH: 0, minFont: 5, fontBIU: "", align: "M", color: null, fontFamily: FamG);
+            PrintDraw.DrawTextW(c, xMm: 188, yMm: yy + 139, text: $"현 잔 액 : {vm.Hms:#,0}", fontSize: 11, boxW: 78, boxH: 0, minFont: 5, fontBIU: "", align: "R", color: null, fontFamily: FamG);
         }
 
         // 도장은 페이지 렌더에서 출력
@@ -603,84 +603,84 @@ public static class MtigPrintRenderer
     {
         // Draws the cut line at 147.8 mm, between the upper copy's last drawn text (at most 141 mm
         // for the guide) and the lower copy's frame, which starts at 158 mm.
-        PrintDraw.DrawDividerLine(c, PrintDraw.DividerKind.CutLine, 147.8, 0, 0, 1, null);
+        PrintDraw.DrawDividerLine(c, PrintDraw.DividerKind.Cut, 147.8, 0, 0, 1, null);
     }
 
     /// <summary>formIndex=1 전용: 컬러 양식 테두리/라벨(제목, 공급자 칸, 본체 헤더)</summary>
     private static void DrawTitleBox(Canvas c, MtigViewModel vm, string title, double yy, System.Windows.Media.SolidColorBrush color)
     {
         // 전체 테두리 박스 (x=23mm, y=yy+17mm, 폭=167mm, 높이=120mm)
-        PrintDraw.DrawRect(c, xx: 23, yMm: yy + 17, widthMm: 167, heightMm: 120, sizeMm: 3, brush: color, fill: false);
+        PrintDraw.DrawRect(c, xMm: 23, yMm: yy + 17, wMm: 167, hMm: 120, stroke: 3, color: color);
         
         // 전표번호 라벨 + 제목 밑 이중선
-        PrintDraw.DrawText(c, xx: 25, yMm: yy + 25, text: "전표번호:", fontSize: 10, align: "L", marginPt: 0, bits: "", brushObj: color, fontName: FamG, width: 0, height: 20);
+        PrintDraw.DrawText(c, xMm: 25, yMm: yy + 25, text: "전표번호:", fontSize: 10, align: "L", fontBIU: "", color: color, fontFamily: FamG, boxW: 0, boxH: 20);
         // The double line runs under the title, which DrawHalf places at x = 83 mm and yy + 21 mm.
-        PrintDraw.DrawDoubleLineColor(c, xx: 73, xx2: 155, yMm: yy + 27, y1: 1, y2: 2, brush: color);
+        PrintDraw.DrawDoubleLineColor(c, x1Mm: 73, x2Mm: 155, yMm: yy + 27, gapMm: 1, stroke: 2, color: color);
         
         // 위는 고객용, 아래는 보관용
         var compressLabel = Math.Abs(yy - YOffsets[0]) < 0.01 ? "(고 객 용)" : "(보 관 용)";
         // The copy label comes from the y offset: -3 mm gives the customer copy label, any other
         // offset the file copy label.
-        PrintDraw.DrawText(c, xx: 137, yMm: yy + 22, text: compressLabel, fontSize: 11, align: "L", marginPt: 0, bits: "", brushObj: color, fontName: FamG, width: 0, height: 50);
+        PrintDraw.DrawText(c, xMm: 137, yMm: yy + 22, text: compressLabel, fontSize: 11, align: "L", fontBIU: "", color: color, fontFamily: FamG, boxW: 0, boxH: 50);
         
         // 귀하
-        PrintDraw.DrawRect(c, xx: 23, yMm: yy + 31, widthMm: 167, heightMm: 34, sizeMm: 1, brush: color, fill: false);
+        PrintDraw.DrawRect(c, xMm: 23, yMm: yy + 31, wMm: 167, hMm: 34, stroke: 1, color: color);
         // The underline below the customer name sits at yy + 42, just under the name DrawHalf
         // writes at yy + 37.
-        PrintDraw.DrawLine(c, xx: 33, yMm: yy + 42, xx2: 95, y2: yy + 42, sizeMm: 1, brush: color);
-        PrintDraw.DrawText(c, xx: 86, yMm: yy + 37, text: "귀하", fontSize: 12, align: "L", marginPt: 0, bits: "", brushObj: color, fontName: FamG, width: 0, height: 30);
+        PrintDraw.DrawLine(c, x1Mm: 33, y1Mm: yy + 42, x2Mm: 95, y2Mm: yy + 42, stroke: 1, color: color);
+        PrintDraw.DrawText(c, xMm: 86, yMm: yy + 37, text: "귀하", fontSize: 12, align: "L", fontBIU: "", color: color, fontFamily: FamG, boxW: 0, boxH: 30);
         
         // 아래와 같이 ~합니다 / ~일자
         var label2 = GetT2(title);  // 납품/견적/청구/계산
         // Both labels come from the title: delivery, quote and bill titles map to their own words,
         // and any other title falls back to 계산 for the first line and 거래 for the date label.
         var label3 = GetT3(title); // 납품/견적/청구/거래
-        PrintDraw.DrawText(c, xx: 34, yMm: yy + 44, text: $"아래와 같이 {label2}합니다.", fontSize: 11, align: "L", marginPt: 0, bits: "", brushObj: color, fontName: FamG, width: 0, height: 60);
+        PrintDraw.DrawText(c, xMm: 34, yMm: yy + 44, text: $"아래와 같이 {label2}합니다.", fontSize: 11, align: "L", fontBIU: "", color: color, fontFamily: FamG, boxW: 0, boxH: 60);
         
-        PrintDraw.DrawText(c, xx: 42, yMm: yy + 54, text: $"{label3}일자:", fontSize: 11, align: "L", marginPt: 0, bits: "", brushObj: color, fontName: FamG, width: 0, height: 20);
+        PrintDraw.DrawText(c, xMm: 42, yMm: yy + 54, text: $"{label3}일자:", fontSize: 11, align: "L", fontBIU: "", color: color, fontFamily: FamG, boxW: 0, boxH: 20);
         
         // 년 월 일
-        PrintDraw.DrawText(c, xx: 72, yMm: yy + 54, text: "년", fontSize: 11, align: "L", marginPt: 0, bits: "", brushObj: color, fontName: FamG, width: 0, height: 5);
-        PrintDraw.DrawText(c, xx: 84, yMm: yy + 54, text: "월", fontSize: 11, align: "L", marginPt: 0, bits: "", brushObj: color, fontName: FamG, width: 0, height: 5);
-        PrintDraw.DrawText(c, xx: 96, yMm: yy + 54, text: "일", fontSize: 11, align: "L", marginPt: 0, bits: "", brushObj: color, fontName: FamG, width: 0, height: 5);
+        PrintDraw.DrawText(c, xMm: 72, yMm: yy + 54, text: "년", fontSize: 11, align: "L", fontBIU: "", color: color, fontFamily: FamG, boxW: 0, boxH: 5);
+        PrintDraw.DrawText(c, xMm: 84, yMm: yy + 54, text: "월", fontSize: 11, align: "L", fontBIU: "", color: color, fontFamily: FamG, boxW: 0, boxH: 5);
+        PrintDraw.DrawText(c, xMm: 96, yMm: yy + 54, text: "일", fontSize: 11, align: "L", fontBIU: "", color: color, fontFamily: FamG, boxW: 0, boxH: 5);
         
         // 공급자 섹션 (등록번호 / 상호,성명 / 주소 / 업태,종목 또는 전화,팩스)
-        PrintDraw.DrawRect(c, xx: 101.5, yMm: yy + 31, widthMm: 6.5, heightMm: 34, sizeMm: 1, brush: color, fill: false);
+        PrintDraw.DrawRect(c, xMm: 101.5, yMm: yy + 31, wMm: 6.5, hMm: 34, stroke: 1, color: color);
         // The three characters of the supplier heading are stacked 10 mm apart in a 6.5 mm wide
         // column at x = 101.5 mm.
-        PrintDraw.DrawText(c, xx: 103, yMm: yy + 37, text: "공", fontSize: 11, align: "L", marginPt: 0, bits: "", brushObj: color, fontName: FamG, width: 0, height: 6);
-        PrintDraw.DrawText(c, xx: 103, yMm: yy + 47, text: "급", fontSize: 11, align: "L", marginPt: 0, bits: "", brushObj: color, fontName: FamG, width: 0, height: 6);
-        PrintDraw.DrawText(c, xx: 103, yMm: yy + 57, text: "자", fontSize: 11, align: "L", marginPt: 0, bits: "", brushObj: color, fontName: FamG, width: 0, height: 6);
-        PrintDraw.DrawRect(c, xx: 108, yMm: yy + 31, widthMm: 11, heightMm: 34, sizeMm: 1, brush: color, fill: false);
-        PrintDraw.DrawLine(c, xx: 108, yMm: yy + 39.5, xx2: 190, y2: yy + 39.5, sizeMm: 1, brush: color);
-        PrintDraw.DrawLine(c, xx: 108, yMm: yy + 48, xx2: 190, y2: yy + 48, sizeMm: 1, brush: color);
-        PrintDraw.DrawLine(c, xx: 108, yMm: yy + 56.5, xx2: 190, y2: yy + 56.5, sizeMm: 1, brush: color);
-        PrintDraw.DrawText(c, xx: 109.5, yMm: yy + 31.5, text: "등 록", fontSize: 10, align: "L", marginPt: 0, bits: "", brushObj: color, fontName: FamG, width: 0, height: 10);
-        PrintDraw.DrawText(c, xx: 109.5, yMm: yy + 35.5, text: "번 호", fontSize: 10, align: "L", marginPt: 0, bits: "", brushObj: color, fontName: FamG, width: 0, height: 10);
-        PrintDraw.DrawText(c, xx: 109.5, yMm: yy + 42, text: "상 호", fontSize: 10, align: "L", marginPt: 0, bits: "", brushObj: color, fontName: FamG, width: 0, height: 10);
-        PrintDraw.DrawText(c, xx: 109.5, yMm: yy + 50.5, text: "주 소", fontSize: 10, align: "L", marginPt: 0, bits: "", brushObj: color, fontName: FamG, width: 0, height: 10);
+        PrintDraw.DrawText(c, xMm: 103, yMm: yy + 37, text: "공", fontSize: 11, align: "L", fontBIU: "", color: color, fontFamily: FamG, boxW: 0, boxH: 6);
+        PrintDraw.DrawText(c, xMm: 103, yMm: yy + 47, text: "급", fontSize: 11, align: "L", fontBIU: "", color: color, fontFamily: FamG, boxW: 0, boxH: 6);
+        PrintDraw.DrawText(c, xMm: 103, yMm: yy + 57, text: "자", fontSize: 11, align: "L", fontBIU: "", color: color, fontFamily: FamG, boxW: 0, boxH: 6);
+        PrintDraw.DrawRect(c, xMm: 108, yMm: yy + 31, wMm: 11, hMm: 34, stroke: 1, color: color);
+        PrintDraw.DrawLine(c, x1Mm: 108, y1Mm: yy + 39.5, x2Mm: 190, y2Mm: yy + 39.5, stroke: 1, color: color);
+        PrintDraw.DrawLine(c, x1Mm: 108, y1Mm: yy + 48, x2Mm: 190, y2Mm: yy + 48, stroke: 1, color: color);
+        PrintDraw.DrawLine(c, x1Mm: 108, y1Mm: yy + 56.5, x2Mm: 190, y2Mm: yy + 56.5, stroke: 1, color: color);
+        PrintDraw.DrawText(c, xMm: 109.5, yMm: yy + 31.5, text: "등 록", fontSize: 10, align: "L", fontBIU: "", color: color, fontFamily: FamG, boxW: 0, boxH: 10);
+        PrintDraw.DrawText(c, xMm: 109.5, yMm: yy + 35.5, text: "번 호", fontSize: 10, align: "L", fontBIU: "", color: color, fontFamily: FamG, boxW: 0, boxH: 10);
+        PrintDraw.DrawText(c, xMm: 109.5, yMm: yy + 42, text: "상 호", fontSize: 10, align: "L", fontBIU: "", color: color, fontFamily: FamG, boxW: 0, boxH: 10);
+        PrintDraw.DrawText(c, xMm: 109.5, yMm: yy + 50.5, text: "주 소", fontSize: 10, align: "L", fontBIU: "", color: color, fontFamily: FamG, boxW: 0, boxH: 10);
         // The last supplier row label depends on PrintShowTel, matching the field pair DrawHalf
         // prints in that row, so labels and values always change together.
         if (!vm.PrintShowTel)
         {
-            PrintDraw.DrawText(c, xx: 109.5, yMm: yy + 59, text: "업 태", fontSize: 10, align: "L", marginPt: 0, bits: "", brushObj: color, fontName: FamG, width: 0, height: 10);
-            PrintDraw.DrawRect(c, xx: 151, yMm: yy + 56.5, widthMm: 7, heightMm: 8.5, sizeMm: 1, brush: color, fill: false);
-            PrintDraw.DrawText(c, xx: 153, yMm: yy + 57.5, text: "종", fontSize: 10, align: "L", marginPt: 0, bits: "", brushObj: color, fontName: FamG, width: 0, height: 6);
-            PrintDraw.DrawText(c, xx: 153, yMm: yy + 61, text: "목", fontSize: 10, align: "L", marginPt: 0, bits: "", brushObj: color, fontName: FamG, width: 0, height: 6);
+            PrintDraw.DrawText(c, xMm: 109.5, yMm: yy + 59, text: "업 태", fontSize: 10, align: "L", fontBIU: "", color: color, fontFamily: FamG, boxW: 0, boxH: 10);
+            PrintDraw.DrawRect(c, xMm: 151, yMm: yy + 56.5, wMm: 7, hMm: 8.5, stroke: 1, color: color);
+            PrintDraw.DrawText(c, xMm: 153, yMm: yy + 57.5, text: "종", fontSize: 10, align: "L", fontBIU: "", color: color, fontFamily: FamG, boxW: 0, boxH: 6);
+            PrintDraw.DrawText(c, xMm: 153, yMm: yy + 61, text: "목", fontSize: 10, align: "L", fontBIU: "", color: color, fontFamily: FamG, boxW: 0, boxH: 6);
         }
         else
         {
-            PrintDraw.DrawText(c, xx: 109.5, yMm: yy + 59, text: "전 화", fontSize: 10, align: "L", marginPt: 0, bits: "", brushObj: color, fontName: FamG, width: 0, height: 10);
-            PrintDraw.DrawRect(c, xx: 151, yMm: yy + 56.5, widthMm: 7, heightMm: 8.5, sizeMm: 1, brush: color, fill: false);
-            PrintDraw.DrawText(c, xx: 153, yMm: yy + 57.5, text: "팩", fontSize: 10, align: "L", marginPt: 0, bits: "", brushObj: color, fontName: FamG, width: 0, height: 6);
-            PrintDraw.DrawText(c, xx: 153, yMm: yy + 61, text: "스", fontSize: 10, align: "L", marginPt: 0, bits: "", brushObj: color, fontName: FamG, width: 0, height: 6);
+            PrintDraw.DrawText(c, xMm: 109.5, yMm: yy + 59, text: "전 화", fontSize: 10, align: "L", fontBIU: "", color: color, fontFamily: FamG, boxW: 0, boxH: 10);
+            PrintDraw.DrawRect(c, xMm: 151, yMm: yy + 56.5, wMm: 7, hMm: 8.5, stroke: 1, color: color);
+            PrintDraw.DrawText(c, xMm: 153, yMm: yy + 57.5, text: "팩", fontSize: 10, align: "L", fontBIU: "", color: color, fontFamily: FamG, boxW: 0, boxH: 6);
+            PrintDraw.DrawText(c, xMm: 153, yMm: yy + 61, text: "스", fontSize: 10, align: "L", fontBIU: "", color: color, fontFamily: FamG, boxW: 0, boxH: 6);
         }
         // The value area spans x = 119 to 190 mm, the same right edge as the outer frame; the
         // small box at x = 160 mm splits the second row for the representative's name.
-        PrintDraw.DrawRect(c, xx: 119, yMm: yy + 31, widthMm: 71, heightMm: 34, sizeMm: 1, brush: color, fill: false);
-        PrintDraw.DrawRect(c, xx: 160, yMm: yy + 39.5, widthMm: 6, heightMm: 8.5, sizeMm: 1, brush: color, fill: false);
-        PrintDraw.DrawText(c, xx: 161.5, yMm: yy + 40.5, text: "성", fontSize: 10, align: "L", marginPt: 0, bits: "", brushObj: color, fontName: FamG, width: 0, height: 6);
-        PrintDraw.DrawText(c, xx: 161.5, yMm: yy + 44, text: "명", fontSize: 10, align: "L", marginPt: 0, bits: "", brushObj: color, fontName: FamG, width: 0, height: 6);
+        PrintDraw.DrawRect(c, xMm: 119, yMm: yy + 31, wMm: 71, hMm: 34, stroke: 1, color: color);
+        PrintDraw.DrawRect(c, xMm: 160, yMm: yy + 39.5, wMm: 6, hMm: 8.5, stroke: 1, color: color);
+        PrintDraw.DrawText(c, xMm: 161.5, yMm: yy + 40.5, text: "성", fontSize: 10, align: "L", fontBIU: "", color: color, fontFamily: FamG, boxW: 0, boxH: 6);
+        PrintDraw.DrawText(c, xMm: 161.5, yMm: yy + 44, text: "명", fontSize: 10, align: "L", fontBIU: "", color: color, fontFamily: FamG, boxW: 0, boxH: 6);
         
         // 본체 헤더
         var headerWidths = new double[] { 43, 43.0, 10, 16, 25, 30 };
@@ -691,24 +691,24 @@ public static class MtigPrintRenderer
             : new[] { "품   명", "규   격", "단위", "수 량", "단 가", "공 급 가 액" };
         // The header box is 5.8 mm high from yy + 73, and the column lines below run 58 mm down to
         // yy + 131, the footer line.
-        PrintDraw.DrawRect(c, xx: 23, yMm: yy + 73, widthMm: 167, heightMm: 5.8, sizeMm: 1, brush: color, fill: false);
+        PrintDraw.DrawRect(c, xMm: 23, yMm: yy + 73, wMm: 167, hMm: 5.8, stroke: 1, color: color);
         {
             double headerX = 23;
             for (int cx = 0; cx < headerWidths.Length; cx++)
             {
                 // Each label is centred in its column; the column widths add up to 167 mm, exactly
                 // the frame width starting at x = 23 mm.
-                PrintDraw.DrawText(c, xx: headerX, yMm: yy + 73 + 1, text: headerText[cx], fontSize: 11, align: "M", marginPt: 0, bits: "", brushObj: color, fontName: FamG, width: 0, height: headerWidths[cx]);
+                PrintDraw.DrawText(c, xMm: headerX, yMm: yy + 73 + 1, text: headerText[cx], fontSize: 11, align: "M", fontBIU: "", color: color, fontFamily: FamG, boxW: 0, boxH: headerWidths[cx]);
                 headerX += headerWidths[cx];
                 // The last boundary lands on x = 190 mm, the frame's own right edge, so the check
                 // skips it instead of drawing a second line over the frame.
                 if (headerX < 190)
-                    PrintDraw.DrawLine(c, xx: headerX, yMm: yy + 73, xx2: headerX, y2: yy + 73 + 58, sizeMm: 1, brush: color);
+                    PrintDraw.DrawLine(c, x1Mm: headerX, y1Mm: yy + 73, x2Mm: headerX, y2Mm: yy + 73 + 58, stroke: 1, color: color);
             }
         }
         
         // 합계금액 표시
-        PrintDraw.DrawText(c, xx: 27, yMm: yy + 67, text: "합계금액 :", fontSize: 12, align: "L", marginPt: 0, bits: "", brushObj: color, fontName: FamG, width: 0, height: 100);
+        PrintDraw.DrawText(c, xMm: 27, yMm: yy + 67, text: "합계금액 :", fontSize: 12, align: "L", fontBIU: "", color: color, fontFamily: FamG, boxW: 0, boxH: 100);
     }
 
     /// <summary>formIndex=1 전용: 하단 인수자/공급가액/세액/합계금액 칸</summary>
@@ -718,23 +718,23 @@ public static class MtigPrintRenderer
         double footerY = yy + 131;
         
         // footerY 기준선
-        PrintDraw.DrawLine(c, xx: 23, yMm: footerY, xx2: 190, y2: footerY, sizeMm: 1, brush: color);
+        PrintDraw.DrawLine(c, x1Mm: 23, y1Mm: footerY, x2Mm: 190, y2Mm: footerY, stroke: 1, color: color);
         // The short vertical line at x = 36 mm closes the receiver label cell that DrawTextW
         // centres at x = 29.5 mm.
-        PrintDraw.DrawLine(c, xx: 36, yMm: footerY, xx2: 36, y2: footerY + 6, sizeMm: 1, brush: color);
+        PrintDraw.DrawLine(c, x1Mm: 36, y1Mm: footerY, x2Mm: 36, y2Mm: footerY + 6, stroke: 1, color: color);
         
         // 라벨 박스 (x=65, 108, 145)
-        PrintDraw.DrawRect(c, xx: 65, yMm: footerY, widthMm: 15, heightMm: 6, sizeMm: 1, brush: color, fill: false);
+        PrintDraw.DrawRect(c, xMm: 65, yMm: footerY, wMm: 15, hMm: 6, stroke: 1, color: color);
         // The three label boxes sit just left of where DrawFooter right-aligns the supply amount,
         // VAT and total on the same yy + 131 row.
-        PrintDraw.DrawRect(c, xx: 108, yMm: footerY, widthMm: 13, heightMm: 6, sizeMm: 1, brush: color, fill: false);
-        PrintDraw.DrawRect(c, xx: 145, yMm: footerY, widthMm: 15, heightMm: 6, sizeMm: 1, brush: color, fill: false);
+        PrintDraw.DrawRect(c, xMm: 108, yMm: footerY, wMm: 13, hMm: 6, stroke: 1, color: color);
+        PrintDraw.DrawRect(c, xMm: 145, yMm: footerY, wMm: 15, hMm: 6, stroke: 1, color: color);
         
         // 인수자/공급가액/세액/합계금액 텍스트
-        PrintDraw.DrawTextW(c, xx: 29.5, yMm: footerY, text: "인수자", fontSize: 10, widthMm: 13, heightMm: 6, marginMm: 5, bits: "", align: "M", brush: color, fontName: FamG);
-        PrintDraw.DrawTextW(c, xx: 72.5, yMm: footerY, text: "공급가액", fontSize: 10, widthMm: 15, heightMm: 6, marginMm: 5, bits: "", align: "M", brush: color, fontName: FamG);
-        PrintDraw.DrawTextW(c, xx: 114.5, yMm: footerY, text: "세 액", fontSize: 10, widthMm: 13, heightMm: 6, marginMm: 5, bits: "", align: "M", brush: color, fontName: FamG);
-        PrintDraw.DrawTextW(c, xx: 152.5, yMm: footerY, text: "합계금액", fontSize: 10, widthMm: 15, heightMm: 6, marginMm: 5, bits: "", align: "M", brush: color, fontName: FamG);
+        PrintDraw.DrawTextW(c, xMm: 29.5, yMm: footerY, text: "인수자", fontSize: 10, boxW: 13, boxH: 6, minFont: 5, fontBIU: "", align: "M", color: color, fontFamily: FamG);
+        PrintDraw.DrawTextW(c, xMm: 72.5, yMm: footerY, text: "공급가액", fontSize: 10, boxW: 15, boxH: 6, minFont: 5, fontBIU: "", align: "M", color: color, fontFamily: FamG);
+        PrintDraw.DrawTextW(c, xMm: 114.5, yMm: footerY, text: "세 액", fontSize: 10, boxW: 13, boxH: 6, minFont: 5, fontBIU: "", align: "M", color: color, fontFamily: FamG);
+        PrintDraw.DrawTextW(c, xMm: 152.5, yMm: footerY, text: "합계금액", fontSize: 10, boxW: 15, boxH: 6, minFont: 5, fontBIU: "", align: "M", color: color, fontFamily: FamG);
     }
 
     /// <summary>
@@ -866,8 +866,8 @@ public static class MtigPrintRenderer
         double bottomY = y + totalH;
 
         // 좌측 세로선 (1줄만)
-        PrintDraw.DrawLine(canvas, xx: x, yMm: y, xx2: x, y2: bottomY,
-            sizeMm: outerLineW, brush: null);
+        PrintDraw.DrawLine(canvas, x1Mm: x, y1Mm: y, x2Mm: x, y2Mm: bottomY,
+            stroke: outerLineW, color: null);
 
         // 셀 제목 + 우측 세로선
         double cx = x;
@@ -883,23 +883,23 @@ public static class MtigPrintRenderer
 
                 PrintDraw.DrawText(
                     canvas,
-                    xx: cx + cw / 2 - textW / 2,
+                    xMm: cx + cw / 2 - textW / 2,
                     yMm: y + rowHeight / 2 - textH / 2,
                     text: title,
                     fontSize: fontSize,
                     align: "L",
-                    marginPt: 0,
-                    bits: bold ? "B" : "",
-                    brushObj: null,
-                    fontName: FamG);
+                    boxH: 0,
+                    fontBIU: bold ? "B" : "",
+                    color: null,
+                    fontFamily: FamG);
             }
             cx += cw;
 
             // 마지막 컬럼은 외곽선 굵기, 나머지는 셀 경계선 굵기
             bool isLast = (i == colWidths.Length - 1);
             double lw = isLast ? outerLineW : vLineW;
-            PrintDraw.DrawLine(canvas, xx: cx, yMm: y, xx2: cx, y2: bottomY,
-                sizeMm: lw, brush: null);
+            PrintDraw.DrawLine(canvas, x1Mm: cx, y1Mm: y, x2Mm: cx, y2Mm: bottomY,
+                stroke: lw, color: null);
         }
 
         // 가로선 (rowCount + 1 줄)
@@ -907,8 +907,8 @@ public static class MtigPrintRenderer
         {
             double ypos = y + (r * rowHeight);
             double lw2 = (r == 0 || r == 1 || r == rowCount) ? outerLineW : hLineW;
-            PrintDraw.DrawLine(canvas, xx: x, yMm: ypos, xx2: rightX, y2: ypos,
-                sizeMm: lw2, brush: null);
+            PrintDraw.DrawLine(canvas, x1Mm: x, y1Mm: ypos, x2Mm: rightX, y2Mm: ypos,
+                stroke: lw2, color: null);
         }
     }
 
@@ -996,8 +996,8 @@ public static class MtigPrintRenderer
             var fpFb = new FixedPage { Width = PrintMm.A4Portrait.Width, Height = PrintMm.A4Portrait.Height };
             var cvFb = new Canvas { Width = PrintMm.A4Portrait.Width, Height = PrintMm.A4Portrait.Height };
             // The notice starts at y = Pp (80 mm) and its second line follows at 92 mm.
-            PrintDraw.DrawText(cvFb, xx: 20, yMm: Pp, text: "※ 3단 연속용지(pf_ox=0) 양식은 1차 미지원입니다.", fontSize: 11, align: "L", marginPt: 0, bits: "", brushObj: null, fontName: FamG);
-            PrintDraw.DrawText(cvFb, xx: 20, yMm: 92, text: "   T,5 검수서A4 또는 T,6 양식(A4) 양식을 선택하세요.", fontSize: 11, align: "L", marginPt: 0, bits: "", brushObj: null, fontName: FamG);
+            PrintDraw.DrawText(cvFb, xMm: 20, yMm: Pp, text: "※ 3단 연속용지(pf_ox=0) 양식은 1차 미지원입니다.", fontSize: 11, align: "L", boxH: 0, fontBIU: "", color: null, fontFamily: FamG);
+            PrintDraw.DrawText(cvFb, xMm: 20, yMm: 92, text: "   T,5 검수서A4 또는 T,6 양식(A4) 양식을 선택하세요.", fontSize: 11, align: "L", boxH: 0, fontBIU: "", color: null, fontFamily: FamG);
             fpFb.Children.Add(cvFb);
             var pageFb = new PageContent();
             ((System.Windows.Markup.IAddChild)pageFb).AddChild(fpFb);
@@ -1078,8 +1078,8 @@ public static class MtigPrintRenderer
         DrawForm23TitleBox(canvas, vm, title, yy, color, compressed, rowH);
 
         // 제목 텍스트
-        PrintDraw.DrawText(canvas, xx: 83, yMm: yy + 16, text: SpaceTitle(title),
-            fontSize: 15, align: "L", marginPt: 5, bits: "", brushObj: null, fontName: FamG);
+        PrintDraw.DrawText(canvas, xMm: 83, yMm: yy + 16, text: SpaceTitle(title),
+            fontSize: 15, align: "L", boxH: 5, fontBIU: "", color: null, fontFamily: FamG);
 
         // 전표번호 헤더: "Code-yyyyMMdd-No  [HH:mm:ss]"
         long supCode = long.TryParse(vm.CodeText, out var codeNum) ? codeNum : 0;
@@ -1089,9 +1089,9 @@ public static class MtigPrintRenderer
         var headerText = supCode > 0
             ? $"{supCode}-{vm.Mday:yyyyMMdd}-{vm.No1}  [{DateTime.Now:HH:mm:ss}]"
             : $"-  [{DateTime.Now:HH:mm:ss}]";
-        PrintDraw.DrawTextW(canvas, xx: 26, yMm: yy + 24, text: headerText,
-            fontSize: 8, widthMm: 60, heightMm: rowH, marginMm: 5,
-            bits: "", align: "L", brush: null, fontName: FamG);
+        PrintDraw.DrawTextW(canvas, xMm: 26, yMm: yy + 24, text: headerText,
+            fontSize: 8, boxW: 60, boxH: rowH, minFont: 5,
+            fontBIU: "", align: "L", color: null, fontFamily: FamG);
 
         // 일자
         if (vm.PrintShowDate)
@@ -1099,23 +1099,23 @@ public static class MtigPrintRenderer
             // The date is drawn as one string in the second header row, one row height below the
             // slip number.
             var dateStr = $"{vm.Mday:yyyy}년 {vm.Mday:MM}월 {vm.Mday:dd}일";
-            PrintDraw.DrawTextW(canvas, xx: 26, yMm: yy + 24 + rowH, text: dateStr,
-                fontSize: 10, widthMm: 60, heightMm: rowH, marginMm: 5,
-                bits: "", align: "L", brush: null, fontName: FamG);
+            PrintDraw.DrawTextW(canvas, xMm: 26, yMm: yy + 24 + rowH, text: dateStr,
+                fontSize: 10, boxW: 60, boxH: rowH, minFont: 5,
+                fontBIU: "", align: "L", color: null, fontFamily: FamG);
         }
 
         // 거래처명
-        PrintDraw.DrawTextW(canvas, xx: 50, yMm: yy + 24 + 3 * rowH, text: vm.Cname ?? "",
-            fontSize: compressed ? Ln : 13, widthMm: 43, heightMm: rowH, marginMm: 5,
-            bits: "B", align: "M", brush: null, fontName: FamG);
+        PrintDraw.DrawTextW(canvas, xMm: 50, yMm: yy + 24 + 3 * rowH, text: vm.Cname ?? "",
+            fontSize: compressed ? Ln : 13, boxW: 43, boxH: rowH, minFont: 5,
+            fontBIU: "B", align: "M", color: null, fontFamily: FamG);
 
         // Tel/Fax
         if (vm.PrintShowTel)
         {
             var tel = $"Tel:{vm.Tel ?? ""},{vm.HTel ?? ""}  Fax:{vm.Fax ?? ""}";
-            PrintDraw.DrawTextW(canvas, xx: 10, yMm: yy + 24 + 4 * rowH, text: tel,
-                fontSize: 8, widthMm: 83, heightMm: rowH, marginMm: 5,
-                bits: "", align: "L", brush: null, fontName: FamG);
+            PrintDraw.DrawTextW(canvas, xMm: 10, yMm: yy + 24 + 4 * rowH, text: tel,
+                fontSize: 8, boxW: 83, boxH: rowH, minFont: 5,
+                fontBIU: "", align: "L", color: null, fontFamily: FamG);
         }
 
         // 공급자 등록 정보 (오른쪽)
@@ -1125,38 +1125,38 @@ public static class MtigPrintRenderer
             // DrawForm23TitleBox draws at k × rowH; the representative's name is right-aligned on
             // the second row with an (인) mark.
             var fontSize = compressed ? 11 : 12;
-            PrintDraw.DrawTextW(canvas, xx: 102, yMm: yy + 24,
+            PrintDraw.DrawTextW(canvas, xMm: 102, yMm: yy + 24,
                 text: Infrastructure.MtigBindHeader.Get(71, vm, null, pageNo, title),
-                fontSize: fontSize, widthMm: 98, heightMm: rowH, marginMm: 5,
-                bits: "", align: "L", brush: null, fontName: FamG);
-            PrintDraw.DrawTextW(canvas, xx: 102, yMm: yy + 24 + rowH,
+                fontSize: fontSize, boxW: 98, boxH: rowH, minFont: 5,
+                fontBIU: "", align: "L", color: null, fontFamily: FamG);
+            PrintDraw.DrawTextW(canvas, xMm: 102, yMm: yy + 24 + rowH,
                 text: Infrastructure.MtigBindHeader.Get(70, vm, null, pageNo, title),
-                fontSize: fontSize, widthMm: 60, heightMm: rowH, marginMm: 5,
-                bits: "", align: "L", brush: null, fontName: FamG);
+                fontSize: fontSize, boxW: 60, boxH: rowH, minFont: 5,
+                fontBIU: "", align: "L", color: null, fontFamily: FamG);
             // A null field value concatenates as empty text, so the representative line still
             // prints its label and the (인) mark.
             var daepyo = "대표 : " + Infrastructure.MtigBindHeader.Get(72, vm, null, pageNo, title) + "   (인)";
-            PrintDraw.DrawTextW(canvas, xx: 195, yMm: yy + 24 + rowH, text: daepyo,
-                fontSize: 11, widthMm: 95, heightMm: rowH, marginMm: 5,
-                bits: "", align: "R", brush: null, fontName: FamG);
-            PrintDraw.DrawTextW(canvas, xx: 102, yMm: yy + 24 + 2 * rowH,
+            PrintDraw.DrawTextW(canvas, xMm: 195, yMm: yy + 24 + rowH, text: daepyo,
+                fontSize: 11, boxW: 95, boxH: rowH, minFont: 5,
+                fontBIU: "", align: "R", color: null, fontFamily: FamG);
+            PrintDraw.DrawTextW(canvas, xMm: 102, yMm: yy + 24 + 2 * rowH,
                 text: Infrastructure.MtigBindHeader.Get(73, vm, null, pageNo, title),
-                fontSize: 10, widthMm: 98, heightMm: rowH, marginMm: 5,
-                bits: "", align: "L", brush: null, fontName: FamG);
-            PrintDraw.DrawTextW(canvas, xx: 102, yMm: yy + 24 + 3 * rowH,
+                fontSize: 10, boxW: 98, boxH: rowH, minFont: 5,
+                fontBIU: "", align: "L", color: null, fontFamily: FamG);
+            PrintDraw.DrawTextW(canvas, xMm: 102, yMm: yy + 24 + 3 * rowH,
                 text: Infrastructure.MtigBindHeader.Get(74, vm, null, pageNo, title),
-                fontSize: 10, widthMm: 98, heightMm: rowH, marginMm: 5,
-                bits: "", align: "L", brush: null, fontName: FamG);
-            PrintDraw.DrawTextW(canvas, xx: 102, yMm: yy + 24 + 4 * rowH,
+                fontSize: 10, boxW: 98, boxH: rowH, minFont: 5,
+                fontBIU: "", align: "L", color: null, fontFamily: FamG);
+            PrintDraw.DrawTextW(canvas, xMm: 102, yMm: yy + 24 + 4 * rowH,
                 text: Infrastructure.MtigBindHeader.Get(75, vm, null, pageNo, title),
-                fontSize: 10, widthMm: 98, heightMm: rowH, marginMm: 5,
-                bits: "", align: "L", brush: null, fontName: FamG);
+                fontSize: 10, boxW: 98, boxH: rowH, minFont: 5,
+                fontBIU: "", align: "L", color: null, fontFamily: FamG);
             // Phone and fax come from two fields joined into one line in the sixth header row.
             var contactLine = "Tel." + Infrastructure.MtigBindHeader.Get(76, vm, null, pageNo, title)
                 + " / Fax." + Infrastructure.MtigBindHeader.Get(79, vm, null, pageNo, title);
-            PrintDraw.DrawTextW(canvas, xx: 102, yMm: yy + 24 + 5 * rowH,
-                text: contactLine, fontSize: 10, widthMm: 98, heightMm: rowH,
-                marginMm: 5, bits: "", align: "L", brush: null, fontName: FamG);
+            PrintDraw.DrawTextW(canvas, xMm: 102, yMm: yy + 24 + 5 * rowH,
+                text: contactLine, fontSize: 10, boxW: 98, boxH: rowH,
+                minFont: 5, fontBIU: "", align: "L", color: null, fontFamily: FamG);
         }
 
         // 합계금액: 헤더 6행 아래
@@ -1171,12 +1171,12 @@ public static class MtigPrintRenderer
             var moana = Calriren.CalrirenHan(total, "한글");
             var fmt = $"({total:#,0})";
             var fsTotal = compressed ? 11 : Ln;
-            PrintDraw.DrawTextW(canvas, xx: 40, yMm: rowsStartY + 1, text: moana,
-                fontSize: fsTotal, widthMm: 89, heightMm: 0, marginMm: 5,
-                bits: "", align: "L", brush: null, fontName: FamG);
-            PrintDraw.DrawTextW(canvas, xx: 186, yMm: rowsStartY + 1, text: fmt,
-                fontSize: compressed ? 11 : Ln, widthMm: 56, heightMm: 0, marginMm: 5,
-                bits: "", align: "R", brush: null, fontName: FamG);
+            PrintDraw.DrawTextW(canvas, xMm: 40, yMm: rowsStartY + 1, text: moana,
+                fontSize: fsTotal, boxW: 89, boxH: 0, minFont: 5,
+                fontBIU: "", align: "L", color: null, fontFamily: FamG);
+            PrintDraw.DrawTextW(canvas, xMm: 186, yMm: rowsStartY + 1, text: fmt,
+                fontSize: compressed ? 11 : Ln, boxW: 56, boxH: 0, minFont: 5,
+                fontBIU: "", align: "R", color: null, fontFamily: FamG);
         }
 
         // 본체 행 (formIndex=2/3)
@@ -1194,9 +1194,9 @@ public static class MtigPrintRenderer
         if (isLast && slice.Count < ln)
         {
             double emptyY = pp + (slice.Count * rowH);
-            PrintDraw.DrawTextW(canvas, xx: 105, yMm: yy + emptyY, text: "※ 이 하 여 백 ※",
-                fontSize: 9, widthMm: 160, heightMm: 0, marginMm: 5, bits: "",
-                align: "M", brush: null, fontName: FamG);
+            PrintDraw.DrawTextW(canvas, xMm: 105, yMm: yy + emptyY, text: "※ 이 하 여 백 ※",
+                fontSize: 9, boxW: 160, boxH: 0, minFont: 5, fontBIU: "",
+                align: "M", color: null, fontFamily: FamG);
         }
 
         if (!isLast)
@@ -1204,9 +1204,9 @@ public static class MtigPrintRenderer
             // The carry-over notice sits right after the last possible row, at pp + ln × rowH,
             // which is yy + 129 mm for both forms, where the footer would otherwise begin.
             double afterY = pp + (ln * rowH);
-            PrintDraw.DrawTextW(canvas, xx: 105, yMm: yy + afterY, text: "※ 후  면  계  속 ※",
-                fontSize: 9, widthMm: 160, heightMm: 0, marginMm: 5, bits: "",
-                align: "M", brush: null, fontName: FamG);
+            PrintDraw.DrawTextW(canvas, xMm: 105, yMm: yy + afterY, text: "※ 후  면  계  속 ※",
+                fontSize: 9, boxW: 160, boxH: 0, minFont: 5, fontBIU: "",
+                align: "M", color: null, fontFamily: FamG);
         }
 
         // Footer (마지막 장)
@@ -1219,9 +1219,9 @@ public static class MtigPrintRenderer
         // 안내문
         if (vm.PrintShowGuide && !string.IsNullOrWhiteSpace(vm.GuideText) && Math.Abs(yy - YOffsets[0]) < 0.01)
         {
-            PrintDraw.DrawTextW(canvas, xx: 20, yMm: yy + 144, text: vm.GuideText,
-                fontSize: 12, widthMm: 175, heightMm: 0, marginMm: 5, bits: "B",
-                align: "L", brush: null, fontName: FamG);
+            PrintDraw.DrawTextW(canvas, xMm: 20, yMm: yy + 144, text: vm.GuideText,
+                fontSize: 12, boxW: 175, boxH: 0, minFont: 5, fontBIU: "B",
+                align: "L", color: null, fontFamily: FamG);
         }
     }
 
@@ -1245,59 +1245,59 @@ public static class MtigPrintRenderer
         double footerRow2Y   = footerRow1Y + rowH;
 
         // [공급받는자용]/[공급자용] 텍스트
-        PrintDraw.DrawDoubleLineColor(c, xx: 73, xx2: 155, yMm: yy + 21.5, y1: 0.5, y2: 2, brush: color);
+        PrintDraw.DrawDoubleLineColor(c, x1Mm: 73, x2Mm: 155, yMm: yy + 21.5, gapMm: 0.5, stroke: 2, color: color);
         // The upper copy (yy = -3) is labelled for the receiver and the lower copy for the
         // supplier.
         var compressLabel = Math.Abs(yy - YOffsets[0]) < 0.01 ? "[공급받는자용]" : "[공급자용]";
-        PrintDraw.DrawText(c, xx: 130, yMm: yy + 17, text: compressLabel, fontSize: 9, align: "L",
-            marginPt: 4, bits: "", brushObj: color, fontName: FamG, height: 60);
+        PrintDraw.DrawText(c, xMm: 130, yMm: yy + 17, text: compressLabel, fontSize: 9, align: "L",
+            boxH: 4, fontBIU: "", color: color, fontFamily: FamG);
 
         // 공급받는자 영역 (x=8, width=86 at y=24)
-        PrintDraw.DrawRect(c, xx: 8, yMm: yy + 24, widthMm: 86, heightMm: bodyRowsStart, sizeMm: 2, brush: color, fill: false);
+        PrintDraw.DrawRect(c, xMm: 8, yMm: yy + 24, wMm: 86, hMm: bodyRowsStart, stroke: 2, color: color);
         // The left box gets two inner lines at rows 2 and 4, dividing it into slip number/date,
         // customer name, and phone/"as below" areas.
-        PrintDraw.DrawLine(c, xx: 9, yMm: yy + 24 + 2 * rowH, xx2: 80, y2: yy + 24 + 2 * rowH, sizeMm: 2, brush: color);
-        PrintDraw.DrawLine(c, xx: 9, yMm: yy + 24 + 4 * rowH, xx2: 90, y2: yy + 24 + 4 * rowH, sizeMm: 2, brush: color);
+        PrintDraw.DrawLine(c, x1Mm: 9, y1Mm: yy + 24 + 2 * rowH, x2Mm: 80, y2Mm: yy + 24 + 2 * rowH, stroke: 2, color: color);
+        PrintDraw.DrawLine(c, x1Mm: 9, y1Mm: yy + 24 + 4 * rowH, x2Mm: 90, y2Mm: yy + 24 + 4 * rowH, stroke: 2, color: color);
 
         // 공/급/자 (x=94, width=6)
-        PrintDraw.DrawRect(c, xx: 94, yMm: yy + 24, widthMm: 6, heightMm: bodyRowsStart, sizeMm: 2, brush: color, fill: false);
+        PrintDraw.DrawRect(c, xMm: 94, yMm: yy + 24, wMm: 6, hMm: bodyRowsStart, stroke: 2, color: color);
         // The three heading characters are spread over the six-row column; their y positions
         // differ by form because the column is 30 mm tall for form 3 and 42 mm for form 2.
         double gY = compressed ? yy + 27 : yy + 29;
         double gY2 = compressed ? yy + 37 : yy + 43;
         double gY3 = compressed ? yy + 47 : yy + 57;
-        PrintDraw.DrawText(c, xx: 95, yMm: gY, text: "공", fontSize: 11, align: "L", marginPt: 0, bits: "", brushObj: color, fontName: FamG, width: 0, height: 6);
-        PrintDraw.DrawText(c, xx: 95, yMm: gY2, text: "급", fontSize: 11, align: "L", marginPt: 0, bits: "", brushObj: color, fontName: FamG, width: 0, height: 6);
-        PrintDraw.DrawText(c, xx: 95, yMm: gY3, text: "자", fontSize: 11, align: "L", marginPt: 0, bits: "", brushObj: color, fontName: FamG, width: 0, height: 6);
+        PrintDraw.DrawText(c, xMm: 95, yMm: gY, text: "공", fontSize: 11, align: "L", fontBIU: "", color: color, fontFamily: FamG, boxW: 0, boxH: 6);
+        PrintDraw.DrawText(c, xMm: 95, yMm: gY2, text: "급", fontSize: 11, align: "L", fontBIU: "", color: color, fontFamily: FamG, boxW: 0, boxH: 6);
+        PrintDraw.DrawText(c, xMm: 95, yMm: gY3, text: "자", fontSize: 11, align: "L", fontBIU: "", color: color, fontFamily: FamG, boxW: 0, boxH: 6);
 
         // 공급자 항목 영역 (x=100, width=100)
-        PrintDraw.DrawRect(c, xx: 100, yMm: yy + 24, widthMm: 100, heightMm: bodyRowsStart, sizeMm: 2, brush: color, fill: false);
+        PrintDraw.DrawRect(c, xMm: 100, yMm: yy + 24, wMm: 100, hMm: bodyRowsStart, stroke: 2, color: color);
         // 6개 항목 구분선
         for (int k = 1; k < 6; k++)
         {
             // Five lines at 1 to 5 row heights split the supplier box into the six rows that
             // DrawForm23Half fills.
-            PrintDraw.DrawLine(c, xx: 100, yMm: yy + 24 + k * rowH, xx2: 200, y2: yy + 24 + k * rowH, sizeMm: 1, brush: color);
+            PrintDraw.DrawLine(c, x1Mm: 100, y1Mm: yy + 24 + k * rowH, x2Mm: 200, y2Mm: yy + 24 + k * rowH, stroke: 1, color: color);
         }
 
         // "전표번호:", "거래일자:", "아래와 같이 ~합니다.", "귀하"
-        PrintDraw.DrawText(c, xx: 10, yMm: yy + 24, text: "전표번호:",
-            fontSize: 10, align: "L", marginPt: rowH, bits: "", brushObj: color, fontName: FamG, width: 0, height: 20);
-        PrintDraw.DrawText(c, xx: 10, yMm: yy + 24 + rowH, text: "거래일자:",
-            fontSize: 10, align: "L", marginPt: rowH, bits: "", brushObj: color, fontName: FamG, width: 0, height: 20);
+        PrintDraw.DrawText(c, xMm: 10, yMm: yy + 24, text: "전표번호:",
+            fontSize: 10, align: "L", boxH: rowH, fontBIU: "", color: color, fontFamily: FamG, boxW: 0);
+        PrintDraw.DrawText(c, xMm: 10, yMm: yy + 24 + rowH, text: "거래일자:",
+            fontSize: 10, align: "L", boxH: rowH, fontBIU: "", color: color, fontFamily: FamG, boxW: 0);
         var label2 = GetT2(title);
-        PrintDraw.DrawText(c, xx: 10, yMm: yy + 24 + 5 * rowH, text: $"아래와 같이 {label2}합니다.",
-            fontSize: 10, align: "L", marginPt: rowH, bits: "", brushObj: color, fontName: FamG, width: 0, height: 80);
-        PrintDraw.DrawText(c, xx: 79, yMm: yy + 24 + 3 * rowH, text: "귀하",
-            fontSize: 10, align: "R", marginPt: rowH, bits: "", brushObj: color, fontName: FamG, width: 0, height: 10);
+        PrintDraw.DrawText(c, xMm: 10, yMm: yy + 24 + 5 * rowH, text: $"아래와 같이 {label2}합니다.",
+            fontSize: 10, align: "L", boxH: rowH, fontBIU: "", color: color, fontFamily: FamG, boxW: 0);
+        PrintDraw.DrawText(c, xMm: 79, yMm: yy + 24 + 3 * rowH, text: "귀하",
+            fontSize: 10, align: "R", boxH: rowH, fontBIU: "", color: color, fontFamily: FamG, boxW: 0);
 
         // 합계금액 행
-        PrintDraw.DrawRect(c, xx: 8, yMm: footerRow1Y, widthMm: 192, heightMm: rowH, sizeMm: 2, brush: color, fill: false);
+        PrintDraw.DrawRect(c, xMm: 8, yMm: footerRow1Y, wMm: 192, hMm: rowH, stroke: 2, color: color);
         // The line at x = 32 mm separates the 합계금액 label cell (x = 8 to 32) from the amount area.
-        PrintDraw.DrawLine(c, xx: 32, yMm: footerRow1Y, xx2: 32, y2: footerRow1Y + rowH, sizeMm: 1, brush: color);
+        PrintDraw.DrawLine(c, x1Mm: 32, y1Mm: footerRow1Y, x2Mm: 32, y2Mm: footerRow1Y + rowH, stroke: 1, color: color);
         var totalName = "합계금액";
-        PrintDraw.DrawText(c, xx: 8, yMm: footerRow1Y + 1, text: totalName,
-            fontSize: 10, align: "M", marginPt: 0, bits: "", brushObj: color, fontName: FamG, width: 0, height: 24);
+        PrintDraw.DrawText(c, xMm: 8, yMm: footerRow1Y + 1, text: totalName,
+            fontSize: 10, align: "M", fontBIU: "", color: color, fontFamily: FamG, boxW: 0, boxH: 24);
 
         // 본체 헤더: No, 품명, 규격, 단위, 수량, 단가, 금액, 비고
         var colWidths = new double[] { 10, 40, 40, 10, 16, 25, 25, 26 };
@@ -1310,26 +1310,26 @@ public static class MtigPrintRenderer
         // of 7 mm, both ending at bodyBottomY = yy + 129.
         double bodyRectY = footerRow2Y + rowH;
         double bodyBottomY = footerRow2Y + (1 + footerRows) * rowH;
-        PrintDraw.DrawRect(c, xx: 8, yMm: footerRow2Y, widthMm: 192, heightMm: rowH, sizeMm: 1, brush: color, fill: false);
-        PrintDraw.DrawRect(c, xx: 8, yMm: bodyRectY, widthMm: 192, heightMm: footerRows * rowH, sizeMm: 1, brush: color, fill: false);
+        PrintDraw.DrawRect(c, xMm: 8, yMm: footerRow2Y, wMm: 192, hMm: rowH, stroke: 1, color: color);
+        PrintDraw.DrawRect(c, xMm: 8, yMm: bodyRectY, wMm: 192, hMm: footerRows * rowH, stroke: 1, color: color);
         // Row lines start at r = 2 because the header box and the body box already draw the lines
         // at r = 0, 1 and the bottom.
         for (int r = 2; r < 1 + footerRows; r++)
         {
             double yLine = footerRow2Y + r * rowH;
-            PrintDraw.DrawLine(c, xx: 8, yMm: yLine, xx2: 200, y2: yLine, sizeMm: 1, brush: color);
+            PrintDraw.DrawLine(c, x1Mm: 8, y1Mm: yLine, x2Mm: 200, y2Mm: yLine, stroke: 1, color: color);
         }
         // 헤더 텍스트 + 세로 경계선
         double ocx = 8;
         for (int i = 0; i < colWidths.Length; i++)
         {
-            PrintDraw.DrawText(c, xx: ocx, yMm: footerRow2Y + 1, text: headers[i],
-                fontSize: 9, align: "M", marginPt: 0, bits: "", brushObj: color, fontName: FamG, width: 0, height: colWidths[i]);
+            PrintDraw.DrawText(c, xMm: ocx, yMm: footerRow2Y + 1, text: headers[i],
+                fontSize: 9, align: "M", fontBIU: "", color: color, fontFamily: FamG, boxW: 0, boxH: colWidths[i]);
             ocx += colWidths[i];
             // Column lines run from the header row down to the body bottom; the final boundary at
             // x = 200 mm is the box edge and is not drawn twice.
             if (ocx < 200)
-                PrintDraw.DrawLine(c, xx: ocx, yMm: footerRow2Y, xx2: ocx, y2: bodyBottomY, sizeMm: 1, brush: color);
+                PrintDraw.DrawLine(c, x1Mm: ocx, y1Mm: footerRow2Y, x2Mm: ocx, y2Mm: bodyBottomY, stroke: 1, color: color);
         }
     }
 
@@ -1350,22 +1350,22 @@ public static class MtigPrintRenderer
         double unitFs = compressed ? 8 : 10;
         double bigoFs = compressed ? 8 : 9;
 
-        PrintDraw.DrawTextW(c, xx: 13, yMm: y, text: rowNo.ToString(), fontSize: 9, widthMm: 10, heightMm: rh, marginMm: 5, bits: "", align: "M", brush: null, fontName: FamG);
-        PrintDraw.DrawTextW(c, xx: 19, yMm: y, text: sname ?? "", fontSize: fs, widthMm: 38, heightMm: rh, marginMm: 5, bits: "", align: "L", brush: null, fontName: FamG);
-        PrintDraw.DrawTextW(c, xx: 59, yMm: y, text: kug ?? "", fontSize: fs, widthMm: 38, heightMm: rh, marginMm: 5, bits: "", align: "L", brush: null, fontName: FamG);
-        PrintDraw.DrawTextW(c, xx: 103, yMm: y, text: unit ?? "", fontSize: unitFs, widthMm: 10, heightMm: rh, marginMm: 5, bits: "", align: "M", brush: null, fontName: FamG);
-        PrintDraw.DrawTextW(c, xx: 123, yMm: y, text: item.Su != 0 ? item.Su.ToString("#,0.##") : "", fontSize: fs, widthMm: 15, heightMm: rh, marginMm: 5, bits: "", align: "R", brush: null, fontName: FamG);
+        PrintDraw.DrawTextW(c, xMm: 13, yMm: y, text: rowNo.ToString(), fontSize: 9, boxW: 10, boxH: rh, minFont: 5, fontBIU: "", align: "M", color: null, fontFamily: FamG);
+        PrintDraw.DrawTextW(c, xMm: 19, yMm: y, text: sname ?? "", fontSize: fs, boxW: 38, boxH: rh, minFont: 5, fontBIU: "", align: "L", color: null, fontFamily: FamG);
+        PrintDraw.DrawTextW(c, xMm: 59, yMm: y, text: kug ?? "", fontSize: fs, boxW: 38, boxH: rh, minFont: 5, fontBIU: "", align: "L", color: null, fontFamily: FamG);
+        PrintDraw.DrawTextW(c, xMm: 103, yMm: y, text: unit ?? "", fontSize: unitFs, boxW: 10, boxH: rh, minFont: 5, fontBIU: "", align: "M", color: null, fontFamily: FamG);
+        PrintDraw.DrawTextW(c, xMm: 123, yMm: y, text: item.Su != 0 ? item.Su.ToString("#,0.##") : "", fontSize: fs, boxW: 15, boxH: rh, minFont: 5, fontBIU: "", align: "R", color: null, fontFamily: FamG);
         if (showPrice)
         {
-            PrintDraw.DrawTextW(c, xx: 148, yMm: y, text: item.Tg != 0 ? item.Tg.ToString("#,0.##") : "", fontSize: fs, widthMm: 24, heightMm: rh, marginMm: 5, bits: "", align: "R", brush: null, fontName: FamG);
+            PrintDraw.DrawTextW(c, xMm: 148, yMm: y, text: item.Tg != 0 ? item.Tg.ToString("#,0.##") : "", fontSize: fs, boxW: 24, boxH: rh, minFont: 5, fontBIU: "", align: "R", color: null, fontFamily: FamG);
             // The amount is quantity × price, shown with no decimals and left empty when zero.
             var gongVal = item.Su * item.Tg;
-            PrintDraw.DrawTextW(c, xx: 173, yMm: y, text: gongVal != 0 ? gongVal.ToString("#,0") : "", fontSize: fs, widthMm: 24, heightMm: rh, marginMm: 5, bits: "", align: "R", brush: null, fontName: FamG);
+            PrintDraw.DrawTextW(c, xMm: 173, yMm: y, text: gongVal != 0 ? gongVal.ToString("#,0") : "", fontSize: fs, boxW: 24, boxH: rh, minFont: 5, fontBIU: "", align: "R", color: null, fontFamily: FamG);
         }
         // The per-row remark is printed only when it has non-blank text.
         if (!string.IsNullOrWhiteSpace(item.Pbg))
         {
-            PrintDraw.DrawTextW(c, xx: 175, yMm: y, text: item.Pbg, fontSize: bigoFs, widthMm: 24, heightMm: rh, marginMm: 5, bits: "", align: "L", brush: null, fontName: FamG);
+            PrintDraw.DrawTextW(c, xMm: 175, yMm: y, text: item.Pbg, fontSize: bigoFs, boxW: 24, boxH: rh, minFont: 5, fontBIU: "", align: "L", color: null, fontFamily: FamG);
         }
     }
 
@@ -1389,7 +1389,7 @@ public static class MtigPrintRenderer
         // Names and widths pair by index: labelled cells alternate with empty value cells, and the
         // widths add up to 192 mm, so the row fills x = 8 to 200.
         var footerNames = new[] { "공급액", "", "부가세", "", "합계액", "", "입금액", "", "전잔액", "" };
-        PrintDraw.DrawRect(c, xx: 8, yMm: row4Y, widthMm: 192, heightMm: rowH, sizeMm: 2, brush: color, fill: false);
+        PrintDraw.DrawRect(c, xMm: 8, yMm: row4Y, wMm: 192, hMm: rowH, stroke: 2, color: color);
         double sx = 8;
         for (int i = 0; i < footerSuppliers.Length; i++)
         {
@@ -1398,56 +1398,56 @@ public static class MtigPrintRenderer
                 // Each label is centred in its own cell: the first label cell spans 8 to 24 mm, so
                 // its centre is 16 mm.
                 double nameX = sx + footerSuppliers[i] / 2.0;
-                PrintDraw.DrawTextW(c, xx: nameX, yMm: row4Y, text: footerNames[i],
-                    fontSize: 9, widthMm: footerSuppliers[i], heightMm: rowH, marginMm: 5,
-                    bits: "", align: "M", brush: color, fontName: FamG);
+                PrintDraw.DrawTextW(c, xMm: nameX, yMm: row4Y, text: footerNames[i],
+                    fontSize: 9, boxW: footerSuppliers[i], boxH: rowH, minFont: 5,
+                    fontBIU: "", align: "M", color: color, fontFamily: FamG);
             }
             sx += footerSuppliers[i];
             // Dividers are drawn after every cell except the one ending at x = 200 mm, which is
             // the row box's edge.
             if (sx < 200)
-                PrintDraw.DrawLine(c, xx: sx, yMm: row4Y, xx2: sx, y2: row4Y + rowH, sizeMm: 1, brush: color);
+                PrintDraw.DrawLine(c, x1Mm: sx, y1Mm: row4Y, x2Mm: sx, y2Mm: row4Y + rowH, stroke: 1, color: color);
         }
 
         // 둘째 행: 적요, 할인액, 현잔액
         var footer2Suppliers = new[] { 16, 98, 16, 22, 16, 24 };
         var footer2Names = new[] { "적 요", "", "할인액", "", "현잔액", "" };
-        PrintDraw.DrawRect(c, xx: 8, yMm: row5Y, widthMm: 192, heightMm: rowH, sizeMm: 2, brush: color, fill: false);
+        PrintDraw.DrawRect(c, xMm: 8, yMm: row5Y, wMm: 192, hMm: rowH, stroke: 2, color: color);
         double sx2 = 8;
         for (int i = 0; i < footer2Suppliers.Length; i++)
         {
             if (!string.IsNullOrEmpty(footer2Names[i]))
             {
                 double nameX = sx2 + footer2Suppliers[i] / 2.0;
-                PrintDraw.DrawTextW(c, xx: nameX, yMm: row5Y, text: footer2Names[i],
-                    fontSize: 9, widthMm: footer2Suppliers[i], heightMm: rowH, marginMm: 5,
-                    bits: "", align: "M", brush: color, fontName: FamG);
+                PrintDraw.DrawTextW(c, xMm: nameX, yMm: row5Y, text: footer2Names[i],
+                    fontSize: 9, boxW: footer2Suppliers[i], boxH: rowH, minFont: 5,
+                    fontBIU: "", align: "M", color: color, fontFamily: FamG);
             }
             sx2 += footer2Suppliers[i];
             if (sx2 < 200)
-                PrintDraw.DrawLine(c, xx: sx2, yMm: row5Y, xx2: sx2, y2: row5Y + rowH, sizeMm: 1, brush: color);
+                PrintDraw.DrawLine(c, x1Mm: sx2, y1Mm: row5Y, x2Mm: sx2, y2Mm: row5Y + rowH, stroke: 1, color: color);
         }
 
         // 셋째 행: 인수자
-        PrintDraw.DrawText(c, xx: 10, yMm: row6Y, text: "인수자 :                         (인)",
-            fontSize: 10, align: "R", marginPt: 0, bits: "", brushObj: color, fontName: FamG, width: 0, height: 185);
+        PrintDraw.DrawText(c, xMm: 10, yMm: row6Y, text: "인수자 :                         (인)",
+            fontSize: 10, align: "R", fontBIU: "", color: color, fontFamily: FamG, boxW: 0, boxH: 185);
 
         // 금액 데이터
         double fs = compressed ? 10 : 11;
         // Values are right-aligned at the right edge of each empty value cell: 45, 83 and 121 mm
         // are where the second, fourth and sixth cells end.
-        PrintDraw.DrawTextW(c, xx: 45, yMm: row4Y, text: vm.Gs.ToString("#,0"),
-            fontSize: fs, widthMm: 21, heightMm: rowH, marginMm: 5, bits: "", align: "R", brush: null, fontName: FamG);
-        PrintDraw.DrawTextW(c, xx: 83, yMm: row4Y, text: vm.Vat != 0 ? vm.Vat.ToString("#,0") : "",
-            fontSize: fs, widthMm: 21, heightMm: rowH, marginMm: 5, bits: "", align: "R", brush: null, fontName: FamG);
-        PrintDraw.DrawTextW(c, xx: 121, yMm: row4Y, text: (vm.Gs + vm.Vat).ToString("#,0"),
-            fontSize: fs, widthMm: 21, heightMm: rowH, marginMm: 5, bits: "", align: "R", brush: null, fontName: FamG);
+        PrintDraw.DrawTextW(c, xMm: 45, yMm: row4Y, text: vm.Gs.ToString("#,0"),
+            fontSize: fs, boxW: 21, boxH: rowH, minFont: 5, fontBIU: "", align: "R", color: null, fontFamily: FamG);
+        PrintDraw.DrawTextW(c, xMm: 83, yMm: row4Y, text: vm.Vat != 0 ? vm.Vat.ToString("#,0") : "",
+            fontSize: fs, boxW: 21, boxH: rowH, minFont: 5, fontBIU: "", align: "R", color: null, fontFamily: FamG);
+        PrintDraw.DrawTextW(c, xMm: 121, yMm: row4Y, text: (vm.Gs + vm.Vat).ToString("#,0"),
+            fontSize: fs, boxW: 21, boxH: rowH, minFont: 5, fontBIU: "", align: "R", color: null, fontFamily: FamG);
 
         // 적요
         if (!string.IsNullOrWhiteSpace(vm.Bigo))
         {
-            PrintDraw.DrawTextW(c, xx: 26, yMm: row5Y, text: vm.Bigo,
-                fontSize: 9, widthMm: 96, heightMm: rowH, marginMm: 5, bits: "", align: "L", brush: null, fontName: FamG);
+            PrintDraw.DrawTextW(c, xMm: 26, yMm: row5Y, text: vm.Bigo,
+                fontSize: 9, boxW: 96, boxH: rowH, minFont: 5, fontBIU: "", align: "L", color: null, fontFamily: FamG);
         }
 
         // 입금/전잔액/할인/현잔액 (PrintShowPrevBalance)
@@ -1456,14 +1456,14 @@ public static class MtigPrintRenderer
             // Same derived previous balance as DrawFooter: Hms − (Gs + Vat) + Ig + Dcg. Payment
             // and discount cells are left empty when zero, while both balances always print.
             var calcPrevBalance = vm.Hms - (vm.Gs + vm.Vat) + vm.Ig + vm.Dcg;
-            PrintDraw.DrawTextW(c, xx: 159, yMm: row4Y, text: vm.Ig != 0 ? vm.Ig.ToString("#,0") : "",
-                fontSize: fs, widthMm: 21, heightMm: rowH, marginMm: 5, bits: "", align: "R", brush: null, fontName: FamG);
-            PrintDraw.DrawTextW(c, xx: 199, yMm: row4Y, text: calcPrevBalance.ToString("#,0"),
-                fontSize: fs, widthMm: 23, heightMm: rowH, marginMm: 5, bits: "", align: "R", brush: null, fontName: FamG);
-            PrintDraw.DrawTextW(c, xx: 159, yMm: row5Y, text: vm.Dcg != 0 ? vm.Dcg.ToString("#,0") : "",
-                fontSize: fs, widthMm: 21, heightMm: rowH, marginMm: 5, bits: "", align: "R", brush: null, fontName: FamG);
-            PrintDraw.DrawTextW(c, xx: 199, yMm: row5Y, text: vm.Hms.ToString("#,0"),
-                fontSize: fs, widthMm: 23, heightMm: rowH, marginMm: 5, bits: "", align: "R", brush: null, fontName: FamG);
+            PrintDraw.DrawTextW(c, xMm: 159, yMm: row4Y, text: vm.Ig != 0 ? vm.Ig.ToString("#,0") : "",
+                fontSize: fs, boxW: 21, boxH: rowH, minFont: 5, fontBIU: "", align: "R", color: null, fontFamily: FamG);
+            PrintDraw.DrawTextW(c, xMm: 199, yMm: row4Y, text: calcPrevBalance.ToString("#,0"),
+                fontSize: fs, boxW: 23, boxH: rowH, minFont: 5, fontBIU: "", align: "R", color: null, fontFamily: FamG);
+            PrintDraw.DrawTextW(c, xMm: 159, yMm: row5Y, text: vm.Dcg != 0 ? vm.Dcg.ToString("#,0") : "",
+                fontSize: fs, boxW: 21, boxH: rowH, minFont: 5, fontBIU: "", align: "R", color: null, fontFamily: FamG);
+            PrintDraw.DrawTextW(c, xMm: 199, yMm: row5Y, text: vm.Hms.ToString("#,0"),
+                fontSize: fs, boxW: 23, boxH: rowH, minFont: 5, fontBIU: "", align: "R", color: null, fontFamily: FamG);
         }
     }
 
@@ -1472,7 +1472,7 @@ public static class MtigPrintRenderer
     {
         // Draws the dotted vertical divider that separates the two landscape copies; only form 9
         // calls it.
-        PrintDraw.DrawDividerLine(c, PrintDraw.DividerKind.DottedX, 6, 199, 148, 1, null);
+        PrintDraw.DrawDividerLine(c, PrintDraw.DividerKind.Center, 6, 199, 148, 1, null);
     }
 
     /// <summary>
@@ -1548,7 +1548,7 @@ public static class MtigPrintRenderer
             foreach (var (fy, fact) in fys.Zip(facts))
             {
                 var factText = Infrastructure.MtigBindHeader.Get(fact, vm, null, pageNo, title) ?? "";
-                PrintDraw.DrawTextW(canvas, xx: xx + 106, yMm: fy, text: factText, fontSize: 10, widthMm: 36, heightMm: 4.5, marginMm: 5, bits: "", align: "L", brush: null, fontName: FamG);
+                PrintDraw.DrawTextW(canvas, xMm: xx + 106, yMm: fy, text: factText, fontSize: 10, boxW: 36, boxH: 4.5, minFont: 5, fontBIU: "", align: "L", color: null, fontFamily: FamG);
             }
         }
 
@@ -1556,30 +1556,30 @@ public static class MtigPrintRenderer
         PrintDraw.DrawTextCenter(canvas, xx + 48, 60, 15, title, 15, "", FamG, 5, null);
         // The slip number always prints with three digits; unlike DrawHalf, a zero number prints
         // as "000".
-        PrintDraw.DrawText(canvas, xx: xx + 25, yMm: 16, text: vm.No1.ToString("000"), fontSize: 8,
-            align: "L", marginPt: 4, bits: "", brushObj: null, fontName: FamG);
+        PrintDraw.DrawText(canvas, xMm: xx + 25, yMm: 16, text: vm.No1.ToString("000"), fontSize: 8,
+            align: "L", boxH: 4, fontBIU: "", color: null, fontFamily: FamG);
 
         if (vm.PrintShowTel)
         {
-            PrintDraw.DrawText(canvas, xx: xx + 12, yMm: 22, text: "TEL. " + vm.Tel, fontSize: 7,
-                align: "L", marginPt: 5, bits: "", brushObj: null, fontName: FamG);
-            PrintDraw.DrawText(canvas, xx: xx + 12, yMm: 25, text: "TEL. " + vm.HTel, fontSize: 7,
-                align: "L", marginPt: 5, bits: "", brushObj: null, fontName: FamG);
-            PrintDraw.DrawText(canvas, xx: xx + 12, yMm: 28, text: "FAX. " + vm.Fax, fontSize: 7,
-                align: "L", marginPt: 5, bits: "", brushObj: null, fontName: FamG);
+            PrintDraw.DrawText(canvas, xMm: xx + 12, yMm: 22, text: "TEL. " + vm.Tel, fontSize: 7,
+                align: "L", boxH: 5, fontBIU: "", color: null, fontFamily: FamG);
+            PrintDraw.DrawText(canvas, xMm: xx + 12, yMm: 25, text: "TEL. " + vm.HTel, fontSize: 7,
+                align: "L", boxH: 5, fontBIU: "", color: null, fontFamily: FamG);
+            PrintDraw.DrawText(canvas, xMm: xx + 12, yMm: 28, text: "FAX. " + vm.Fax, fontSize: 7,
+                align: "L", boxH: 5, fontBIU: "", color: null, fontFamily: FamG);
         }
 
         // 상호, 일자
-        PrintDraw.DrawTextW(canvas, xx: xx + 40, yMm: 34, text: vm.Cname ?? "",
-            fontSize: 13, widthMm: 52, heightMm: 5, marginMm: 5, bits: "B", align: "M", brush: null, fontName: FamG);
+        PrintDraw.DrawTextW(canvas, xMm: xx + 40, yMm: 34, text: vm.Cname ?? "",
+            fontSize: 13, boxW: 52, boxH: 5, minFont: 5, fontBIU: "B", align: "M", color: null, fontFamily: FamG);
         if (vm.PrintShowDate)
         {
-            PrintDraw.DrawText(canvas, xx: xx + 36, yMm: 49, text: vm.Mday.Year.ToString(),
-                fontSize: 10, align: "L", marginPt: 5, bits: "", brushObj: null, fontName: FamG);
-            PrintDraw.DrawText(canvas, xx: xx + 53, yMm: 49, text: vm.Mday.Month.ToString("D2"),
-                fontSize: 10, align: "L", marginPt: 5, bits: "", brushObj: null, fontName: FamG);
-            PrintDraw.DrawText(canvas, xx: xx + 66, yMm: 49, text: vm.Mday.Day.ToString("D2"),
-                fontSize: 10, align: "L", marginPt: 5, bits: "", brushObj: null, fontName: FamG);
+            PrintDraw.DrawText(canvas, xMm: xx + 36, yMm: 49, text: vm.Mday.Year.ToString(),
+                fontSize: 10, align: "L", boxH: 5, fontBIU: "", color: null, fontFamily: FamG);
+            PrintDraw.DrawText(canvas, xMm: xx + 53, yMm: 49, text: vm.Mday.Month.ToString("D2"),
+                fontSize: 10, align: "L", boxH: 5, fontBIU: "", color: null, fontFamily: FamG);
+            PrintDraw.DrawText(canvas, xMm: xx + 66, yMm: 49, text: vm.Mday.Day.ToString("D2"),
+                fontSize: 10, align: "L", boxH: 5, fontBIU: "", color: null, fontFamily: FamG);
         }
 
         // 합계금액 (한글 + 숫자)
@@ -1592,13 +1592,13 @@ public static class MtigPrintRenderer
         var padMM = (formIndex == 9 ? 5.0 : 4.5);
         // A zero total leaves both the words and the figure blank.
         var moan = total != 0 ? Calriren.CalrirenHan(total, "한글") : "";
-        PrintDraw.DrawTextW(canvas, xx: offX, yMm: offWidth, text: moan, fontSize: 10,
-            widthMm: 70, heightMm: 4.5, marginMm: 5, bits: "", align: "L", brush: null, fontName: FamG);
+        PrintDraw.DrawTextW(canvas, xMm: offX, yMm: offWidth, text: moan, fontSize: 10,
+            boxW: 70, boxH: 4.5, minFont: 5, fontBIU: "", align: "L", color: null, fontFamily: FamG);
         // The figure is prefixed with a backslash character and ends in ".-", for example
         // "\110,000.-".
         var moanText = total != 0 ? "\\" + total.ToString("#,0") + ".-" : "";
-        PrintDraw.DrawText(canvas, xx: xx + 135, yMm: offWidth, text: moanText, fontSize: 10,
-            align: "R", marginPt: padMM, bits: "", brushObj: null, fontName: FamG);
+        PrintDraw.DrawText(canvas, xMm: xx + 135, yMm: offWidth, text: moanText, fontSize: 10,
+            align: "R", boxH: padMM, fontBIU: "", color: null, fontFamily: FamG);
 
         // 본체 행 (y=67.5mm부터 4.5mm 간격)
         for (int i = 0; i < slice.Count; i++)
@@ -1625,12 +1625,12 @@ public static class MtigPrintRenderer
         var fmtGs = vm.Gs != 0 ? vm.Gs.ToString("#,0") : "";
         var fmtVat = vm.Vat != 0 ? vm.Vat.ToString("#,0") : "";
         var fmtTotal = total != 0 ? total.ToString("#,0") : "";
-        PrintDraw.DrawText(canvas, xx: xx + 73, yMm: 190, text: fmtGs, fontSize: 9,
-            align: "R", marginPt: 4.5, bits: "", brushObj: null, fontName: FamG);
-        PrintDraw.DrawText(canvas, xx: xx + 102, yMm: 190, text: fmtVat, fontSize: 9,
-            align: "R", marginPt: 4.5, bits: "", brushObj: null, fontName: FamG);
-        PrintDraw.DrawText(canvas, xx: xx + 140, yMm: 190, text: fmtTotal, fontSize: 9,
-            align: "R", marginPt: 4.5, bits: "", brushObj: null, fontName: FamG);
+        PrintDraw.DrawText(canvas, xMm: xx + 73, yMm: 190, text: fmtGs, fontSize: 9,
+            align: "R", boxH: 4.5, fontBIU: "", color: null, fontFamily: FamG);
+        PrintDraw.DrawText(canvas, xMm: xx + 102, yMm: 190, text: fmtVat, fontSize: 9,
+            align: "R", boxH: 4.5, fontBIU: "", color: null, fontFamily: FamG);
+        PrintDraw.DrawText(canvas, xMm: xx + 140, yMm: 190, text: fmtTotal, fontSize: 9,
+            align: "R", boxH: 4.5, fontBIU: "", color: null, fontFamily: FamG);
 
         if (vm.PrintShowPrevBalance)
         {
@@ -1638,9 +1638,9 @@ public static class MtigPrintRenderer
             // prints here, including 0.
             var calcPrevBalance = vm.Hms - total + vm.Ig + vm.Dcg;
             // 전일잔액(L) / 입금액(가운데) / 현잔액(R)
-            PrintDraw.DrawText(canvas, xx: xx + 10, yMm: 194, text: "전일잔액 : " + calcPrevBalance.ToString("#,0"), fontSize: 9, align: "L", marginPt: 4.5, bits: "", brushObj: null, fontName: FamG);
+            PrintDraw.DrawText(canvas, xMm: xx + 10, yMm: 194, text: "전일잔액 : " + calcPrevBalance.ToString("#,0"), fontSize: 9, align: "L", boxH: 4.5, fontBIU: "", color: null, fontFamily: FamG);
             PrintDraw.DrawTextCenter(canvas, xx + 48, 60, 194, "입 금 액 : " + vm.Ig.ToString("#,0"), 9, "", FamG, 4.5, null);
-            PrintDraw.DrawText(canvas, xx: xx + 140, yMm: 194, text: "현 잔 액 : " + vm.Hms.ToString("#,0"), fontSize: 9, align: "R", marginPt: 4.5, bits: "", brushObj: null, fontName: FamG);
+            PrintDraw.DrawText(canvas, xMm: xx + 140, yMm: 194, text: "현 잔 액 : " + vm.Hms.ToString("#,0"), fontSize: 9, align: "R", boxH: 4.5, fontBIU: "", color: null, fontFamily: FamG);
         }
     }
 
@@ -1657,64 +1657,64 @@ public static class MtigPrintRenderer
         System.Windows.Media.SolidColorBrush color)
     {
         // 제목+일자 박스 (y=13mm, 높이 50mm)
-        PrintDraw.DrawRect(c, xx: xx + 9, yMm: 13, widthMm: 132, heightMm: 50, sizeMm: 2, brush: color, fill: false);
+        PrintDraw.DrawRect(c, xMm: xx + 9, yMm: 13, wMm: 132, hMm: 50, stroke: 2, color: color);
 
         // "전표번호:" + 밑줄 + 고객용/보관용
-        PrintDraw.DrawText(c, xx: xx + 11, yMm: 16, text: "전표번호:", fontSize: 8, align: "L",
-            marginPt: 4, bits: "", brushObj: null, fontName: FamG);
+        PrintDraw.DrawText(c, xMm: xx + 11, yMm: 16, text: "전표번호:", fontSize: 8, align: "L",
+            boxH: 4, fontBIU: "", color: null, fontFamily: FamG);
         // Underline under the title area, which DrawForm89Half centres 48 mm into the copy.
-        PrintDraw.DrawLine(c, xx: xx + 48, yMm: 21, xx2: xx + 108, y2: 21, sizeMm: 2, brush: color);
-        PrintDraw.DrawText(c, xx: xx + 125, yMm: 16, text: compressLabel, fontSize: 8,
-            align: "L", marginPt: 4, bits: "", brushObj: null, fontName: FamG);
+        PrintDraw.DrawLine(c, x1Mm: xx + 48, y1Mm: 21, x2Mm: xx + 108, y2Mm: 21, stroke: 2, color: color);
+        PrintDraw.DrawText(c, xMm: xx + 125, yMm: 16, text: compressLabel, fontSize: 8,
+            align: "L", boxH: 4, fontBIU: "", color: null, fontFamily: FamG);
 
-        PrintDraw.DrawRect(c, xx: xx + 9, yMm: 22, widthMm: 132, heightMm: 36, sizeMm: 1, brush: color, fill: false);
+        PrintDraw.DrawRect(c, xMm: xx + 9, yMm: 22, wMm: 132, hMm: 36, stroke: 1, color: color);
 
         // 귀하
-        PrintDraw.DrawText(c, xx: xx + 70, yMm: 34, text: "귀하", fontSize: 12, align: "L",
-            marginPt: 5, bits: "", brushObj: null, fontName: FamG);
+        PrintDraw.DrawText(c, xMm: xx + 70, yMm: 34, text: "귀하", fontSize: 12, align: "L",
+            boxH: 5, fontBIU: "", color: null, fontFamily: FamG);
 
-        PrintDraw.DrawLine(c, xx: xx + 12, yMm: 40, xx2: xx + 80, y2: 40, sizeMm: 2, brush: color);
+        PrintDraw.DrawLine(c, x1Mm: xx + 12, y1Mm: 40, x2Mm: xx + 80, y2Mm: 40, stroke: 2, color: color);
         // 아래와 같이 ~합니다 (제목에 따라 견적/영수/청구)
         var label2 = title.Contains("견적") ? "견적"
                    : title.Contains("영수") ? "영수"
                    : "청구";
         // Labels here check whether the title contains the quote or receipt word; every other
         // title, including the standard statement, uses the bill verb and the trade date label.
-        PrintDraw.DrawText(c, xx: xx + 12, yMm: 41, text: $"아래와 같이 {label2}합니다.",
-            fontSize: 10, align: "L", marginPt: 0, bits: "", brushObj: null, fontName: FamG);
+        PrintDraw.DrawText(c, xMm: xx + 12, yMm: 41, text: $"아래와 같이 {label2}합니다.",
+            fontSize: 10, align: "L", boxH: 0, fontBIU: "", color: null, fontFamily: FamG);
         // ~일자 (제목에 따라 견적/영수/거래)
         var label3 = title.Contains("견적") ? "견적"
                    : title.Contains("영수") ? "영수"
                    : "거래";
-        PrintDraw.DrawText(c, xx: xx + 16, yMm: 49, text: $"{label3}일자:            년        월         일",
-            fontSize: 10, align: "L", marginPt: 5, bits: "", brushObj: null, fontName: FamG);
+        PrintDraw.DrawText(c, xMm: xx + 16, yMm: 49, text: $"{label3}일자:            년        월         일",
+            fontSize: 10, align: "L", boxH: 5, fontBIU: "", color: null, fontFamily: FamG);
 
         // 공/급/자
-        PrintDraw.DrawRect(c, xx: xx + 85, yMm: 22, widthMm: 6, heightMm: 36, sizeMm: 1, brush: color, fill: false);
+        PrintDraw.DrawRect(c, xMm: xx + 85, yMm: 22, wMm: 6, hMm: 36, stroke: 1, color: color);
         var gLabels = new[] { "공", "급", "자" };
         for (int i = 0; i < 3; i++)
         {
             // The three heading characters sit at 29, 38 and 47 mm, 9 mm apart inside the 36 mm
             // tall column.
-            PrintDraw.DrawTextW(canvas: c, xx: xx + 88, yMm: 20 + ((i + 1) * 9d), text: gLabels[i], fontSize: 10,
-                widthMm: 6, heightMm: 4.5, marginMm: 5, bits: "", align: "M",
-                brush: null, fontName: FamG);
+            PrintDraw.DrawTextW(c: c, xMm: xx + 88, yMm: 20 + ((i + 1) * 9d), text: gLabels[i], fontSize: 10,
+                boxW: 6, boxH: 4.5, minFont: 5, fontBIU: "", align: "M",
+                color: null, fontFamily: FamG);
         }
 
         // 공급자 항목 라벨 (8행, 4.5mm)
-        PrintDraw.DrawRect(c, xx: xx + 91, yMm: 22, widthMm: 14, heightMm: 36, sizeMm: 1, brush: color, fill: false);
+        PrintDraw.DrawRect(c, xMm: xx + 91, yMm: 22, wMm: 14, hMm: 36, stroke: 1, color: color);
         var labelY = new[] { "등록번호", "상    호", "대 표 자", "주    소", "업    태", "업    종", "전    화", "팩    스" };
         for (int i = 0; i < 8; i++)
         {
             // Eight rows of 4.5 mm from 22 mm fill the 36 mm supplier box exactly (8 × 4.5 = 36).
             double yv = 22 + (i * 4.5);
-            PrintDraw.DrawTextW(c, xx: xx + 98, yMm: yv, text: labelY[i], fontSize: 10, widthMm: 14, heightMm: 4.5, marginMm: 5, bits: "", align: "M", brush: null, fontName: FamG);
-            PrintDraw.DrawLine(c, xx: xx + 91, yMm: yv, xx2: xx + 141, y2: yv, sizeMm: 1, brush: color);
+            PrintDraw.DrawTextW(c, xMm: xx + 98, yMm: yv, text: labelY[i], fontSize: 10, boxW: 14, boxH: 4.5, minFont: 5, fontBIU: "", align: "M", color: null, fontFamily: FamG);
+            PrintDraw.DrawLine(c, x1Mm: xx + 91, y1Mm: yv, x2Mm: xx + 141, y2Mm: yv, stroke: 1, color: color);
         }
 
         // 합계금액 라벨 (y=58mm)
-        PrintDraw.DrawText(c, xx: xx + 12, yMm: 58, text: "합계금액:                                                                    (                            )",
-            fontSize: 10, align: "L", marginPt: 5, bits: "", brushObj: null, fontName: FamG);
+        PrintDraw.DrawText(c, xMm: xx + 12, yMm: 58, text: "합계금액:                                                                    (                            )",
+            fontSize: 10, align: "L", boxH: 5, fontBIU: "", color: null, fontFamily: FamG);
 
         // 본체: 품명및규격/단위/수량/단가/금액 (28행, 4.5mm)
         double bodyX = xx + 9;
@@ -1727,21 +1727,21 @@ public static class MtigPrintRenderer
         // 28 rows of 4.5 mm are one header row plus 27 data rows, matching the 27 rows per page
         // planned for forms 8 and 9.
         int bodyRows = 28;
-        PrintDraw.DrawRect(c, xx: bodyX, yMm: bodyY, widthMm: 132, heightMm: bodyRows * bodyRowH, sizeMm: 2, brush: color, fill: false);
-        PrintDraw.DrawLine(c, xx: bodyX, yMm: bodyY + bodyRowH, xx2: bodyX + 132, y2: bodyY + bodyRowH, sizeMm: 1, brush: color);
+        PrintDraw.DrawRect(c, xMm: bodyX, yMm: bodyY, wMm: 132, hMm: bodyRows * bodyRowH, stroke: 2, color: color);
+        PrintDraw.DrawLine(c, x1Mm: bodyX, y1Mm: bodyY + bodyRowH, x2Mm: bodyX + 132, y2Mm: bodyY + bodyRowH, stroke: 1, color: color);
         // Row lines start at r = 2 because the frame gives the top line and the header line is
         // drawn above.
         for (int r = 2; r < bodyRows; r++)
         {
-            PrintDraw.DrawLine(c, xx: bodyX, yMm: bodyY + r * bodyRowH, xx2: bodyX + 132, y2: bodyY + r * bodyRowH, sizeMm: 1, brush: color);
+            PrintDraw.DrawLine(c, x1Mm: bodyX, y1Mm: bodyY + r * bodyRowH, x2Mm: bodyX + 132, y2Mm: bodyY + r * bodyRowH, stroke: 1, color: color);
         }
         double colX = bodyX;
         for (int ci = 0; ci < bodyColW.Length; ci++)
         {
-            PrintDraw.DrawTextW(c, xx: colX + bodyColW[ci] / 2, yMm: bodyY, text: bodyHeaders[ci], fontSize: 10, widthMm: bodyColW[ci], heightMm: bodyRowH, marginMm: 5, bits: "", align: "M", brush: null, fontName: FamG);
+            PrintDraw.DrawTextW(c, xMm: colX + bodyColW[ci] / 2, yMm: bodyY, text: bodyHeaders[ci], fontSize: 10, boxW: bodyColW[ci], boxH: bodyRowH, minFont: 5, fontBIU: "", align: "M", color: null, fontFamily: FamG);
             colX += bodyColW[ci];
             if (ci < bodyColW.Length - 1)
-                PrintDraw.DrawLine(c, xx: colX, yMm: bodyY, xx2: colX, y2: bodyY + bodyRows * bodyRowH, sizeMm: 2, brush: color);
+                PrintDraw.DrawLine(c, x1Mm: colX, y1Mm: bodyY, x2Mm: colX, y2Mm: bodyY + bodyRows * bodyRowH, stroke: 2, color: color);
         }
 
         // 하단 합계 행: 인수자/공급가액/세액/합계금액
@@ -1751,15 +1751,15 @@ public static class MtigPrintRenderer
         // DrawForm89Half right-aligns the amounts at 73, 102 and 140 mm.
         double[] footColW = { 12, 20, 15, 18, 12, 17, 18, 20 };
         string[] footNames = { "인수자", "", "공급가액", "", "세액", "", "합계금액", "" };
-        PrintDraw.DrawRect(c, xx: footX, yMm: footY, widthMm: 132, heightMm: bodyRowH, sizeMm: 2, brush: color, fill: false);
+        PrintDraw.DrawRect(c, xMm: footX, yMm: footY, wMm: 132, hMm: bodyRowH, stroke: 2, color: color);
         double footColX = footX;
         for (int fi = 0; fi < footColW.Length; fi++)
         {
             if (!string.IsNullOrEmpty(footNames[fi]))
-                PrintDraw.DrawTextW(c, xx: footColX + footColW[fi] / 2, yMm: footY, text: footNames[fi], fontSize: 10, widthMm: footColW[fi], heightMm: bodyRowH, marginMm: 5, bits: "", align: "M", brush: null, fontName: FamG);
+                PrintDraw.DrawTextW(c, xMm: footColX + footColW[fi] / 2, yMm: footY, text: footNames[fi], fontSize: 10, boxW: footColW[fi], boxH: bodyRowH, minFont: 5, fontBIU: "", align: "M", color: null, fontFamily: FamG);
             footColX += footColW[fi];
             if (fi < footColW.Length - 1)
-                PrintDraw.DrawLine(c, xx: footColX, yMm: footY, xx2: footColX, y2: footY + bodyRowH, sizeMm: 2, brush: color);
+                PrintDraw.DrawLine(c, x1Mm: footColX, y1Mm: footY, x2Mm: footColX, y2Mm: footY + bodyRowH, stroke: 2, color: color);
         }
     }
 
@@ -1778,12 +1778,12 @@ public static class MtigPrintRenderer
         // name and both blank leave an empty cell.
         var combinedName = (sname + " " + kug).Trim();
 
-        PrintDraw.DrawTextW(canvas, xx: xx + 10, yMm: rowY, text: combinedName, fontSize: 9, widthMm: 65, heightMm: rowH89, marginMm: 5, bits: "", align: "L", brush: null, fontName: FamG);
-        PrintDraw.DrawText(canvas, xx: xx + 82, yMm: rowY, text: unit ?? "", fontSize: 9, align: "M", marginPt: rowH89, bits: "", brushObj: null, fontName: FamG);
-        PrintDraw.DrawText(canvas, xx: xx + 102, yMm: rowY, text: item.Su != 0 ? item.Su.ToString("#,0.##") : "", fontSize: 9, align: "R", marginPt: rowH89, bits: "", brushObj: null, fontName: FamG);
-        PrintDraw.DrawText(canvas, xx: xx + 120, yMm: rowY, text: item.Tg != 0 ? item.Tg.ToString("#,0.##") : "", fontSize: 9, align: "R", marginPt: rowH89, bits: "", brushObj: null, fontName: FamG);
+        PrintDraw.DrawTextW(canvas, xMm: xx + 10, yMm: rowY, text: combinedName, fontSize: 9, boxW: 65, boxH: rowH89, minFont: 5, fontBIU: "", align: "L", color: null, fontFamily: FamG);
+        PrintDraw.DrawText(canvas, xMm: xx + 82, yMm: rowY, text: unit ?? "", fontSize: 9, align: "M", boxH: rowH89, fontBIU: "", color: null, fontFamily: FamG);
+        PrintDraw.DrawText(canvas, xMm: xx + 102, yMm: rowY, text: item.Su != 0 ? item.Su.ToString("#,0.##") : "", fontSize: 9, align: "R", boxH: rowH89, fontBIU: "", color: null, fontFamily: FamG);
+        PrintDraw.DrawText(canvas, xMm: xx + 120, yMm: rowY, text: item.Tg != 0 ? item.Tg.ToString("#,0.##") : "", fontSize: 9, align: "R", boxH: rowH89, fontBIU: "", color: null, fontFamily: FamG);
         var gongVal = item.Su * item.Tg;
-        PrintDraw.DrawText(canvas, xx: xx + 140, yMm: rowY, text: gongVal != 0 ? gongVal.ToString("#,0") : "", fontSize: 9, align: "R", marginPt: rowH89, bits: "", brushObj: null, fontName: FamG);
+        PrintDraw.DrawText(canvas, xMm: xx + 140, yMm: rowY, text: gongVal != 0 ? gongVal.ToString("#,0") : "", fontSize: 9, align: "R", boxH: rowH89, fontBIU: "", color: null, fontFamily: FamG);
     }
 
     // ===== formIndex=6: T,6 양식 (A4 세로, 첫장 38행/이후 44행, 5mm 행) =====
@@ -1808,7 +1808,7 @@ public static class MtigPrintRenderer
         int eRows = isFirstPage ? 37 : 43;
         // The title is centred in the 65 to 135 mm band that the underline below spans.
         PrintDraw.DrawTextCenter(canvas, 65, 70, 17, title, 18, "", FamG, 0, null);
-        PrintDraw.DrawLine(canvas, xx: 65, yMm: 25, xx2: 135, y2: 25, sizeMm: 6, brush: null);
+        PrintDraw.DrawLine(canvas, x1Mm: 65, y1Mm: 25, x2Mm: 135, y2Mm: 25, stroke: 6, color: null);
 
         if (isFirstPage)
         {
@@ -1821,46 +1821,46 @@ public static class MtigPrintRenderer
             {
                 string delivTel = vm.OrdPrintTel ?? "";
                 string ordJname = vm.OrdJname ?? "";
-                PrintDraw.DrawText(canvas, xx: 15, yMm: 15, text: "주문자/수령인: " + delivTel, fontSize: 8, align: "L", marginPt: 0, bits: "", brushObj: null, fontName: FamG);
-                PrintDraw.DrawText(canvas, xx: 15, yMm: 18, text: "거래처: " + vm.Cname, fontSize: 8, align: "L", marginPt: 0, bits: "", brushObj: null, fontName: FamG);
-                PrintDraw.DrawText(canvas, xx: 15, yMm: 21, text: "사이트: " + vm.Cname, fontSize: 8, align: "L", marginPt: 0, bits: "", brushObj: null, fontName: FamG);
+                PrintDraw.DrawText(canvas, xMm: 15, yMm: 15, text: "주문자/수령인: " + delivTel, fontSize: 8, align: "L", boxH: 0, fontBIU: "", color: null, fontFamily: FamG);
+                PrintDraw.DrawText(canvas, xMm: 15, yMm: 18, text: "거래처: " + vm.Cname, fontSize: 8, align: "L", boxH: 0, fontBIU: "", color: null, fontFamily: FamG);
+                PrintDraw.DrawText(canvas, xMm: 15, yMm: 21, text: "사이트: " + vm.Cname, fontSize: 8, align: "L", boxH: 0, fontBIU: "", color: null, fontFamily: FamG);
                 var consigneeName = string.IsNullOrEmpty(ordJname) ? (vm.Cname ?? "") : ordJname;
-                PrintDraw.DrawText(canvas, xx: 50, yMm: 37, text: consigneeName, fontSize: 13, align: "M", marginPt: 0, bits: "B", brushObj: null, fontName: FamG);
+                PrintDraw.DrawText(canvas, xMm: 50, yMm: 37, text: consigneeName, fontSize: 13, align: "M", boxH: 0, fontBIU: "B", color: null, fontFamily: FamG);
             }
             else
             {
-                PrintDraw.DrawText(canvas, xx: 15, yMm: 15, text: "TEL: " + vm.Tel, fontSize: 8, align: "L", marginPt: 0, bits: "", brushObj: null, fontName: FamG);
-                PrintDraw.DrawText(canvas, xx: 15, yMm: 18, text: "TEL: " + vm.HTel, fontSize: 8, align: "L", marginPt: 0, bits: "", brushObj: null, fontName: FamG);
-                PrintDraw.DrawText(canvas, xx: 15, yMm: 21, text: "FAX: " + vm.Fax, fontSize: 8, align: "L", marginPt: 0, bits: "", brushObj: null, fontName: FamG);
-                PrintDraw.DrawText(canvas, xx: 50, yMm: 37, text: vm.Cname ?? "", fontSize: 13, align: "M", marginPt: 0, bits: "B", brushObj: null, fontName: FamG);
+                PrintDraw.DrawText(canvas, xMm: 15, yMm: 15, text: "TEL: " + vm.Tel, fontSize: 8, align: "L", boxH: 0, fontBIU: "", color: null, fontFamily: FamG);
+                PrintDraw.DrawText(canvas, xMm: 15, yMm: 18, text: "TEL: " + vm.HTel, fontSize: 8, align: "L", boxH: 0, fontBIU: "", color: null, fontFamily: FamG);
+                PrintDraw.DrawText(canvas, xMm: 15, yMm: 21, text: "FAX: " + vm.Fax, fontSize: 8, align: "L", boxH: 0, fontBIU: "", color: null, fontFamily: FamG);
+                PrintDraw.DrawText(canvas, xMm: 50, yMm: 37, text: vm.Cname ?? "", fontSize: 13, align: "M", boxH: 0, fontBIU: "B", color: null, fontFamily: FamG);
             }
 
-            PrintDraw.DrawText(canvas, xx: 80, yMm: 37, text: "귀하", fontSize: 12, align: "L", marginPt: 0, bits: "", brushObj: null, fontName: FamG);
-            PrintDraw.DrawLine(canvas, xx: 20, yMm: 42, xx2: 90, y2: 42, sizeMm: 3, brush: null);
+            PrintDraw.DrawText(canvas, xMm: 80, yMm: 37, text: "귀하", fontSize: 12, align: "L", boxH: 0, fontBIU: "", color: null, fontFamily: FamG);
+            PrintDraw.DrawLine(canvas, x1Mm: 20, y1Mm: 42, x2Mm: 90, y2Mm: 42, stroke: 3, color: null);
             var label2 = GetT2(title);
             var label3 = GetT3(title);
-            PrintDraw.DrawText(canvas, xx: 26, yMm: 44, text: $"아래와 같이 {label2}합니다.",
-                fontSize: 11, align: "L", marginPt: 0, bits: "", brushObj: null, fontName: FamG);
-            PrintDraw.DrawText(canvas, xx: 22, yMm: 56, text: $"{label3}일자 :",
-                fontSize: 11, align: "L", marginPt: 0, bits: "", brushObj: null, fontName: FamG);
+            PrintDraw.DrawText(canvas, xMm: 26, yMm: 44, text: $"아래와 같이 {label2}합니다.",
+                fontSize: 11, align: "L", boxH: 0, fontBIU: "", color: null, fontFamily: FamG);
+            PrintDraw.DrawText(canvas, xMm: 22, yMm: 56, text: $"{label3}일자 :",
+                fontSize: 11, align: "L", boxH: 0, fontBIU: "", color: null, fontFamily: FamG);
             if (vm.PrintShowDate)
             {
-                PrintDraw.DrawText(canvas, xx: 43, yMm: 56, text: vm.Mday.ToString("yyyy-MM-dd"),
-                    fontSize: 11, align: "L", marginPt: 0, bits: "", brushObj: null, fontName: FamG);
+                PrintDraw.DrawText(canvas, xMm: 43, yMm: 56, text: vm.Mday.ToString("yyyy-MM-dd"),
+                    fontSize: 11, align: "L", boxH: 0, fontBIU: "", color: null, fontFamily: FamG);
             }
-            PrintDraw.DrawLine(canvas, xx: 20, yMm: 61, xx2: 90, y2: 61, sizeMm: 3, brush: null);
+            PrintDraw.DrawLine(canvas, x1Mm: 20, y1Mm: 61, x2Mm: 90, y2Mm: 61, stroke: 3, color: null);
 
             // The total of supply amount and VAT is printed as words and as a figure on the first
             // page only.
             decimal cGs = vm.Gs;
             decimal cVat = vm.Vat;
             decimal cTotal = cGs + cVat;
-            PrintDraw.DrawText(canvas, xx: 21, yMm: 68, text: "합계금액 :",
-                fontSize: 11, align: "L", marginPt: 0, bits: "", brushObj: null, fontName: FamG);
-            PrintDraw.DrawTextW(canvas, xx: 43, yMm: 68, text: Calriren.CalrirenHan(cTotal, "한글"),
-                fontSize: 12, widthMm: 80, heightMm: 4, marginMm: 5, bits: "", align: "L", brush: null, fontName: FamG);
-            PrintDraw.DrawTextW(canvas, xx: 164, yMm: 68, text: $"( ₩{cTotal:#,0} )",
-                fontSize: 12, widthMm: 38, heightMm: 4, marginMm: 5, bits: "", align: "R", brush: null, fontName: FamG);
+            PrintDraw.DrawText(canvas, xMm: 21, yMm: 68, text: "합계금액 :",
+                fontSize: 11, align: "L", boxH: 0, fontBIU: "", color: null, fontFamily: FamG);
+            PrintDraw.DrawTextW(canvas, xMm: 43, yMm: 68, text: Calriren.CalrirenHan(cTotal, "한글"),
+                fontSize: 12, boxW: 80, boxH: 4, minFont: 5, fontBIU: "", align: "L", color: null, fontFamily: FamG);
+            PrintDraw.DrawTextW(canvas, xMm: 164, yMm: 68, text: $"( ₩{cTotal:#,0} )",
+                fontSize: 12, boxW: 38, boxH: 4, minFont: 5, fontBIU: "", align: "R", color: null, fontFamily: FamG);
 
             if (vm.PrintShowStamp)
             {
@@ -1873,16 +1873,16 @@ public static class MtigPrintRenderer
         {
             // ===== 2페이지 이후: 일자/페이지 표시 =====
             var label3 = GetT3(title);
-            PrintDraw.DrawText(canvas, xx: 22, yMm: 37, text: $"{label3}일자 :",
-                fontSize: 11, align: "L", marginPt: 0, bits: "", brushObj: null, fontName: FamG);
+            PrintDraw.DrawText(canvas, xMm: 22, yMm: 37, text: $"{label3}일자 :",
+                fontSize: 11, align: "L", boxH: 0, fontBIU: "", color: null, fontFamily: FamG);
             if (vm.PrintShowDate)
             {
-                PrintDraw.DrawText(canvas, xx: 43, yMm: 37, text: vm.Mday.ToString("yyyy-MM-dd"),
-                    fontSize: 11, align: "L", marginPt: 0, bits: "", brushObj: null, fontName: FamG);
+                PrintDraw.DrawText(canvas, xMm: 43, yMm: 37, text: vm.Mday.ToString("yyyy-MM-dd"),
+                    fontSize: 11, align: "L", boxH: 0, fontBIU: "", color: null, fontFamily: FamG);
             }
             // Later pages show their page number instead of the supplier block and totals.
-            PrintDraw.DrawText(canvas, xx: 170, yMm: 37, text: $"Page : {pageNo}",
-                fontSize: 11, align: "L", marginPt: 0, bits: "", brushObj: null, fontName: FamG);
+            PrintDraw.DrawText(canvas, xMm: 170, yMm: 37, text: $"Page : {pageNo}",
+                fontSize: 11, align: "L", boxH: 0, fontBIU: "", color: null, fontFamily: FamG);
         }
 
         // The box is drawn at full height regardless of how many rows the page holds, so short
@@ -1898,8 +1898,8 @@ public static class MtigPrintRenderer
             // The marker goes in the first empty row: with 5 rows on the first page it is at (5 +
             // 1) × 5 + 74 = 104 mm.
             double emptyY = (slice.Count + 1) * 5d + yn;
-            PrintDraw.DrawText(canvas, xx: 105, yMm: emptyY, text: "※    이       하       여       백    ※",
-                fontSize: 10, align: "M", marginPt: 5, bits: "", brushObj: null, fontName: FamG);
+            PrintDraw.DrawText(canvas, xMm: 105, yMm: emptyY, text: "※    이       하       여       백    ※",
+                fontSize: 10, align: "M", boxH: 5, fontBIU: "", color: null, fontFamily: FamG);
         }
 
         if (isLast)
@@ -1927,8 +1927,8 @@ public static class MtigPrintRenderer
         foreach (var it in Services.SupplierCache.PrtSetSupplierItems)
         {
             var boldF = !string.IsNullOrEmpty(it.FontBIU) && it.FontBIU.IndexOf('B', StringComparison.OrdinalIgnoreCase) >= 0;
-            PrintDraw.DrawText(c, xx: 125 + it.X, yMm: 25 + it.Y, text: it.Text, fontSize: it.FontSize,
-                align: "L", marginPt: 0, bits: boldF ? "B" : "", brushObj: null, fontName: FamG);
+            PrintDraw.DrawText(c, xMm: 125 + it.X, yMm: 25 + it.Y, text: it.Text, fontSize: it.FontSize,
+                align: "L", boxH: 0, fontBIU: boldF ? "B" : "", color: null, fontFamily: FamG);
         }
     }
 
@@ -1940,9 +1940,9 @@ public static class MtigPrintRenderer
     {
         double boxTop = yn;
         double boxBot = yn + maxRows * 5;
-        PrintDraw.DrawRect(c, xx: 15, yMm: boxTop, widthMm: 181, heightMm: boxBot - boxTop,
-            sizeMm: 1, brush: null, fill: false);
-        PrintDraw.DrawLine(c, xx: 15, yMm: yn + 5, xx2: 196, y2: yn + 5, sizeMm: 1, brush: null);
+        PrintDraw.DrawRect(c, xMm: 15, yMm: boxTop, wMm: 181, hMm: boxBot - boxTop,
+            stroke: 1, color: null);
+        PrintDraw.DrawLine(c, x1Mm: 15, y1Mm: yn + 5, x2Mm: 196, y2Mm: yn + 5, stroke: 1, color: null);
         // The column widths add up to 181 mm, exactly the box from x = 15 to 196, so only the
         // seven inner boundaries are drawn.
         double[] colW = { 12.0, 36.0, 36.0, 10.0, 15.0, 24.0, 24.0, 24.0 };
@@ -1950,7 +1950,7 @@ public static class MtigPrintRenderer
         for (int vi = 0; vi < colW.Length - 1; vi++)
         {
             vx += colW[vi];
-            PrintDraw.DrawLine(c, xx: vx, yMm: boxTop, xx2: vx, y2: boxBot, sizeMm: 1, brush: null);
+            PrintDraw.DrawLine(c, x1Mm: vx, y1Mm: boxTop, x2Mm: vx, y2Mm: boxBot, stroke: 1, color: null);
         }
 
         string[] hdrs = { "순서", "품      명", "규      격", "단위", "수 량", "단   가", "금    액", "비    고" };
@@ -1958,12 +1958,12 @@ public static class MtigPrintRenderer
         // so its centre is 21 mm.
         double[] hdrX = { 21, 45, 81, 104, 116.5, 136, 160, 184 };
         for (int hi = 0; hi < hdrs.Length; hi++)
-            PrintDraw.DrawText(canvas: c, xx: hdrX[hi], yMm: yn + 0.5, text: hdrs[hi], fontSize: 10,
-                align: "M", marginPt: 5, bits: "", brushObj: null, fontName: FamG);
+            PrintDraw.DrawText(c: c, xMm: hdrX[hi], yMm: yn + 0.5, text: hdrs[hi], fontSize: 10,
+                align: "M", boxH: 5, fontBIU: "", color: null, fontFamily: FamG);
         // Row lines start at 2 because the frame top and the header line at yn + 5 are drawn
         // separately.
         for (int ri = 2; ri < maxRows; ri++)
-            PrintDraw.DrawLine(c, xx: 15, yMm: yn + ri * 5, xx2: 196, y2: yn + ri * 5, sizeMm: 1, brush: null);
+            PrintDraw.DrawLine(c, x1Mm: 15, y1Mm: yn + ri * 5, x2Mm: 196, y2Mm: yn + ri * 5, stroke: 1, color: null);
     }
 
     private static void DrawForm6BodyRow(Canvas c, TsanItem item, int rowIdx, double yn)
@@ -1971,7 +1971,7 @@ public static class MtigPrintRenderer
         // 행(0-based) rowIdx → y = (rowIdx+1)*5 + yn
         double rowY = (rowIdx + 1) * 5d + yn;
         // The row number printed is the item's own No1, not its position on the page.
-        PrintDraw.DrawText(c, xx: 21, yMm: rowY, text: item.No1.ToString(), fontSize: 10, align: "M", marginPt: 5, bits: "", brushObj: null, fontName: FamG);
+        PrintDraw.DrawText(c, xMm: 21, yMm: rowY, text: item.No1.ToString(), fontSize: 10, align: "M", boxH: 5, fontBIU: "", color: null, fontFamily: FamG);
         string sname;
         if (string.IsNullOrEmpty(item.Sname))
         {
@@ -1982,8 +1982,8 @@ public static class MtigPrintRenderer
             sname = item.Sname;
         }
         
-        PrintDraw.DrawTextW(canvas: c, xx: 29, yMm: rowY, text: sname, fontSize: 9, widthMm: 34, heightMm: 5, marginMm: 5, bits: "", align: "L",
-             brush: null, fontName: FamG);
+        PrintDraw.DrawTextW(c: c, xMm: 29, yMm: rowY, text: sname, fontSize: 9, boxW: 34, boxH: 5, minFont: 5, fontBIU: "", align: "L",
+             color: null, fontFamily: FamG);
         string kug;
         if (string.IsNullOrEmpty(item.Sname))
         {
@@ -1994,7 +1994,7 @@ public static class MtigPrintRenderer
             kug = item.Kug ?? "";
         }
         
-        PrintDraw.DrawTextW(canvas: c, xx: 65, yMm: rowY, text: kug, fontSize: 9, widthMm: 34, heightMm: 5, marginMm: 5, bits: "", align: "L", brush: null, fontName: FamG);
+        PrintDraw.DrawTextW(c: c, xMm: 65, yMm: rowY, text: kug, fontSize: 9, boxW: 34, boxH: 5, minFont: 5, fontBIU: "", align: "L", color: null, fontFamily: FamG);
         string unit;
         if (string.IsNullOrEmpty(item.Sname))
         {
@@ -2005,11 +2005,11 @@ public static class MtigPrintRenderer
             unit = item.Unit ?? "";
         }
         
-        PrintDraw.DrawText(c, xx: 101, yMm: rowY, text: unit, fontSize: 9, align: "L", marginPt: 5, bits: "", brushObj: null, fontName: FamG);
-        PrintDraw.DrawText(c, xx: 122, yMm: rowY, text: item.Su != 0 ? item.Su.ToString("#,0.##") : "", fontSize: 10, align: "R", marginPt: 5, bits: "", brushObj: null, fontName: FamG);
-        PrintDraw.DrawText(c, xx: 146, yMm: rowY, text: item.Tg != 0 ? item.Tg.ToString("#,0.##") : "", fontSize: 10, align: "R", marginPt: 5, bits: "", brushObj: null, fontName: FamG);
+        PrintDraw.DrawText(c, xMm: 101, yMm: rowY, text: unit, fontSize: 9, align: "L", boxH: 5, fontBIU: "", color: null, fontFamily: FamG);
+        PrintDraw.DrawText(c, xMm: 122, yMm: rowY, text: item.Su != 0 ? item.Su.ToString("#,0.##") : "", fontSize: 10, align: "R", boxH: 5, fontBIU: "", color: null, fontFamily: FamG);
+        PrintDraw.DrawText(c, xMm: 146, yMm: rowY, text: item.Tg != 0 ? item.Tg.ToString("#,0.##") : "", fontSize: 10, align: "R", boxH: 5, fontBIU: "", color: null, fontFamily: FamG);
         var gongVal = item.Su * item.Tg;
-        PrintDraw.DrawText(c, xx: 170, yMm: rowY, text: gongVal != 0 ? gongVal.ToString("#,0") : "", fontSize: 10, align: "R", marginPt: 5, bits: "", brushObj: null, fontName: FamG);
+        PrintDraw.DrawText(c, xMm: 170, yMm: rowY, text: gongVal != 0 ? gongVal.ToString("#,0") : "", fontSize: 10, align: "R", boxH: 5, fontBIU: "", color: null, fontFamily: FamG);
     }
 
     /// <summary>
@@ -2018,9 +2018,9 @@ public static class MtigPrintRenderer
     /// </summary>
     private static void DrawForm6Carryover(Canvas c, double yn)
     {
-        PrintDraw.DrawRect(c, xx: 15, yMm: yn, widthMm: 181, heightMm: 6, sizeMm: 3, brush: null, fill: false);
-        PrintDraw.DrawText(c, xx: 105.5, yMm: yn, text: "※  다 음  페 이 지 에  계 속  ※",
-            fontSize: 10, align: "M", marginPt: 6, bits: "", brushObj: null, fontName: FamG);
+        PrintDraw.DrawRect(c, xMm: 15, yMm: yn, wMm: 181, hMm: 6, stroke: 3, color: null);
+        PrintDraw.DrawText(c, xMm: 105.5, yMm: yn, text: "※  다 음  페 이 지 에  계 속  ※",
+            fontSize: 10, align: "M", boxH: 6, fontBIU: "", color: null, fontFamily: FamG);
     }
 
     /// <summary>
@@ -2029,7 +2029,7 @@ public static class MtigPrintRenderer
     /// </summary>
     private static void DrawForm6TotalBox(Canvas c, MtigViewModel vm, double yn)
     {
-        PrintDraw.DrawRect(c, xx: 15, yMm: yn, widthMm: 181, heightMm: 6, sizeMm: 1, brush: null, fill: false);
+        PrintDraw.DrawRect(c, xMm: 15, yMm: yn, wMm: 181, hMm: 6, stroke: 1, color: null);
         // The cell widths add up to 181 mm, matching the body box; boundaries fall at 35, 75, 95,
         // 135 and 155 mm.
         double[] hw = { 20, 40, 20, 40, 20, 41 };
@@ -2037,7 +2037,7 @@ public static class MtigPrintRenderer
         for (int hi = 0; hi < hw.Length - 1; hi++)
         {
             hx += hw[hi];
-            PrintDraw.DrawLine(c, xx: hx, yMm: yn, xx2: hx, y2: yn + 6, sizeMm: 1, brush: null);
+            PrintDraw.DrawLine(c, x1Mm: hx, y1Mm: yn, x2Mm: hx, y2Mm: yn + 6, stroke: 1, color: null);
         }
 
         string[] hs = { "공급가액", "", "부가세액", "", "합계금액", "" };
@@ -2047,34 +2047,34 @@ public static class MtigPrintRenderer
         for (int hi = 0; hi < hs.Length; hi++)
         {
             if (!string.IsNullOrEmpty(hs[hi]))
-                PrintDraw.DrawText(c, xx: hlx[hi], yMm: yn, text: hs[hi], fontSize: 10,
-                    align: "M", marginPt: 6, bits: "", brushObj: null, fontName: FamG);
+                PrintDraw.DrawText(c, xMm: hlx[hi], yMm: yn, text: hs[hi], fontSize: 10,
+                    align: "M", boxH: 6, fontBIU: "", color: null, fontFamily: FamG);
         }
-        PrintDraw.DrawText(c, xx: 70, yMm: yn, text: vm.Gs.ToString("#,0"), fontSize: 10,
-            align: "R", marginPt: 6, bits: "B", brushObj: null, fontName: FamG);
-        PrintDraw.DrawText(c, xx: 130, yMm: yn, text: vm.Vat.ToString("#,0"), fontSize: 10,
-            align: "R", marginPt: 6, bits: "B", brushObj: null, fontName: FamG);
-        PrintDraw.DrawText(c, xx: 190, yMm: yn, text: (vm.Gs + vm.Vat).ToString("#,0"), fontSize: 10,
-            align: "R", marginPt: 6, bits: "B", brushObj: null, fontName: FamG);
+        PrintDraw.DrawText(c, xMm: 70, yMm: yn, text: vm.Gs.ToString("#,0"), fontSize: 10,
+            align: "R", boxH: 6, fontBIU: "B", color: null, fontFamily: FamG);
+        PrintDraw.DrawText(c, xMm: 130, yMm: yn, text: vm.Vat.ToString("#,0"), fontSize: 10,
+            align: "R", boxH: 6, fontBIU: "B", color: null, fontFamily: FamG);
+        PrintDraw.DrawText(c, xMm: 190, yMm: yn, text: (vm.Gs + vm.Vat).ToString("#,0"), fontSize: 10,
+            align: "R", boxH: 6, fontBIU: "B", color: null, fontFamily: FamG);
 
         if (vm.PrintShowPrevBalance)
         {
             // The balance row starts one 6 mm row plus 1 mm below the totals row.
             double prevY = yn + 6 + 1;
-            PrintDraw.DrawRect(c, xx: 15, yMm: prevY, widthMm: 181, heightMm: 6, sizeMm: 1, brush: null, fill: false);
+            PrintDraw.DrawRect(c, xMm: 15, yMm: prevY, wMm: 181, hMm: 6, stroke: 1, color: null);
             double px = 15;
             for (int pi = 0; pi < hw.Length - 1; pi++)
             {
                 px += hw[pi];
-                PrintDraw.DrawLine(c, xx: px, yMm: prevY, xx2: px, y2: prevY + 6, sizeMm: 1, brush: null);
+                PrintDraw.DrawLine(c, x1Mm: px, y1Mm: prevY, x2Mm: px, y2Mm: prevY + 6, stroke: 1, color: null);
             }
 
             string[] phs = { "전일잔액", "", "입 금 액", "", "현 잔 액", "" };
             for (int pi = 0; pi < phs.Length; pi++)
             {
                 if (!string.IsNullOrEmpty(phs[pi]))
-                    PrintDraw.DrawText(canvas: c, xx: hlx[pi], yMm: prevY, text: phs[pi], fontSize: 10,
-                        align: "M", marginPt: 6, bits: "", brushObj: null, fontName: FamG);
+                    PrintDraw.DrawText(c: c, xMm: hlx[pi], yMm: prevY, text: phs[pi], fontSize: 10,
+                        align: "M", boxH: 6, fontBIU: "", color: null, fontFamily: FamG);
             }
 
             // Same derived previous balance as the other forms; the payment figure always prints
@@ -2082,12 +2082,12 @@ public static class MtigPrintRenderer
             var prevBalance = vm.Hms - (vm.Gs + vm.Vat) + vm.Ig + vm.Dcg;
             var inputAmt = vm.Ig;
             var subAmt = vm.Hms;
-            PrintDraw.DrawText(c, xx: 70, yMm: prevY, text: prevBalance.ToString("#,0"), fontSize: 10,
-                align: "R", marginPt: 6, bits: "B", brushObj: null, fontName: FamG);
-            PrintDraw.DrawText(c, xx: 130, yMm: prevY, text: inputAmt.ToString("#,0"), fontSize: 10,
-                align: "R", marginPt: 6, bits: "B", brushObj: null, fontName: FamG);
-            PrintDraw.DrawText(c, xx: 190, yMm: prevY, text: subAmt.ToString("#,0"), fontSize: 10,
-                align: "R", marginPt: 6, bits: "B", brushObj: null, fontName: FamG);
+            PrintDraw.DrawText(c, xMm: 70, yMm: prevY, text: prevBalance.ToString("#,0"), fontSize: 10,
+                align: "R", boxH: 6, fontBIU: "B", color: null, fontFamily: FamG);
+            PrintDraw.DrawText(c, xMm: 130, yMm: prevY, text: inputAmt.ToString("#,0"), fontSize: 10,
+                align: "R", boxH: 6, fontBIU: "B", color: null, fontFamily: FamG);
+            PrintDraw.DrawText(c, xMm: 190, yMm: prevY, text: subAmt.ToString("#,0"), fontSize: 10,
+                align: "R", boxH: 6, fontBIU: "B", color: null, fontFamily: FamG);
         }
     }
 
