@@ -4,6 +4,7 @@
  * string. Codes 26 and 27 both insert the document kind taken from the title. The whole switch
  * result is coalesced, so a null from any arm prints as empty.
  */
+using Alvolio.ERP.Services;
 using Alvolio.ERP.ViewModels.Doc;
 
 namespace Alvolio.ERP.Infrastructure;

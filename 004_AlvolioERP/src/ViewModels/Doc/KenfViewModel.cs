@@ -1175,7 +1175,7 @@ public partial class KenfViewModel : DirtyTrackingViewModel
                         bool bold = !string.IsNullOrEmpty(s.FontBIU) && s.FontBIU.IndexOf('B', StringComparison.OrdinalIgnoreCase) >= 0;
                         double fs = s.FontSize > 0 ? s.FontSize : 9;
                         Alvolio.Windows.WPF.Print.CalrirenText.PutText(c, bx + s.X, by + s.Y, s.Text,
-                            fs: fs, bold: bold, align: "left",
+                            fontSize: fs, bold: bold, align: "left",
                             fontFamily: "굴림, Gulim, 맑은 고딕, Malgun Gothic");
                     }
                 },
@@ -1264,7 +1264,7 @@ public partial class KenfViewModel : DirtyTrackingViewModel
                         bool bold = !string.IsNullOrEmpty(s.FontBIU) && s.FontBIU.IndexOf('B', StringComparison.OrdinalIgnoreCase) >= 0;
                         double fs = s.FontSize > 0 ? s.FontSize : 9;
                         Alvolio.Windows.WPF.Print.CalrirenText.PutText(c, bx + s.X, by + s.Y, s.Text,
-                            fs: fs, bold: bold, align: "left",
+                            fontSize: fs, bold: bold, align: "left",
                             fontFamily: "굴림, Gulim, 맑은 고딕, Malgun Gothic");
                     }
                 },
@@ -1349,7 +1349,7 @@ public partial class KenfViewModel : DirtyTrackingViewModel
                         bool bold = !string.IsNullOrEmpty(s.FontBIU) && s.FontBIU.IndexOf('B', StringComparison.OrdinalIgnoreCase) >= 0;
                         double fs = s.FontSize > 0 ? s.FontSize : 9;
                         Alvolio.Windows.WPF.Print.CalrirenText.PutText(c, bx + s.X, by + s.Y, s.Text,
-                            fs: fs, bold: bold, align: "left",
+                            fontSize: fs, bold: bold, align: "left",
                             fontFamily: "굴림, Gulim, 맑은 고딕, Malgun Gothic");
                     }
                 },
@@ -1790,7 +1790,7 @@ public partial class KenfViewModel : DirtyTrackingViewModel
             return;
         }
         // 패킷: kcode + Chr(18) + code, 터미네이터 '\x0E'.
-        var pkt = string.Concat("KENF\x11410\x11G\x11", string.Join('\x12', curKcode, code), "\x0E");
+        var pkt = string.Concat("KENF\u0011410\u0011G\u0011", string.Join('\x12', curKcode, code), "\x0E");
         if (MessageBox.Show($"현재 명세 단가를 [{Cname}] 업체단가(ggss)로 저장하시겠습니까?",
                 "업체단가저장", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) != MessageBoxResult.Yes)
             return;
@@ -1920,7 +1920,7 @@ public partial class KenfViewModel : DirtyTrackingViewModel
     private string BuildDeletePacket(long kcode)
     {
         string pk = $"{kcode}{(char)18}0{(char)18}0{(char)18}";
-        return $"KENF\x11410\x11D\x11{pk}\x0E";
+        return $"KENF\u0011410\u0011D\u0011{pk}\x0E";
     }
 
     private static string EscVal(string? s)

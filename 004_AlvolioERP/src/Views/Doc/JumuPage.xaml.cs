@@ -262,8 +262,8 @@ public partial class JumuPage : UserControl
 
             var dlg = new Dialogs.SangPickerWindow(
                 initialQuery: q,
-                defaultSg: vm.CustomerSg,
-                defaultCcode: custCode)
+                customerSg: vm.CustomerSg,
+                customerKcode: custCode)
             {
                 Owner = Window.GetWindow(this),
             };
@@ -396,8 +396,8 @@ public partial class JumuPage : UserControl
         long custCode = long.TryParse(vm.CodeText, out var c) ? c : 0;
         var dlg = new Dialogs.SangPickerWindow(
             initialQuery: item.Sname ?? "",
-            defaultSg: vm.CustomerSg,
-            defaultCcode: custCode)
+            customerSg: vm.CustomerSg,
+            customerKcode: custCode)
         {
             Owner = Window.GetWindow(this),
         };
@@ -467,8 +467,7 @@ public partial class JumuPage : UserControl
                 item.Kug,
                 price,
                 memo,
-                !exists,
-                enterPriceMode: 11))
+                !exists))
         {
             vm.StatusText = "단가세팅 저장됨 — " + item.Sname;
         }

@@ -545,8 +545,8 @@ public partial class JumuSearchPage : UserControl
             ExcelExportService.Export(
                 dlg.FileName,
                 title:    "주 문 서 조 회",
-                subtitle: $"{DateTime.Now:yyyy-MM-dd}  출력",
-                footNote: $"총 {vm.Rows.Count}건",
+                subLeft:  $"{DateTime.Now:yyyy-MM-dd}  출력",
+                subRight: $"총 {vm.Rows.Count}건",
                 dt:       dt,
                 cols:     cols);
 

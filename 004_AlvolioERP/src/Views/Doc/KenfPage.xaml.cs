@@ -289,7 +289,7 @@ public partial class KenfPage : System.Windows.Controls.UserControl
                 // A customer code that does not parse as a long is passed to the product picker as
                 // 0.
                 long code = long.TryParse(vm.CodeText, out var c) ? c : 0;
-                var picker = new Alvolio.ERP.Views.Dialogs.SangPickerWindow(typedName, vm.CustomerSg, customerCode: code)
+                var picker = new Alvolio.ERP.Views.Dialogs.SangPickerWindow(typedName, vm.CustomerSg, customerKcode: code)
                 {
                     Owner = System.Windows.Window.GetWindow(this)
                 };
@@ -452,7 +452,7 @@ public partial class KenfPage : System.Windows.Controls.UserControl
         if (item == null) return;
 
         long code = long.TryParse(vm.CodeText, out var c) ? c : 0;
-        var picker = new Alvolio.ERP.Views.Dialogs.SangPickerWindow(item.Sname ?? "", vm.CustomerSg, customerCode: code) { Owner = Window.GetWindow(this) };
+        var picker = new Alvolio.ERP.Views.Dialogs.SangPickerWindow(item.Sname ?? "", vm.CustomerSg, customerKcode: code) { Owner = Window.GetWindow(this) };
         if (picker.ShowDialog() != true) return;
         var selectedList = picker.SelectedList;
         if (selectedList == null || selectedList.Count == 0) return;
