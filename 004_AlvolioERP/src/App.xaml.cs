@@ -168,27 +168,27 @@ public partial class App : System.Windows.Application
 				//PENDING s.AddTransient<SetaSearchViewModel>();
 
 				// reports
-				//PENDING s.AddTransient<TsangReportViewModel>();
-				//PENDING s.AddTransient<Gemt2ReportViewModel>();
-				//PENDING s.AddTransient<BsuReportViewModel>();
-				//PENDING s.AddTransient<SitReportViewModel>();
-				//PENDING s.AddTransient<WegaReportViewModel>();
-				//PENDING s.AddTransient<JegoReportViewModel>();
-				//PENDING s.AddTransient<JjgReportViewModel>();
-				//PENDING s.AddTransient<JanReportViewModel>();
-				//PENDING s.AddTransient<HanReportViewModel>();
-				//PENDING s.AddTransient<GejungReportViewModel>();
-				//PENDING s.AddTransient<JlistReportViewModel>();
-				//PENDING s.AddTransient<Hen2ReportViewModel>();
-				//PENDING s.AddTransient<DsumReportViewModel>();
-				//PENDING s.AddTransient<HsumReportViewModel>();
-				//PENDING s.AddTransient<PnlReportViewModel>();
-				//PENDING s.AddTransient<BsReportViewModel>();
-				//PENDING s.AddTransient<GemiReportViewModel>();
-				//PENDING s.AddTransient<VatReportViewModel>();
-				//PENDING s.AddTransient<SgemReportViewModel>();
+				s.AddTransient<TsangReportViewModel>();
+				s.AddTransient<Gemt2ReportViewModel>();
+				s.AddTransient<BsuReportViewModel>();
+				s.AddTransient<SitReportViewModel>();
+				s.AddTransient<WegaReportViewModel>();
+				s.AddTransient<JegoReportViewModel>();
+				s.AddTransient<JjgReportViewModel>();
+				s.AddTransient<JanReportViewModel>();
+				s.AddTransient<HanReportViewModel>();
+				s.AddTransient<GejungReportViewModel>();
+				s.AddTransient<JlistReportViewModel>();
+				s.AddTransient<Hen2ReportViewModel>();
+				s.AddTransient<DsumReportViewModel>();
+				s.AddTransient<HsumReportViewModel>();
+				s.AddTransient<PnlReportViewModel>();
+				s.AddTransient<BsReportViewModel>();
+				s.AddTransient<GemiReportViewModel>();
+				s.AddTransient<VatReportViewModel>();
+				s.AddTransient<SgemReportViewModel>();
 				s.AddTransient<SiguReportViewModel>();
-				//PENDING s.AddTransient<SuReportViewModel>();
+				s.AddTransient<SuReportViewModel>();
 				s.AddTransient<IboReportViewModel>();
 				
 				// order

@@ -11,8 +11,6 @@ using Alvolio.ERP.Services;
 using Microsoft.Win32;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Wpf.Ui.Controls;
-using Alvolio.ERP.Common.Helpers;
-using Alvolio.ERP.Services.Database;
 
 namespace Alvolio.ERP.ViewModels.Report;
 

@@ -289,6 +289,8 @@ namespace Alvolio.ERP.ViewModels.Report
                 DetailRows31 = dRowsMap["31"];
                 DetailRows32 = dRowsMap["32"];
                 DetailRows33 = dRowsMap["33"];
+                // The lists are plain properties: one notification for all refreshes their grids.
+                OnPropertyChanged(string.Empty);
 
                 // Reached only when all twenty queries succeeded and every value has been
                 // assigned.

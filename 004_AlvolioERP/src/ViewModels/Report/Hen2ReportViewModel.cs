@@ -72,7 +72,7 @@ public partial class Hen2ReportViewModel : ObservableObject
         // because BuildDisplayRows detects a month change by comparing each row's month with the
         // previous row's.
         return "SELECT J.jdate, J.code, J.id, J.gu, J.no1, J.no2, J.ig, J.tg, J.gucode,"
-            + " IFNULL(B.jname,'') AS jname, IFNULL(B.kname,'') AS kname, IFNULL(G.name,'') AS gname"
+            + " IFNULL(B.jname,'') AS jname, IFNULL(J.jname,'') AS kname, IFNULL(G.name,'') AS gname"
             + " FROM jepo J LEFT JOIN jeak B ON J.code=B.code AND J.id=B.id"
             + " LEFT JOIN acco A ON J.code=A.code LEFT JOIN gere G ON J.gucode=G.code"
             + $" WHERE J.gu1='0' AND (J.jdate BETWEEN '{start}' AND '{end}')"

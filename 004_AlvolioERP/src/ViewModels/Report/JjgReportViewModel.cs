@@ -87,7 +87,7 @@ public partial class JjgReportViewModel : ObservableObject
     partial void OnIsMainSupplierChanged(bool value)
     {
         // 0=전체거래처, 1=주거래처별
-        PrintType = value ? JjgPrint.MainSupplier : JjgPrint.All;
+        PrintType = value ? JjgPrint.MainSupplier : JjgPrint.Basic;
         // IsIcodeEnabled is computed, so the binding must be told that it changed.
         OnPropertyChanged(nameof(IsIcodeEnabled));
     }

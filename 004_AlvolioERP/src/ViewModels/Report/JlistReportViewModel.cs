@@ -50,7 +50,7 @@ public partial class JlistReportViewModel : ObservableObject
         // jepo LEFT JOIN jeak (code,id) LEFT JOIN acco (code) LEFT JOIN gere
         return
             "SELECT J.jdate, J.code, J.id, J.gu, J.gu1, J.no1, J.no2, J.ig, J.tg, J.gucode, " +
-            "IFNULL(B.jname,'') AS jname, IFNULL(B.kname,'') AS kname, " +
+            "IFNULL(B.jname,'') AS jname, IFNULL(J.jname,'') AS kname, " +
             "IFNULL(A.name1,'') AS aname, IFNULL(G.name,'') AS gname " +
             "FROM jepo J " +
             "LEFT JOIN jeak B ON J.code=B.code AND J.id=B.id " +

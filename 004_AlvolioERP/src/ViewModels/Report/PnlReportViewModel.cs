@@ -139,6 +139,10 @@ public PnlReportViewModel(PermissionService? perm = null)
             MergeJgRows(AdminRows,    jgAdminRows);
             MergeJgRows(NonOpIncRows, jgNonIncRows);
             MergeJgRows(NonOpExpRows, jgNonExpRows);
+            // The merge rewrites the lists in place; new lists make the bound grids show JgAmt.
+            AdminRows    = [.. AdminRows];
+            NonOpIncRows = [.. NonOpIncRows];
+            NonOpExpRows = [.. NonOpExpRows];
             _calcDone = true;
             StatusText = $"집계완료 — 당기: {dFrom} ~ {dTo}  전기: {jFrom} ~ {jTo}";
         }

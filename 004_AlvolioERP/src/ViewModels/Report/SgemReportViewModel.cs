@@ -331,24 +331,3 @@ public partial class SgemReportViewModel : ObservableObject
         }
     }
 }
-
-/// <summary>sgem_Sa 내역조회 행 모델</summary>
-public class SgemDetailRow
-{
-    /// <summary>
-    /// Mgu holds the display label, not the numeric code.
-    /// </summary>
-    public string Mgu { get; set; } = "";       // 매출/매입
-    public string Mday { get; set; } = "";       // 날짜
-    public string GereName { get; set; } = "";   // 게르명
-    public string SName { get; set; } = "";      // 상품명
-    public string Kug { get; set; } = "";        // 규격
-    public string Unit { get; set; } = "";       // 단위
-    public decimal Su { get; set; }              // 수량
-    /// <summary>
-    /// Tg holds the unit price from tg or ig, whichever the query chose for that row.
-    /// </summary>
-    public decimal Tg { get; set; }              // 단가
-    public decimal Gem { get; set; }             // 금액
-    public string Pbg { get; set; }              // 비고
-}

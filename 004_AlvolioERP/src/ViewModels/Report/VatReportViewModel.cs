@@ -23,7 +23,6 @@ using Alvolio.ERP.ViewModels.Dialogs;
 using Alvolio.ERP.Views.Dialogs;
 using Alvolio.ERP.Views.Doc;
 using Alvolio.ERP.Views.Report;
-using Alvolio.ERP.Views.Screen;
 
 namespace Alvolio.ERP.ViewModels.Report;
 
@@ -431,7 +430,7 @@ public partial class VatReportViewModel : ObservableObject
         if (ok != true) return;
         // The document is built only if the dialog returned true and the user chose Print, not
         // just closed it.
-        if (dlg.UserResult != PrintPreviewResult.Print) return;
+        if (dlg.UserResult != VatPrintOptionDialog.Result.Print) return;
 
         // Empty results are checked after the dialog, so the options can still be set before any
         // search has been run.

@@ -48,7 +48,7 @@ public partial class BsuPrintOptionDialog : Window
         InitializeComponent();
 
         // 라디오버튼 초기화
-        if (pos == BsuPrintOptionDialogViewModel.SumPosition.Each) RbSumEach.IsChecked = true;
+        if (pos == BsuPrintOptionDialogViewModel.SumPosition.EachPage) RbSumEach.IsChecked = true;
         else                                                       RbSumLast.IsChecked = true;
         // Checking a button here fires Sort_Checked, which writes back to Vm: a saved Sort of 7
         // takes the default branch, checks RbSortName and leaves Vm.Sort as Name.
@@ -66,8 +66,8 @@ public partial class BsuPrintOptionDialog : Window
         // Returns early while Vm or the radio fields are still null.
         if (Vm == null || RbSumEach == null) return;
         Vm.SumPos = RbSumEach.IsChecked == true
-            ? BsuPrintOptionDialogViewModel.SumPosition.Each
-            : BsuPrintOptionDialogViewModel.SumPosition.Last;
+            ? BsuPrintOptionDialogViewModel.SumPosition.EachPage
+            : BsuPrintOptionDialogViewModel.SumPosition.LastPage;
     }
 
     private void Sort_Checked(object sender, RoutedEventArgs e)

@@ -37,7 +37,7 @@ public partial class Gemt2PrintOptionDialog : Window
 
         // Setting IsChecked here raises the Checked handlers, so the view model is written once
         // more from the buttons.
-        if (pos == Gemt2PrintOptionDialogViewModel.SumPosition.Each) RbSumEach.IsChecked = true;
+        if (pos == Gemt2PrintOptionDialogViewModel.SumPosition.EachPage) RbSumEach.IsChecked = true;
         else RbSumLast.IsChecked = true;
 
         switch (sort)
@@ -54,8 +54,8 @@ public partial class Gemt2PrintOptionDialog : Window
         // Returns early while the view model or the button fields are not yet assigned.
         if (Vm == null || RbSumEach == null) return;
         Vm.SumPos = RbSumEach.IsChecked == true
-            ? Gemt2PrintOptionDialogViewModel.SumPosition.Each
-            : Gemt2PrintOptionDialogViewModel.SumPosition.Last;
+            ? Gemt2PrintOptionDialogViewModel.SumPosition.EachPage
+            : Gemt2PrintOptionDialogViewModel.SumPosition.LastPage;
     }
 
     private void Sort_Checked(object sender, RoutedEventArgs e)

@@ -54,7 +54,7 @@ public partial class SgemPrintOptionDialog : Window
             _ => RbRecent3,
         }).IsChecked = true;
 
-        (sumPos == SgemPrintOptionDialogViewModel.SumPosition.Each ? RbSumEach : RbSumLast)
+        (sumPos == SgemPrintOptionDialogViewModel.SumPosition.EachPage ? RbSumEach : RbSumLast)
             .IsChecked = true;
 
         (sortOrd switch
@@ -84,8 +84,8 @@ public partial class SgemPrintOptionDialog : Window
         if (Vm == null || RbSumEach == null) return;
         // Anything other than RbSumEach being checked yields LastRow.
         Vm.SumPos = RbSumEach.IsChecked == true
-            ? SgemPrintOptionDialogViewModel.SumPosition.Each
-            : SgemPrintOptionDialogViewModel.SumPosition.LastRow;
+            ? SgemPrintOptionDialogViewModel.SumPosition.EachPage
+            : SgemPrintOptionDialogViewModel.SumPosition.LastPage;
     }
 
     private void Sort_Checked(object sender, RoutedEventArgs e)

@@ -81,7 +81,7 @@ public partial class SuPrintOptionDialog : Window
 		if(Vm is null || RbSumEach is null) return;
 		Vm.SumPos = RbSumEach.IsChecked == true
 			? SuPrintOptionDialogViewModel.SumPosition.EachPage
-			: SuPrintOptionDialogViewModel.SumPosition.Last;
+			: SuPrintOptionDialogViewModel.SumPosition.LastPage;
 	}
 
 	private void Sort_Checked(object sender, RoutedEventArgs e)

@@ -77,7 +77,7 @@ public partial class TsangPrintOptionDialog : Window
 		if(Vm is null || RbSumEach is null) return;
 		Vm.SumPos = RbSumEach.IsChecked == true
 			? TsangPrintOptionDialogViewModel.SumPosition.EachPage
-			: TsangPrintOptionDialogViewModel.SumPosition.Last;
+			: TsangPrintOptionDialogViewModel.SumPosition.LastPage;
 	}
 
 	private void Sort_Checked(object sender, RoutedEventArgs e)

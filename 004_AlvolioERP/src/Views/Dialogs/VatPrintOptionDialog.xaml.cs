@@ -58,7 +58,7 @@ namespace Alvolio.ERP.Views.Dialogs
             // Checking a radio button raises its Checked handler, which writes back to the view
             // model. So an unknown stored value ends up as the fallback choice. For example, a
             // stored Period of 7 checks RbRecent3, and Period becomes Recent3Months.
-            if (sumPos == VatPrintOptionViewModel.SumPosition.Each) RbSumEach.IsChecked = true;
+            if (sumPos == VatPrintOptionViewModel.SumPosition.EachPage) RbSumEach.IsChecked = true;
             else RbSumLast.IsChecked = true;
 
             switch (sort)
@@ -84,8 +84,8 @@ namespace Alvolio.ERP.Views.Dialogs
             // Whichever SumPos button fires, only RbSumEach's state decides the value. Anything
             // other than Each becomes Last.
             Vm.SumPos = (RbSumEach.IsChecked == true)
-                ? VatPrintOptionViewModel.SumPosition.Each
-                : VatPrintOptionViewModel.SumPosition.Last;
+                ? VatPrintOptionViewModel.SumPosition.EachPage
+                : VatPrintOptionViewModel.SumPosition.LastPage;
         }
         private void Sort_Checked(object sender, RoutedEventArgs e)
         {

@@ -180,7 +180,7 @@ namespace Alvolio.ERP.Views.Report
 
                 // 과목
                 PrintDraw.DrawText(c, Lx + 1, ry + 1.2, ln.Name, 9, "L", 0, fw,
-                    maxWidth: ColW[0] - 2);
+                    boxW: ColW[0] - 2);
 
                 // 당기 금액
                 string dgLbl = ln.IsTotal
@@ -190,23 +190,23 @@ namespace Alvolio.ERP.Views.Report
                 // amounts go through PrintAmount.NumOrBlank. maxWidth keeps the text 2 mm narrower
                 // than its 30 mm cell.
                 PrintDraw.DrawText(c, XDg + 1, ry + 1.2, dgLbl, 9, "R", 0, fw,
-                    maxWidth: ColW[1] - 2);
+                    boxW: ColW[1] - 2);
                 // Only total lines repeat the amount in the XDs column, so detail lines show a
                 // single figure.
                 if (ln.IsTotal)
                     PrintDraw.DrawText(c, XDs + 1, ry + 1.2, ln.DgAmt.ToString("#,##0"), 9, "R", 0, fw,
-                        maxWidth: ColW[2] - 2);
+                        boxW: ColW[2] - 2);
 
                 // 전기 금액
                 string jgLbl = ln.IsTotal
                     ? ln.JgAmt.ToString("#,##0")
                     : PrintAmount.NumOrBlank(ln.JgAmt);
                 PrintDraw.DrawText(c, XJg + 1, ry + 1.2, jgLbl, 9, "R", 0, fw,
-                    maxWidth: ColW[3] - 2);
+                    boxW: ColW[3] - 2);
                 // The prior-period amounts follow the same rule at XJg and, for totals, XJs.
                 if (ln.IsTotal)
                     PrintDraw.DrawText(c, XJs + 1, ry + 1.2, ln.JgAmt.ToString("#,##0"), 9, "R", 0, fw,
-                        maxWidth: ColW[4] - 2);
+                        boxW: ColW[4] - 2);
 
                 i++;
             }

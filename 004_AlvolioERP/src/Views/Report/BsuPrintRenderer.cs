@@ -143,7 +143,7 @@ namespace Alvolio.ERP.Views.Report
                     // word maps to the one-letter code DrawText takes, and any unknown word gives
                     // left.
                     string w = aligns[k] == "right" ? "R" : aligns[k] == "center" ? "M" : "L";
-                    PrintDraw.DrawText(c, cx + 1, ry + 1.2, row[k], 8.5, w, maxWidth: colW[k] - 2);
+                    PrintDraw.DrawText(c, cx + 1, ry + 1.2, row[k], 8.5, w, boxW: colW[k] - 2);
                     cx += colW[k];
                 }
                 i++;
@@ -161,18 +161,18 @@ namespace Alvolio.ERP.Views.Report
             // Totals print on every page for EveryPage, only on the last page for LastPage, and
             // never for any other option. The totals row sits right below the grid at y = 40 + 162
             // = 202.
-            bool showSum = sumPos == BsuPrintOptionDialogViewModel.SumPosition.EveryPage
+            bool showSum = sumPos == BsuPrintOptionDialogViewModel.SumPosition.EachPage
                          || (sumPos == BsuPrintOptionDialogViewModel.SumPosition.LastPage && isLastPage);
 
             if (showSum)
             {
                 // 합계 = 현재 페이지(EveryPage) 또는 전체(LastPage)
-                decimal sumAll = sumPos == BsuPrintOptionDialogViewModel.SumPosition.EveryPage
+                decimal sumAll = sumPos == BsuPrintOptionDialogViewModel.SumPosition.EachPage
                     ? rows.Sum(r => GetDec(r, "tsu"))
                     : allRows.Sum(r => GetDec(r, "tsu"));
                 // EveryPage sums only this page's rows, while LastPage sums allRows, so a
                 // three-page LastPage report shows one grand total on page 3.
-                decimal sumAmt = sumPos == BsuPrintOptionDialogViewModel.SumPosition.EveryPage
+                decimal sumAmt = sumPos == BsuPrintOptionDialogViewModel.SumPosition.EachPage
                     ? rows.Sum(r => GetDec(r, "tgem"))
                     : allRows.Sum(r => GetDec(r, "tgem"));
 
@@ -184,10 +184,10 @@ namespace Alvolio.ERP.Views.Report
                 // gives 168 for the amount column, matching the data rows.
                 double accX = 10 + colWs[0] + colWs[1] + colWs[2];
                 PrintDraw.DrawText(c, accX + 1, y + 1.2, PrintAmount.NumOrBlank(sumAll),
-                    8.5, "R", fontW: "B");
+                    8.5, "R", fontBIU: "B");
                 accX += colWs[3];
                 PrintDraw.DrawText(c, accX + 1, y + 1.2, PrintAmount.NumOrBlank(sumAmt),
-                    8.5, "R", fontW: "B");
+                    8.5, "R", fontBIU: "B");
 
                 y += 6;
             }

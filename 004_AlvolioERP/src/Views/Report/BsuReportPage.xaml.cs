@@ -154,7 +154,7 @@ public partial class BsuReportPage : UserControl
 
         // The document is rendered for any confirmed dialog, but only the Preview result opens a
         // window, titled with a purchase or sales suffix chosen by IsPurchase.
-        if (dlg.UserResult == Alvolio.ERP.Views.Dialogs.BsuPrintUserResult.Preview)
+        if (dlg.UserResult == BsuPrintOptionDialog.Result.Print)
         {
             var win = new PrintPreviewWindow(
                 doc,

@@ -222,7 +222,7 @@ public static class GejungPrintRenderer
                 string al = align[i] == "right" ? "R" : align[i] == "center" ? "M" : "L";
                 // Text is inset by 1 and limited to the column width minus 2 so it stays inside
                 // the cell lines; subtotal rows print bold.
-                PrintDraw.DrawText(cv, x + 1, y + 1.2, val, 8.5, al, bold: isSub ? "B" : "", maxWidth: colWidths[i] - 2);
+                PrintDraw.DrawText(cv, x + 1, y + 1.2, val, 8.5, al, fontBIU: isSub ? "B" : "", boxW: colWidths[i] - 2);
                 x += colWidths[i];
             }
             rowIdx++;

@@ -63,7 +63,7 @@ public static class GemiPrintRenderer
         }
 
         // Any orientation value other than Portrait renders landscape.
-        if (opts.Orientation == GemiPrintOptionViewModel.PageOrientation.Portrait)
+        if (opts.Orientation == GemiPrintOptionViewModel.PrintOrientation.Portrait)
             return RenderPortrait(allRows, opts, sum, sum1, sum2);
 
         return RenderLandscape(allRows, opts, sum, sum1, sum2);
@@ -112,21 +112,21 @@ public static class GemiPrintRenderer
         PrintDraw.DrawLine(canvas, 120, 21, 190, 21, 2);
         // 날짜/페이지
         PrintDraw.DrawText(canvas, 35, 24, opts.BaseDate.ToString("yyyy년 MM월 dd일") + "  현재",
-            size: 11);
+            fontSize: 11);
         // This is left-aligned at x 255, unlike the right-aligned page number in the portrait
         // layout.
         PrintDraw.DrawText(canvas, 255, 24, "Page :  " + pageNum,
-            size: 11, align: "L");
+            fontSize: 11, align: "L");
 
         // 헤더 컬럼 라벨
         PrintDraw.DrawLine(canvas, 30, 29, 285, 29, 5);  // 헤더 위선
-        PrintDraw.DrawText(canvas, 45, 30, "코  드", size: 12, align: "R");
-        PrintDraw.DrawText(canvas,  50, 30, "거     래     처     명", size: 12);
-        PrintDraw.DrawText(canvas, 135, 30, "전  화  번  호", size: 12, align: "R");
-        PrintDraw.DrawText(canvas, 165, 30, "현 잔 액", size: 12, align: "R");
-        PrintDraw.DrawText(canvas, 185, 30, isPur ? "지 급 일 자" : "입 금 일 자", size: 12, align: "M");
-        PrintDraw.DrawText(canvas, 210, 30, "거 래 일 자", size: 12, align: "M");
-        PrintDraw.DrawText(canvas, 230, 30, "비           고", size: 12);
+        PrintDraw.DrawText(canvas, 45, 30, "코  드", fontSize: 12, align: "R");
+        PrintDraw.DrawText(canvas,  50, 30, "거     래     처     명", fontSize: 12);
+        PrintDraw.DrawText(canvas, 135, 30, "전  화  번  호", fontSize: 12, align: "R");
+        PrintDraw.DrawText(canvas, 165, 30, "현 잔 액", fontSize: 12, align: "R");
+        PrintDraw.DrawText(canvas, 185, 30, isPur ? "지 급 일 자" : "입 금 일 자", fontSize: 12, align: "M");
+        PrintDraw.DrawText(canvas, 210, 30, "거 래 일 자", fontSize: 12, align: "M");
+        PrintDraw.DrawText(canvas, 230, 30, "비           고", fontSize: 12);
         PrintDraw.DrawLine(canvas, 30, 35, 285, 35, 5);  // 헤더 아래선
 
         // 거래처 행
@@ -142,18 +142,18 @@ public static class GemiPrintRenderer
             if (i > 0)
                 PrintDraw.DrawLine(canvas, 30, ry - 1, 285, ry - 1, 1);
 
-            PrintDraw.DrawText(canvas,  45, ry, GetStr(r, "code"),   size: 11, align: "R");
-            PrintDraw.DrawText(canvas,  50, ry, GetStr(r, "name"),   size: 11);
+            PrintDraw.DrawText(canvas,  45, ry, GetStr(r, "code"),   fontSize: 11, align: "R");
+            PrintDraw.DrawText(canvas,  50, ry, GetStr(r, "name"),   fontSize: 11);
             // When ShowHtelInPhone is set, htel replaces tel in the phone column.
             string tel = opts.ShowHtelInPhone ? GetStr(r, "htel") : GetStr(r, "tel");
-            PrintDraw.DrawText(canvas,  135, ry, tel,                size: 11, align: "R");
-            PrintDraw.DrawText(canvas,  165, ry, GetDec(r, "hms").ToString("#,0"), size: 11, align: "R");
-            PrintDraw.DrawText(canvas,  185, ry, FmtDate(GetStr(r, "imday")), size: 11, align: "M");
-            PrintDraw.DrawText(canvas,  210, ry, FmtDate(GetStr(r, "mday")),  size: 11, align: "M");
+            PrintDraw.DrawText(canvas,  135, ry, tel,                fontSize: 11, align: "R");
+            PrintDraw.DrawText(canvas,  165, ry, GetDec(r, "hms").ToString("#,0"), fontSize: 11, align: "R");
+            PrintDraw.DrawText(canvas,  185, ry, FmtDate(GetStr(r, "imday")), fontSize: 11, align: "M");
+            PrintDraw.DrawText(canvas,  210, ry, FmtDate(GetStr(r, "mday")),  fontSize: 11, align: "M");
 
             // 비고 출력 분기
             if (opts.ShowHtelInBigo)
-                PrintDraw.DrawText(canvas, 230, ry, GetStr(r, "htel"),  size: 11);
+                PrintDraw.DrawText(canvas, 230, ry, GetStr(r, "htel"),  fontSize: 11);
             else if (opts.ShowGereBigoInBigo)
             {
                 // gbigo 줄바꿈 처리
@@ -167,14 +167,14 @@ public static class GemiPrintRenderer
                 {
                     // The two size-8 lines are nudged above and below the row's baseline y so both
                     // fit inside the 6-unit row height.
-                    PrintDraw.DrawText(canvas, 230, ry - 0.7, parts[0], size: 8);
-                    PrintDraw.DrawText(canvas, 230, ry + 2.2, parts[1], size: 8);
+                    PrintDraw.DrawText(canvas, 230, ry - 0.7, parts[0], fontSize: 8);
+                    PrintDraw.DrawText(canvas, 230, ry + 2.2, parts[1], fontSize: 8);
                 }
                 else
-                    PrintDraw.DrawText(canvas, 230, ry, gb,             size: 8);
+                    PrintDraw.DrawText(canvas, 230, ry, gb,             fontSize: 8);
             }
             else
-                PrintDraw.DrawText(canvas, 230, ry, GetStr(r, "bigo"),  size: 10);
+                PrintDraw.DrawText(canvas, 230, ry, GetStr(r, "bigo"),  fontSize: 10);
         }
 
         // 하단 합계
@@ -185,17 +185,17 @@ public static class GemiPrintRenderer
         {
             PrintDraw.DrawLine(canvas, 30, footerY, 285, footerY, 5);
             PrintDraw.DrawText(canvas,  45, footerY + 1,
-                "합 계 :  " + PrintAmount.NumOrBlank(sum), size: 11, align: "L");
+                "합 계 :  " + PrintAmount.NumOrBlank(sum), fontSize: 11, align: "L");
             PrintDraw.DrawText(canvas,  95, footerY + 1,
-                "미수금 : " + PrintAmount.NumOrBlank(sum1), size: 11, align: "L");
+                "미수금 : " + PrintAmount.NumOrBlank(sum1), fontSize: 11, align: "L");
             PrintDraw.DrawText(canvas, 145, footerY + 1,
-                "선수금 : " + PrintAmount.NumOrBlank(sum2), size: 11, align: "L");
+                "선수금 : " + PrintAmount.NumOrBlank(sum2), fontSize: 11, align: "L");
             PrintDraw.DrawLine(canvas, 30, footerY + 6, 285, footerY + 6, 5);
         }
         else
         {
             PrintDraw.DrawLine(canvas, 30, footerY, 285, footerY, 5);
-            PrintDraw.DrawText(canvas, 155, footerY + 1, "※ 다음 페이지에 계속 ※", size: 11, align: "M");
+            PrintDraw.DrawText(canvas, 155, footerY + 1, "※ 다음 페이지에 계속 ※", fontSize: 11, align: "M");
         }
         return fp;
     }
@@ -240,9 +240,9 @@ public static class GemiPrintRenderer
         PrintDraw.DrawLine(canvas, 75, 21.5, 135, 21.5, 1);
         PrintDraw.DrawLine(canvas, 75, 22, 135, 22, 3);
         PrintDraw.DrawText(canvas, 13, 29, opts.BaseDate.ToString("yyyy년 MM월 dd일") + "  현재",
-            size: 10);
+            fontSize: 10);
         PrintDraw.DrawText(canvas, 197, 29, "Page = " + pageNum,
-            size: 10, align: "R");
+            fontSize: 10, align: "R");
 
         // 헤더
         double[] cols    = { 16, 40, 34, 20, 20, 20, 40 };
@@ -258,23 +258,23 @@ public static class GemiPrintRenderer
             // at 268.
             double ry = 40 + i * 6;
             var r     = rows[i];
-            PrintDraw.DrawText(canvas,  18, ry, GetStr(r, "code"),   size: 9, align: "M", w: 6);
+            PrintDraw.DrawText(canvas,  18, ry, GetStr(r, "code"),   fontSize: 9, align: "M", boxH: 6);
             // DrawTextW takes a width and row height, which the name, phone and remark columns use
             // to fit longer text into their cells.
-            PrintDraw.DrawTextW(canvas, 27, ry, GetStr(r, "name"),   size: 9, w: 38, rowH: 6);
+            PrintDraw.DrawTextW(canvas, 27, ry, GetStr(r, "name"),   fontSize: 9, boxW: 38, boxH: 6);
             string tel = opts.ShowHtelInPhone ? GetStr(r, "htel") : GetStr(r, "tel");
-            PrintDraw.DrawTextW(canvas, 67, ry, tel,                 size: 9, w: 32, rowH: 6);
+            PrintDraw.DrawTextW(canvas, 67, ry, tel,                 fontSize: 9, boxW: 32, boxH: 6);
             PrintDraw.DrawText(canvas, 119, ry, GetDec(r, "hms").ToString("#,0"),
-                size: 9, align: "R", w: 6);
-            PrintDraw.DrawText(canvas, 130, ry, FmtDate(GetStr(r, "imday")), size: 9, align: "M", w: 6);
-            PrintDraw.DrawText(canvas, 150, ry, FmtDate(GetStr(r, "mday")),  size: 9, align: "M", w: 6);
+                fontSize: 9, align: "R", boxH: 6);
+            PrintDraw.DrawText(canvas, 130, ry, FmtDate(GetStr(r, "imday")), fontSize: 9, align: "M", boxH: 6);
+            PrintDraw.DrawText(canvas, 150, ry, FmtDate(GetStr(r, "mday")),  fontSize: 9, align: "M", boxH: 6);
 
             // ShowHtelInBigo wins if both remark flags are set. Unlike the landscape layout, gbigo
             // is passed whole here, with no line splitting or font change.
             string bigo = opts.ShowHtelInBigo ? GetStr(r, "htel")
                         : opts.ShowGereBigoInBigo ? GetStr(r, "gbigo")
                         : GetStr(r, "bigo");
-            PrintDraw.DrawTextW(canvas, 161, ry, bigo, size: 9, w: 38, rowH: 6);
+            PrintDraw.DrawTextW(canvas, 161, ry, bigo, fontSize: 9, boxW: 38, boxH: 6);
         }
 
         // 표 그리드

@@ -162,12 +162,12 @@ namespace Alvolio.ERP.Views.Report
             double ySum = dy + 162;
 
             // 합계 출력: Top 모드에서는 매 페이지(페이지 합계), LastPage 모드에서는 마지막 페이지에만(전체 합계)
-            if (sumPos == Gemt2PrintOptionDialogViewModel.SumPosition.Top || (sumPos == Gemt2PrintOptionDialogViewModel.SumPosition.LastPage && isLastPage))
+            if (sumPos == Gemt2PrintOptionDialogViewModel.SumPosition.EachPage || (sumPos == Gemt2PrintOptionDialogViewModel.SumPosition.LastPage && isLastPage))
             {
                 decimal[] sums;
                 // Top totals use only this page's rows, while LastPage totals use allRows, the
                 // whole sorted list, so amounts on earlier pages are included.
-                if (sumPos == Gemt2PrintOptionDialogViewModel.SumPosition.Top)
+                if (sumPos == Gemt2PrintOptionDialogViewModel.SumPosition.EachPage)
                 {
                     // 이 페이지 행들의 합계
                     sums = new decimal[]

@@ -47,7 +47,7 @@ public partial class JanReportPage : UserControl
         }
 
         string dateStart = vm.BaseDate.ToString("yyyy-MM-dd") + " 현재";
-        var doc = JanPrintRenderer.Render(vm.RowsView, vm.ReportTitle, dateStart);
+        var doc = Views.Doc.JanPrintRenderer.Render(vm.RowsView, vm.ReportTitle, dateStart);
 
         // The owner ties the preview to the hosting window, and Show leaves the page usable
         // meanwhile.

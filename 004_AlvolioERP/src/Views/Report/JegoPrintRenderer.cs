@@ -136,7 +136,7 @@ public static class JegoPrintRenderer
                 // Each alignment word maps to DrawText's letter code. Text is inset 1 mm and
                 // clipped 2 mm short of the column width.
                 var al = aligns[c] == "right" ? "R" : aligns[c] == "center" ? "M" : "L";
-                PrintDraw.DrawText(canvas, x + 1, rowY + 1.2, cells[c], 8.5, al, maxWidth: cols[c] - 2);
+                PrintDraw.DrawText(canvas, x + 1, rowY + 1.2, cells[c], 8.5, al, boxW: cols[c] - 2);
                 x += cols[c];
             }
         }
@@ -255,7 +255,7 @@ public static class JegoPrintRenderer
             for (int c = 0; c < cells.Length; c++)
             {
                 var al = aligns[c] == "right" ? "R" : aligns[c] == "center" ? "M" : "L";
-                PrintDraw.DrawText(canvas, innerX + 0.5, yOff + 0.8, cells[c], 7, al, maxWidth: cols[c] - 1);
+                PrintDraw.DrawText(canvas, innerX + 0.5, yOff + 0.8, cells[c], 7, al, boxW: cols[c] - 1);
                 innerX += cols[c];
             }
         }

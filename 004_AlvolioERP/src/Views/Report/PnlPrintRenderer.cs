@@ -130,7 +130,7 @@ public static class PnlPrintRenderer
         page.Children.Add(canvas);
 
         // 제목: 손익계산서
-        PrintDraw.DrawFormTitle(canvas, Lx, Uw, 9, "손  익  계  산  서");
+        PrintDraw.DrawFormTitle(canvas, Lx, Uw, 9, "손  익  계  산  서", 16, "B");
 
         // 당기/전기 기간
         string curPeriod = $"{vm.CurStart:yyyy-MM-dd} ~ {vm.CurEnd:yyyy-MM-dd}";

@@ -275,13 +275,13 @@ public static class SgemPrintRenderer
         y = rt + RowsPerPage * 6;
 
         // 합계 행 — 모든 페이지: 페이지 합계 / 마지막 페이지: scode=NULL 합계 행
-        if (sumPos == SgemPrintOptionDialogViewModel.SumPosition.AllPages ||
+        if (sumPos == SgemPrintOptionDialogViewModel.SumPosition.EachPage ||
             (sumPos == SgemPrintOptionDialogViewModel.SumPosition.LastPage && isLastPage))
         {
             decimal[] sums;
             // AllPages prints a subtotal of this page's rows only, e.g. s10 values 3 and 5 give 8.
             // LastPage prints the summary row from the data, or six zeros when it is absent.
-            if (sumPos == SgemPrintOptionDialogViewModel.SumPosition.AllPages)
+            if (sumPos == SgemPrintOptionDialogViewModel.SumPosition.EachPage)
             {
                 sums = new[]
                 {

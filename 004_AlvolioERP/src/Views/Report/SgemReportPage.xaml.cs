@@ -510,7 +510,7 @@ namespace Alvolio.ERP.Views.Report
             // opens only when the result is Print.
             var doc = SgemPrintRenderer.Render(vm.RowsView, vm.MonthHeaders, vm.IsPurchase, dlg.Vm, vm.BaseDate);
 
-            if (dlg.UserResult == SgemPrintResult.Print)
+            if (dlg.UserResult == SgemPrintOptionDialog.Result.Print)
             {
                 // The Quarter4 option replaces the default period text in the preview title with a
                 // fixed label.

@@ -177,7 +177,7 @@ public static class SiguPrintRenderer
 
             // 상품 구분 명
             PrintDraw.DrawRect(cvs, lx, y, Cw[1], 6d, STR_BOX);
-            PrintDraw.DrawText(cvs, lx + 1, y + 1.2, gname, 8.5, "L", wMax: Cw[1] - 2);
+            PrintDraw.DrawText(cvs, lx + 1, y + 1.2, gname, 8.5, "L", boxW: Cw[1] - 2);
             lx += Cw[1];
 
             // 매출합계 / 기초재고 / 매입합계 / 매출원가 / 기말재고 / 손익금액
@@ -191,7 +191,7 @@ public static class SiguPrintRenderer
                 Brush? vb = (i == 5) ? sgemBrush : null;
                 // Fmt prints zero as an empty cell and other values with thousands separators and
                 // no decimals, so 1234567.6 becomes "1,234,568" and -1500 becomes "-1,500".
-                PrintDraw.DrawText(cvs, lx + Cw[2 + i] - 1, y + 1.2, Fmt(vals[i]), 8.5, "R", brush: vb);
+                PrintDraw.DrawText(cvs, lx + Cw[2 + i] - 1, y + 1.2, Fmt(vals[i]), 8.5, "R", color: vb);
                 lx += Cw[2 + i];
             }
             y += 6d;
@@ -203,21 +203,21 @@ public static class SiguPrintRenderer
             // Pages other than the last close with a full 190 mm band whose text is centred at 105
             // mm, the middle of the table.
             PrintDraw.DrawRect(cvs, 10d, y, 190, 6d, STR_BOX);
-            PrintDraw.DrawText(cvs, 105, y + 1.2, "※  다 음 페 이 지 계 속  ※", 8.5, "M", bold: "B");
+            PrintDraw.DrawText(cvs, 105, y + 1.2, "※  다 음 페 이 지 계 속  ※", 8.5, "M", fontBIU: "B");
         }
         else
         {
             PrintDraw.DrawRect(cvs, 10, y, 190, 6d, STR_BOX);
             // The label is centred over the width left of the last column, 10 + (190 - 23) / 2 =
             // 93.5 mm; the total then gets its own 23 mm box from 177 to 200 mm.
-            PrintDraw.DrawText(cvs, 10 + (190 - Cw[7]) / 2, y + 1.2, "※  합  계  ※", 8.5, "M", bold: "B");
+            PrintDraw.DrawText(cvs, 10 + (190 - Cw[7]) / 2, y + 1.2, "※  합  계  ※", 8.5, "M", fontBIU: "B");
             double lx = 200 - Cw[7];
             PrintDraw.DrawRect(cvs, lx, y, Cw[7], 6d, STR_BOX);
             Brush? sgemBrush = sgemTotal < 0
                 ? new SolidColorBrush(Color.FromRgb(192, 0, 0))
                 : null;
             PrintDraw.DrawText(cvs, lx + Cw[7] - 1, y + 1.2,
-                Fmt(sgemTotal), 8.5, "R", bold: "B", brush: sgemBrush);
+                Fmt(sgemTotal), 8.5, "R", fontBIU: "B", color: sgemBrush);
         }
 
         // ── 하단 인쇄일 ──
@@ -244,11 +244,11 @@ public static class SiguPrintRenderer
             PrintDraw.DrawRect(cvs, x, y, cw[i], h, STR_BOX);
             string a = aligns[i];
             if (a == "center")
-                PrintDraw.DrawText(cvs, x + cw[i] / 2, y + 1.2, hdrs[i], 8.5, "M", bold: "B");
+                PrintDraw.DrawText(cvs, x + cw[i] / 2, y + 1.2, hdrs[i], 8.5, "M", fontBIU: "B");
             else if (a == "right")
-                PrintDraw.DrawText(cvs, x + cw[i] - 1, y + 1.2, hdrs[i], 8.5, "R", bold: "B");
+                PrintDraw.DrawText(cvs, x + cw[i] - 1, y + 1.2, hdrs[i], 8.5, "R", fontBIU: "B");
             else
-                PrintDraw.DrawText(cvs, x + 1, y + 1.2, hdrs[i], 8.5, "L", bold: "B");
+                PrintDraw.DrawText(cvs, x + 1, y + 1.2, hdrs[i], 8.5, "L", fontBIU: "B");
             x += cw[i];
         }
     }

@@ -98,10 +98,10 @@ public static class SitPrintRenderer
         string[] aligns;
         string[] headers;
         string[] aliases;
-        // Sales uses nine columns, four purchase amounts then four sales amounts; every other type
+        // Sum uses nine columns, four purchase amounts then four sales amounts; every other type
         // uses twelve columns split by payment kind. colW, aligns, headers and aliases must stay
         // equal in length because the loops below index them together.
-        if (reportType == SitReportType.Sales)
+        if (reportType == SitReportType.Sum)
         {
             colW = new[] { 30d, 27, 27, 27, 27, 27, 27, 27, 28 };
             aligns = new[] { "left", "right", "right", "right", "right", "right", "right", "right", "right" };
@@ -123,7 +123,7 @@ public static class SitPrintRenderer
         PrintDraw.DrawFormTitle(cvs, 10, 277, 9, reportTitle, 16, "B");
 
         // ── 제목 아래 이중선 ──
-        PrintDraw.DrawDoubleLineColor(cvs, 110, 185, y: 16, thickness: 0.5, gap: 3);
+        PrintDraw.DrawDoubleLineColor(cvs, 110, 185, 16, 0.5, 3);
 
         // ── 기간 + 페이지 번호 (10pt) ──
         PrintDraw.DrawText(cvs, 13, 29, "기 간 : " + periodText, 10, "L");
@@ -158,7 +158,7 @@ public static class SitPrintRenderer
                 // Converts the alignment words to the single-letter codes passed to DrawText; any
                 // word other than "right" or "center" becomes "L".
                 string a = aligns[i] == "right" ? "R" : (aligns[i] == "center" ? "M" : "L");
-                PrintDraw.DrawText(cvs, lx + 1, ly + 1.2, vals[i], 8.5, a, wMax: colW[i] - 2);
+                PrintDraw.DrawText(cvs, lx + 1, ly + 1.2, vals[i], 8.5, a, boxW: colW[i] - 2);
                 lx += colW[i];
             }
             rowIdx++;
@@ -196,7 +196,7 @@ public static class SitPrintRenderer
                 // Each column's sum is recomputed through GetDec, so a missing value adds 0; rows
                 // holding 1,000, blank and 2,500 give 3,500.
                 decimal s = sumRows.Sum(r => GetDec(r, aliases[i]));
-                PrintDraw.DrawText(cvs, lx + 1, sumY + 1.2, PrintAmount.NumOrBlank(s), 8.5, "R", bold: "B");
+                PrintDraw.DrawText(cvs, lx + 1, sumY + 1.2, PrintAmount.NumOrBlank(s), 8.5, "R", fontBIU: "B");
                 lx += colW[i];
             }
             // Moving down by the total row's 6 mm keeps the continuation band clear of it: the

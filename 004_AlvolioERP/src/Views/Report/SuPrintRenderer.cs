@@ -216,10 +216,10 @@ namespace Alvolio.ERP.Views.Report
 
             int n = colIdx.Length;
 
-            PrintDraw.DrawFormTitle(c, x: 10, width: 190, y: 9, "상  품  집  계", size: 15, weight: "B");
-            PrintDraw.DrawDoubleLineColor(c, x: 75, width: 135, y: 16, thick: 0.5);
-            PrintDraw.DrawText(c, x: 13, y: 29, "기간 : " + rangeText, size: 10, align: "L");
-            PrintDraw.DrawText(c, x: 170, y: 29, "Page = " + pageNo, size: 10, align: "R");
+            PrintDraw.DrawFormTitle(c, 10, 190, 9, "상  품  집  계", 15, "B");
+            PrintDraw.DrawDoubleLineColor(c, 75, 135, 16, 0.5, 3);
+            PrintDraw.DrawText(c, 13, 29, "기간 : " + rangeText, 10, "L");
+            PrintDraw.DrawText(c, 170, 29, "Page = " + pageNo, 10, "R");
 
             double tblY = 34;
             var pcw = new[] { 5.0, 5.0, 6.0 };
@@ -235,8 +235,8 @@ namespace Alvolio.ERP.Views.Report
             // Each period contributes three header strings: its label, then the in and out
             // captions (shortened for daily).
             for (int i = 0; i < n; i++) { hd.Add(colLabels[i]); hd.Add(inLabel); hd.Add(outLabel); }
-            PrintDraw.DrawBoxBB(c, x: 10, y: tblY, pageCw: pcw, pageRows: RowsPerPage,
-                bodyCw: bcw, hdrLead: hdrLeads.ToArray(), hdrCw: layout.Cw, hdr: hd.ToArray(), headerCw: hcw);
+            PrintDraw.DrawBoxBB(c, 10, tblY, pcw, RowsPerPage,
+                bcw, hdrLeads.ToArray(), layout.Cw, hd.ToArray(), hcw);
             // Body rows start below the two header bands, 10mm under the table top (y 44).
             tblY += pcw[0] + pcw[1];
 
@@ -332,8 +332,8 @@ namespace Alvolio.ERP.Views.Report
                 sumCells[0] = "[합 계]";
                 for (int vi = 2; vi < totalSumCw; vi++) sumCws[vi] = layout.DataColMm;
 
-                PrintDraw.DrawBoxB(c, x: 10, y: sumY, pageCw: 6, pageRows: 1,
-                    slice: new[] { 3.0, 1.0, 1.0 }, colWidths: sumCws, cellTexts: sumCells, bold: 10, fmtSub: "");
+                PrintDraw.DrawBoxB(c, 10, sumY, 6, 1,
+                    new[] { 3.0, 1.0, 1.0 }, sumCws, sumCells, 10, "");
 
                 // Figures are drawn over the empty cells of the box, bold and right-aligned, in
                 // red when negative.
@@ -357,12 +357,12 @@ namespace Alvolio.ERP.Views.Report
                 var contText = new[] { "※   다 음 페 이 지 계 속   ※" };
                 // Drawn 1mm below the sum row, or below the body area when no sum row was drawn,
                 // on every page except a group's last.
-                PrintDraw.DrawBoxB(c, x: 10, y: sumY + 1, pageCw: 6, pageRows: 1,
-                    slice: new[] { 3.0, 1.0, 1.0 }, colWidths: contCw, cellTexts: contText, bold: 9, fmtSub: "");
+                PrintDraw.DrawBoxB(c, 10, sumY + 1, 6, 1,
+                    new[] { 3.0, 1.0, 1.0 }, contCw, contText, 9, "");
             }
 
             // Stamps the current clock time, not the query base date.
-            PrintDraw.DrawText(c, x: 10, y: 288, "인쇄일: " + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm"), size: 8, align: "R");
+            PrintDraw.DrawText(c, 10, 288, "인쇄일: " + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm"), 8, "R");
 
             return fp;
         }

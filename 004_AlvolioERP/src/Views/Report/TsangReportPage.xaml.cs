@@ -632,7 +632,7 @@ public partial class TsangReportPage : System.Windows.Controls.UserControl
         // and base date. Only a Preview result opens it in a preview window here.
         var doc = TsangPrintRenderer.Render(vm.RowsView, vm.MonthHeaders, vm.IsPurchase, dlg.Vm, vm.BaseDate);
 
-        if (dlg.UserResult == Alvolio.ERP.Models.Print.PrintDialogResult.Preview)
+        if (dlg.UserResult == Alvolio.ERP.Views.Dialogs.TsangPrintOptionDialog.Result.Print)
         {
             // With the Quarter4 option, the title describes the whole 12-month split instead of
             // the three-month period text.

@@ -161,7 +161,7 @@ namespace Alvolio.ERP.Views.Report
 
             // ── 제목 ──
             string title = "세  금  확  인 (" + mguLabel + ")";
-            PrintDraw.DrawFormTitle(c, LX, UW, 9, title);
+            PrintDraw.DrawFormTitle(c, LX, UW, 9, title, 16, "B");
             PrintDraw.DrawDoubleLineColor(c, 75, 135, 16, 0.5, 3);
             PrintDraw.DrawText(c, 13, 29, "기간 : " + rangeText, LX);
             PrintDraw.DrawText(c, 170, 29, "Page = " + pageNo, LX, "R");
@@ -209,7 +209,7 @@ namespace Alvolio.ERP.Views.Report
                     string hAlign = ALIGN[i] == "right" ? "R" : (ALIGN[i] == "center" ? "M" : "L");
                     // Text starts 1 mm inside the cell and 1.2 mm below the row top, and maxWidth
                     // leaves 1 mm of padding on each side.
-                    PrintDraw.DrawText(c, x + 1, ry + 1.2, vals[i], 8.5, hAlign, maxWidth: CW[i] - 2);
+                    PrintDraw.DrawText(c, x + 1, ry + 1.2, vals[i], 8.5, hAlign, boxW: CW[i] - 2);
                     x += CW[i];
                 }
                 idx++;
@@ -220,7 +220,7 @@ namespace Alvolio.ERP.Views.Report
             y = rowsTop + RowsPerPage * 6; // 228
 
             // ── 합계행: (sumPos=FirstPage) 또는 (sumPos=LastPage && isLast) → 그림 ──
-            bool drawSum = sumPos == VatPrintOptionViewModel.SumPosition.FirstPage
+            bool drawSum = sumPos == VatPrintOptionViewModel.SumPosition.EachPage
                         || (sumPos == VatPrintOptionViewModel.SumPosition.LastPage && isLastPage);
             // With FirstPage the condition holds on every page; with LastPage it holds only on the
             // last page. Any other SumPosition value draws no totals.
@@ -228,22 +228,22 @@ namespace Alvolio.ERP.Views.Report
             {
                 // FirstPage sums only this page's rows, giving a per-page subtotal. LastPage sums
                 // allRowsForSum, which is every extracted row, not just those on the last page.
-                decimal s1 = sumPos == VatPrintOptionViewModel.SumPosition.FirstPage
+                decimal s1 = sumPos == VatPrintOptionViewModel.SumPosition.EachPage
                     ? rows.Sum(r => GetDec(r, "tgs" + monthIndices[0]))
                     : allRowsForSum.Sum(r => GetDec(r, "tgs" + monthIndices[0]));
-                decimal s2 = sumPos == VatPrintOptionViewModel.SumPosition.FirstPage
+                decimal s2 = sumPos == VatPrintOptionViewModel.SumPosition.EachPage
                     ? rows.Sum(r => GetDec(r, "tvat" + monthIndices[0]))
                     : allRowsForSum.Sum(r => GetDec(r, "tvat" + monthIndices[0]));
-                decimal s3 = sumPos == VatPrintOptionViewModel.SumPosition.FirstPage
+                decimal s3 = sumPos == VatPrintOptionViewModel.SumPosition.EachPage
                     ? rows.Sum(r => GetDec(r, "tgs" + monthIndices[1]))
                     : allRowsForSum.Sum(r => GetDec(r, "tgs" + monthIndices[1]));
-                decimal s4 = sumPos == VatPrintOptionViewModel.SumPosition.FirstPage
+                decimal s4 = sumPos == VatPrintOptionViewModel.SumPosition.EachPage
                     ? rows.Sum(r => GetDec(r, "tvat" + monthIndices[1]))
                     : allRowsForSum.Sum(r => GetDec(r, "tvat" + monthIndices[1]));
-                decimal s5 = sumPos == VatPrintOptionViewModel.SumPosition.FirstPage
+                decimal s5 = sumPos == VatPrintOptionViewModel.SumPosition.EachPage
                     ? rows.Sum(r => GetDec(r, "tgs" + monthIndices[2]))
                     : allRowsForSum.Sum(r => GetDec(r, "tgs" + monthIndices[2]));
-                decimal s6 = sumPos == VatPrintOptionViewModel.SumPosition.FirstPage
+                decimal s6 = sumPos == VatPrintOptionViewModel.SumPosition.EachPage
                     ? rows.Sum(r => GetDec(r, "tvat" + monthIndices[2]))
                     : allRowsForSum.Sum(r => GetDec(r, "tvat" + monthIndices[2]));
 

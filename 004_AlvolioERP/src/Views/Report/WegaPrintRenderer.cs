@@ -239,12 +239,12 @@ namespace Alvolio.ERP.Views.Report
             // Each prints totals on every page; LastPage prints them only on the final page. Any
             // other setting prints no sum row, and the continuation marker then sits straight
             // under the grid.
-            if (opts.SumPos == WegaPrintOptionDialogViewModel.SumPosition.Each
+            if (opts.SumPos == WegaPrintOptionDialogViewModel.SumPosition.EachPage
                 || (opts.SumPos == WegaPrintOptionDialogViewModel.SumPosition.LastPage && isLastPage))
             {
                 // Each totals just this page's slice, a page subtotal; LastPage totals the whole
                 // list, giving grand totals for the report.
-                var sumRows = opts.SumPos == WegaPrintOptionDialogViewModel.SumPosition.Each ? rows : allRows;
+                var sumRows = opts.SumPos == WegaPrintOptionDialogViewModel.SumPosition.EachPage ? rows : allRows;
                 var sumLabel = new string[cw.Length];
                 sumLabel[0] = "◎ 합 계 ◎";
                 // The sum row is drawn as a boxed row with only the label in the first cell; the
