@@ -134,17 +134,16 @@ public partial class App : System.Windows.Application
 				//PENDING s.AddTransient<PrintFormManageViewModel>();
 				
 				// code
-				//PENDING s.AddTransient<CustomerViewModel>();
-				//PENDING s.AddTransient<CustomerHubViewModel>();
+				s.AddTransient<CustomerViewModel>();
 				s.AddTransient<GgssEditViewModel>();
-				//PENDING s.AddTransient<ProductHubViewModel>();
+				s.AddTransient<ProductHubViewModel>();
 				// Interface-to-implementation mappings, so anyone asking for the interface gets a
 				// new concrete instance each time.
-				//PENDING s.AddTransient<IImgSangRepository, ImgSangRepository>();
+				s.AddTransient<IImgSangRepository, ImgSangRepository>();
 				s.AddTransient<IFileService, FileService>();
-				//PENDING s.AddTransient<ProductViewModel>();
-				//PENDING s.AddTransient<DamViewModel>();
-				//PENDING s.AddTransient<AccoViewModel>();
+				s.AddTransient<ProductViewModel>();
+				s.AddTransient<DamViewModel>();
+				s.AddTransient<AccoViewModel>();
 				s.AddTransient<GubuViewModel>();
 
 				// doc
@@ -216,10 +215,10 @@ public partial class App : System.Windows.Application
 				//PENDING s.AddTransient<StorageStockViewModel>();
 
 				// product
-				//PENDING s.AddTransient<ProductEditViewModel>();
+				s.AddTransient<ProductEditViewModel>();
 
 				// customer
-				//PENDING s.AddTransient<CustomerEditViewModel>();
+				s.AddTransient<CustomerEditViewModel>();
 				
 				// Lookup
 				//PENDING s.AddTransient<LookupMainViewModel>();

@@ -146,6 +146,62 @@ public class TcpTests : IAsyncLifetime
         Assert.Equal(0, _tcp.ServerSlotIdx);
     }
 
+    [Fact]
+    public async Task CustomerSave_AddsWithNextCodeAndUpdatesInPlace()
+    {
+        var vm = new CustomerEditViewModel(_app, _tcp, _conn);
+        await vm.InitializeAsync("추가", 0);
+        long code = Calriren.CalrirenInt(vm.Code);
+        string name = "TCP'고객" + Guid.NewGuid().ToString("N")[..8];
+        vm.Name = name;
+        vm.Tel = "02-123-4567";
+        vm.Bigo = "첫줄\r\n둘째";
+
+        var reply = (await SendAndWaitAsync(Build(vm, "BuildSavePacket", "A", code), "GERE")).Split('\u0011');
+        Assert.Equal("O", reply[2]);
+        Assert.Equal(["A", code.ToString()], reply[3].Split('\u0012')[..2]);
+        var dt = await CalrirenDB.DtAsync("SELECT name, tel, bigo FROM gere WHERE code=@c", ("@c", code));
+        Assert.Equal(name, dt.Rows[0]["name"]);
+        Assert.Equal("첫줄\r\n둘째", dt.Rows[0]["bigo"]);
+
+        // U replaces the row of the same code
+        vm.Tel = "02-999-0000";
+        reply = (await SendAndWaitAsync(Build(vm, "BuildSavePacket", "U", code), "GERE")).Split('\u0011');
+        Assert.Equal(["U", code.ToString()], reply[3].Split('\u0012')[..2]);
+        Assert.Equal(1, await CountAsync("SELECT COUNT(*) FROM gere WHERE code=@c AND tel='02-999-0000'", ("@c", code)));
+
+        // a second add with the code already taken gets the next one
+        vm.Name = name + "2";
+        reply = (await SendAndWaitAsync(Build(vm, "BuildSavePacket", "A", code), "GERE")).Split('\u0011');
+        Assert.Equal((code + 1).ToString(), reply[3].Split('\u0012')[1]);
+        Assert.Equal(name + "2", await CalrirenDB.ScalarAsync("SELECT name FROM gere WHERE code=@c", ("@c", code + 1)));
+    }
+
+    [Fact]
+    public async Task ProductSaveKeepsStockAndMendedDeleteRemovesRows()
+    {
+        const int scode = 990001;
+        await CalrirenDB.ExecuteAsync("DELETE FROM sang WHERE scode=@s", ("@s", scode));
+        await CalrirenDB.ExecuteAsync("DELETE FROM sangc WHERE scode=@s", ("@s", scode));
+        await CalrirenDB.ExecuteAsync("INSERT INTO sang (scode, sname) VALUES (@s, '삭제상품')", ("@s", scode));
+        await CalrirenDB.ExecuteAsync("INSERT INTO sangc (scode, cno, cjg) VALUES (@s, 1, 5), (@s, 2, 3)", ("@s", scode));
+
+        var vm = new ProductEditViewModel(_app, _tcp, _conn) { Sname = "수정상품", Cjj = 1500 };
+        // U names no stock (cjg): the storage's stock stays
+        string reply = await SendAndWaitAsync(Build(vm, "BuildSavePacket", "U", (long)scode), "SANG");
+        Assert.StartsWith("SANG\u0011320\u0011O\u0011U\u0012" + scode, reply);
+        Assert.Equal("수정상품", await CalrirenDB.ScalarAsync("SELECT sname FROM sang WHERE scode=@s", ("@s", scode)));
+        var sc = await CalrirenDB.DtAsync("SELECT cjg, cjj FROM sangc WHERE scode=@s AND cno=1", ("@s", scode));
+        Assert.Equal(5m, Calriren.CalrirenDec(sc.Rows[0]["cjg"]));
+        Assert.Equal(1500m, Calriren.CalrirenDec(sc.Rows[0]["cjj"]));
+
+        reply = await SendAndWaitAsync(Build(vm, "BuildDeletePacket", (long)scode), "SANG");
+
+        Assert.StartsWith("SANG\u0011320\u0011O\u0011D\u0012" + scode, reply);
+        Assert.Equal(0, await CountAsync("SELECT COUNT(*) FROM sang WHERE scode=@s", ("@s", scode)));
+        Assert.Equal(0, await CountAsync("SELECT COUNT(*) FROM sangc WHERE scode=@s", ("@s", scode)));
+    }
+
     private async Task<string> SendAndWaitAsync(string packet, string cmd)
     {
         var tcs = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);

@@ -56,9 +56,9 @@ public partial class MainViewModel : ObservableObject
         // 기초코드
         //PENDING ["C_GERE"]      = (() => new CustomerPage(), typeof(CustomerViewModel)),
         //PENDING ["C_SANG"]      = (() => new ProductHubPage(), typeof(ProductHubViewModel)),
-        //PENDING ["C_ACCO"]      = (() => new AccoPage(), typeof(AccoViewModel)),
-        //PENDING ["C_GUBU"]      = (() => new GubuPage(), typeof(GubuViewModel)),
-        //PENDING ["C_DAM"]       = (() => new DamPage(), typeof(DamViewModel)),
+        ["C_ACCO"]      = (() => new AccoPage(), typeof(AccoViewModel)),
+        ["C_GUBU"]      = (() => new GubuPage(), typeof(GubuViewModel)),
+        ["C_DAM"]       = (() => new DamPage(), typeof(DamViewModel)),
         // 조회
         //PENDING ["LOOKUP_GERE"] = (() => new CustomerPage(), typeof(CustomerViewModel)),
         //PENDING ["LOOKUP_SANG"] = (() => new ProductPage(), typeof(ProductViewModel)),

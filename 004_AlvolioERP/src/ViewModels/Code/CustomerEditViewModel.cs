@@ -594,7 +594,7 @@ namespace Alvolio.ERP.ViewModels.Code
                 EscVal(Calriren.CalrirenHMax(But, 40)),
                 EscVal(Calriren.CalrirenHMax(Buj, 40)),
                 EscVal(Calriren.CalrirenHMax(Bjuso, 150)),
-                EscVal(Calriren.CalrirenCnvtMemo(Bigo)),
+                Calriren.CalrirenCnvtMemo(Bigo),
                 Bvx.ToString(),
                 EscVal(Calriren.CalrirenHMax(Dgcode, 30)),
                 SmsCk ? "1" : "0",

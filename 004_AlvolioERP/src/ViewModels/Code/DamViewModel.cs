@@ -11,7 +11,6 @@ using Alvolio;
 
 namespace Alvolio.ERP.ViewModels.Code
 {
-    public enum DamEditMode { None, New, Edit }
 
     public partial class DamViewModel : Services.DirtyTrackingViewModel
     {

@@ -144,7 +144,7 @@ public partial class AccoPage : UserControl
         if (DataContext is not AccoViewModel vm) return;
 
         // 수정된 데이터가 있으면 확인 메시지
-        if (vm.IsDirty && (vm.AccoMode != AccEditMode.View || vm.JeakMode != JeakEditMode.View))
+        if (vm.IsDirty && (vm.AccoMode != AccEditMode.None || vm.JeakMode != AccEditMode.None))
         {
             var r = MessageBox.Show("저장하지 않은 변경사항이 있습니다. 계속 이동하시겠습니까?",
                                     "확인", MessageBoxButton.YesNo, MessageBoxImage.Warning);
@@ -175,7 +175,7 @@ public partial class AccoPage : UserControl
         if (DataContext is not AccoViewModel vm) return;
 
         // 수정된 데이터가 있으면 확인 메시지
-        if (vm.IsDirty && vm.JeakMode != JeakEditMode.View)
+        if (vm.IsDirty && vm.JeakMode != AccEditMode.None)
         {
             var r = MessageBox.Show("저장하지 않은 변경사항이 있습니다. 계속 이동하시겠습니까?",
                                     "확인", MessageBoxButton.YesNo, MessageBoxImage.Warning);
@@ -216,7 +216,7 @@ public partial class AccoPage : UserControl
         if (DataContext is AccoViewModel vm)
         {
             // 수정 중이면 확인 메시지
-            if (vm.AccoMode != AccEditMode.View || vm.JeakMode != JeakEditMode.View)
+            if (vm.AccoMode != AccEditMode.None || vm.JeakMode != AccEditMode.None)
             {
                 var r = MessageBox.Show("저장하지 않은 변경사항이 있습니다. 탭을 닫으시겠습니까?", "확인", MessageBoxButton.YesNo, MessageBoxImage.Warning);
                 if (r == MessageBoxResult.No) return;

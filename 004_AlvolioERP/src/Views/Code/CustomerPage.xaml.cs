@@ -103,7 +103,7 @@ public partial class CustomerPage : UserControl
             // The viewer is owned by this page's window, and ShowDialog blocks until the user
             // closes it.
             var win = new LogViewerWindow($"[{code}] {vm.SelectedRow.Name}",
-                aNo, aAt, uNo, uAt, nagyId: -1, nagyLabel: "") { Owner = Window.GetWindow(this) };
+                aNo, aAt, uNo, uAt, -1, "") { Owner = Window.GetWindow(this) };
             win.ShowDialog();
         }
         catch (Exception ex) { MessageBox.Show("Log 조회 실패: " + ex.Message, "오류", MessageBoxButton.OK, MessageBoxImage.Error); }

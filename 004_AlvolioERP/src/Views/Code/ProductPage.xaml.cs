@@ -90,7 +90,7 @@ namespace Alvolio.ERP.Views.Code
                 var win = new Views.Dialogs.LogViewerWindow(
                     $"[{code}] {vm.SelectedRow.Sname}",
                     aCode, aTm, uCode, uTm,
-                    primaryCode: -1, primaryName: "")
+                    -1, "")
                 {
                     Owner = Window.GetWindow(this)
                 };

@@ -291,7 +291,7 @@ public partial class AccoPrintWindow : Window
                 {
                     string gname = Calriren.CalrirenNull(r["gname"]);
                     string gh = string.IsNullOrEmpty(gname) ? $"▣ [{gcode}]" : $"▣ [{gcode}] {gname}";
-                    ReportService.AddSpanRow(tbl, gh, baseFont, isBold: true);
+                    ReportService.AddSpanRow(tbl, gh, baseFont, bold: true);
                 }
             }
 
@@ -327,7 +327,7 @@ public partial class AccoPrintWindow : Window
                 {
                     string gname = Calriren.CalrirenNull(r["gname"]);
                     string gh = string.IsNullOrEmpty(gname) ? $"▣ [{gcode}]" : $"▣ [{gcode}] {gname}";
-                    ReportService.AddSpanRow(tbl, gh, baseFont, isBold: true);
+                    ReportService.AddSpanRow(tbl, gh, baseFont, bold: true);
                 }
             }
 

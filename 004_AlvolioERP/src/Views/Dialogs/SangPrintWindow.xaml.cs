@@ -265,15 +265,14 @@ public partial class SangPrintWindow : Window
         };
 
         // _repeatHeader and _repeatHeaderOffset were just set by the layout builder above.
-        // columnHeaders is null because the column header row is drawn as part of that repeating
-        // header.
+        // The column header row is drawn as part of that repeating header.
         var win = new PrintPreviewWindow(
             doc,
-            title: "상품 인쇄자료",
-            columnHeaders: null,
-            footerLeft: $"총 {dt.Rows.Count}건",
-            repeatingHeader: _repeatHeader,
-            repeatingHeaderOffset: _repeatHeaderOffset)
+            "상품 인쇄자료",
+            jobName: null,
+            info: $"총 {dt.Rows.Count}건",
+            repeatHeader: _repeatHeader,
+            repeatHeaderOffset: _repeatHeaderOffset)
         { Owner = this };
         win.ShowDialog();
     }
@@ -424,7 +423,7 @@ public partial class SangPrintWindow : Window
         }
 
         // ❶ 열 폭 확정
-        double usableW = ReportService.UsableWidthPx(landscape, marginMm: 10);
+        double usableW = ReportService.UsableWidthPx(landscape, paddingMm: 10);
         double ratioSum = 0; foreach (var r in ratios) ratioSum += r;
         var widths = new double[n];
         // Ratios are relative weights, not percentages. If usableW were 720 and the ratios were
@@ -542,12 +541,12 @@ public partial class SangPrintWindow : Window
             ExcelExportService.Export(
                 dlg.FileName,
                 title: "상 품 등 록 대 장",
-                leftSub: $"{DateTime.Now:yyyy-MM-dd}  출력",
-                rightSub: $"총 {dt.Rows.Count}건",
+                subLeft: $"{DateTime.Now:yyyy-MM-dd}  출력",
+                subRight: $"총 {dt.Rows.Count}건",
                 dt: dt,
                 cols: cols,
                 groupByGubun: ChkGroupByGubun.IsChecked == true,
-                groupHdrColSpan: 120,
+                baseTotalWidth: 120,
                 sheetName: "Sheet1");
 
             // The file is opened only if the user answers Yes; either way the dialog stays open.
