@@ -156,7 +156,7 @@ public partial class App : System.Windows.Application
 				//PENDING s.AddTransient<MtigSearchViewModel>();
 				//PENDING s.AddTransient<MitgViewModel>();
 				//PENDING s.AddTransient<MitgSearchViewModel>();
-				//PENDING s.AddTransient<HenViewModel>();
+				s.AddTransient<HenViewModel>();
 				s.AddTransient<Hen2ViewModel>();
 				//PENDING s.AddTransient<MssgViewModel>();
 				//PENDING s.AddTransient<MssgSearchViewModel>();
@@ -202,7 +202,7 @@ public partial class App : System.Windows.Application
 				s.AddTransient<PCallViewModel>();
 				//PENDING s.AddTransient<BarPrintViewModel>();
 				s.AddTransient<BoPrintViewModel>();
-				//PENDING s.AddTransient<ProductOrderViewModel>();
+				s.AddTransient<ProductOrderViewModel>();
 				
 				// dev
 				s.AddTransient<UiSamplerViewModel>();
@@ -211,9 +211,9 @@ public partial class App : System.Windows.Application
 				//PENDING s.AddTransient<StyleSettingsViewModel>();
 				
 				// store
-				//PENDING s.AddTransient<LocationViewModel>();
+				s.AddTransient<LocationViewModel>();
 				
-				//PENDING s.AddTransient<StorageStockViewModel>();
+				s.AddTransient<StorageStockViewModel>();
 
 				// product
 				//PENDING s.AddTransient<ProductEditViewModel>();
@@ -222,10 +222,10 @@ public partial class App : System.Windows.Application
 				//PENDING s.AddTransient<CustomerEditViewModel>();
 				
 				// Lookup
-				//PENDING s.AddTransient<LookupMainViewModel>();
+				s.AddTransient<LookupMainViewModel>();
 
 				// OpsDashboard
-				//PENDING s.AddTransient<OpsDashboardViewModel>();
+				s.AddTransient<OpsDashboardViewModel>();
 
 				s.AddTransient<VserEditorViewModel>();				
 				s.AddTransient<VserSearchViewModel>();				

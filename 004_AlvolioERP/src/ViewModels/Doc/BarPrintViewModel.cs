@@ -13,7 +13,6 @@ using CommunityToolkit.Mvvm.Input;
 using Alvolio.ERP.Helpers;
 using Alvolio.ERP.Services;
 using Alvolio.ERP.Views.Dialogs;
-using Alvolio.ERP.ViewModels.Hr;
 
 namespace Alvolio.ERP.ViewModels.Doc;
 

@@ -33,3 +33,6 @@ string GCode  //型號
 , string GName //品名
 , int Count     //件數
 );
+
+/// <summary>전사 공지 (umemo code=0) 항목.</summary>
+public record OpsNoticeItem(int No1, int Gu, string Jek, string Txt);

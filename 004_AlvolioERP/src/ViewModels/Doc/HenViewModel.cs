@@ -311,7 +311,7 @@ public partial class HenViewModel : DirtyTrackingViewModel
 
         const char RS = '\x12';
         string[] parms = [date, "9", "0"];
-        var packet = "HEN\x11510\x11D\x11" + string.Join(RS, parms);
+        var packet = "HEN\u0011510\u0011D\u0011" + string.Join(RS, parms);
 
         IsBusy = true;
         try
@@ -396,7 +396,7 @@ public partial class HenViewModel : DirtyTrackingViewModel
                 "현금출납전표",
                 null,
                 null,
-                fileName: "현금출납전표_" + date)
+                defaultFileBaseName: "현금출납전표_" + date)
             { Owner = Application.Current.MainWindow };
             win.ShowDialog();
         }

@@ -16,7 +16,6 @@ using Alvolio.ERP.Models;
 using Alvolio.ERP.Services;
 using Alvolio.ERP.Views.Doc;
 using Alvolio.Windows.WPF;
-using Alvolio.Windows.WPF.Common;
 using System.Windows.Media.Imaging;
 
 namespace Alvolio.ERP.ViewModels.Doc;

@@ -788,7 +788,7 @@ public partial class MssgViewModel : DirtyTrackingViewModel
 
         int comNoD  = SelectedCompany?.Com ?? 1;
         int cnoNoD  = SelectedWarehouse?.Cno ?? 1;
-        string data = "MSSG\x11" + RC + "\x11D\x11" + mday + "\x12" + No1 + "\x12" + 0 + "\x12" + 0
+        string data = "MSSG\x11" + RC + "\u0011D\u0011" + mday + "\x12" + No1 + "\x12" + 0 + "\x12" + 0
                     + "\x12" + comNoD.ToString("D2") + "\x12" + cnoNoD.ToString("D2");
 
         if (!RequireServer()) return;

@@ -12,7 +12,6 @@ using Alvolio.ERP.Models;
 using Alvolio.ERP.Services;
 using Alvolio.ERP.Views.Doc;
 using Alvolio.Windows.WPF;
-using Alvolio.Windows.WPF.Common;
 using Wpf.Ui.Controls;
 
 namespace Alvolio.ERP.ViewModels.Doc;

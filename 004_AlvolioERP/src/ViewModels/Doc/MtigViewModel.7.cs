@@ -198,5 +198,3 @@ public partial class MtigViewModel : DirtyTrackingViewModel
         }
     }
 }
-
-public record OpsNoticeItem(int No1, int Gu, string Jek, string Txt);

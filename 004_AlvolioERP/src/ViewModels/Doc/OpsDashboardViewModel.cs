@@ -99,10 +99,10 @@ public partial class OpsDashboardViewModel : ObservableObject
             Notices.Clear();
             foreach (System.Data.DataRow r in dtN.Rows)
                 Notices.Add(new OpsNoticeItem(
-                    no1  : Calriren.CalrirenInt(r["no1"]),
-                    gu   : Calriren.CalrirenInt(r["gu"]),
-                    jek  : Calriren.CalrirenNull(r["jek"]),
-                    txt  : Calriren.CalrirenNull(r["txt"])));
+                    No1  : Calriren.CalrirenInt(r["no1"]),
+                    Gu   : Calriren.CalrirenInt(r["gu"]),
+                    Jek  : Calriren.CalrirenNull(r["jek"]),
+                    Txt  : Calriren.CalrirenNull(r["txt"])));
 
             // ② 대기(미완료) 서비스 — gu=1 (최대 30건)
             var dtP = await CalrirenDB.DtAsync(
@@ -135,12 +135,12 @@ public partial class OpsDashboardViewModel : ObservableObject
             TodayMemos.Clear();
             foreach (System.Data.DataRow r in dtM.Rows)
                 TodayMemos.Add(new OpsMemoItem(
-                    code : Calriren.CalrirenInt(r["code"]),
-                    no1  : Calriren.CalrirenInt(r["no1"]),
-                    gu   : Calriren.CalrirenInt(r["gu"]),
-                    jek  : Calriren.CalrirenNull(r["jek"]),
-                    txt  : Calriren.CalrirenNull(r["txt"]),
-                    dname: Calriren.CalrirenNull(r["dname"])));
+                    Code : Calriren.CalrirenInt(r["code"]),
+                    No1  : Calriren.CalrirenInt(r["no1"]),
+                    Gu   : Calriren.CalrirenInt(r["gu"]),
+                    Jek  : Calriren.CalrirenNull(r["jek"]),
+                    Txt  : Calriren.CalrirenNull(r["txt"]),
+                    DnameName: Calriren.CalrirenNull(r["dname"])));
 
             // ④ 오늘 전체 일정
             var dtS = await CalrirenDB.DtAsync(
@@ -193,14 +193,14 @@ public partial class OpsDashboardViewModel : ObservableObject
     // ── 헬퍼 ────────────────────────────────────────────────
     private static OpsSerItem ToSerItem(System.Data.DataRow r) =>
         new(
-            code    : Calriren.CalrirenInt(r["code"]),
-            no1     : Calriren.CalrirenInt(r["no1"]),
-            mday    : Calriren.CalrirenNull(r["mday"]),
-            gname   : Calriren.CalrirenNull(r["gname"]),
-            segname : Calriren.CalrirenNull(r["segname"]),
-            jek     : Calriren.CalrirenNull(r["jek"]),
-            dname   : Calriren.CalrirenNull(r["dname"]),
-            gu      : Calriren.CalrirenInt(r["gu"])
+            Code    : Calriren.CalrirenInt(r["code"]),
+            No1     : Calriren.CalrirenInt(r["no1"]),
+            Mday    : Calriren.CalrirenNull(r["mday"]),
+            GereName   : Calriren.CalrirenNull(r["gname"]),
+            SegName : Calriren.CalrirenNull(r["segname"]),
+            Jek     : Calriren.CalrirenNull(r["jek"]),
+            DamName   : Calriren.CalrirenNull(r["dname"]),
+            Gu      : Calriren.CalrirenInt(r["gu"])
         );
 
     // ── 전사 공지 우클릭 → 팝업 편집 (2026-04-24) ──────────

@@ -12,11 +12,7 @@ using System.Data;
 using ClosedXML.Excel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Alvolio.ERP.Data.Doc;
-using Alvolio.ERP.Data.Mac;
 using Alvolio.ERP.Services;
-using Alvolio.Windows.WPF.Msg;
-using Alvolio.Windows.WPF.Sheet;
 
 namespace Alvolio.ERP.ViewModels.Doc;
 

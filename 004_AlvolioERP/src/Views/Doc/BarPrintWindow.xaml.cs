@@ -10,7 +10,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Alvolio.ERP.ViewModels.Doc;
 using Alvolio.ERP.Infrastructure;
-using Alvolio.Windows.WPF.Print.PrintPreview;
 using Alvolio.Windows.WPF;
 
 namespace Alvolio.ERP.Views.Doc;

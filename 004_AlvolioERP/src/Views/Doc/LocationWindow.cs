@@ -60,7 +60,7 @@ namespace Alvolio.ERP.Views.Doc
                             // and updates the transform.
                             switch (vm2.ZoomMode)
                             {
-                                case ZoomMode.None:
+                                case ZoomMode.Original:
                                     vm2.ZoomScale = 1.0;
                                     break;
                                 // FitWidth and FitHeight are worked out by the view model from the

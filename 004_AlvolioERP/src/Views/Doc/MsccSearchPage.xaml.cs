@@ -334,7 +334,7 @@ public partial class MsccSearchPage : UserControl
             // For example, 37 rows give "총 37건".
             var footer   = $"총 {vm.Rows.Count}건";
             ExcelExportService.Export(sfd.FileName, "창 고 이 동 조 회", subtitle, footer,
-                                      dt, cols, numericFooter: false, headerRowHeight: 120);
+                                      dt, cols);
 
             if (MessageBox.Show("저장 완료:\n" + sfd.FileName + "\n\n지금 열까요?",
                 "엑셀 출력", MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)

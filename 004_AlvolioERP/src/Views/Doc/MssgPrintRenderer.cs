@@ -311,7 +311,7 @@ namespace Alvolio.ERP.Views.Doc
         private static double DrawFirstHeader(Canvas canvas, MssgViewModel vm, double y)
         {
             // 제목
-            PrintDraw.DrawText(canvas, 105, y, "생  산  소  모  내  역  서", 18, "M", weight: "B");
+            PrintDraw.DrawText(canvas, 105, y, "생  산  소  모  내  역  서", 18, "M", fontBIU: "B");
             // The title is centred on x = 105, half the page width. Starting from My = 8, the
             // header returns y = 8 + 12 + 6 + 8 + 2 = 36 mm, where the first table begins.
             y += HTitle;
@@ -372,7 +372,7 @@ namespace Alvolio.ERP.Views.Doc
             // 차이 수치 (우측정렬)
             PrintDraw.DrawText(canvas, bodyRight, y,
                 $"차  이  (생산 − 소모) : {vm.Gck:#,0}",
-                10, "R", weight: "B");
+                10, "R", fontBIU: "B");
 
             // 비고 박스
             y += 8; // 차이 수치에서 비고 박스 시작까지
@@ -390,7 +390,7 @@ namespace Alvolio.ERP.Views.Doc
                 PrintDraw.DrawLine(canvas, mSide + 10, bigoY, mSide + 10, bigoY + boxH, STR_THIN);
                 // 비고 라벨 (2줄)
                 PrintDraw.DrawText(canvas, mSide + 5.5, bigoY + 4, "비\r\n고",
-                    10, "M", weight: "B");
+                    10, "M", fontBIU: "B");
                 // 비고 내용
                 if (!string.IsNullOrWhiteSpace(vm.Bigo))
                 {
@@ -419,7 +419,7 @@ namespace Alvolio.ERP.Views.Doc
             // their counters by that number.
             if (showTitle)
             {
-                PrintDraw.DrawText(c, 9, y, "[ " + sectionTitle + " ]", 10, "L", weight: "B");
+                PrintDraw.DrawText(c, 9, y, "[ " + sectionTitle + " ]", 10, "L", fontBIU: "B");
                 y += 7;
             }
 
@@ -457,7 +457,7 @@ namespace Alvolio.ERP.Views.Doc
             double lx = 8;
             foreach (var col in col_arr)
             {
-                PrintDraw.DrawText(c, lx + col.Item2 / 2, y + 1, col.Item1, 9.5, "M", weight: "B");
+                PrintDraw.DrawText(c, lx + col.Item2 / 2, y + 1, col.Item1, 9.5, "M", fontBIU: "B");
                 lx += col.Item2;
                 // The divider at x = 202 is skipped because the outer rectangle already draws that
                 // edge; the 0.01 tolerance absorbs rounding in the summed widths.
@@ -506,17 +506,17 @@ namespace Alvolio.ERP.Views.Doc
                             // and centred text on the column middle. Left-aligned text starts 1 mm
                             // inside, with its width limited to the column width minus 2 mm.
                             PrintDraw.DrawText(c, cx + col.Item2 - 1, py + 0.8, cellVal,
-                                9.0, "R", maxWidth: 0);
+                                9.0, "R", boxW: 0);
                         }
                         else if (col.Item3 == "center")
                         {
                             PrintDraw.DrawText(c, cx + col.Item2 / 2, py + 0.8, cellVal,
-                                9.0, "M", maxWidth: 0);
+                                9.0, "M", boxW: 0);
                         }
                         else
                         {
                             PrintDraw.DrawText(c, cx + 1, py + 0.8, cellVal,
-                                9.0, "L", maxWidth: col.Item2 - 2);
+                                9.0, "L", boxW: col.Item2 - 2);
                         }
 
                         cx += col.Item2;
@@ -535,11 +535,11 @@ namespace Alvolio.ERP.Views.Doc
                 PrintDraw.DrawRect(c, 8, y, fullBodyW, 6, 1.3);
                 // 합계 라벨 "합  계"를 x=165mm 위치
                 PrintDraw.DrawText(c, 165, y + 0.8, "합  계",
-                    9.5, "R", weight: "B");
+                    9.5, "R", fontBIU: "B");
                 // Without prices the total row shows only its label.
                 if (showPrice)
                     PrintDraw.DrawText(c, bodyR - 3, y + 0.8, total.ToString("#,0"),
-                        9.5, "R", weight: "B");
+                        9.5, "R", fontBIU: "B");
                 y += 6;
             }
 

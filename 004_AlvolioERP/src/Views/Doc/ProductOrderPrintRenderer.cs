@@ -157,25 +157,25 @@ public static class ProductOrderPrintRenderer
                 var sit = Calriren.CalrirenNull(r["Sit"]);
                 PrintDraw.DrawTextW(c, 11, yy,
                     sn + " " + sk,
-                    size: 9, width: 48, height: cLn);
-                PrintDraw.DrawTextW(c, 75, yy, sit, size: 9, width: 10, height: cLn, textAlign: "M");
+                    fontSize: 9, boxW: 48, boxH: cLn);
+                PrintDraw.DrawTextW(c, 75, yy, sit, fontSize: 9, boxW: 10, boxH: cLn, align: "M");
             }
             // Check1 adds the first three characters of name above the quantity. Check2 together
             // with Check1 also adds pbg between them, which is why cLn is 10 in that mode.
             if (s.Check1 && s.Check2)
             {
-                PrintDraw.DrawTextW(c, x2, yy, Calriren_NA3(name),     size: 7, width: 10, height: 4, textAlign: "M");
-                PrintDraw.DrawTextW(c, x2, yy + 3, Calriren_NA3X(pbg), size: 7, width: 10, height: 3, textAlign: "M");
-                PrintDraw.DrawTextW(c, x2, yy + 6, ((long)su).ToString("#,0"), size: 9, width: 10, height: 4, fontWeight: "B", textAlign: "M");
+                PrintDraw.DrawTextW(c, x2, yy, Calriren_NA3(name),     fontSize: 7, boxW: 10, boxH: 4, align: "M");
+                PrintDraw.DrawTextW(c, x2, yy + 3, Calriren_NA3X(pbg), fontSize: 7, boxW: 10, boxH: 3, align: "M");
+                PrintDraw.DrawTextW(c, x2, yy + 6, ((long)su).ToString("#,0"), fontSize: 9, boxW: 10, boxH: 4, fontBIU: "B", align: "M");
             }
             else if (s.Check1)
             {
-                PrintDraw.DrawTextW(c, x2, yy, Calriren_NA3(name), size: 7, width: 10, height: 4, textAlign: "M");
-                PrintDraw.DrawTextW(c, x2, yy + 4, ((long)su).ToString("#,0"), size: 9, width: 10, height: 4, fontWeight: "B", textAlign: "M");
+                PrintDraw.DrawTextW(c, x2, yy, Calriren_NA3(name), fontSize: 7, boxW: 10, boxH: 4, align: "M");
+                PrintDraw.DrawTextW(c, x2, yy + 4, ((long)su).ToString("#,0"), fontSize: 9, boxW: 10, boxH: 4, fontBIU: "B", align: "M");
             }
             else
             {
-                PrintDraw.DrawTextW(c, x2, yy, ((long)su).ToString("#,0"), size: 9, width: 10, height: cLn, fontWeight: "B", textAlign: "M");
+                PrintDraw.DrawTextW(c, x2, yy, ((long)su).ToString("#,0"), fontSize: 9, boxW: 10, boxH: cLn, fontBIU: "B", align: "M");
             }
 
             html1Sum += (double)su;
@@ -193,7 +193,7 @@ public static class ProductOrderPrintRenderer
             }
             if (totEnd)
             {
-                PrintDraw.DrawTextW(c, 69, yy, ((long)html1Sum).ToString("#,0"), size: 9, width: 15, height: 8, fontWeight: "B", textAlign: "R");
+                PrintDraw.DrawTextW(c, 69, yy, ((long)html1Sum).ToString("#,0"), fontSize: 9, boxW: 15, boxH: 8, fontBIU: "B", align: "R");
                 html1Sum = 0;
             }
         }
@@ -229,8 +229,8 @@ public static class ProductOrderPrintRenderer
         PrintDraw.DrawText(c, 105, 15, gname, 15, "M");
         if (!string.IsNullOrEmpty(gtel) || !string.IsNullOrEmpty(gfax))
             PrintDraw.DrawText(c, 105, 23, "Tel." + gtel + ", Fax." + gfax, 8, "M");
-        PrintDraw.DrawLine(c, 70, 21.5, 140, 21.5, thickness: 1);
-        PrintDraw.DrawLine(c, 70, 22,   140, 22,   thickness: 3);
+        PrintDraw.DrawLine(c, 70, 21.5, 140, 21.5, stroke: 1);
+        PrintDraw.DrawLine(c, 70, 22,   140, 22,   stroke: 3);
         PrintDraw.DrawText(c, 13, 29, CalrirenWdate(dateFrom) + "~" + CalrirenWdate(dateTo), 10, "L");
         // The right-hand block comes from SupplierCache and is identical on every page.
         PrintDraw.DrawText(c, 197, 17, SupplierCache.Name, 10, "R", 0, "B");

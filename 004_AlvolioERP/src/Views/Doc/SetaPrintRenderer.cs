@@ -79,10 +79,10 @@ public static class SetaPrintRenderer {
     var canvas = new Canvas { Width = pageSize.Width, Height = pageSize.Height };
     page.Children.Add(canvas);
 
-    // The top copy starts at y 0 and the bottom copy at y 143. The dashed divider at 147.8 falls
+    // The top copy starts at y 0 and the bottom copy at y 143. The cut line at 147.8 falls
     // in the gap just above the bottom copy's title text, which begins at 143 + 19.5.
     DrawHalf(canvas, vm, 0d, opts);
-    DrawDividerLine(canvas, DividerKind.Dash, 147.8, 0, 0, 1);
+    DrawDividerLine(canvas, DividerKind.Cut, 147.8, 0, 0, 1);
     DrawHalf(canvas, vm, 143d, opts);
 
     // A4가 여백 0이라 서식 전체를 밀 수 없으므로, 인쇄 캔버스를 캔버스 단위로 이동(mm).

@@ -1,8 +1,8 @@
 /*
  * Builds a one-page A4 FixedDocument holding two copies of the same invoice, one drawn at 0 mm and
  * one at 143 mm down the page. The public Render overloads gather four print flags into a
- * PrintOpts and call the private Render, which runs DrawHalf once for each copy and draws a dotted
- * divider between them. Each DrawHalf first draws the ruled form, blue for the top copy and red
+ * PrintOpts and call the private Render, which runs DrawHalf once for each copy and draws a cut
+ * line between them. Each DrawHalf first draws the ruled form, blue for the top copy and red
  * for the bottom one. It then lays the view model's data, the supplier details from SupplierCache
  * and an optional stamp image over the form. All coordinates are millimetres handed to PrintDraw,
  * and the optional offsets shift the whole canvas at once.
@@ -92,9 +92,9 @@ public static class SetgPrintRenderer
         // The buyer copy is drawn at origin 0 and the seller copy at 143 mm; DrawHalf chooses its
         // colour and label from this origin.
         DrawHalf(c, vm, 0, opts);
-        // Each copy spans 19.5 to 137 mm of its own space, so the dotted line at 147.8 mm falls
+        // Each copy spans 19.5 to 137 mm of its own space, so the cut line at 147.8 mm falls
         // between the top frame's bottom at 137 mm and the lower copy's form label at 162.5 mm.
-        PrintDraw.DrawDividerLine(c, Alvolio.Windows.WPF.Print.PrintDraw.DividerKind.HorizontalDotted, 147.8, 0, 0, 1);
+        PrintDraw.DrawDividerLine(c, Alvolio.Windows.WPF.Print.PrintDraw.DividerKind.Cut, 147.8, 0, 0, 1);
         DrawHalf(c, vm, 143, opts);
 
         // The offsets are in millimetres: offsetX 2 goes through PrintMm.Dip and moves every mark
@@ -436,13 +436,13 @@ public static class SetgPrintRenderer
             // The blank count is 10 minus the digit count, so seven digits give 3, printed as
             // "03".
             int tens = 10 - gemLen;
-            PrintDraw.DrawText(c, 53, yy + 83, tens.ToString("D2"), 12, fontFamily: FamG, fontWeightText: "B");
+            PrintDraw.DrawText(c, 53, yy + 83, tens.ToString("D2"), 12, fontFamily: FamG, fontBIU: "B");
 
             // Digit k goes to x = 61 + (9 − len + k)·4 mm. For "1234500" the first digit lands at
             // 69 mm and the last at 93 mm, so shorter amounts shift right and leave their leading
             // cells empty.
             for (int k = 0; k < gemLen; k++)
-                PrintDraw.DrawText(c, 61 + ((9 - gemLen + k) * 4), yy + 83, gemStr[k].ToString(), 12, fontFamily: FamG, fontWeightText: "B");
+                PrintDraw.DrawText(c, 61 + ((9 - gemLen + k) * 4), yy + 83, gemStr[k].ToString(), 12, fontFamily: FamG, fontBIU: "B");
         }
 
         // Only tax invoices get tax digits, matching the cells that DrawAmountGrid adds.
@@ -455,7 +455,7 @@ public static class SetgPrintRenderer
             if (vatLen > 0)
             {
                 for (int k = 0; k < vatLen; k++)
-                    PrintDraw.DrawText(c, 101 + ((8 - vatLen + k) * 4), yy + 83, vatStr[k].ToString(), 12, fontFamily: FamG, fontWeightText: "B");
+                    PrintDraw.DrawText(c, 101 + ((8 - vatLen + k) * 4), yy + 83, vatStr[k].ToString(), 12, fontFamily: FamG, fontBIU: "B");
             }
         }
 
@@ -491,7 +491,7 @@ public static class SetgPrintRenderer
         // The total comes from TotalGem, plus TotalVat only on tax invoices, and is not summed
         // from the item rows. It is right-aligned at 53 mm, inside the total cell that ends at 55
         // mm.
-        PrintDraw.DrawText(c, 53, yy + 131, total.ToString("#,0"), 10, "R", fontFamily: FamG, fontWeightText: "B");
+        PrintDraw.DrawText(c, 53, yy + 131, total.ToString("#,0"), 10, "R", fontFamily: FamG, fontBIU: "B");
     }
 
     // ─── 공급자 (레이블 제거, 데이터만) ───
@@ -509,7 +509,7 @@ public static class SetgPrintRenderer
         // The values come from the shared SupplierCache and not from the view model, so every
         // invoice and both copies show the same supplier.
         PrintDraw.DrawText(c, 47, yy + 38, SupplierCache.Regno, 12, fontFamily: FamG);
-        PrintDraw.DrawText(c, 47, yy + 47, SupplierCache.Name, 11, fontFamily: FamG, fontWeightText: "B");
+        PrintDraw.DrawText(c, 47, yy + 47, SupplierCache.Name, 11, fontFamily: FamG, fontBIU: "B");
         PrintDraw.DrawText(c, 82, yy + 47, SupplierCache.Ceo, 11, fontFamily: FamG);
         PrintDraw.DrawText(c, 47, yy + 56, SupplierCache.Addr, 11, fontFamily: FamG);
         PrintDraw.DrawText(c, 47, yy + 65, SupplierCache.Uptae, 11, fontFamily: FamG);
@@ -530,7 +530,7 @@ public static class SetgPrintRenderer
         PrintDraw.DrawText(c, 120, yy + 38, bsaupSp, 12, fontFamily: FamG);
 
         // Null buyer fields print as empty strings, so the rest of the block still draws.
-        PrintDraw.DrawText(c, 120, yy + 47, ed.Bname ?? "", 11, fontFamily: FamG, fontWeightText: "B");
+        PrintDraw.DrawText(c, 120, yy + 47, ed.Bname ?? "", 11, fontFamily: FamG, fontBIU: "B");
         PrintDraw.DrawText(c, 163, yy + 47, ed.Bdepo ?? "", 11, fontFamily: FamG);
         PrintDraw.DrawText(c, 120, yy + 56, ed.Bjuso ?? "", 11, fontFamily: FamG);
         PrintDraw.DrawText(c, 120, yy + 65, ed.But ?? "", 11, fontFamily: FamG);

@@ -106,7 +106,7 @@ public partial class SetgPrintWindow : Window
                                                 s.ShowStamp, s.ShowDate,
                                                 s.ShowSupplierName, s.ShowBigo);
         // The owner is whichever window is active at the click, or null if none is.
-        var preview = new PrintPreviewWindow(renderer, label, null, null, cname: _vm.Cname)
+        var preview = new PrintPreviewWindow(renderer, label, null, null, defaultFileBaseName: _vm.Cname)
         {
             Owner = System.Windows.Application.Current?.Windows.OfType<Window>()
                         .FirstOrDefault(w => w.IsActive)

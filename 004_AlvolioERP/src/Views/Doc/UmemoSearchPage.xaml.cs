@@ -429,12 +429,12 @@ public partial class UmemoSearchPage : UserControl
 
             // The third header line reports the row count, for example 총 42건 for 42 rows.
             ExcelExportService.Export(
-                path: dlg.FileName,
+                filePath: dlg.FileName,
                 title: "사 용 자 메 모",
-                subtitle: $"{DateTime.Now:yyyy-MM-dd}  출력",
-                params_: $"총 {vm.Rows.Count}건",
-                data: dt,
-                columns: cols);
+                subLeft: $"{DateTime.Now:yyyy-MM-dd}  출력",
+                subRight: $"총 {vm.Rows.Count}건",
+                dt: dt,
+                cols: cols);
 
             // Opening the saved file is offered only after a successful export, and OpenFile is
             // inside the same try.

@@ -358,6 +358,9 @@ namespace Alvolio.ERP.Views.Doc
 
         private void HometaxImport_Click(object sender, RoutedEventArgs e)
         {
+            // HometaxImportWindow exists nowhere in the code (no window, model or file format), so
+            // this handler's body stays out of the build and the button does nothing.
+#if HOMETAX_IMPORT
             if (DataContext is not SetgSearchViewModel wvm) return;
             var win = new HometaxImportWindow
             {
@@ -366,6 +369,7 @@ namespace Alvolio.ERP.Views.Doc
                 RefreshCallback = async () => { try { await wvm.LoadInitialAsync(); } catch { } }
             };
             win.ShowDialog();
+#endif
         }
 
         private async void Add_Click(object sender, RoutedEventArgs e)

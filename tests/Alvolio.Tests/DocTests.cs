@@ -1,0 +1,176 @@
+using System.Reflection;
+using Alvolio;
+using Alvolio.ERP;
+using Alvolio.ERP.Services;
+using Alvolio.ERP.ViewModels.Doc;
+
+namespace Alvolio.Tests;
+
+/// <summary>
+/// The ERP's other documents (cash slips, cash book, services, memos, main lookup) against the
+/// CalrirenServer stand-in and MariaDB. Their save and delete commands name MessageBox, so they
+/// cannot be compiled here: the tests send the packet the editor builds (or builds inline, for the
+/// memo and the delete packets), let the editor's own reply handler complete its pending save, and
+/// read the result back through the editor's load.
+/// </summary>
+[Collection("db")]
+public class DocTests : IAsyncLifetime
+{
+    private TestLink _link = null!;
+    private TcpClientService _tcp => _link.Tcp;
+    private ConnectionService _conn => _link.Conn;
+    private AppState _app => _link.App;
+
+    public async Task InitializeAsync() => _link = await TestLink.StartAsync();
+
+    public async Task DisposeAsync() => await _link.DisposeAsync();
+
+    private static readonly string Today = DateTime.Today.ToString("yyyy-MM-dd");
+
+    private static string Build<T>(T vm, string method, params object[] args)
+        => (string)typeof(T).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(vm, args)!;
+
+    /// <summary>
+    /// Sends a packet with the editor waiting for it as its save and delete do (_pendingGu,
+    /// _pendingTcs), and returns what the editor's OnTcpPacket made of the reply.
+    /// </summary>
+    private async Task<string> ThroughAsync(object vm, string gu, string packet)
+    {
+        var t = vm.GetType();
+        var tcs = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        t.GetField("_pendingGu", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(vm, gu);
+        t.GetField("_pendingTcs", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(vm, tcs);
+        var seen = new List<string>();
+        Action<string> h = seen.Add;
+        _tcp.PacketReceived += h;
+        try
+        {
+            await _tcp.SendAsync(packet);
+            return await tcs.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        }
+        catch (TimeoutException)
+        {
+            throw new TimeoutException("replies: " + string.Join(" | ", seen).Replace('\x11', '|').Replace('\x12', '^'));
+        }
+        finally { _tcp.PacketReceived -= h; }
+    }
+
+    [Fact]
+    public async Task CashSlip_SavedReloadedAndDeleted()
+    {
+        await CalrirenDB.ExecuteAsync("DELETE FROM jepo WHERE jdate=@d", ("@d", Today));
+        var vm = new HenViewModel(_tcp, _conn);
+        var rows = new List<HenItem>
+        {
+            new() { CodeId = "411-01", Jname = "현금매출", Ig = 5000m },
+            new() { CodeId = "812-02", Jname = "소모품", Tg = 1200m },
+        };
+
+        Assert.StartsWith("O:", await ThroughAsync(vm, "A", Build(vm, "BuildPacket", "A", Today, rows)));
+        await vm.LoadAsync();
+        var saved = vm.Items.Where(i => i.CodeId != "").ToList();
+        Assert.Equal(["411-01", "812-02"], saved.Select(i => i.CodeId));
+        Assert.Equal(5000m, vm.TotalIg);
+        Assert.Equal(1200m, vm.TotalTg);
+
+        // the delete packet of DeleteAsync: date␒9␒0
+        Assert.StartsWith("O:", await ThroughAsync(vm, "D", string.Join('\x11', "HEN", "510", "D", string.Join('\x12', Today, "9", "0"))));
+        await vm.LoadAsync();
+        Assert.DoesNotContain(vm.Items, i => i.CodeId != "");
+    }
+
+    [Fact]
+    public async Task CashBookEntry_SavedAndDeleted_LeavesCashSlipRows()
+    {
+        await CalrirenDB.ExecuteAsync("DELETE FROM jepo WHERE jdate=@d", ("@d", Today));
+        // a cash slip row (HEN: no1>0, no2=0) of the same day must survive the cash book's delete
+        var hen = new HenViewModel(_tcp, _conn);
+        Assert.StartsWith("O:", await ThroughAsync(hen, "A", Build(hen, "BuildPacket", "A", Today,
+            new List<HenItem> { new() { CodeId = "411-01", Jname = "현금매출", Ig = 700m } })));
+
+        var vm = new Hen2ViewModel(_tcp, _conn);
+        var rows = new List<Hen2Item>
+        {
+            new() { CodeId = "101-01", Jname = "보통예금", Ig = 3000m },
+            new() { CodeId = "251-01", Jname = "외상매입금", Tg = 3000m },
+        };
+        Assert.StartsWith("O:", await ThroughAsync(vm, "A", Build(vm, "BuildPacket", "A", Today, rows)));
+        await vm.LoadAsync();
+        Assert.Equal(3, vm.Items.Count(i => i.CodeId != ""));
+        Assert.Contains(vm.Items, i => i.CodeId == "251-01" && i.Tg == 3000m);
+
+        Assert.StartsWith("O:", await ThroughAsync(vm, "D", string.Join('\x11', "HEN2", "520", "D", Today)));
+        await vm.LoadAsync();
+        Assert.Equal(["411-01"], vm.Items.Where(i => i.CodeId != "").Select(i => i.CodeId));
+    }
+
+    [Fact]
+    public async Task ServiceRecord_SavedWithNewNumberAndReloaded()
+    {
+        await CalrirenDB.ExecuteAsync("REPLACE INTO gere (code,name) VALUES (991501,'서비스고객')");
+        await CalrirenDB.ExecuteAsync("DELETE FROM ser WHERE code=991501");
+        var vm = new VserEditorViewModel(_tcp, _app);
+        await vm.InitAsync();
+        await vm.NewAsync();
+        await vm.LookupGereAsync(991501);
+        vm.Jek = "보일러 점검";
+        vm.Txt = "방문 예정";
+
+        var reply = await ThroughAsync(vm, "A", Build(vm, "BuildPacket", "A"));
+        Assert.Equal("O:991501:1", reply);
+
+        var back = new VserEditorViewModel(_tcp, _app);
+        await back.LoadAsync(991501, 1);
+        Assert.Equal(("서비스고객", "보일러 점검", "방문 예정", true), (back.GereName, back.Jek, back.Txt, back.IsCheck));
+
+        Assert.StartsWith("O:", await ThroughAsync(back, "D", Build(back, "BuildDeletePacket")));
+        Assert.Equal(0, Calriren.CalrirenInt(await CalrirenDB.ScalarAsync("SELECT COUNT(*) FROM ser WHERE code=991501")));
+    }
+
+    [Fact]
+    public async Task Memo_SavedAndReloaded()
+    {
+        await CalrirenDB.ExecuteAsync("DELETE FROM umemo WHERE code=1");
+        var vm = new UmemoViewModel(_tcp, _conn, _app);
+        await vm.NewAsync();
+        // the packet SaveAsync builds for a new memo of user 1 (next no1 = 1)
+        string packet = string.Join('\x11', "UMEMO", "312", "A", "1\x12" + "1\x12" + "0\x12" + "0\x12" + "0\x0E"
+            + "insert into umemo (code,no1,mday,jek,txt,gu,gcode)\x0E"
+            + string.Join('\x12', "(", "1", "1", vm.Mday, "거래처 연락", "내일 오전 전화", "0", "", ")") + "\x0E");
+
+        Assert.Equal("O:1", await ThroughAsync(vm, "A", packet));
+
+        var back = new UmemoViewModel(_tcp, _conn, _app);
+        await back.LoadRecordAsync(1, 1);
+        Assert.Equal(("거래처 연락", "내일 오전 전화", false), (back.Jek, back.Txt, back.IsNew));
+    }
+
+    [Fact]
+    public async Task MainLookup_ListsSlipsOfTheCheckedCustomerOnly()
+    {
+        await CalrirenDB.ExecuteAsync("REPLACE INTO gere (code,name,tel) VALUES (991511,'조회고객가','010-1'),(991512,'조회고객나','010-2')");
+        await CalrirenDB.ExecuteAsync("DELETE FROM mtig WHERE code IN (991511,991512)");
+        await CalrirenDB.ExecuteAsync(
+            "INSERT INTO mtig (mgu,mday,no1,code,gs,vat,tgs,bigo) VALUES " +
+            "(21,@d,9901,991511,1000,100,1100,'가1'),(21,@d,9902,991511,2000,200,2200,'가2')," +
+            "(21,@d,9903,991512,5000,500,5500,'나1'),(11,@d,9904,991512,700,70,770,'매입')", ("@d", Today));
+        var vm = new LookupMainViewModel();
+        vm.GereKeyword = "/조회고객";
+        await vm.InitializeAsync();
+
+        Assert.Equal(["조회고객가", "조회고객나"], vm.GereList.Select(g => g.Name));
+        Assert.Equal(3, vm.MatsulList.Count(r => r.GereName.StartsWith("조회고객")));
+
+        var ga = vm.GereList.First(g => g.Code == 991511);
+        ga.IsChecked = true;
+        vm.OnGereRowChecked(ga);
+        await vm.SearchAsync();
+        Assert.Equal(["가1", "가2"], vm.MatsulList.Select(r => r.Bigo).Order());
+
+        // purchases (mgu 11) only in mode 0
+        vm.SelectedMode = 0;
+        while (vm.IsBusy) await Task.Delay(20);
+        await vm.SearchAsync();
+        Assert.Empty(vm.MatipList);
+    }
+}
