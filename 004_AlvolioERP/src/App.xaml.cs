@@ -155,7 +155,7 @@ public partial class App : System.Windows.Application
 				//PENDING s.AddTransient<MtigSearchViewModel>();
 				//PENDING s.AddTransient<MitgViewModel>();
 				//PENDING s.AddTransient<MitgSearchViewModel>();
-				//PENDING s.AddTransient<HenViewModel>();
+				s.AddTransient<HenViewModel>();
 				s.AddTransient<Hen2ViewModel>();
 				//PENDING s.AddTransient<MssgViewModel>();
 				//PENDING s.AddTransient<MssgSearchViewModel>();
@@ -201,7 +201,7 @@ public partial class App : System.Windows.Application
 				s.AddTransient<PCallViewModel>();
 				//PENDING s.AddTransient<BarPrintViewModel>();
 				s.AddTransient<BoPrintViewModel>();
-				//PENDING s.AddTransient<ProductOrderViewModel>();
+				s.AddTransient<ProductOrderViewModel>();
 				
 				// dev
 				s.AddTransient<UiSamplerViewModel>();
@@ -210,9 +210,9 @@ public partial class App : System.Windows.Application
 				s.AddTransient<StyleSettingsViewModel>();
 				
 				// store
-				//PENDING s.AddTransient<LocationViewModel>();
+				s.AddTransient<LocationViewModel>();
 				
-				//PENDING s.AddTransient<StorageStockViewModel>();
+				s.AddTransient<StorageStockViewModel>();
 
 				// product
 				s.AddTransient<ProductEditViewModel>();
@@ -221,10 +221,10 @@ public partial class App : System.Windows.Application
 				s.AddTransient<CustomerEditViewModel>();
 				
 				// Lookup
-				//PENDING s.AddTransient<LookupMainViewModel>();
+				s.AddTransient<LookupMainViewModel>();
 
 				// OpsDashboard
-				//PENDING s.AddTransient<OpsDashboardViewModel>();
+				s.AddTransient<OpsDashboardViewModel>();
 
 				s.AddTransient<VserEditorViewModel>();				
 				s.AddTransient<VserSearchViewModel>();				
