@@ -22,7 +22,7 @@ using Alvolio.ERP.ViewModels.Setup;
 using Alvolio.ERP.ViewModels.Code;
 using Alvolio.ERP.ViewModels.Doc;
 using Alvolio.ERP.ViewModels.Report;
-//PENDING using Alvolio.ERP.ViewModels.House;
+using Alvolio.ERP.ViewModels.House;
 using Alvolio.ERP.Views.Shell;
 using Alvolio.ERP.Views.Splash;
 using Alvolio.ERP.Views.Login;
@@ -121,8 +121,8 @@ public partial class App : System.Windows.Application
                 s.AddTransient<TabPlaceholderViewModel>();
 				
 				// etc
-				//PENDING s.AddTransient<OrderStatsViewModel>();
-				//PENDING s.AddTransient<PackStatsViewModel>();
+				s.AddTransient<OrderStatsViewModel>();
+				s.AddTransient<PackStatsViewModel>();
 				
 				// setup
 				s.AddTransient<PasswordChangeViewModel>();
@@ -147,24 +147,24 @@ public partial class App : System.Windows.Application
 				s.AddTransient<GubuViewModel>();
 
 				// doc
-				//PENDING s.AddTransient<KenfViewModel>();
-				//PENDING s.AddTransient<KenfSearchViewModel>();
-				//PENDING s.AddTransient<JumuViewModel>();
-				//PENDING s.AddTransient<JumuSearchViewModel>();
-				//PENDING s.AddTransient<MtigViewModel>();
-				//PENDING s.AddTransient<MtigSearchViewModel>();
-				//PENDING s.AddTransient<MitgViewModel>();
-				//PENDING s.AddTransient<MitgSearchViewModel>();
+				s.AddTransient<KenfViewModel>();
+				s.AddTransient<KenfSearchViewModel>();
+				s.AddTransient<JumuViewModel>();
+				s.AddTransient<JumuSearchViewModel>();
+				s.AddTransient<MtigViewModel>();
+				s.AddTransient<MtigSearchViewModel>();
+				s.AddTransient<MitgViewModel>();
+				s.AddTransient<MitgSearchViewModel>();
 				s.AddTransient<HenViewModel>();
 				s.AddTransient<Hen2ViewModel>();
-				//PENDING s.AddTransient<MssgViewModel>();
-				//PENDING s.AddTransient<MssgSearchViewModel>();
-				//PENDING s.AddTransient<MsccViewModel>();
-				//PENDING s.AddTransient<MsccSearchViewModel>();
-				//PENDING s.AddTransient<SetgViewModel>();
-				//PENDING s.AddTransient<SetgSearchViewModel>();
-				//PENDING s.AddTransient<SetaViewModel>();
-				//PENDING s.AddTransient<SetaSearchViewModel>();
+				s.AddTransient<MssgViewModel>();
+				s.AddTransient<MssgSearchViewModel>();
+				s.AddTransient<MsccViewModel>();
+				s.AddTransient<MsccSearchViewModel>();
+				s.AddTransient<SetgViewModel>();
+				s.AddTransient<SetgSearchViewModel>();
+				s.AddTransient<SetaViewModel>();
+				s.AddTransient<SetaSearchViewModel>();
 
 				// reports
 				s.AddTransient<TsangReportViewModel>();
@@ -192,14 +192,14 @@ public partial class App : System.Windows.Application
 				
 				// order
 				s.AddTransient<OrderExcelImportViewModel>();
-				//PENDING s.AddTransient<OrderManageViewModel>();
-				//PENDING s.AddTransient<OrderManageSearchViewModel>();
+				s.AddTransient<OrderManageViewModel>();
+				s.AddTransient<OrderManageSearchViewModel>();
 				s.AddTransient<OrderInvoiceExportViewModel>();
 				s.AddTransient<OrderTrackingImportViewModel>();
-				//PENDING s.AddTransient<OrderSiteExportViewModel>();
-				//PENDING s.AddTransient<OrderShippingFeeViewModel>();
+				s.AddTransient<OrderSiteExportViewModel>();
+				s.AddTransient<OrderShippingFeeViewModel>();
 				s.AddTransient<PCallViewModel>();
-				//PENDING s.AddTransient<BarPrintViewModel>();
+				s.AddTransient<BarPrintViewModel>();
 				s.AddTransient<BoPrintViewModel>();
 				s.AddTransient<ProductOrderViewModel>();
 				
@@ -233,7 +233,7 @@ public partial class App : System.Windows.Application
 				s.AddTransient<CalendarViewModel>();				
 
 				// House
-				//PENDING s.AddTransient<HouseViewModel>();
+				s.AddTransient<HouseViewModel>();
 
                 // Views
                 s.AddSingleton<SplashWindow>();
@@ -242,7 +242,7 @@ public partial class App : System.Windows.Application
                 // each resolve creates a new window.
                 s.AddSingleton<LoginWindow>();
                 s.AddSingleton<MainWindow>();
-				//PENDING s.AddTransient<SangJJAnalysisWindow>();
+				s.AddTransient<SangJJAnalysisWindow>();
             })
             .Build();
 

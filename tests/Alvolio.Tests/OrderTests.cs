@@ -66,6 +66,58 @@ public class OrderTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Order_SavedWithItems_ReloadsWithBoxFittedDeliveryRow()
+    {
+        await CalrirenDB.ExecuteAsync("DELETE FROM sang WHERE scode IN (99141,99142)");
+        await CalrirenDB.ExecuteAsync("INSERT INTO sang (scode,sname,bkx,bky,bkz,bulk,bper,weight) VALUES " +
+            "(99141,'상품A',20,20,20,40,1,1),(99142,'상품B',20,20,20,30,1,1)");
+        await CalrirenDB.ExecuteAsync("DELETE FROM obox WHERE obn IN (9141,9142)");
+        await CalrirenDB.ExecuteAsync("INSERT INTO obox (obn,obname,obx,oby,obz,obulk) VALUES " +
+            "(9141,'소',30,30,30,100),(9142,'대',50,50,50,1000)");
+        await CalrirenDB.ExecuteAsync("DELETE FROM ofee WHERE sg1='211'");
+        await CalrirenDB.ExecuteAsync("INSERT INTO ofee (sg1,obn,ofname,ofgem,ofw) VALUES " +
+            "('211',9141,'소박스',4000,0),('211',9142,'대박스',6000,0)");
+
+        var vm = new OrderManageViewModel(_link.App, _link.Tcp);
+        await vm.LoadAsync(null);
+        Assert.True(vm.IsNew);
+        vm.Jname = "주문자"; vm.Bname = "수령인"; vm.Bjuso = "부산시 1";
+        vm.Osans.Add(new OsanItem { Scode = 99141, Osna = "상품A", Osu = 2, Otg = 1000, Otgem = 2000, Sg1 = "211" });
+        vm.Osans.Add(new OsanItem { Scode = 99142, Osna = "상품B", Osu = 1, Otg = 500, Otgem = 500, Sg1 = "211" });
+        vm.UpdateOsg();
+        vm.AddOrdbg(); vm.AddOrdbg();
+
+        // SaveAsync: a new key of the day and user, then the A packet
+        vm.Xkey = await CallAsync<string>(vm, "GenerateXkeyAsync");
+        Assert.StartsWith(DateTime.Now.ToString("yyyyMMdd") + "001-", vm.Xkey);
+        var reply = await SendAsync((string)Call(vm, "BuildSavePacket", "A")!);
+        Assert.Equal("O", reply[2]);
+        vm.IsNew = false;
+        await vm.LoadAsync(vm.Xkey);
+        Assert.Equal(new[] { vm.Xkey + "_001", vm.Xkey + "_002" }, vm.Osans.Select(o => o.Okey));
+        Assert.Equal(2500m, vm.Osg);
+        Assert.Equal("수령인", vm.Bname);
+        Assert.Equal(2, vm.Ordbgs.Count);
+
+        // automatic generation starts from no rows; box fitting: 2×40 + 30 = 110 overflows the
+        // small box (100), so one large box at its fee, and the saved order keeps only that row
+        vm.Ordbgs.Clear();
+        var info = await CallAsync<object>(vm, "LoadSangInfoAsync", new List<long> { 99141, 99142 });
+        int next = await CallAsync<int>(vm, "ProcessAutoSg1GroupAsync", "211", vm.Osans.ToList(), info, 1, Today);
+        Assert.Equal(2, next);
+        var box = Assert.Single(vm.Ordbgs);
+        Assert.Equal((6000m, "대박스", "[9142] 대"), (box.Bgem, box.Bgu2, box.Bgu6));
+
+        reply = await SendAsync((string)Call(vm, "BuildSavePacket", "U")!);
+        Assert.Equal("O", reply[2]);
+        await vm.LoadAsync(vm.Xkey);
+        box = Assert.Single(vm.Ordbgs);
+        Assert.Equal(("211", 6000m, Today), (box.Gcode, box.Bgem, box.Bdate));
+        Assert.All(vm.Osans, o => Assert.Equal(1, o.Ock));
+        Assert.Equal(6000m, vm.Obg1);
+    }
+
+    [Fact]
     public async Task MallExcel_ImportedIntoOrders_AndRecognisedOnTheNextImport()
     {
         string x1 = "C" + Run, x2 = "D" + Run;
@@ -185,5 +237,31 @@ public class OrderTests : IAsyncLifetime
             Assert.Equal(hit.Obno, await ScalarAsync("SELECT obno FROM ordbg WHERE xkey=@x AND no1=1", ("@x", xkey)));
         }
         finally { File.Delete(path); }
+    }
+
+    [Fact]
+    public async Task SiteExport_ListsShippedLines_MarksThemDone_AndTheFeeQuerySumsTheBoxes()
+    {
+        string xkey = "S" + Run;
+        await CalrirenDB.ExecuteAsync("INSERT IGNORE INTO gere (code,name) VALUES (32,'쿠팡')");
+        await SeedOrderAsync(xkey, 32, "201", obno: "612345678901", fee: 4200);
+
+        var vm = new OrderSiteExportViewModel(_link.App, _link.Tcp, _link.Conn) { SelectedField = "주문번호", SearchText = xkey };
+        vm.SelectedMall = vm.Malls.First(m => m.Code == 32);
+        await vm.SearchAsync();
+        var row = Assert.Single(vm.Rows);
+        Assert.True(row.IsSelected);
+        Assert.Equal((xkey + "_001", "612345678901", (int?)1), (row.Okey, row.Obno, row.No1));
+
+        await (Task)Call(vm, "MarkBex3Async", vm.Rows.ToList(), true)!;
+        Assert.Equal("3", await ScalarAsync("SELECT bex FROM ordbg WHERE xkey=@x AND no1=1", ("@x", xkey)));
+        await vm.SearchAsync();
+        Assert.False(Assert.Single(vm.Rows).IsSelected);
+
+        var fee = new OrderShippingFeeViewModel(_link.App) { SelectedField = "주문번호", SearchText = xkey };
+        await fee.SearchAsync();
+        var f = Assert.Single(fee.Rows);
+        Assert.Equal(("받는분", "쿠팡", "612345678901"), (f.Bname, f.GName, f.Obno));
+        Assert.Equal(4200m, fee.SumBgem);
     }
 }

@@ -15,14 +15,14 @@ using Alvolio.ERP.ViewModels.Code;
 using Alvolio.ERP.ViewModels.Dev;
 using Alvolio.ERP.ViewModels.Doc;
 using Alvolio.ERP.ViewModels.Etc;
-//PENDING using Alvolio.ERP.ViewModels.House;
+using Alvolio.ERP.ViewModels.House;
 using Alvolio.ERP.ViewModels.Report;
 using Alvolio.ERP.ViewModels.Setup;
 using Alvolio.ERP.Views.Code;
 using Alvolio.ERP.Views.Dev;
 using Alvolio.ERP.Views.Doc;
-//PENDING using Alvolio.ERP.Views.Etc;
-//PENDING using Alvolio.ERP.Views.House;
+using Alvolio.ERP.Views.Etc;
+using Alvolio.ERP.Views.House;
 using Alvolio.ERP.Views.Report;
 using Alvolio.ERP.Views.Setup;
 
@@ -38,39 +38,39 @@ public partial class MainViewModel : ObservableObject
     private static readonly Dictionary<string, (Func<object> Page, Type? Vm)> Screens = new()
     {
         // 매출/매입/생산/이동/현금
-        //PENDING ["V_MTIG"]      = (() => new MtigSearchPage(), typeof(MtigSearchViewModel)),
-        //PENDING ["V_MITG"]      = (() => new MitgSearchPage(), typeof(MitgSearchViewModel)),
-        //PENDING ["V_MSSG"]      = (() => new MssgSearchPage(), typeof(MssgSearchViewModel)),
-        //PENDING ["V_MSCC"]      = (() => new MsccSearchPage(), typeof(MsccSearchViewModel)),
+        ["V_MTIG"]      = (() => new MtigSearchPage(), typeof(MtigSearchViewModel)),
+        ["V_MITG"]      = (() => new MitgSearchPage(), typeof(MitgSearchViewModel)),
+        ["V_MSSG"]      = (() => new MssgSearchPage(), typeof(MssgSearchViewModel)),
+        ["V_MSCC"]      = (() => new MsccSearchPage(), typeof(MsccSearchViewModel)),
         ["V_HEN"]       = (() => new HenPage(), typeof(HenViewModel)),
         ["V_HEN2"]      = (() => new Hen2Page(), typeof(Hen2ViewModel)),
         // 견적/주문/세금
-        //PENDING ["D_KENF"]      = (() => new KenfSearchPage(), typeof(KenfSearchViewModel)),
-        //PENDING ["D_JUMU"]      = (() => new JumuSearchPage(), typeof(JumuSearchViewModel)),
-        //PENDING ["D_SEG"]       = (() => new SetaSearchPage(), typeof(SetaSearchViewModel)),
-        //PENDING ["D_GES"]       = (() => new SetgSearchPage(), typeof(SetgSearchViewModel)),
+        ["D_KENF"]      = (() => new KenfSearchPage(), typeof(KenfSearchViewModel)),
+        ["D_JUMU"]      = (() => new JumuSearchPage(), typeof(JumuSearchViewModel)),
+        ["D_SEG"]       = (() => new SetaSearchPage(), typeof(SetaSearchViewModel)),
+        ["D_GES"]       = (() => new SetgSearchPage(), typeof(SetgSearchViewModel)),
         ["D_CAL"]       = (() => new CalendarPage(), typeof(CalendarViewModel)),
         ["D_UMEMO"]     = (() => new UmemoSearchPage(), typeof(UmemoSearchViewModel)),
         ["D_OPS"]       = (() => new OpsDashboardPage(), typeof(OpsDashboardViewModel)),
         ["D_PCALL"]     = (() => new PCallPage(), typeof(PCallViewModel)),
         // 기초코드
-        //PENDING ["C_GERE"]      = (() => new CustomerPage(), typeof(CustomerViewModel)),
-        //PENDING ["C_SANG"]      = (() => new ProductHubPage(), typeof(ProductHubViewModel)),
+        ["C_GERE"]      = (() => new CustomerPage(), typeof(CustomerViewModel)),
+        ["C_SANG"]      = (() => new ProductHubPage(), typeof(ProductHubViewModel)),
         ["C_ACCO"]      = (() => new AccoPage(), typeof(AccoViewModel)),
         ["C_GUBU"]      = (() => new GubuPage(), typeof(GubuViewModel)),
         ["C_DAM"]       = (() => new DamPage(), typeof(DamViewModel)),
         // 조회
-        //PENDING ["LOOKUP_GERE"] = (() => new CustomerPage(), typeof(CustomerViewModel)),
-        //PENDING ["LOOKUP_SANG"] = (() => new ProductPage(), typeof(ProductViewModel)),
-        //PENDING ["LOOKUP_MAIN"] = (() => new LookupMainPage(), typeof(LookupMainViewModel)),
+        ["LOOKUP_GERE"] = (() => new CustomerPage(), typeof(CustomerViewModel)),
+        ["LOOKUP_SANG"] = (() => new ProductPage(), typeof(ProductViewModel)),
+        ["LOOKUP_MAIN"] = (() => new LookupMainPage(), typeof(LookupMainViewModel)),
         ["LOOKUP_SER"]  = (() => new VserSearchPage(), typeof(VserSearchViewModel)),
         // 주문배송
         ["O_XLIN"]      = (() => new OrderExcelImportPage(), typeof(OrderExcelImportViewModel)),
-        //PENDING ["O_MAIN"]      = (() => new OrderManageSearchPage(), typeof(OrderManageSearchViewModel)),
+        ["O_MAIN"]      = (() => new OrderManageSearchPage(), typeof(OrderManageSearchViewModel)),
         ["O_XLOUT"]     = (() => new OrderInvoiceExportPage(), typeof(OrderInvoiceExportViewModel)),
         ["O_TRACK"]     = (() => new OrderTrackingImportPage(), typeof(OrderTrackingImportViewModel)),
-        //PENDING ["O_SITE"]      = (() => new OrderSiteExportPage(), typeof(OrderSiteExportViewModel)),
-        //PENDING ["O_FEE"]       = (() => new OrderShippingFeePage(), typeof(OrderShippingFeeViewModel)),
+        ["O_SITE"]      = (() => new OrderSiteExportPage(), typeof(OrderSiteExportViewModel)),
+        ["O_FEE"]       = (() => new OrderShippingFeePage(), typeof(OrderShippingFeeViewModel)),
         // 보고서
         ["R_VAT"]       = (() => new VatReportPage(), typeof(VatReportViewModel)),
         ["R_GEMT2"]     = (() => new Gemt2ReportPage(), typeof(Gemt2ReportViewModel)),
@@ -86,9 +86,9 @@ public partial class MainViewModel : ObservableObject
         ["R_HMI"]       = (() => new GemiReportPage(), typeof(GemiReportViewModel)),
         ["R_IBO"]       = (() => new IboReportPage(), typeof(IboReportViewModel)),
         // 업무
-        //PENDING ["E_PORDER"]    = (() => new ProductOrderPage(), typeof(ProductOrderViewModel)),
+        ["E_PORDER"]    = (() => new ProductOrderPage(), typeof(ProductOrderViewModel)),
         ["E_LABEL"]     = (() => new BoPrintPage(), typeof(BoPrintViewModel)),
-        //PENDING ["E_BAR"]       = (() => new BarPrintPage(), typeof(BarPrintViewModel)),
+        ["E_BAR"]       = (() => new BarPrintPage(), typeof(BarPrintViewModel)),
         // 회계
         ["A_JEPO_SUM"]  = (() => new HanReportPage(), typeof(HanReportViewModel)),
         ["A_ACCO_HIST"] = (() => new GejungReportPage(), typeof(GejungReportViewModel)),
@@ -100,9 +100,9 @@ public partial class MainViewModel : ObservableObject
         ["A_PNL"]       = (() => new PnlReportPage(), typeof(PnlReportViewModel)),
         ["A_BS"]        = (() => new BsReportPage(), typeof(BsReportViewModel)),
         // 통계 / 견적(주택)
-        //PENDING ["ST_ORDER"]    = (() => new OrderStatsPage(), typeof(OrderStatsViewModel)),
-        //PENDING ["ST_PACK"]     = (() => new PackStatsPage(), typeof(PackStatsViewModel)),
-        //PENDING ["H_HOUSE"]     = (() => new HousePage(), typeof(HouseViewModel)),
+        ["ST_ORDER"]    = (() => new OrderStatsPage(), typeof(OrderStatsViewModel)),
+        ["ST_PACK"]     = (() => new PackStatsPage(), typeof(PackStatsViewModel)),
+        ["H_HOUSE"]     = (() => new HousePage(), typeof(HouseViewModel)),
         // 환경설정 (SETUP)
         ["S_STYLE"]     = (() => new StyleSettingsPage(), null),
         ["S_PWCHG"]     = (() => new PasswordChangePage(), typeof(PasswordChangeViewModel)),

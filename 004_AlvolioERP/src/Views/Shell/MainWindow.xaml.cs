@@ -119,19 +119,19 @@ public partial class MainWindow : FluentWindow
         _vm.OpenTab("O_MAIN", "주문배송조회");
 
         var tab = _vm.Tabs.FirstOrDefault(t => t.Key == "O_MAIN");
-        //PENDING if (tab?.Content is Doc.OrderManageSearchPage page)
-        //PENDING {
-            //PENDING if (page.DataContext is ViewModels.Doc.OrderManageSearchViewModel vm)
-            //PENDING {
-                //PENDING // The field and text must be set before SearchAsync so the search uses them. With
-                //PENDING // three matches Rows[0] is selected; with none, the selection is left as it was.
-                //PENDING vm.SelectedField = "주문자전화";
-                //PENDING vm.SearchText    = phone;
-                //PENDING await vm.SearchAsync();
-                //PENDING if (vm.Rows.Count > 0)
-                    //PENDING vm.SelectedRow = vm.Rows[0];
-            //PENDING }
-        //PENDING }
+        if (tab?.Content is Doc.OrderManageSearchPage page)
+        {
+            if (page.DataContext is ViewModels.Doc.OrderManageSearchViewModel vm)
+            {
+                // The field and text must be set before SearchAsync so the search uses them. With
+                // three matches Rows[0] is selected; with none, the selection is left as it was.
+                vm.SelectedField = "주문자전화";
+                vm.SearchText    = phone;
+                await vm.SearchAsync();
+                if (vm.Rows.Count > 0)
+                    vm.SelectedRow = vm.Rows[0];
+            }
+        }
     }
 
     /// <summary>견적관리를 신규 모드로 열고 고객 정보 기입</summary>
@@ -141,8 +141,8 @@ public partial class MainWindow : FluentWindow
         // left to the page.
         _vm.OpenTab("D_KENF", "견적관리");
         var tab = _vm.Tabs.FirstOrDefault(t => t.Key == "D_KENF");
-        //PENDING if (tab?.Content is KenfSearchPage page)
-            //PENDING await page.ApplyNewWithContactAsync(gcode, tel, name);
+        if (tab?.Content is KenfSearchPage page)
+            await page.ApplyNewWithContactAsync(gcode, tel, name);
     }
 
     /// <summary>서비스관리를 신규 모드로 열고 고객 정보 기입</summary>
@@ -165,8 +165,8 @@ public partial class MainWindow : FluentWindow
         // existed when the item arrived.
         _vm.OpenTab("D_KENF", "견적관리");
         var tab = _vm.Tabs.FirstOrDefault(t => t.Key == "D_KENF");
-        //PENDING if (tab?.Content is KenfSearchPage page)
-            //PENDING await page.ApplyAddItemAsync(scode, su, isNew);
+        if (tab?.Content is KenfSearchPage page)
+            await page.ApplyAddItemAsync(scode, su, isNew);
     }
 
     /// <summary>주문번호(HYD_ORD.xkey)로 주문배송조회 탭을 열어 자동 검색</summary>
@@ -175,19 +175,19 @@ public partial class MainWindow : FluentWindow
         _vm.OpenTab("O_MAIN", "주문배송조회");
 
         var tab = _vm.Tabs.FirstOrDefault(t => t.Key == "O_MAIN");
-        //PENDING if (tab?.Content is Doc.OrderManageSearchPage page)
-        //PENDING {
-            //PENDING if (page.DataContext is ViewModels.Doc.OrderManageSearchViewModel vm)
-            //PENDING {
-                //PENDING // Same flow as the phone search, but searching the order-number field with the
-                //PENDING // given xkey.
-                //PENDING vm.SelectedField = "주문번호";
-                //PENDING vm.SearchText    = xkey;
-                //PENDING await vm.SearchAsync();
-                //PENDING if (vm.Rows.Count > 0)
-                    //PENDING vm.SelectedRow = vm.Rows[0];
-            //PENDING }
-        //PENDING }
+        if (tab?.Content is Doc.OrderManageSearchPage page)
+        {
+            if (page.DataContext is ViewModels.Doc.OrderManageSearchViewModel vm)
+            {
+                // Same flow as the phone search, but searching the order-number field with the
+                // given xkey.
+                vm.SelectedField = "주문번호";
+                vm.SearchText    = xkey;
+                await vm.SearchAsync();
+                if (vm.Rows.Count > 0)
+                    vm.SelectedRow = vm.Rows[0];
+            }
+        }
     }
 
     // ── 그룹/자식 노드 클릭 핸들러 ─────────────────────────────
