@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Reflection;
 using Alvolio;
 using Alvolio.ERP;
@@ -7,7 +8,8 @@ using Alvolio.ERP.ViewModels.Doc;
 namespace Alvolio.Tests;
 
 /// <summary>
-/// The ERP's other documents (cash slips, cash book, services, memos, main lookup) against the
+/// The ERP's other documents (cash slips, cash book, services, memos, main lookup, production and
+/// consumption slips, tax invoices and bills, barcode labels) against the
 /// CalrirenServer stand-in and MariaDB. Their save and delete commands name MessageBox, so they
 /// cannot be compiled here: the tests send the packet the editor builds (or builds inline, for the
 /// memo and the delete packets), let the editor's own reply handler complete its pending save, and
@@ -172,5 +174,135 @@ public class DocTests : IAsyncLifetime
         while (vm.IsBusy) await Task.Delay(20);
         await vm.SearchAsync();
         Assert.Empty(vm.MatipList);
+    }
+
+    private static async Task<int> CountAsync(string sql, params (string, object?)[] prms)
+        => Calriren.CalrirenInt(await CalrirenDB.ScalarAsync(sql, prms));
+
+    [Fact]
+    public async Task ProductionSlip_SavedReloadedAndDeleted()
+    {
+        var vm = new MssgViewModel(_tcp, _conn, _app);
+        vm.Jna = "포장 생산";
+        var prod = new MssgItem { No1 = 1, Sname = "완제품A", Kug = "10kg", Unit = "EA", Su = 2, Tg = 5000, Tgem = 10000 };
+        var cons = new MssgItem { No1 = 1, Sname = "원료B", Kug = "1kg", Unit = "KG", Su = 3, Tg = 1000, Tgem = 3000 };
+        var bmp = typeof(MssgViewModel).GetMethod("BuildMguPacket", BindingFlags.NonPublic | BindingFlags.Static)!;
+        string Lines(string mgu, MssgItem item) => (string)bmp.Invoke(null,
+            [mgu, Today, 0L, Today.Replace("-", ""), 0L, new System.Collections.ObjectModel.ObservableCollection<MssgItem> { item }, "01", "01", vm.Jna])!;
+        // the head body Save builds: key 12␒mday␒no1␒0␒0␒com␒cno, then mssg with the totals
+        string head = string.Join('\x12', "12", Today, "0", "0", "0", "01", "01") + "\x0E"
+            + "insert into mssg (mday,no1,jna,jjna,gss,gsy,gck,bigo)\x0E"
+            + string.Join('\x12', "(", Today, "0", vm.Jna, "", "10000", "3000", "7000", "", ")");
+        string packet = string.Join('\x11', "MSSG", "120", "A", head, Lines("12", prod), Lines("22", cons));
+
+        string reply = await ThroughAsync(vm, "A", packet);
+        Assert.StartsWith("O:", reply);
+        int no1 = int.Parse(reply[2..], CultureInfo.InvariantCulture);
+        Assert.True(no1 > 0);
+
+        var back = new MssgViewModel(_tcp, _conn, _app);
+        await back.LoadRecordAsync(Today, no1);
+        Assert.Equal(("포장 생산", 10000m, 3000m), (back.Jna, back.Gss, back.Gsy));
+        Assert.Contains(back.ProductionItems, i => i.Sname == "완제품A" && i.Su == 2 && i.Tg == 5000);
+        Assert.Contains(back.ConsumptionItems, i => i.Sname == "원료B" && i.Su == 3);
+        Assert.DoesNotContain(back.ProductionItems, i => i.Sname == "원료B");
+
+        // the delete packet of Delete: mday␒no1␒0␒0␒com␒cno
+        Assert.StartsWith("O:", await ThroughAsync(back, "D",
+            string.Join('\x11', "MSSG", "120", "D", string.Join('\x12', Today, no1, 0, 0, "01", "01"))));
+        Assert.Equal(0, await CountAsync("SELECT COUNT(*) FROM mssg WHERE mday=@d AND no1=@n", ("@d", Today), ("@n", no1)));
+        Assert.Equal(0, await CountAsync("SELECT COUNT(*) FROM tsan WHERE mgu IN (12,22) AND mday=@d AND no1=@n", ("@d", Today), ("@n", no1)));
+    }
+
+    [Fact]
+    public async Task TaxExemptInvoice_SavedWithNextNumberAndReloaded()
+    {
+        await CalrirenDB.ExecuteAsync("REPLACE INTO gere (code,name,bsaup) VALUES (991521,'계산서고객','123-45-67890')");
+        var vm = new SetaViewModel(_tcp, _conn, _app) { Code = 991521, Cname = "계산서고객", Mday = DateTime.Today };
+        vm.Items[0].Mm = "12"; vm.Items[0].Sku = "쌀"; vm.Items[0].Su = 2; vm.Items[0].Dan = 15000;
+        vm.Recalculate();
+        Assert.Equal(30000m, vm.TotalGem);
+
+        string reply = await ThroughAsync(vm, "A", Build(vm, "BuildSavePacket", "A"));
+        string kno = DateTime.Today.ToString("yyMM");
+        Assert.StartsWith("O:" + kno + "-", reply);
+        int sno = int.Parse(reply.Split('-')[^1], CultureInfo.InvariantCulture);
+
+        var back = new SetaViewModel(_tcp, _conn, _app);
+        await back.LoadRecordAsync(Today, kno, sno);
+        Assert.Equal((991521, "쌀", 2m, 30000m), (back.Code, back.Items[0].Sku, back.Items[0].Su, back.TotalGem));
+
+        Assert.StartsWith("O:", await ThroughAsync(back, "D", Build(back, "BuildDeletePacket")));
+        Assert.Equal(0, await CountAsync("SELECT COUNT(*) FROM tva WHERE mgu=21 AND kno=@k AND sno=@s", ("@k", kno), ("@s", sno)));
+    }
+
+    [Fact]
+    public async Task TaxInvoice_SavedWithItsVatAndReloaded()
+    {
+        await CalrirenDB.ExecuteAsync("REPLACE INTO gere (code,name) VALUES (991522,'세금계산서고객')");
+        var vm = new SetgViewModel(_tcp, _conn, _app) { Code = 991522, Cname = "세금계산서고객", Mday = DateTime.Today };
+        vm.Items[0].Sku = "비료"; vm.Items[0].Su = 1; vm.Items[0].Dan = 10000;
+        vm.Recalculate();
+        Assert.Equal((10000m, 1000m), (vm.TotalGem, vm.TotalVat));
+
+        string reply = await ThroughAsync(vm, "A", Build(vm, "BuildSavePacket", "A"));
+        string kno = DateTime.Today.ToString("yyMM");
+        Assert.StartsWith("O:" + kno + "-", reply);
+        int sno = int.Parse(reply.Split('-')[^1], CultureInfo.InvariantCulture);
+
+        var back = new SetgViewModel(_tcp, _conn, _app);
+        await back.LoadRecordAsync(Today, kno, sno);
+        Assert.Equal(("비료", 10000m, 1000m), (back.Items[0].Sku, back.TotalGem, back.TotalVat));
+
+        Assert.StartsWith("O:", await ThroughAsync(back, "D", Build(back, "BuildDeletePacket")));
+        Assert.Equal(0, await CountAsync("SELECT COUNT(*) FROM tvat WHERE mgu=21 AND kno=@k AND sno=@s", ("@k", kno), ("@s", sno)));
+    }
+
+    [Fact]
+    public async Task WarehouseTransfer_SavedAsReceiptAndIssueAndDeleted()
+    {
+        var vm = new MsccViewModel(_tcp, _conn) { Cna = "본사→창고2" };
+        vm.Items.Clear();
+        vm.Items.Add(new MsccItem { No1 = 1, Sname = "이동품", Kug = "박스", Unit = "BOX", Su = 4, Tg = 100, Tgem = 400 });
+        string Lines(string mgu, string cno) => Build(vm, "BuildMguPacket", mgu, Today, 0L, Today.Replace("-", ""), 0L, "01", cno, vm.Cna);
+        // the head body Save builds: key 15␒mday␒no1␒from com␒from cno␒to com␒to cno, then mscc
+        string head = string.Join('\x12', "15", Today, "0", "01", "01", "01", "02") + "\x0E"
+            + "insert into mscc (mday,no1,cna,bigo)\x0E" + string.Join('\x12', "(", Today, "0", vm.Cna, "", ")");
+        string packet = string.Join('\x11', "MSCC", "150", "A", head, Lines("15", "02"), Lines("25", "01"));
+
+        string reply = await ThroughAsync(vm, "A", packet);
+        Assert.StartsWith("O:", reply);
+        int no1 = int.Parse(reply[2..], CultureInfo.InvariantCulture);
+
+        var back = new MsccViewModel(_tcp, _conn);
+        await back.LoadRecordAsync(Today, no1);
+        Assert.Equal("본사→창고2", back.Cna);
+        Assert.Contains(back.Items, i => i.Sname == "이동품" && i.Su == 4);
+        // received into warehouse 2 (mgu 15), issued from warehouse 1 (mgu 25)
+        Assert.Equal(1, await CountAsync("SELECT COUNT(*) FROM tsan WHERE mgu=15 AND cno=2 AND mday=@d AND no1=@n", ("@d", Today), ("@n", no1)));
+        Assert.Equal(1, await CountAsync("SELECT COUNT(*) FROM tsan WHERE mgu=25 AND cno=1 AND mday=@d AND no1=@n", ("@d", Today), ("@n", no1)));
+
+        Assert.StartsWith("O:", await ThroughAsync(back, "D",
+            string.Join('\x11', "MSCC", "150", "D", string.Join('\x12', Today, no1, "01", "01", "01", "02"))));
+        Assert.Equal(0, await CountAsync("SELECT COUNT(*) FROM mtig WHERE mgu IN (15,25) AND mday=@d AND no1=@n", ("@d", Today), ("@n", no1)));
+    }
+
+    [Fact]
+    public async Task BarcodeLabels_SavedOverThePreviousListAndReloaded()
+    {
+        await CalrirenDB.ExecuteAsync("REPLACE INTO sang (scode,sname,kug,unit) VALUES (991531,'라벨상품','500g','EA')");
+        await CalrirenDB.ExecuteAsync("DELETE FROM bar");
+        await CalrirenDB.ExecuteAsync("INSERT INTO bar (no1,scode,sname,su,prt) VALUES (1,0,'지난 라벨',1,0)");
+        var vm = new BarPrintViewModel(_tcp, _conn);
+        vm.Items.Add(new BarPrintItem { Scode = 991531, Su = 3, Tg = 1500 });
+        vm.Items.Add(new BarPrintItem());
+        vm.Items.Add(new BarPrintItem { Sname = "직접입력", Su = 1 });
+
+        await vm.SaveCommand.ExecuteAsync(null);
+        Assert.Equal("저장 완료 — 2 행", vm.StatusText);
+
+        var back = new BarPrintViewModel(_tcp, _conn);
+        await back.LoadAsync();
+        Assert.Equal([("라벨상품", 3m), ("직접입력", 1m)], back.Items.Select(i => (i.Sname, i.Su)));
     }
 }
