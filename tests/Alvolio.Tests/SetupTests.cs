@@ -209,4 +209,28 @@ public class SetupTests : IAsyncLifetime
 
         fresh.DeleteUserPreset(id);
     }
+
+    [Fact]
+    public async Task OrderAndPackStats_DetailListsTheOwnersRowsOnly()
+    {
+        string today = DateTime.Today.ToString("yyyy-MM-dd");
+        await CalrirenDB.ExecuteAsync("DELETE FROM ord WHERE xkey IN ('ST-1','ST-2')");
+        await CalrirenDB.ExecuteAsync("DELETE FROM osan WHERE okey IN ('ST-1-01','ST-2-01')");
+        await CalrirenDB.ExecuteAsync("DELETE FROM osp WHERE okey IN ('ST-1-01','ST-2-01')");
+        await CalrirenDB.ExecuteAsync(
+            "INSERT INTO ord (xkey, jdate, jname, bname, gu, p_code) VALUES ('ST-1', @d, '주문자', '받는이', 3, 977), ('ST-2', @d, '타인', '타인', 2, 978)",
+            ("@d", today + " 10:00"));
+        await CalrirenDB.ExecuteAsync("INSERT INTO osan (okey, xkey, osna) VALUES ('ST-1-01','ST-1','통계상품'), ('ST-2-01','ST-2','다른상품')");
+        await CalrirenDB.ExecuteAsync("INSERT INTO osp (okey, scode, sn, osu, pck, p_code) VALUES ('ST-1-01', 0, 1, 3, 3, 987), ('ST-2-01', 0, 1, 5, 1, 988)");
+
+        var orders = new Alvolio.ERP.ViewModels.Etc.OrderStatsViewModel { StartDate = DateTime.Today, EndDate = DateTime.Today };
+        await orders.LoadDetailAsync(new Alvolio.ERP.ViewModels.Etc.OrderStatsRow { Code = 977, Name = "포장자" });
+        var o = Assert.Single(orders.DetailRows);
+        Assert.Equal(("ST-1", "발송완료"), (o.Xkey, o.GuLabel));
+
+        var packs = new Alvolio.ERP.ViewModels.Etc.PackStatsViewModel { StartDate = DateTime.Today, EndDate = DateTime.Today };
+        await packs.LoadDetailAsync(new Alvolio.ERP.ViewModels.Etc.PackStatsRow { Code = 987, Name = "포장자" });
+        var line = Assert.Single(packs.DetailRows);
+        Assert.Equal(("ST-1", "통계상품", 3m, "완료"), (line.Xkey, line.Sname, line.Osu, line.PckLabel));
+    }
 }
