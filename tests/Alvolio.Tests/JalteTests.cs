@@ -135,9 +135,7 @@ public class JalteTests
         File.WriteAllBytes(zip, "new JalteTor"u8.ToArray());
         var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
         var port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
-        var root = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(root.FullName, "stubs", "LicenseServer"))) root = root.Parent!;
-        var dll = Directory.GetFiles(Path.Combine(root.FullName, "stubs", "LicenseServer", "bin"), "LicenseServer.dll", SearchOption.AllDirectories)[0];
+        var dll = Path.Combine(AppContext.BaseDirectory, "LicenseServer.dll");   // copied beside the tests by its project reference
         using var server = Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { dll, "--port", port.ToString(), "--packages", dir } })!;
         try
         {
