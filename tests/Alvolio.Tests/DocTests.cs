@@ -8,8 +8,8 @@ using Alvolio.ERP.ViewModels.Doc;
 namespace Alvolio.Tests;
 
 /// <summary>
-/// The ERP's other documents (cash slips, cash book, services, memos, main lookup, production and
-/// consumption slips, tax invoices and bills, barcode labels) against the
+/// The ERP's other documents (cash slips, cash book, services, memos, calendar, main lookup, customer
+/// statement, production and consumption slips, tax invoices and bills, barcode labels) against the
 /// CalrirenServer stand-in and MariaDB. Their save and delete commands name MessageBox, so they
 /// cannot be compiled here: the tests send the packet the editor builds (or builds inline, for the
 /// memo and the delete packets), let the editor's own reply handler complete its pending save, and
@@ -145,6 +145,47 @@ public class DocTests : IAsyncLifetime
         var back = new UmemoViewModel(_tcp, _conn, _app);
         await back.LoadRecordAsync(1, 1);
         Assert.Equal(("거래처 연락", "내일 오전 전화", false), (back.Jek, back.Txt, back.IsNew));
+    }
+
+    [Fact]
+    public async Task Calendar_CountsTheMonth_AndListsThePreselectedDay()
+    {
+        await CalrirenDB.ExecuteAsync("REPLACE INTO gere (code,name) VALUES (991541,'달력고객')");
+        await CalrirenDB.ExecuteAsync("DELETE FROM ser WHERE mday LIKE '2001-02%'");
+        await CalrirenDB.ExecuteAsync("DELETE FROM umemo WHERE mday LIKE '2001-02%'");
+        await CalrirenDB.ExecuteAsync("INSERT INTO ser (code,no1,mday,jek,gcode,gu) VALUES " +
+            "(991541,1,'2001-02-01','방문 점검','01',1),(991541,2,'2001-02-14','재방문','01',1)");
+        // user 1's memo counts, another user's private one (gu 1) does not
+        await CalrirenDB.ExecuteAsync("INSERT INTO umemo (code,no1,mday,jek,gu,u_tm) VALUES " +
+            "(1,9941,'2001-02-01','내 메모',1,''),(2,9942,'2001-02-01','남의 메모',1,'')");
+        var vm = new CalendarViewModel(_tcp, _app);
+        await vm.LoadMonthAsync(2001, 2);
+
+        Assert.Equal((42, new DateTime(2001, 1, 28)), (vm.Days.Count, vm.Days[0].Date));
+        var first = vm.Days.Single(d => d.Date == new DateTime(2001, 2, 1));
+        Assert.Equal((1, 1, true), (first.UmemoCount, first.SerCount, first.IsSelected));
+        Assert.Equal(1, vm.Days.Single(d => d.Date == new DateTime(2001, 2, 14)).SerCount);
+        // the selected 1st fills the day list without being awaited
+        for (int i = 0; i < 100 && !vm.DayItems.Any(x => x.Kind == "Ser"); i++) await Task.Delay(50);
+        Assert.Contains(vm.DayItems, x => x.Title == "[달력고객] 방문 점검");
+        Assert.Contains(vm.DayItems, x => x.Title.EndsWith("내 메모"));
+        Assert.DoesNotContain(vm.DayItems, x => x.Title.EndsWith("남의 메모"));
+    }
+
+    [Fact]
+    public async Task Statement_LoadsTheCustomer_AndTakesPurchasesWhenItHasNoSales()
+    {
+        await CalrirenDB.ExecuteAsync("REPLACE INTO gere (code,name,bname,bsaup,tel) VALUES (991551,'명세고객','명세상호','111-22-33333','02-123')");
+        await CalrirenDB.ExecuteAsync("DELETE FROM mtig WHERE code=991551");
+        await CalrirenDB.ExecuteAsync("INSERT INTO mtig (mgu,mday,no1,code,gs,vat,tgs) VALUES (11,@d,9951,991551,1000,100,1100)", ("@d", Today));
+        var vm = new PCallViewModel(_tcp, _app);
+        await vm.LoadAsync(991551);
+
+        Assert.Equal(("명세상호", "111-22-33333", "02-123"), (vm.Cname, vm.Saup, vm.Tel));
+        Assert.Equal((0, true, false), (vm.MguIndex, vm.IsMguPurchaseEnabled, vm.IsMguSalesEnabled));
+        // the slips Print reads for the default type: this month's purchases of the customer
+        var dt = await vm.GetMtigDataAsync();
+        Assert.Equal([9951], dt.Rows.Cast<System.Data.DataRow>().Select(r => Calriren.CalrirenInt(r["no1"])));
     }
 
     [Fact]

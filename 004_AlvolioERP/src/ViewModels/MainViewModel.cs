@@ -87,6 +87,7 @@ public partial class MainViewModel : ObservableObject
         ["R_IBO"]       = (() => new IboReportPage(), typeof(IboReportViewModel)),
         // 업무
         ["E_PORDER"]    = (() => new ProductOrderPage(), typeof(ProductOrderViewModel)),
+        ["E_JUMU"]      = (() => new JumuSearchPage(), typeof(JumuSearchViewModel)),
         ["E_LABEL"]     = (() => new BoPrintPage(), typeof(BoPrintViewModel)),
         ["E_BAR"]       = (() => new BarPrintPage(), typeof(BarPrintViewModel)),
         // 회계

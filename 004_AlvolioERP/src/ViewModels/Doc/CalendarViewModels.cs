@@ -292,7 +292,7 @@ namespace Alvolio.ERP.ViewModels.Doc
                 // 당일 서비스
                 var serDt = await CalrirenDB.DtAsync(
                     "SELECT S.code,S.no1,S.gu,S.jek,S.txt, D.dname AS dname, G.name AS gname "
-                    + "FROM ser S LEFT JOIN dam D ON D.dam=S.dam LEFT JOIN gere G ON G.code=S.gcode "
+                    + "FROM ser S LEFT JOIN dam D ON D.dam=S.dam LEFT JOIN gere G ON G.code=S.code "
                     + "WHERE S.mday=@d ORDER BY S.gu",
                     ("@d", sDate));
                 foreach (DataRow row in serDt.Rows)

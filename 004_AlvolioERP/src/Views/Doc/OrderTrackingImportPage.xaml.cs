@@ -1,5 +1,5 @@
 /*
- * Code-behind for the tracking-number import page; it only builds the XAML-defined grid.
+ * Code-behind for the tracking-number import page; it only builds the XAML-defined page.
  */
 namespace Alvolio.ERP.Views.Doc
 {

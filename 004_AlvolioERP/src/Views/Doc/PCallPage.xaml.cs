@@ -1,7 +1,8 @@
 /*
  * Code-behind for the statement page. It maps F9 and F8 to the PCallViewModel's print and
  * spreadsheet-export commands. F12 and the close button both close the host window's selected tab
- * through MainViewModel.CloseTabCommand.
+ * through MainViewModel.CloseTabCommand. Enter in the customer code box loads that customer's
+ * statement.
  */
 using Alvolio.ERP.ViewModels;
 using Alvolio.ERP.ViewModels.Doc;
@@ -24,6 +25,16 @@ namespace Alvolio.ERP.Views.Doc
             {
                 mvm.CloseTabCommand.Execute(tab);
             }
+        }
+
+        // TxtGcode에서 Enter → 거래처 청구서 불러오기
+        private async void TxtGcode_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+        {
+            if (e.Key != System.Windows.Input.Key.Enter || DataContext is not PCallViewModel vm) return;
+            e.Handled = true;
+            // Text that is not an integer is ignored.
+            if (int.TryParse(TxtGcode.Text, out int gcode))
+                await vm.LoadAsync(gcode);
         }
 
         // 단축키: F9=인쇄, F8=엑셀, F12=닫기
