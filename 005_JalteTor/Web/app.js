@@ -106,10 +106,14 @@ function showScene(m) {
 }
 
 // 단면: roof 는 폭 방향 0.25 m 간격의 지붕 높이(마지막 값은 x=폭), columnsX 는 안쪽 기둥 위치
+// 기둥 끝은 HouseGeometry.RoofY 처럼 정확한 x 에서: 동마다 Hg1 + Hg2·√(1−t²), t 는 동 안에서 −1…1
 function drawSection(m) {
-  const svg = $('sect'), W = m.dims.w, n = m.roof.length, top = Math.max(...m.roof, 0.1);
+  const svg = $('sect'), W = m.dims.w, B = W / m.spans, top = Math.max(...m.roof, 0.1);
   const k = Math.min(200 / W, 90 / top), X = x => 10 + x * k, Y = y => 100 - y * k;
-  const roofAt = x => m.roof[Math.min(n - 1, Math.round(x / 0.25))];
+  const roofAt = x => {
+    const i = Math.min(m.spans - 1, Math.max(0, Math.floor(x / B))), t = Math.max(-1, Math.min(1, (x - B * (i + 0.5)) / (B / 2)));
+    return m.dims.hg1 + m.dims.hg2 * Math.sqrt(1 - t * t);
+  };
   let s = `<line x1="${X(0)}" y1="${Y(0)}" x2="${X(W)}" y2="${Y(0)}" stroke="#999"/>`;
   s += `<polyline fill="none" stroke="#0b6b3a" points="${X(0)},${Y(0)} ${m.roof.map((y, i) => X(Math.min(i * 0.25, W)) + ',' + Y(y)).join(' ')} ${X(W)},${Y(0)}"/>`;
   m.columnsX.forEach(x => s += `<line x1="${X(x)}" y1="${Y(0)}" x2="${X(x)}" y2="${Y(roofAt(x))}" stroke="#333"/>`);

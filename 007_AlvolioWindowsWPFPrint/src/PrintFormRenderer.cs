@@ -200,7 +200,7 @@ public static class PrintFormRenderer
     // === Schema-driven print form rendering ===
     // Structural elements (Gu=91 line, Gu=92 rect) use Y directly as mm.
     // Data elements use X as an absolute offset and Y as mm within the body area.
-    //   Cnt: 0=Left at X   1=Right at X   2=Center at X
+    //   Cnt: 0=Left at X   1=Center at X   2=Right at X
 
     /// <summary>Renders one structural schema item (Gu=91 line, Gu=92 rectangle,
     /// Gu=90/99 image) page-absolute into a <see cref="Canvas"/>.</summary>
@@ -401,15 +401,15 @@ public static class PrintFormRenderer
         catch { /* missing/unreadable bmp is silently skipped */ }
     }
 
-    /// <summary>Positional X (mm) from schema alignment: 0=Left 1=Right 2=CenterOnX.
+    /// <summary>Positional X (mm) from schema alignment: 0=Left 1=CenterOnX 2=Right.
     /// The box width is not used.</summary>
     private static double CalcX(double xx, decimal? piW, byte cnt, double measuredWmm)
     {
         return cnt switch
         {
             0 => xx,                          // Left — draw at specified X
-            1 => xx - measuredWmm,            // Right — right-align at X
-            2 => xx - measuredWmm / 2.0,      // Center-on-X — center text at X
+            1 => xx - measuredWmm / 2.0,      // Center-on-X — center text at X
+            2 => xx - measuredWmm,            // Right — right-align at X
             _ => xx
         };
     }
@@ -435,8 +435,8 @@ public static class PrintFormRenderer
         return cnt switch
         {
             0 => sum + 1.0,                  // Left — small inset from edge
-            1 => sum + colW - 1.0,           // Right — right-align with inset
-            2 => sum + colW / 2.0,           // Center — safe coordinate
+            1 => sum + colW / 2.0,           // Center — safe coordinate
+            2 => sum + colW - 1.0,           // Right — right-align with inset
             _ => sum
         };
     }

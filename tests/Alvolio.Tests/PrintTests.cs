@@ -126,6 +126,20 @@ public class GereCustomerProviderTests
     }
 }
 
+public class PrintFormRendererTests
+{
+    private static double Call(string name, params object?[] args) => (double)typeof(PrintFormRenderer)
+        .GetMethod(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.Invoke(null, args)!;
+
+    [Fact]
+    public void GridItemAlignsLeftCentreRightAsTheDialogStoresIt()
+    {
+        // A 10 mm text in the second column (20 mm + 30 mm), placed as SchemaDrawItem places it: 0 왼쪽, 1 가운데, 2 오른쪽.
+        var x = new byte[] { 0, 1, 2 }.Select(cnt => Call("CalcX", Call("CalcAutoX", 1, new[] { 20.0, 30.0 }, cnt), null, cnt, 10.0));
+        Assert.Equal(new[] { 21.0, 30.0, 39.0 }, x);
+    }
+}
+
 public class PrintPaginatorTests
 {
     private static readonly int[] Rows = Enumerable.Range(1, 35).ToArray();
