@@ -26,7 +26,7 @@ public static class SaveHandler
         ["JUMU"] = new(["jumu", "jsan"]), ["MTIG"] = new(["mtig", "tsan"]),
         ["MSSG"] = new(["mssg", "mtig|mgu IN (12,22)", "tsan|mgu IN (12,22)"], ["mday", "no1"]),
         ["MSCC"] = new(["mscc", "mtig|mgu IN (15,25)", "tsan|mgu IN (15,25)"], ["mday", "no1"]),
-        ["HEN"] = new(["jepo|no2=0"], ["jdate", "gu"]), ["HEN2"] = new(["jepo|gu=9 AND no1=0"], ["jdate"]),
+        ["HEN"] = new(["jepo|gu1='0'"], ["jdate", "gu"]), ["HEN2"] = new(["jepo|gu=9"], ["jdate"]),
         ["SEG"] = new(["tva"]), ["SETG"] = new(["tvat", "tvat2"]), ["SER"] = new(["ser"]), ["UMEMO"] = new(["umemo"]),
         ["ORD"] = new(["ord", "osan", "ordbg", "osp"]),
     };
@@ -84,10 +84,12 @@ public static class SaveHandler
                             [key.ElementAtOrDefault(1), DateTime.Today.ToString("yyyy-MM-dd"), key[0]]);
                         return key;
                     case ("ORD", "UOBNO"):
-                        // 운송장번호: key = xkey␒␒no1␒obno␒…
+                        // 운송장번호: key = xkey␒␒no1␒obno␒gcode — the box, then the order's lines of that carrier
                         if (await RunAsync(conn, tx, "UPDATE ordbg SET obno=@p0 WHERE xkey=@p1 AND no1=@p2",
                                 [key.ElementAtOrDefault(3), key[0], key.ElementAtOrDefault(2)]) == 0)
                             throw new InvalidOperationException("박스 없음");
+                        await RunAsync(conn, tx, "UPDATE osan SET obno=@p0 WHERE xkey=@p1 AND sg1=@p2 AND (ock=0 OR ock=@p3)",
+                            [key.ElementAtOrDefault(3), key[0], key.ElementAtOrDefault(4), key.ElementAtOrDefault(2)]);
                         return key;
                 }
                 var assigned = new Dictionary<string, (string Old, string New)>();
@@ -98,10 +100,10 @@ public static class SaveHandler
                 if (written == 0) throw new InvalidOperationException("저장할 내용 없음");
                 // 새 번호는 키에서 처음 나오는 원래 값 자리에
                 var k = (string[])key.Clone();
-                foreach (var (col, v) in assigned)
+                foreach (var (_, v) in assigned)
                 {
                     int i = Array.IndexOf(k, v.Old);
-                    if (i >= 0 && col != "mkey") k[i] = v.New;
+                    if (i >= 0) k[i] = v.New;
                 }
                 return k;
             });
@@ -115,7 +117,7 @@ public static class SaveHandler
 
     /// <summary>
     /// MTIG slip operations on key mgu␒mday␒no1␒0␒code␒xkey␒com␒cno: B date change (body ␎B␒new
-    /// date; the slip gets the next number of that date), C company change (com), G the slip's
+    /// date; the slip gets the next number of that date, its mkeys and jepoh follow), C company change (com), G the slip's
     /// unit prices become the customer's contract prices (ggss), P printed mark (key mday␒no1, then mgu when not 21).
     /// </summary>
     private static async Task<string[]> MtigAsync(MySqlConnection conn, MySqlTransaction tx, string gu, string[] key, string body)
@@ -139,7 +141,9 @@ public static class SaveHandler
                 if (newDay == "") throw new InvalidOperationException("변경 일자 없음");
                 string no = await ScalarAsync(conn, tx, "SELECT COALESCE(MAX(no1),0)+1 FROM mtig WHERE mgu=@p0 AND mday=@p1", [key[0], newDay]);
                 foreach (var t in new[] { "mtig", "tsan" })
-                    await RunAsync(conn, tx, $"UPDATE {t} SET mday=@p3, no1=@p4" + where, [.. slip, newDay, no]);
+                    await RunAsync(conn, tx, $"UPDATE {t} SET mday=@p3, no1=@p4, mkey=CONCAT(mgu, REPLACE(@p3,'-',''), LPAD(@p4,6,'0')" +
+                        (t == "tsan" ? ", LPAD(no2,4,'0'))" : ")") + where, [.. slip, newDay, no]);
+                await CashDaysAsync(conn, tx, [key[1], newDay]);
                 k[1] = newDay; k[2] = no;
                 break;
             case "C":
@@ -165,7 +169,7 @@ public static class SaveHandler
         return result;
     }
 
-    private record Table(string Name, string[] Pk, HashSet<string> Cols, HashSet<string> Numeric);
+    private record Table(string Name, string[] Pk, HashSet<string> Cols, HashSet<string> Numeric, HashSet<string> Nullable);
 
     private static async Task<Table> DescribeAsync(MySqlConnection conn, MySqlTransaction tx, string name)
         => await TryDescribeAsync(conn, tx, name) ?? throw new InvalidOperationException($"테이블 없음: {name}");
@@ -173,7 +177,7 @@ public static class SaveHandler
     private static async Task<Table?> TryDescribeAsync(MySqlConnection conn, MySqlTransaction tx, string name)
     {
         var cmd = new MySqlCommand(
-            "SELECT column_name, column_key, data_type FROM information_schema.columns " +
+            "SELECT column_name, column_key, data_type, is_nullable FROM information_schema.columns " +
             "WHERE table_schema=DATABASE() AND table_name=@t ORDER BY ordinal_position", conn, tx);
         cmd.Parameters.AddWithValue("@t", name);
         var dt = new DataTable();
@@ -189,7 +193,8 @@ public static class SaveHandler
         return new Table(name, pk.ToArray(),
             rows.Select(r => r[0].ToString()!).ToHashSet(StringComparer.OrdinalIgnoreCase),
             rows.Where(r => r[2].ToString() is "int" or "bigint" or "smallint" or "tinyint" or "decimal" or "double")
-                .Select(r => r[0].ToString()!).ToHashSet(StringComparer.OrdinalIgnoreCase));
+                .Select(r => r[0].ToString()!).ToHashSet(StringComparer.OrdinalIgnoreCase),
+            rows.Where(r => r[3].ToString() == "YES").Select(r => r[0].ToString()!).ToHashSet(StringComparer.OrdinalIgnoreCase));
     }
 
     private static async Task<int> RunAsync(MySqlConnection conn, MySqlTransaction tx, string sql, IList<object?> values)
@@ -199,9 +204,47 @@ public static class SaveHandler
         return await cmd.ExecuteNonQueryAsync();
     }
 
-    /// <summary>Packet value → parameter: Null → NULL, '' → ', \r\n → line break (CalrirenCnvtMemo).</summary>
-    private static object? Value(string v)
-        => v == "Null" ? null : v.Replace("''", "'").Replace("\\r\\n", "\r\n");
+    /// <summary>Packet value → parameter: Null (and an empty value where the column allows NULL) → NULL, '' → ', \r\n → line break (CalrirenCnvtMemo).</summary>
+    private static object? Value(string v, bool nullable)
+        => v == "Null" || (v == "" && nullable) ? null : v.Replace("''", "'").Replace("\\r\\n", "\r\n");
+
+    /// <summary>Deletes the rows of table that match where; the stock and cash-day totals follow (BesideAsync).</summary>
+    private static async Task DropAsync(MySqlConnection conn, MySqlTransaction tx, string table, string where, IList<object?> values)
+    {
+        var days = await BesideAsync(conn, tx, table, where, values, -1);
+        await RunAsync(conn, tx, $"DELETE FROM {table}{where}", values);
+        await CashDaysAsync(conn, tx, days);
+    }
+
+    /// <summary>
+    /// What the server keeps beside the rows of table that match where, as they go (-1) or come (+1):
+    /// tsan rows move sangc.cjg of their (scode, cno), down by su for kinds above 20 and up for the
+    /// others; jepo and mtig rows give their days, whose jepoh the caller rewrites once the rows stand.
+    /// </summary>
+    private static async Task<List<string>> BesideAsync(MySqlConnection conn, MySqlTransaction tx, string table, string where, IList<object?> values, int sign)
+    {
+        var days = new List<string>();
+        if (table == "tsan")
+            await RunAsync(conn, tx, $"INSERT INTO sangc (scode,cno,cjg) SELECT scode, cno, {sign}*SUM(IF(mgu>20,-1,1)*IFNULL(su,0)) " +
+                $"FROM tsan{where} AND scode>0 GROUP BY scode, cno ON DUPLICATE KEY UPDATE cjg=IFNULL(cjg,0)+VALUES(cjg)", values);
+        string? day = table switch { "jepo" => "jdate", "mtig" => "mday", _ => null };
+        if (day == null) return days;
+        var cmd = new MySqlCommand($"SELECT DISTINCT {day} FROM {table}{where}", conn, tx);
+        for (int i = 0; i < values.Count; i++) cmd.Parameters.AddWithValue("@p" + i, values[i] ?? DBNull.Value);
+        await using var r = await cmd.ExecuteReaderAsync();
+        while (await r.ReadAsync()) days.Add(r.GetString(0));
+        return days;
+    }
+
+    /// <summary>jepoh of each day: cash in and out of the cash rows (jepo gu1 '0'), received on sales (21) and paid on purchase (11) slips.</summary>
+    private static async Task CashDaysAsync(MySqlConnection conn, MySqlTransaction tx, IEnumerable<string> days)
+    {
+        foreach (var d in days.Distinct())
+            await RunAsync(conn, tx, "INSERT INTO jepoh (jdate,igh,tgh,mtig,mitg) SELECT @p0, " +
+                "(SELECT IFNULL(SUM(ig),0) FROM jepo WHERE jdate=@p0 AND gu1='0'), (SELECT IFNULL(SUM(tg),0) FROM jepo WHERE jdate=@p0 AND gu1='0'), " +
+                "(SELECT IFNULL(SUM(ig),0) FROM mtig WHERE mday=@p0 AND mgu=21), (SELECT IFNULL(SUM(ig),0) FROM mtig WHERE mday=@p0 AND mgu=11) " +
+                "ON DUPLICATE KEY UPDATE igh=VALUES(igh), tgh=VALUES(tgh), mtig=VALUES(mtig), mitg=VALUES(mitg)", [d]);
+    }
 
     /// <summary>D: deletes the key's rows from every table of the kind.</summary>
     private static async Task DeleteAsync(MySqlConnection conn, MySqlTransaction tx, Kind kind, string[] key)
@@ -217,7 +260,7 @@ public static class SaveHandler
             if (kv.Count == 0) continue;
             string where = string.Join(" AND ", kv.Select((x, i) => $"{x.c}=@p{i}"));
             if (parts.Length > 1) where += " AND " + parts[1];
-            await RunAsync(conn, tx, $"DELETE FROM {t.Name} WHERE {where}", kv.Select(x => (object?)x.v).ToList());
+            await DropAsync(conn, tx, t.Name, " WHERE " + where, kv.Select(x => (object?)x.v).ToList());
         }
     }
 
@@ -238,8 +281,10 @@ public static class SaveHandler
     /// <summary>
     /// One body: each head with its value rows. The first head's table holds the key: with A its
     /// last key column gets the next number when it is 0 or already taken; "(mkey)" becomes the
-    /// row's mkey (kept on U, next number on A). Line tables lose their rows of the key first; other
-    /// rows are written over their primary key, keeping the columns the packet does not name.
+    /// row's key in the program's form: mgu, the date's eight digits, no1 in six (lines: and no2 in
+    /// four). Line tables lose their rows of the key first; other rows are written over their
+    /// primary key, keeping the columns the packet does not name; an empty value is NULL where the
+    /// column allows it.
     /// </summary>
     private static async Task<int> ApplyBodyAsync(MySqlConnection conn, MySqlTransaction tx, Kind kind, string body, string gu,
         Dictionary<string, (string Old, string New)> assigned, Dictionary<string, string> headKey)
@@ -279,13 +324,13 @@ public static class SaveHandler
                 var set = string.Join(",", cols.Select((c, i) => $"{c}=@p{i}"));
                 var where = string.Join(" AND ", t.Pk.Select((c, i) => $"{c}=@p{cols.Length + i}"));
                 await RunAsync(conn, tx, $"UPDATE {t.Name} SET {set} WHERE {where}",
-                    vals.Select(Value).Concat(t.Pk.Select((_, i) => (object?)(i < k.Length ? k[i] : ""))).ToList());
+                    vals.Select((v, i) => Value(v, t.Nullable.Contains(cols[i]))).Concat(t.Pk.Select((_, i) => (object?)(i < k.Length ? k[i] : ""))).ToList());
                 written++;
                 continue;
             }
 
             for (int i = 0; i < cols.Length; i++)
-                if (assigned.TryGetValue(cols[i], out var nv) && (vals[i] == nv.Old || vals[i] == "(mkey)")) vals[i] = nv.New;
+                if (assigned.TryGetValue(cols[i], out var nv) && vals[i] == nv.Old) vals[i] = nv.New;
 
             if (first == null && Lines.Contains(t.Name))
             {
@@ -295,7 +340,7 @@ public static class SaveHandler
                 // 뒤 본문(ORD 의 ORDBG/OSP 절)이면 앞 본문 머리 키의 행만 바꾼다
                 var scope = headKey.Keys.Where(c => t.Cols.Contains(c)).ToList();
                 if (scope.Count > 0)
-                    await RunAsync(conn, tx, $"DELETE FROM {t.Name}{Where(scope, 0)}", scope.Select(c => (object?)headKey[c]).ToList());
+                    await DropAsync(conn, tx, t.Name, Where(scope, 0), scope.Select(c => (object?)headKey[c]).ToList());
                 else
                     await DeleteAsync(conn, tx, kind, body.Split(SS)[0].Split(CS));
             }
@@ -315,23 +360,21 @@ public static class SaveHandler
                     int i = Array.FindIndex(cols, c => c.Equals(last, StringComparison.OrdinalIgnoreCase));
                     if (i >= 0) vals[i] = next;
                 }
-                int mk = Array.IndexOf(vals, "(mkey)");
-                if (mk >= 0)
-                {
-                    string cur = gu.StartsWith('A') ? "" : await ScalarAsync(conn, tx,
-                        $"SELECT mkey FROM {t.Name}{Where(t.Pk, 0)}", t.Pk.Select(c => (object?)headKey[c]).ToList());
-                    if (Calriren.CalrirenInt(cur) <= 0)
-                        cur = await ScalarAsync(conn, tx, $"SELECT COALESCE(MAX(CAST(mkey AS UNSIGNED)),0)+1 FROM {t.Name}", []);
-                    assigned["mkey"] = ("(mkey)", cur);
-                    vals[mk] = cur;
-                }
             }
 
             if (Lines.Contains(t.Name) && cleared.Add(t.Name) && first != t)
             {
                 var scope = first!.Pk.Where(c => t.Cols.Contains(c)).ToArray();
                 if (scope.Length > 0)
-                    await RunAsync(conn, tx, $"DELETE FROM {t.Name}{Where(scope, 0)}", scope.Select(c => (object?)headKey[c]).ToList());
+                    await DropAsync(conn, tx, t.Name, Where(scope, 0), scope.Select(c => (object?)headKey[c]).ToList());
+            }
+
+            int mk = Array.IndexOf(vals, "(mkey)");
+            if (mk >= 0)
+            {
+                string no2 = ValueOf(cols, vals, "no2");
+                vals[mk] = ValueOf(cols, vals, "mgu") + ValueOf(cols, vals, "mday").Replace("-", "")
+                    + Calriren.CalrirenInt(ValueOf(cols, vals, "no1")).ToString("D6") + (no2 == "" ? "" : Calriren.CalrirenInt(no2).ToString("D4"));
             }
 
             string colList = string.Join(",", cols);
@@ -340,7 +383,10 @@ public static class SaveHandler
                 ? $"REPLACE INTO {t.Name} ({colList}) VALUES ({prm})"
                 : $"INSERT INTO {t.Name} ({colList}) VALUES ({prm}) ON DUPLICATE KEY UPDATE " +
                   string.Join(",", cols.Select(c => $"{c}=VALUES({c})"));
-            await RunAsync(conn, tx, sql, vals.Select(Value).ToList());
+            var pk = t.Pk.Select(c => (object?)ValueOf(cols, vals, c)).ToList();
+            await BesideAsync(conn, tx, t.Name, Where(t.Pk, 0), pk, -1);
+            await RunAsync(conn, tx, sql, vals.Select((v, i) => Value(v, t.Nullable.Contains(cols[i]))).ToList());
+            await CashDaysAsync(conn, tx, await BesideAsync(conn, tx, t.Name, Where(t.Pk, 0), pk, 1));
             written++;
         }
         return written;

@@ -82,28 +82,39 @@ public class DocTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task CashBookEntry_SavedAndDeleted_LeavesCashSlipRows()
+    public async Task CashBook_AfterTheCashSlip_KeepsItsRowsOnce_NextDayOpensWithTheBalance()
     {
         await CalrirenDB.ExecuteAsync("DELETE FROM jepo WHERE jdate=@d", ("@d", Today));
-        // a cash slip row (HEN: no1>0, no2=0) of the same day must survive the cash book's delete
+        await CalrirenDB.ExecuteAsync("DELETE FROM mtig WHERE mday=@d AND mgu IN (11,21)", ("@d", Today));
         var hen = new HenViewModel(_tcp, _conn);
-        Assert.StartsWith("O:", await ThroughAsync(hen, "A", Build(hen, "BuildPacket", "A", Today,
-            new List<HenItem> { new() { CodeId = "411-01", Jname = "현금매출", Ig = 700m } })));
-
-        var vm = new Hen2ViewModel(_tcp, _conn);
-        var rows = new List<Hen2Item>
+        Assert.StartsWith("O:", await ThroughAsync(hen, "A", Build(hen, "BuildPacket", "A", Today, new List<HenItem>
         {
-            new() { CodeId = "101-01", Jname = "보통예금", Ig = 3000m },
-            new() { CodeId = "251-01", Jname = "외상매입금", Tg = 3000m },
-        };
+            new() { CodeId = "411-01", Jname = "현금매출", Ig = 55000m },
+            new() { CodeId = "812-02", Jname = "소모품", Tg = 23000m },
+        })));
+        await hen.LoadAsync();
+        Assert.Equal(32000m, hen.Balance - hen.PrevBalance);
+        // the next day's cash slip: the date set as the date picker sets it, then loaded as OnJdateChanged loads it
+        var next = new HenViewModel(_tcp, _conn);
+        typeof(HenViewModel).GetField("_jdate", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(next, DateTime.Today.AddDays(1));
+        async Task<decimal> Opening() { await next.LoadAsync(); return next.PrevBalance; }
+        Assert.Equal(hen.Balance, await Opening());
+
+        // the cash book loads the slip's rows and sends them again with its own (non-cash) entry
+        var vm = new Hen2ViewModel(_tcp, _conn);
+        await vm.LoadAsync();
+        vm.Items.Add(new Hen2Item { CodeId = "101-01", Jname = "보통예금", Ig = 3000m, Gu1 = "1" });
+        vm.Items.Add(new Hen2Item { CodeId = "251-01", Jname = "외상매입금", Tg = 3000m, Gu1 = "1" });
+        var rows = vm.Items.Where(i => i.IsEditable && i.CodeId != "").ToList();
         Assert.StartsWith("O:", await ThroughAsync(vm, "A", Build(vm, "BuildPacket", "A", Today, rows)));
         await vm.LoadAsync();
-        Assert.Equal(3, vm.Items.Count(i => i.CodeId != ""));
-        Assert.Contains(vm.Items, i => i.CodeId == "251-01" && i.Tg == 3000m);
+        Assert.Equal(["411-01", "812-02", "101-01", "251-01"], vm.Items.Where(i => i.CodeId != "").Select(i => i.CodeId));
+        Assert.Equal(hen.Balance, await Opening());
 
         Assert.StartsWith("O:", await ThroughAsync(vm, "D", string.Join('\x11', "HEN2", "520", "D", Today)));
         await vm.LoadAsync();
-        Assert.Equal(["411-01"], vm.Items.Where(i => i.CodeId != "").Select(i => i.CodeId));
+        Assert.DoesNotContain(vm.Items, i => i.CodeId != "");
+        Assert.Equal(hen.PrevBalance, await Opening());
     }
 
     [Fact]

@@ -235,6 +235,10 @@ public class OrderTests : IAsyncLifetime
             string pkt = $"ORD\u0011410\u0011UOBNO\u0011{hit.Xkey}\u0012\u0012{hit.No1}\u0012{hit.Obno}\u0012201\u0012\u000E운송장번호업데이트";
             Assert.Equal("O", (await SendAsync(pkt))[2]);
             Assert.Equal(hit.Obno, await ScalarAsync("SELECT obno FROM ordbg WHERE xkey=@x AND no1=1", ("@x", xkey)));
+            // the order's lines of that carrier show it too
+            var order = new OrderManageViewModel(_link.App, _link.Tcp);
+            await order.LoadAsync(xkey);
+            Assert.Equal(hit.Obno, Assert.Single(order.Osans).Obno);
         }
         finally { File.Delete(path); }
     }

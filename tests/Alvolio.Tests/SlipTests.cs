@@ -1,7 +1,10 @@
+using System.Data;
 using System.Reflection;
 using Alvolio;
 using Alvolio.ERP.Services;
+using Alvolio.ERP.ViewModels.Code;
 using Alvolio.ERP.ViewModels.Doc;
+using Alvolio.ERP.ViewModels.Report;
 
 namespace Alvolio.Tests;
 
@@ -21,7 +24,12 @@ public class SlipTests : IAsyncLifetime
     {
         _link = await TestLink.StartAsync();
         await CalrirenDB.ExecuteAsync("DELETE FROM gere WHERE code=@c", ("@c", Customer));
-        await CalrirenDB.ExecuteAsync("INSERT INTO gere (code, name, tel) VALUES (@c, '전표거래처', '02-1')", ("@c", Customer));
+        // the customer as its editor saves it, without 인쇄상호 (bname)
+        var cust = new CustomerEditViewModel(_link.App, _link.Tcp, _link.Conn);
+        await cust.InitializeAsync("추가", 0);
+        cust.Name = "전표거래처";
+        cust.Tel = "02-1";
+        Assert.StartsWith("O:", await SendAsync(cust, "A", Call(cust, "BuildSavePacket", "A", Customer)));
         await CalrirenDB.ExecuteAsync("DELETE FROM mtig WHERE code=@c", ("@c", Customer));
         await CalrirenDB.ExecuteAsync("DELETE FROM tsan WHERE mday IN ('2026-11-02','2026-11-03')");
     }
@@ -72,6 +80,11 @@ public class SlipTests : IAsyncLifetime
         Assert.Equal(["볼트", "운반비", ""], back.Items.Select(i => i.Sname));   // trailing blank row
         Assert.Equal(3m, back.Items[0].Su);
 
+        // re-picking the customer keeps the opening balance: only slips before this one count
+        decimal opening = back.Jjg;
+        await back.ApplyCustomerAsync(Customer, "전표거래처", "02-1", 0);
+        Assert.Equal(opening, back.Jjg);
+
         // typing into the trailing blank row appends a new blank one and recounts the totals
         back.Items[^1].Sname = "너트";
         back.Items[^2].Su = 2m;
@@ -93,6 +106,38 @@ public class SlipTests : IAsyncLifetime
         Assert.StartsWith("O:", reply);
         Assert.Equal(0L, Calriren.CalrirenInt(await CalrirenDB.ScalarAsync(
             "SELECT COUNT(*) FROM tsan WHERE mgu=21 AND mday='2026-11-03' AND no1=@n", ("@n", newNo1))));
+    }
+
+    [Fact]
+    public async Task SalesAndPurchase_MoveTheStockReport_DeleteGivesItBack()
+    {
+        await CalrirenDB.ExecuteAsync("DELETE FROM tsan WHERE scode IN (990131, 990132)");
+        await CalrirenDB.ExecuteAsync("REPLACE INTO sang (scode, sname) VALUES (990131, '재고볼트'), (990132, '재고너트')");
+        await CalrirenDB.ExecuteAsync("REPLACE INTO sangc (scode, cno, cjg) VALUES (990131, 1, 40), (990132, 1, 25)");
+        async Task<long> Sale(params (long Scode, decimal Su)[] rows)
+        {
+            var vm = new MtigViewModel(_link.Tcp, _link.Conn, _link.App) { Mday = Day, CodeText = Customer.ToString(), Cno = 1 };
+            foreach (var (sc, su) in rows) vm.Items.Add(new TsanItem { Scode = sc, Sname = "재고", Su = su, Tg = 100m });
+            return Calriren.CalrirenInt((await SendAsync(vm, "A", Call(vm, "BuildSavePacket", "A", 0L, Customer)))[2..]);
+        }
+        var report = new JegoReportViewModel { BaseDate = Day, SelectedStorage = 1 };
+        async Task<decimal[]> Stock()
+        {
+            var rows = (await CalrirenDB.DtAsync(Call(report, "BuildQuery"))).Rows.Cast<DataRow>();
+            return [.. new[] { 990131L, 990132L }.Select(s => Convert.ToDecimal(rows.Single(r => Convert.ToInt64(r["scode"]) == s)["hjg"]))];
+        }
+
+        await Sale((990131, 3m), (990132, 5m));
+        var buy = new MitgViewModel(_link.Tcp, _link.Conn, _link.App) { Mday = Day, CodeText = Customer.ToString(), Cno = 1 };
+        buy.Items.Add(new MitgItem { Scode = 990132, Sname = "재고너트", Su = 10m, Tg = 60m });
+        Assert.StartsWith("O:", await SendAsync(buy, "A", Call(buy, "BuildSavePacket", "A", 0L, Customer)));
+        long second = await Sale((990131, 1m));
+        Assert.Equal([36m, 30m], await Stock());
+
+        var back = new MtigViewModel(_link.Tcp, _link.Conn, _link.App);
+        await back.LoadRecordAsync("2026-11-02", second);
+        Assert.StartsWith("O:", await SendAsync(back, "D", Call(back, "BuildDeletePacket")));
+        Assert.Equal([37m, 30m], await Stock());
     }
 
     [Fact]
