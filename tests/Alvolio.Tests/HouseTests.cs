@@ -92,13 +92,15 @@ public class HouseTests
     public async Task Compute_GivesTheCadCalculatorsQuantitiesAndPricesTheRows()
     {
         await SeedAsync();
+        // a row that refers to a row below it
+        await CalrirenDB.ExecuteAsync("INSERT INTO hsan (code,n1,sn,ku,un,ds,gs,dt,gk) VALUES (917001,1040,'고정구','','개',0,'{0}+1','@2010','')");
         var vm = await ViewAndComputeAsync();
 
         // the same rows through 006's calculator
         var rows = vm.Materials.Select(m => new HouseFormulaRow(m.N1, m.N1 == 1020 ? "파이프*25*6m" : m.Ku, m.Ds, m.Gs, m.Dt, m.Gk)).ToList();
         var cad = HouseQuantityCalculator.Calculate(6m, 50m, 1.5m, 2.5m, rows);
         Assert.Equal(cad.Select(r => (r.N1, r.Ku, r.Su)), vm.Materials.Select(m => (m.N1, m.Ku, m.Su)));
-        Assert.Equal([0m, 101m, 5m, 202m, 0m, 7m], vm.Materials.Select(m => m.Su));
+        Assert.Equal([0m, 101m, 5m, 202m, 1m, 0m, 7m], vm.Materials.Select(m => m.Su));
 
         // @A0: the rafter length 12 went into the spec, and that spec's price was read again
         var bar = vm.Materials.Single(m => m.N1 == 1020);
@@ -108,6 +110,10 @@ public class HouseTests
         Assert.Equal(101000m + 10000m + 10201m, vm.Materials.Single(m => m.N1 == 1000).Gem);
         Assert.Equal(121201m, vm.Total);
         Assert.StartsWith("계산 완료", vm.Message);
+
+        // a second press with nothing changed gives 006's quantities again
+        await vm.ComputeCommand.ExecuteAsync(null);
+        Assert.Equal(cad.Select(r => (r.N1, r.Ku, r.Su)), vm.Materials.Select(m => (m.N1, m.Ku, m.Su)));
     }
 
     [Fact]

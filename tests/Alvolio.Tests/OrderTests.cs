@@ -159,6 +159,8 @@ public class OrderTests : IAsyncLifetime
             Assert.Equal("받는사람", await ScalarAsync("SELECT bname FROM ord WHERE xkey=@x", ("@x", x2)));
             Assert.Equal("2", await ScalarAsync("SELECT COUNT(*) FROM osan WHERE xkey=@x", ("@x", x1)));
             Assert.Equal(30000m, Calriren.CalrirenDec(await ScalarAsync("SELECT otgem FROM osan WHERE okey=@o", ("@o", x1 + "-01"))));
+            // the sheet gives no order total: 구매금액 is the sum of the order's lines
+            Assert.Equal(50000m, Calriren.CalrirenDec(await ScalarAsync("SELECT osg FROM ord WHERE xkey=@x", ("@x", x1))));
 
             // the same file again: its lines are known orders now (U)
             await (Task)Call(vm, "BatchMatchAndBuildAsync", parse())!;
@@ -205,6 +207,15 @@ public class OrderTests : IAsyncLifetime
         Assert.Equal("1", await ScalarAsync("SELECT bex FROM ordbg WHERE xkey=@x AND no1=1", ("@x", xkey)));
         await vm.SearchAsync();
         Assert.False(Assert.Single(vm.Rows).IsSelected);
+
+        // a box added by hand in the order screen today is on today's export
+        var order = new OrderManageViewModel(_link.App, _link.Tcp);
+        await order.LoadAsync(xkey);
+        order.NewOrdbgShipKind = order.ShipKindCodes.First(k => k.Code == "201");
+        order.AddOrdbg();
+        Assert.Equal("O", (await SendAsync((string)Call(order, "BuildSavePacket", "U")!))[2]);
+        await vm.SearchAsync();
+        Assert.Equal(new[] { 2 }, vm.Rows.Where(r => r.IsSelected).Select(r => r.No1));
     }
 
     [Fact]

@@ -52,6 +52,15 @@ public class SetupTests : IAsyncLifetime
         Assert.Equal("061-000-0000", again.Tab1.F6);
         Assert.Equal("123-45-67890", again.Tab2.F0);
         Assert.Equal("", again.Tab2.F6);
+
+        // a 회사전용 value of the logged-in company reaches the print header when saved
+        _link.App.CompanyNo = "07";
+        again.UseCompanyOverride = true;
+        for (int i = 0; i < 100 && !again.StatusText.Contains("회사전용"); i++) await Task.Delay(50);
+        again.Tab1.F1 = "칠번 상사";
+        await again.SaveAsync();
+        Assert.StartsWith("✅", again.StatusText);
+        Assert.Equal("칠번 상사", SupplierCache.Name);
     }
 
     [Fact]

@@ -1,6 +1,7 @@
 /*
  * Holds the supplier details in static properties shared across the app, filled from
- * PrtSetService's 공급자 settings. LoadAsync fills the single-supplier fields from key 0.
+ * PrtSetService's 공급자 settings of the set ResolveEffectiveComAsync picks for the company (its
+ * own rows, else the shared com 0). LoadAsync fills the single-supplier fields from key 0.
  * LoadPrtSetSupplierAsync turns every key above 0 into an ordered item list. The two loads fetch
  * the same data independently, and either can run alone.
  */
@@ -57,14 +58,14 @@ public static class SupplierCache
     /// tbCalrirenSetup에서 공급자 정보 로드.
     /// 로그인 direct mode / DB NOSAVE 모두 미리 저장된 '공급자' 행(No=0)을 읽는다.
     /// </summary>
-    public static async Task LoadAsync()
+    public static async Task LoadAsync(int companyNo = 0)
     {
         // Cleared first so a failed reload reports not loaded. The string fields are not reset in
         // that case and keep their previous values.
         IsLoaded = false;
         try
         {
-            var dict = await PrtSetService.LoadAsync("공급자", 0);
+            var dict = await PrtSetService.LoadAsync("공급자", await PrtSetService.ResolveEffectiveComAsync("공급자", companyNo));
             // A missing key 0 gives SplitSetx an empty string. The eleven indexes below rely on it
             // returning at least 11 parts, and any exception ends the load with IsLoaded false.
             var setx = dict.TryGetValue(0, out var s) ? s : "";
@@ -89,11 +90,11 @@ public static class SupplierCache
     /// 출력환경 탭 '사업자' 섹션(No>0)을 tbCalrirenSetup에서 로드 → PrtSetSupplierItems.
     /// LoadAsync(No=0)와 독립적으로 동작.
     /// </summary>
-    public static async Task LoadPrtSetSupplierAsync()
+    public static async Task LoadPrtSetSupplierAsync(int companyNo = 0)
     {
         try
         {
-            var dict = await PrtSetService.LoadAsync("공급자", 0);
+            var dict = await PrtSetService.LoadAsync("공급자", await PrtSetService.ResolveEffectiveComAsync("공급자", companyNo));
             // Keeps keys above 0 in ascending order, so keys 0, 3 and 1 give items for 1 and then
             // 3.
             PrtSetSupplierItems = dict

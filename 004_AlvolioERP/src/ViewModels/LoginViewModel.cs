@@ -97,8 +97,9 @@ namespace Alvolio.ERP.ViewModels
         /// <summary>
         /// Checks UserId/Password against rbac_users (login_id, pwd_hash via CryptoService.Verify)
         /// or, for a user not mirrored yet, userpass (id/pw stored WCnvt-encoded). On success fills
-        /// AppState, saves the INI keys read by the constructor, mirrors the user into rbac_users and
-        /// loads its permissions; on failure sets ErrorMessage and returns false.
+        /// AppState, saves the INI keys read by the constructor, mirrors the user into rbac_users,
+        /// loads its permissions and the company's supplier values (SupplierCache); on failure sets
+        /// ErrorMessage and returns false.
         /// </summary>
         public async Task<bool> LoginAsync(AppState appState, UserService users, PermissionService perm)
         {
@@ -156,6 +157,9 @@ namespace Alvolio.ERP.ViewModels
                 int rbacUserId = await users.EnsureRbacUserAsync(code, name, gu, UserId);
                 await perm.LoadAsync(rbacUserId);
                 await perm.RefreshLockBaseDateAsync();
+                int com = int.TryParse(CompanyNo, out var cn) ? cn : 0;
+                await SupplierCache.LoadAsync(com);
+                await SupplierCache.LoadPrtSetSupplierAsync(com);
                 Password = "";
                 return true;
             }

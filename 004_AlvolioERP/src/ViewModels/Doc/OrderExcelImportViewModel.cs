@@ -560,6 +560,9 @@ public partial class OrderExcelImportViewModel : ObservableObject
     private string BuildOrdPacket(OrderBoxModel box, int gereCode)
     {
         var first      = box.Items.First();
+        // Only the Cafe24 sheets give an order total; for the others it is the sum of the line
+        // amounts.
+        decimal osg = first.BuyAmt != 0 ? first.BuyAmt : box.Items.Where(r => !r.IsIgnored).Sum(r => System.Math.Round(r.Su * r.Tg, 0));
         const string sep    = "\x11";  // 필드 구분
         const string lineSp = "\x0e";  // 줄 구분
         const string csep   = "\x12";  // 컬럼 구분
@@ -571,7 +574,7 @@ public partial class OrderExcelImportViewModel : ObservableObject
             $"({csep}{V(box.Xkey)}{csep}1{csep}{V(first.Jdate)}{csep}{V(first.Kdate)}{csep}{ParseKgu(first.PayKind)}"
             + $"{csep}{V(first.Jname)}{csep}{V(first.Jtel)}{csep}{V(first.Bname)}{csep}{V(first.Btel)}"
             + $"{csep}{V(first.Bzip)}{csep}{V(first.Bjuso)}"
-            + $"{csep}{first.BuyAmt}{csep}{first.ShipFee}{csep}{(Calriren.CalrirenDec(first.ShipFee) == 0 ? 1 : 0)}"
+            + $"{csep}{osg}{csep}{first.ShipFee}{csep}{(Calriren.CalrirenDec(first.ShipFee) == 0 ? 1 : 0)}"
             + $"{csep}{V(first.Bmsg)}{csep}{V(first.Bno)}{csep}{gereCode}"
             + $"{csep})";
 

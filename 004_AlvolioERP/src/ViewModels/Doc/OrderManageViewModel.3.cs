@@ -90,7 +90,7 @@ public partial class OrderManageViewModel : ObservableObject
             No = Ordbgs.Count + 1,
             Gcode = shipCode,
             GName = NewOrdbgShipKind?.Name ?? "",
-            Bdate = DateTime.Now.ToString("yyyy-MM-dd HH:mm"),
+            Bdate = DateTime.Now.ToString("yyyy-MM-dd"),
             Bgu1 = _newOrdbgBgu1,
             Bgu2 = _newOrdbgBgu2,
             Bgu4 = _newOrdbgBgu4,

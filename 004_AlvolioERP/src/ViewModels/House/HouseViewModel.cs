@@ -193,9 +193,9 @@ ORDER BY H.n1
     {
         // The literal token "길이" becomes the current Length, e.g. "50".
         if (st == "길이") return Length.ToString();
-        // "@1010" becomes the Su of the row whose N1 is 1010. Rows later in the list still hold
-        // the previous pass's value, or the 0 loaded by View. An unknown number leaves the token
-        // unchanged, so Compute later returns 0.
+        // "@1010" becomes the Su of the row whose N1 is 1010. Rows later in the list hold 0, as
+        // each pass starts every row afresh. An unknown number leaves the token unchanged, so
+        // Compute later returns 0.
         if (st.Length > 0 && st[0] == '@')
         {
             var key = st.Substring(1);
@@ -267,6 +267,7 @@ ORDER BY H.n1
         string b0036 = f2.ToString("0.#");
         string c1220 = Math.Ceiling(f3).ToString("0");
 
+        foreach (var row in Materials) row.Su = 0;   // as 006's calculator: no value of the last pass
         foreach (var row in Materials)
         {
             // Su starts from Ds, so an @N1 reference to this row during its own formula sees Ds.

@@ -166,6 +166,9 @@ namespace Alvolio.ERP.ViewModels.Setup
                     if (ok) ok = await PrtSetService.SaveCommonAsync(Tab2.Pgn, rows2, SendExec);
                     StatusText = ok ? "✅ 공통(com=0) 저장 완료" : "❌ 공통 저장 실패 — " + StatusText;
                 }
+                // 인쇄 머리글(SupplierCache)은 이 회사가 쓰는 값으로 다시 읽음
+                await SupplierCache.LoadAsync(CompanyNo);
+                await SupplierCache.LoadPrtSetSupplierAsync(CompanyNo);
             }
             catch (Exception ex) { StatusText = "❌ 저장 실패: " + ex.Message; }
             finally { IsBusy = false; }
@@ -195,6 +198,8 @@ namespace Alvolio.ERP.ViewModels.Setup
                 if (ok)
                 { HasCompanyOverride = false; UseCompanyOverride = false; StatusText = $"🗑️ 회사전용 삭제 완료 — 이제 공통값을 표시합니다"; }
                 else StatusText = "❌ 삭제 실패 — " + StatusText;
+                await SupplierCache.LoadAsync(CompanyNo);
+                await SupplierCache.LoadPrtSetSupplierAsync(CompanyNo);
             }
             catch (Exception ex) { StatusText = "❌ 삭제 실패: " + ex.Message; }
             finally { IsBusy = false; }
