@@ -1,10 +1,11 @@
 namespace Alvolio;
 
 /// <summary>
-/// 화면이 읽는데 버전 단계(DbV10~DbV100)가 만들지 않는 테이블 — MySQL.
+/// 화면이 읽는데 버전 단계(DbV10~DbV100)가 만들지 않는 테이블·컬럼 — MySQL.
 /// - jeak 적요, segu 서비스구분, mssg 생산/소모, bar 바코드 인쇄대기, idno 인증번호
 /// - hname/hsan/gs 비닐하우스 마스터 ([HOUSE-DB] 가 없으면 이 DB 를 쓴다)
-/// 컬럼은 ERP·JalteTor 의 SQL 에서 쓰는 것만. CREATE TABLE IF NOT EXISTS 라 매 변환마다 실행해도 된다.
+/// - gere.hms 잔액 (전표의 거래처 조회가 읽는다)
+/// 컬럼은 ERP·JalteTor 의 SQL 에서 쓰는 것만. IF NOT EXISTS 라 매 변환마다 실행해도 된다.
 /// </summary>
 public static class ErpReadSchema
 {
@@ -20,5 +21,6 @@ public static class ErpReadSchema
         "CREATE TABLE IF NOT EXISTS hname (  code int(11) NOT NULL DEFAULT '0' COMMENT '하우스코드',  name varchar(60) COMMENT '하우스명',  width decimal(18,3) DEFAULT '0' COMMENT '폭',  length decimal(18,3) DEFAULT '0' COMMENT '길이',  height decimal(18,3) DEFAULT '0' COMMENT '높이',  hg1 decimal(18,3) DEFAULT '0' COMMENT '측고',  hg2 decimal(18,3) DEFAULT '0' COMMENT '동고',  bigo varchar(255) COMMENT '비고',  Primary Key(code)) " + EG + " COMMENT = '하우스종류'",
         "CREATE TABLE IF NOT EXISTS hsan (  code int(11) NOT NULL DEFAULT '0' COMMENT '하우스코드',  n1 int(6) NOT NULL DEFAULT '0' COMMENT '순서',  sn varchar(60) COMMENT '자재명',  ku varchar(60) COMMENT '규격',  un varchar(10) COMMENT '단위',  ds decimal(18,3) DEFAULT '0' COMMENT '수량',  bg varchar(255) COMMENT '비고',  gs varchar(255) COMMENT '계산식',  dt varchar(255) COMMENT '설명',  gk varchar(20) COMMENT '규격변환',  dn varchar(20) COMMENT '부위',  Primary Key(code, n1)) " + EG + " COMMENT = '하우스자재'",
         "CREATE TABLE IF NOT EXISTS gs (  gcode int(11) NOT NULL DEFAULT '0' COMMENT '매장코드',  sn varchar(60) NOT NULL DEFAULT '' COMMENT '자재명',  ku varchar(60) NOT NULL DEFAULT '' COMMENT '규격',  un varchar(10) COMMENT '단위',  scode int(11) COMMENT '상품코드',  sname varchar(60) COMMENT '품명',  kug varchar(60) COMMENT '규격',  unit varchar(5) COMMENT '단위',  tg decimal(18,3) COMMENT '판매가',  ig decimal(18,3) COMMENT '원가',  bg varchar(255) COMMENT '저장시각',  Primary Key(gcode, sn, ku)) " + EG + " COMMENT = '하우스자재단가'",
+        "ALTER TABLE gere ADD COLUMN IF NOT EXISTS hms decimal(18,3) DEFAULT '0' COMMENT '잔액'",
     };
 }

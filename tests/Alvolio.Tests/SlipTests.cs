@@ -2,6 +2,7 @@ using System.Reflection;
 using Alvolio;
 using Alvolio.ERP.Services;
 using Alvolio.ERP.ViewModels.Doc;
+using Alvolio.ERP.ViewModels.Report;
 
 namespace Alvolio.Tests;
 
@@ -58,7 +59,7 @@ public class SlipTests : IAsyncLifetime
         var vm = new MtigViewModel(_link.Tcp, _link.Conn, _link.App) { Mday = Day, CodeText = Customer.ToString() };
         Rows((sc, n, su, tg) => vm.Items.Add(new TsanItem { Scode = sc, Sname = n, Su = su, Tg = tg }));
         vm.Recalculate();
-        Assert.Equal(3850m, vm.Hap);                       // (3000+500) + 10% VAT
+        Assert.Equal((3850m, 3850m), (vm.Hap, vm.Tgs));    // (3000+500) + 10% VAT; tgs is the total
 
         string reply = await SendAsync(vm, "A", Call(vm, "BuildSavePacket", "A", 0L, Customer));
         Assert.StartsWith("O:", reply);
@@ -96,11 +97,26 @@ public class SlipTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task CustomerLookupByCode_GivesNameAndOpeningBalance()
+    {
+        await CalrirenDB.ExecuteAsync("INSERT INTO mtig (mgu, mday, no1, code, hms) VALUES (21, '2026-11-01', 1, @c, 7000), (11, '2026-11-01', 1, @c, 4000)", ("@c", Customer));
+        var sales = new MtigViewModel(_link.Tcp, _link.Conn, _link.App) { Mday = Day, CodeText = Customer.ToString() };
+        await sales.LookupCustomerAsync();
+        Assert.Equal(("전표거래처", 7000m), (sales.Cname, sales.Jjg));
+        var purchase = new MitgViewModel(_link.Tcp, _link.Conn, _link.App) { Mday = Day, CodeText = Customer.ToString() };
+        await purchase.LookupCustomerAsync();
+        Assert.Equal(("전표거래처", 4000m), (purchase.Cname, purchase.Jjg));
+    }
+
+    [Fact]
     public async Task PurchaseSlip_SavedAsMgu11ReloadedAndDeleted()
     {
         var vm = new MitgViewModel(_link.Tcp, _link.Conn, _link.App) { Mday = Day, CodeText = Customer.ToString() };
-        Rows((sc, n, su, tg) => vm.Items.Add(new MitgItem { Scode = sc, Sname = n, Su = su, Tg = tg }));
+        Rows((sc, n, su, ig) => vm.Items.Add(new MitgItem { Scode = sc, Sname = n, Su = su, Ig = ig }));
+        // the typed purchase price is Ig; Tg keeps the product's sale price
+        vm.Items.Add(new MitgItem { Scode = 90121, Sname = "앵글", Su = 10m, Tg = 25000m, Ig = 20500m });
         vm.Recalculate();
+        Assert.Equal((208500m, 229350m), (vm.Gs, vm.Tgs));   // tgs is the total
 
         string reply = await SendAsync(vm, "A", Call(vm, "BuildSavePacket", "A", 0L, Customer));
         Assert.StartsWith("O:", reply);
@@ -110,8 +126,14 @@ public class SlipTests : IAsyncLifetime
 
         var back = new MitgViewModel(_link.Tcp, _link.Conn, _link.App);
         await back.LoadRecordAsync("2026-11-02", no1);
-        Assert.Equal(3500m, back.Gs);
-        Assert.Equal(["볼트", "운반비", ""], back.Items.Select(i => i.Sname));
+        Assert.Equal(208500m, back.Gs);
+        Assert.Equal(["볼트", "운반비", "앵글", ""], back.Items.Select(i => i.Sname));
+
+        // the purchase report reads the line at the typed price
+        var report = new TsangReportViewModel { IsPurchase = true, BaseDate = Day };
+        await report.LoadDetailAsync(Customer, "전표거래처");
+        var line = Assert.Single(report.DetailRows, r => r.Scode == 90121);
+        Assert.Equal((20500m, 205000m), (line.Tg, line.Tgem));
 
         // printed mark of a purchase slip names its kind (mgu 11)
         reply = await SendAsync(back, "P", "MTIG\u0011410\u0011P\u00112026-11-02\u0012" + no1 + "\u001211");

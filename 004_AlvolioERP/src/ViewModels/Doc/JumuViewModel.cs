@@ -824,12 +824,13 @@ public partial class JumuViewModel : DirtyTrackingViewModel
         Loading = true;
         try
         {
-            // 견적서에서 code(거래처) 조회
+            // 견적서에서 code(거래처)·vx(부가세구분) 조회
             var hdr = await CalrirenDB.DtAsync(
-                "SELECT code FROM kenf WHERE kcode=@k", ("@k", kcode));
+                "SELECT code, vx FROM kenf WHERE kcode=@k", ("@k", kcode));
             if (hdr.Rows.Count == 0) { StatusText = $"견적서 {kcode} 없음"; return; }
 
             CodeText = Calriren.CalrirenNull(hdr.Rows[0]["code"]);
+            Vx       = Calriren.CalrirenInt(hdr.Rows[0]["vx"]);
             await LookupCustomerAsync();   // gere 조인 → Cname 설정
 
             // 견적서 행 조회 (ksan)

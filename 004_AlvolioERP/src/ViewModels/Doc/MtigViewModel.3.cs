@@ -236,7 +236,7 @@ public partial class MtigViewModel : Alvolio.ERP.Services.DirtyTrackingViewModel
                 Gs = sum; Vat = 0m; Hap = Gs;
                 break;
         }
-        Tgs = Gs;
+        Tgs = Hap;
         Hms = Jjg + Hap - Ig - Dcg;
         Hms2 = Jjg2 + Hap - Ig - Dcg;
         OnPropertyChanged(nameof(HmsCalc));
