@@ -157,7 +157,7 @@ namespace Alvolio.ERP.ViewModels
                 int rbacUserId = await users.EnsureRbacUserAsync(code, name, gu, UserId);
                 await perm.LoadAsync(rbacUserId);
                 await perm.RefreshLockBaseDateAsync();
-                int com = int.TryParse(CompanyNo, out var cn) ? cn : 0;
+                int com = Calriren.CalrirenInt(CompanyNo);
                 await SupplierCache.LoadAsync(com);
                 await SupplierCache.LoadPrtSetSupplierAsync(com);
                 Password = "";
