@@ -175,7 +175,7 @@ namespace Alvolio
             {
                 if (mm[m] > 128) {
                     // 128 초과는 다음 값과 합쳐 2바이트 UTF-16 조합
-                    var nbuf = new byte[] { (byte)mm[m + 1], (byte)mm[m] };
+                    var nbuf = new byte[] { (byte)(m + 1 < mm.Length ? mm[m + 1] : 0), (byte)mm[m] };
                     string w = Encoding.Unicode.GetString(nbuf);
                     kk += w; m++;
                 } else {
