@@ -162,9 +162,17 @@ namespace Alvolio
             // Each call builds a fresh connection. The SET statement is per session, so it must
             // run on every open before the real command.
             var conn = new MySqlConnection(_connStr);
-            await conn.OpenAsync(ct);
-            await using var setCmd = new MySqlCommand("SET SESSION sql_big_selects = 1", conn);
-            await setCmd.ExecuteNonQueryAsync(ct);
+            try
+            {
+                await conn.OpenAsync(ct);
+                await using var setCmd = new MySqlCommand("SET SESSION sql_big_selects = 1", conn);
+                await setCmd.ExecuteNonQueryAsync(ct);
+            }
+            catch
+            {
+                await conn.DisposeAsync();
+                throw;
+            }
             return conn;
         }
 
