@@ -70,6 +70,7 @@ public static class CalrirenPgSet
     {
         // 기본값
         ResetDefaults();
+        bool loaded = false;
 
         try
         {
@@ -220,6 +221,7 @@ public static class CalrirenPgSet
                         break;
                 }
             }
+            loaded = true;
         }
         catch { }
 
@@ -240,12 +242,12 @@ public static class CalrirenPgSet
         catch { CompanyName = ""; }
 
         // 기본값 저장
-        if (KeyName == "X.X")
+        if (loaded && KeyName == "X.X")
         {
             KeyName = "X";
             await SetAddAsync("업체명", KeyName);
         }
-        if (No == -99)
+        if (loaded && No == -99)
         {
             No = 90;
             XDay = DateTime.Today.ToString("yyyy-MM-dd");
