@@ -64,8 +64,8 @@ public static class DbV100Schema
     };
 
     /// <summary>
-    /// The Access list has no dist_matrix seed rows, so the matrix is empty there. skill, work_rate
-    /// and wstate have no defaults either, so existing users get null rather than 9, 100 and 0.
+    /// Access takes no multi-row VALUES, so the dist_matrix seed is one INSERT per row. skill, work_rate
+    /// and wstate have no defaults, so existing users are set to 9, 100 and 0 after the ADD.
     /// </summary>
     public static readonly string[] Mdb = new[]
     {
@@ -92,10 +92,45 @@ public static class DbV100Schema
         )
         """.Trim(),
 
+        // 시드 데이터 (MDB, 행별 INSERT)
+        "INSERT INTO dist_matrix (skill,cx,rate) VALUES (1,3,10)",
+        "INSERT INTO dist_matrix (skill,cx,rate) VALUES (1,4,40)",
+        "INSERT INTO dist_matrix (skill,cx,rate) VALUES (1,5,50)",
+        "INSERT INTO dist_matrix (skill,cx,rate) VALUES (2,1,10)",
+        "INSERT INTO dist_matrix (skill,cx,rate) VALUES (2,2,10)",
+        "INSERT INTO dist_matrix (skill,cx,rate) VALUES (2,3,10)",
+        "INSERT INTO dist_matrix (skill,cx,rate) VALUES (2,4,40)",
+        "INSERT INTO dist_matrix (skill,cx,rate) VALUES (2,5,30)",
+        "INSERT INTO dist_matrix (skill,cx,rate) VALUES (3,1,20)",
+        "INSERT INTO dist_matrix (skill,cx,rate) VALUES (3,2,20)",
+        "INSERT INTO dist_matrix (skill,cx,rate) VALUES (3,3,20)",
+        "INSERT INTO dist_matrix (skill,cx,rate) VALUES (3,4,20)",
+        "INSERT INTO dist_matrix (skill,cx,rate) VALUES (3,5,20)",
+        "INSERT INTO dist_matrix (skill,cx,rate) VALUES (4,1,30)",
+        "INSERT INTO dist_matrix (skill,cx,rate) VALUES (4,2,30)",
+        "INSERT INTO dist_matrix (skill,cx,rate) VALUES (4,3,30)",
+        "INSERT INTO dist_matrix (skill,cx,rate) VALUES (4,4,10)",
+        "INSERT INTO dist_matrix (skill,cx,rate) VALUES (5,1,40)",
+        "INSERT INTO dist_matrix (skill,cx,rate) VALUES (5,2,30)",
+        "INSERT INTO dist_matrix (skill,cx,rate) VALUES (5,3,30)",
+        "INSERT INTO dist_matrix (skill,cx,rate) VALUES (6,1,50)",
+        "INSERT INTO dist_matrix (skill,cx,rate) VALUES (6,2,30)",
+        "INSERT INTO dist_matrix (skill,cx,rate) VALUES (6,3,20)",
+        "INSERT INTO dist_matrix (skill,cx,rate) VALUES (7,1,60)",
+        "INSERT INTO dist_matrix (skill,cx,rate) VALUES (7,2,30)",
+        "INSERT INTO dist_matrix (skill,cx,rate) VALUES (7,3,10)",
+        "INSERT INTO dist_matrix (skill,cx,rate) VALUES (8,1,70)",
+        "INSERT INTO dist_matrix (skill,cx,rate) VALUES (8,2,30)",
+        "INSERT INTO dist_matrix (skill,cx,rate) VALUES (9,1,80)",
+        "INSERT INTO dist_matrix (skill,cx,rate) VALUES (9,2,20)",
+
         // rbac_users 3 컬럼 ADD (MDB)
         "ALTER TABLE rbac_users ADD COLUMN skill INTEGER",
         "ALTER TABLE rbac_users ADD COLUMN work_rate INTEGER",
         "ALTER TABLE rbac_users ADD COLUMN wstate INTEGER",
+        "UPDATE rbac_users SET skill = 9 WHERE skill IS NULL",
+        "UPDATE rbac_users SET work_rate = 100 WHERE work_rate IS NULL",
+        "UPDATE rbac_users SET wstate = 0 WHERE wstate IS NULL",
 
         // worker_gcode CREATE (MDB)
         """
