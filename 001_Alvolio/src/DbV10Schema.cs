@@ -73,13 +73,13 @@ public static class DbV10Schema
     /// that already has a ver table or a row with code 1, so the list must run only on a new file,
     /// or after the caller checks for the table. INTEGER is a 32-bit whole number, TEXT(n) holds up
     /// to n characters, and the named constraint pk_ver makes code the primary key. The row
-    /// inserted stores '1.1' as the version, which is what a later read of ver returns for an
-    /// Access file.
+    /// inserted stores '1.0' as the version, the same value the MySQL list seeds, which is what a
+    /// later read of ver returns for an Access file.
     /// </summary>
     public static readonly string[] Mdb =
     [
         "CREATE TABLE ver (  code INTEGER NOT NULL,  vname TEXT(50),  ver TEXT(4),  CONSTRAINT pk_ver PRIMARY KEY (code))",
-        "INSERT INTO ver (code, vname, ver) VALUES (1, '데이타표준버전', '1.1')",
+        "INSERT INTO ver (code, vname, ver) VALUES (1, '데이타표준버전', '1.0')",
     ];
 
 }
