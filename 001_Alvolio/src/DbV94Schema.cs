@@ -39,7 +39,7 @@ public static class DbV94Schema
     public static readonly string[] Mdb =
     {
         "CREATE TABLE osp (" +
-        "  okey TEXT(25) NOT NULL, scode INTEGER NOT NULL, sn INTEGER NOT NULL," +
+        "  okey TEXT(25) NOT NULL, xkey TEXT(20), no1 INTEGER, scode INTEGER NOT NULL, sn INTEGER NOT NULL," +
         "  ksc INTEGER, ss DOUBLE, osu DOUBLE, psu DOUBLE," +
         "  bg TEXT(255), pck INTEGER," +
         "  a_code INTEGER, a_tm TEXT(80), u_code INTEGER, u_tm TEXT(80)," +
