@@ -33,10 +33,10 @@ public static class OutboundStatusService
     /// </summary>
     private const string JdateOk = "o.jdate REGEXP '^[0-9][0-9][0-9][0-9]-[0-9][0-9]-[0-9][0-9] [0-9][0-9]:'";
     /// <summary>
-    /// Covers only non-NULL values. A NULL jdate makes both REGEXP and NOT REGEXP yield NULL, so
-    /// such a row fails both the OK and the Bad branch and is never counted in either half.
+    /// Covers NULL as well as non-matching values. A NULL jdate makes REGEXP yield NULL, so it is
+    /// tested explicitly and such a row falls to the a_tm branch.
     /// </summary>
-    private const string JdateBad = "o.jdate NOT REGEXP '^[0-9][0-9][0-9][0-9]-[0-9][0-9]-[0-9][0-9] [0-9][0-9]:'";
+    private const string JdateBad = "(o.jdate IS NULL OR o.jdate NOT REGEXP '^[0-9][0-9][0-9][0-9]-[0-9][0-9]-[0-9][0-9] [0-9][0-9]:')";
 
     /// <summary>정수면 천단위 구분, 소수가 있으면 최대 2자리까지 표시.</summary>
     public static string FormatQty(decimal q) =>
