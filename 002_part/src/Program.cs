@@ -47,7 +47,12 @@ internal class Program
             {
                 var proc = Process.GetProcessById(waitPid);
                 Log($"프로세스 {waitPid} 종료 대기 중...");
-                proc.WaitForExit(30_000);
+                if (!proc.WaitForExit(30_000))
+                {
+                    Log($"오류: 프로세스 {waitPid} 종료 대기 시간 초과 — 업데이트 중단");
+                    Log($"로그: {logPath}");
+                    return 1;
+                }
                 Log($"프로세스 {waitPid} 종료 확인");
             }
             catch
