@@ -307,7 +307,7 @@ public partial class App : System.Windows.Application
     /// then the host. Each lookup uses GetService with a null-conditional call, so a missing
     /// service is skipped instead of throwing.
     /// </summary>
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         if (Host != null)
         {
@@ -325,12 +325,12 @@ public partial class App : System.Windows.Application
                 // WaitAsync caps the client's stop at two seconds and throws TimeoutException when
                 // the limit passes. The catch takes that and any stop error, so the host is still
                 // stopped.
-                try { await client.StopAsync().WaitAsync(TimeSpan.FromSeconds(2)); }
+                try { Task.Run(() => client.StopAsync()).WaitAsync(TimeSpan.FromSeconds(2)).GetAwaiter().GetResult(); }
                 catch { /* timeout — 강제 종료 */ }
             }
             // Hosted services get at most two seconds to stop; Dispose then releases the
             // singletons the container created.
-            await Host.StopAsync(TimeSpan.FromSeconds(2));
+            Task.Run(() => Host.StopAsync(TimeSpan.FromSeconds(2))).GetAwaiter().GetResult();
             Host.Dispose();
         }
         base.OnExit(e);
