@@ -147,7 +147,7 @@ namespace Alvolio.ERP.Infrastructure
                     // The two-digit year of Kday, a dash, then KcodeText left-padded with zeros to
                     // four characters: "37" becomes "0037". A code of four or more characters is
                     // kept whole.
-                    return $"{vm.Kday:yy}-{vm.KcodeText.PadLeft(4, '0')}";
+                    return $"{vm.Kday:yy}-{(vm.KcodeText ?? "").PadLeft(4, '0')}";
 
                 case 52:
                     return "";
