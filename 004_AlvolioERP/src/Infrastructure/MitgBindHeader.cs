@@ -53,7 +53,7 @@ namespace Alvolio.ERP.Infrastructure
                 34 => vm.Dcg.ToString("#,#"),
                 35 => vm.Hms.ToString("#,#"),
                 36 => vm.GereHms.ToString("#,#"),
-                51 => $"{vm.Mday:yy}-{(vm.No1Text ?? vm.No1.ToString()).PadLeft(4, '0')}",
+                51 => $"{vm.Mday:yy}-{(string.IsNullOrEmpty(vm.No1Text) ? vm.No1.ToString() : vm.No1Text).PadLeft(4, '0')}",
                 40 => "",
                 41 => vm.Cname ?? "",
                 42 => "",
