@@ -75,7 +75,7 @@ namespace Alvolio.ERP.Infrastructure
                 45 => vm.GereBuj ?? "",
 
                 // ── 문서번호 / 금액 보조 (bind 51, 56~63) ─────────────────
-                51 => $"{vm.Mday:yy}-{(vm.No1Text ?? vm.No1.ToString()).PadLeft(4, '0')}",
+                51 => $"{vm.Mday:yy}-{(string.IsNullOrEmpty(vm.No1Text) ? vm.No1.ToString() : vm.No1Text).PadLeft(4, '0')}",
                 56 => (vm.Hms - (vm.Gs + vm.Vat) + vm.Ig + vm.Dcg).ToString("#,#"),
                 57 => vm.Ig.ToString("#,#"),
                 59 => vm.Hms.ToString("#,#"),
