@@ -16,7 +16,7 @@ public partial class OrdSiteRow : ObservableObject
 	/// Bex also feeds BexLabel: 0 shows nothing, 1 a check, 3 a star, and any other code its
 	/// digits, so 2 shows as "2".
 	/// </summary>
-	[ObservableProperty] [NotifyPropertyChangedFor(nameof(RowState))] private int _bex;
+	[ObservableProperty] [NotifyPropertyChangedFor(nameof(RowState))] [NotifyPropertyChangedFor(nameof(BexLabel))] private int _bex;
 	/// <summary>
 	/// Codes outside 31–35 fall back to digits in GcodeLabel, so 30 shows as "30".
 	/// </summary>
