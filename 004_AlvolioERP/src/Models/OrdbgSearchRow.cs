@@ -14,7 +14,7 @@ public partial class OrdbgSearchRow : ObservableObject
     /// so _xkey becomes Xkey.
     /// </summary>
     [ObservableProperty] private string _xkey = "";
-    [ObservableProperty] private int    _bex;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(BexLabel))] private int    _bex;
     [ObservableProperty] private string _gcode = "";
     [ObservableProperty] private string _bdate = "";
     [ObservableProperty] private decimal _bsgem;
@@ -29,7 +29,7 @@ public partial class OrdbgSearchRow : ObservableObject
     [ObservableProperty] private string _bzip = "";
     [ObservableProperty] private string _obno = "";
     [ObservableProperty] private string _bigo = "";
-    [ObservableProperty] private int    _gu;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(GuLabel))] private int    _gu;
     [ObservableProperty] private string _jname = "";
     [ObservableProperty] private string _jtel = "";
     [ObservableProperty] private string _bname = "";
