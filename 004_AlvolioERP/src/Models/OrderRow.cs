@@ -83,7 +83,10 @@ public partial class OrderRow : ObservableObject
     [ObservableProperty] private string _ogu3 = "";                   // ogubun3
 
     /// <summary>상품 매칭 상태 (UI 강조용, 메모리 only).</summary>
-    [ObservableProperty] private ProductStatus _productStatus;
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ProductStatusIcon))]
+    [NotifyPropertyChangedFor(nameof(ProductStatusText))]
+    private ProductStatus _productStatus;
 
     /// <summary>상품 매칭 상태별 UI 표시 아이콘.</summary>
     public string ProductStatusIcon => ProductStatus switch
