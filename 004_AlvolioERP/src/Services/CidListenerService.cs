@@ -165,6 +165,8 @@ public sealed partial class CidListenerService : ObservableObject, IDisposable
     {
         byte[] buf = new byte[4096];
         string pending = "";
+        var decoder = Calriren.EucKr.GetDecoder();
+        char[] cbuf = new char[Calriren.EucKr.GetMaxCharCount(buf.Length)];
 
         while (!ct.IsCancellationRequested)
         {
@@ -177,7 +179,8 @@ public sealed partial class CidListenerService : ObservableObject, IDisposable
             catch (Exception ex) { CalrirenLog.Write($"[CID] 연결 끊김: {ex.Message}"); break; }
             if (n == 0) { CalrirenLog.Write($"[CID] 연결 끊김: 원격 종료"); break; }
 
-            pending += Calriren.EucKr.GetString(buf, 0, n);
+            int cn = decoder.GetChars(buf, 0, n, cbuf, 0);
+            pending += new string(cbuf, 0, cn);
             int eol;
             while ((eol = pending.IndexOf('\n')) >= 0)
             {
