@@ -102,6 +102,8 @@ public sealed class CmdListenerService : IDisposable
                 NetworkStream stream = client.GetStream();
                 byte[]        buf    = new byte[4096];
                 string        pending = "";
+                Decoder       decoder = Encoding.UTF8.GetDecoder();
+                char[]        chars   = new char[Encoding.UTF8.GetMaxCharCount(buf.Length)];
 
                 while (!ct.IsCancellationRequested)
                 {
@@ -111,7 +113,8 @@ public sealed class CmdListenerService : IDisposable
                     catch (Exception ex) { CalrirenLog.Write($"[CMD] 읽기 오류: {ex.Message}"); break; }
                     if (n == 0) break;
 
-                    pending += Encoding.UTF8.GetString(buf, 0, n);
+                    int nc = decoder.GetChars(buf, 0, n, chars, 0);
+                    pending += new string(chars, 0, nc);
                     int eol;
                     while ((eol = pending.IndexOf('\n')) >= 0)
                     {
