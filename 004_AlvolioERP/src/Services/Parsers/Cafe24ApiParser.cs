@@ -115,7 +115,7 @@ namespace Alvolio.ERP.Services.Parsers
 
                 // 주문자 연락처 (cellphone 우선, 없으면 phone)
                 string jtel = "";
-                if (o.TryGetProperty(F_BUYER, out var buyer))
+                if (o.TryGetProperty(F_BUYER, out var buyer) && buyer.ValueKind == JsonValueKind.Object)
                 {
                     jtel = Str(buyer, F_BUYER_CELLPHONE);
                     if (string.IsNullOrWhiteSpace(jtel)) jtel = Str(buyer, F_BUYER_PHONE);
