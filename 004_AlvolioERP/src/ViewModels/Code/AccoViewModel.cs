@@ -45,6 +45,9 @@ namespace Alvolio.ERP.ViewModels.Code
         /// </summary>
         private bool _suppressJeakAutoMode;
 
+        // 가장 최근 적요 조회 요청 번호 — 늦게 끝난 이전 조회 결과는 버린다.
+        private int _jeakLoadVersion;
+
         // ─── 상태 표시 ───────────────────────────────────────────────────────
         public string ModeLabel => AccoMode switch
         {
@@ -237,11 +240,13 @@ namespace Alvolio.ERP.ViewModels.Code
 
         private async System.Threading.Tasks.Task LoadJeakAsync(string accCode)
         {
+            var version = ++_jeakLoadVersion;
             try
             {
                 var dt = await CalrirenDB.DtAsync(
                     "SELECT code, id, jname FROM jeak WHERE code = " + Calriren.CalrirenStr(accCode) +
                     " ORDER BY code, id");
+                if (version != _jeakLoadVersion) return;
                 JeakRows.Clear();
                 foreach (DataRow r in dt.Rows)
                 {
