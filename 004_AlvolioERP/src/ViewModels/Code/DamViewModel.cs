@@ -170,7 +170,11 @@ namespace Alvolio.ERP.ViewModels.Code
                 if (mx.Rows.Count > 0 && mx.Rows[0]["Mc"] != DBNull.Value)
                     next = Convert.ToInt64(mx.Rows[0]["Mc"]) + 1;
             }
-            catch { next = 1; }
+            catch (Exception ex)
+            {
+                StatusText = "❌ 번호 조회 실패: " + ex.Message;
+                return;
+            }
 
             Loading = true;
             try
@@ -358,17 +362,18 @@ namespace Alvolio.ERP.ViewModels.Code
 
         private void OnTcpPacket(string plain)
         {
-            if (_pendingTcs == null) return;
+            var tcs = _pendingTcs;
+            if (tcs == null) return;
             string[] parts = plain.Split('\x11');
             if (parts.Length < 3 || parts[0] != "EXEC") return;
             if (parts[1] != _pendingRc) return;
 
             string status = parts[2];
-            if (status == "O") { _pendingTcs.TrySetResult("O:0"); return; }
+            if (status == "O") { tcs.TrySetResult("O:0"); return; }
             if (status == "E")
             {
                 string err = parts.Length > 4 ? parts[4] : "서버 오류";
-                _pendingTcs.TrySetResult("E:" + err);
+                tcs.TrySetResult("E:" + err);
             }
         }
 
