@@ -33,7 +33,9 @@ public partial class GubuViewModel : DirtyTrackingViewModel
     partial void OnSelectedTabChanged(GubuDef value)
     {
         ResetEditor();
-        _ = RefreshAsync();
+        Rows.Clear();
+        RecordCount = 0;
+        _ = LoadAsync();
     }
 
     /// <summary>폼 이름 필드 라벨 (탭별).</summary>
