@@ -88,6 +88,7 @@ namespace Alvolio.ERP.ViewModels.Doc
     {
         private readonly TcpClientService _tcp;
         private readonly AppState _appState;
+        private int _dayLoadVersion;
 
         /// <summary>
         /// After a successful load Days holds exactly 42 cells. DayItems holds the list for the
@@ -242,6 +243,7 @@ namespace Alvolio.ERP.ViewModels.Doc
         public async Task LoadDayDetailAsync(DateTime date)
         {
             string sDate = date.ToString("yyyy-MM-dd");
+            int version = ++_dayLoadVersion;
             long passdam = _appState != null ? Calriren.CalrirenInt(_appState.UserCode) : 0;
             // Cleared before querying. On failure the list keeps whatever rows were added before
             // the error.
@@ -252,6 +254,7 @@ namespace Alvolio.ERP.ViewModels.Doc
                 // code=0 전체 메모
                 var zeroDt = await CalrirenDB.DtAsync(
                     "SELECT no1,gu,jek,txt FROM umemo WHERE code=0 AND no1=0");
+                if (version != _dayLoadVersion) return;
                 // These rows match only code 0 and no1 0, not the date, so they appear on every
                 // selected day with SKey "<Umemo>,0,0".
                 foreach (DataRow row in zeroDt.Rows)
@@ -261,6 +264,7 @@ namespace Alvolio.ERP.ViewModels.Doc
                 var myDt = await CalrirenDB.DtAsync(
                     "SELECT no1,gu,jek,txt FROM umemo WHERE code=@c AND no1=0",
                     ("@c", passdam));
+                if (version != _dayLoadVersion) return;
                 // This list is built in a fixed order: shared rows, the user's no1 0 rows, dated
                 // memos by u_tm, then services by gu.
                 foreach (DataRow row in myDt.Rows)
@@ -272,6 +276,7 @@ namespace Alvolio.ERP.ViewModels.Doc
                     + "LEFT JOIN rbac_users U ON U.user_code=S.code WHERE S.mday=@d "
                     + "AND (S.gu=0 OR S.code=@pd) AND S.no1>0 ORDER BY S.u_tm",
                     ("@d", sDate), ("@pd", passdam));
+                if (version != _dayLoadVersion) return;
                 foreach (DataRow row in uDt.Rows)
                 {
                     // A gu of 1 gets ColorKind 5 and any other value gets 2. The bracketed writer
@@ -295,6 +300,7 @@ namespace Alvolio.ERP.ViewModels.Doc
                     + "FROM ser S LEFT JOIN dam D ON D.dam=S.dam LEFT JOIN gere G ON G.code=S.code "
                     + "WHERE S.mday=@d ORDER BY S.gu",
                     ("@d", sDate));
+                if (version != _dayLoadVersion) return;
                 foreach (DataRow row in serDt.Rows)
                 {
                     // Service rows get ColorKind 1 for gu 1 and 4 otherwise. The bracketed client
