@@ -285,7 +285,7 @@ public partial class LocationViewModel : ObservableObject
 
         foreach (var row in Rows)
         {
-            if (row.Mcode <= 0) continue;
+            if (row.Mcode <= 0 || row.Mcode != Rows[0].Mcode) continue;
             // A spot at (0,0) counts as unplaced, so that corner can never hold a marker.
             if (row.Xx == 0 && row.Yy == 0) continue;
 
@@ -311,7 +311,7 @@ public partial class LocationViewModel : ObservableObject
             "SELECT gu, fsz FROM img_sang WHERE scode=@s ORDER BY gu LIMIT 1",
             ("@s", scode));
 
-        if (dt.Rows.Count == 0) { SangImage = null; return; }
+        if (dt.Rows.Count == 0) { if (SelectedRow?.Scode == scode) SangImage = null; return; }
 
         string gu = Calriren.CalrirenNull(dt.Rows[0]["gu"]);
         long fsz = Calriren.CalrirenInt(dt.Rows[0]["fsz"].ToString());
@@ -338,9 +338,9 @@ public partial class LocationViewModel : ObservableObject
         {
             // Cleared before downloading so the previous product's picture is not shown while the
             // new one arrives.
-            SangImage = null;
+            if (SelectedRow?.Scode == scode) SangImage = null;
             byte[]? data = await _fileService.DownloadSangImageAsync(scode, gu);
-            if (data is null || data.Length == 0) { SangImage = null; return; }
+            if (data is null || data.Length == 0) { if (SelectedRow?.Scode == scode) SangImage = null; return; }
             await SangImageCache.SaveAsync(scode, gu, data);
         }
 
@@ -351,7 +351,7 @@ public partial class LocationViewModel : ObservableObject
         bmp.StreamSource = new System.IO.MemoryStream(bytes);
         bmp.EndInit();
         bmp.Freeze();
-        SangImage = bmp;
+        if (SelectedRow?.Scode == scode) SangImage = bmp;
     }
 
     // ── 줌 로직 (원본/폭맞춤/높이맞춤/축소/확대) ─────
