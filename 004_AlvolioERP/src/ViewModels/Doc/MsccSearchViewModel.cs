@@ -226,7 +226,8 @@ public partial class MsccSearchViewModel : ObservableObject
         {
             if (Rows[i].Mday == mday && Rows[i].No1 == no1)
             {
-                // The replacement is a new object, so the row's checkbox resets to unchecked.
+                // The replacement is a new object, so the row's checkbox state is carried over.
+                updated.IsChecked = Rows[i].IsChecked;
                 Rows[i] = updated;          // ObservableCollection 인덱서 교체 → UI 갱신
                 SelectedRow = updated;
                 return;
@@ -256,9 +257,10 @@ public partial class MsccSearchViewModel : ObservableObject
     {
         var target = Rows.FirstOrDefault(r => r.Mday == mday && r.No1 == no1);
         if (target is null) return;
-        // CheckedCount is not recalculated here.
+        // CheckedCount is recalculated after the removal.
         Rows.Remove(target);
         RecordCount = Rows.Count;
+        RefreshCheckedCount();
     }
 
     // 날짜를 yyyy-MM-dd 문자열로 정규화 (mscc.mday는 DATE 타입이라 DB 조회 시 DateTime으로 들어옴)
