@@ -279,6 +279,7 @@ public partial class MtigViewModel : DirtyTrackingViewModel
         // NewAsync clears Loading in its own finally, so it is set again here for the prefill that
         // follows.
         await NewAsync();
+        if (!CanNewPerm()) return;
         Loading = true;
         try
         {
@@ -401,6 +402,7 @@ public partial class MtigViewModel : DirtyTrackingViewModel
     {
         // Same header path as the order prefill, but no product or fee rows are added.
         await NewAsync();
+        if (!CanNewPerm()) return;
         Loading = true;
         try
         {
@@ -434,6 +436,7 @@ public partial class MtigViewModel : DirtyTrackingViewModel
     {
         // 빈 신규 모드 넘어가서 CodeText 등 초기화 후 kenf 에서 채움
         await NewAsync();
+        if (!CanNewPerm()) return;
         // Loading is set again because NewAsync cleared it.
         Loading = true;
         try
@@ -512,6 +515,7 @@ public partial class MtigViewModel : DirtyTrackingViewModel
         string keepCode = CodeText;   // NewAsync 가 비우므로 거래처 선택값 보존
         // 빈 신규 모드 넘어가서 헤더 초기화
         await NewAsync();
+        if (!CanNewPerm()) return;
         Loading = true;
         try
         {
