@@ -398,14 +398,14 @@ namespace Alvolio.ERP.ViewModels.Doc
         {
             try
             {
-                // Any error is swallowed here, leaving the company combo empty without a status
-                // message.
+                // The list is cleared before the query runs, so a failed query leaves the combo
+                // empty and the error is shown in the status text.
                 Companies.Clear();
                 DataTable dt = await CalrirenDB.DtAsync("SELECT com, cname FROM company ORDER BY com");
                 foreach (DataRow row in dt.Rows)
                     Companies.Add(new MtigCompanyItem { Com = Calriren.CalrirenInt(row["com"]), CName = Calriren.CalrirenNull(row["cname"]) });
             }
-            catch { }
+            catch (Exception ex) { StatusText = $"회사 로드 실패: {ex.Message}"; }
         }
         // ── 조회 ──
 
