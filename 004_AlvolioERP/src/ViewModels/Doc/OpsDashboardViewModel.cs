@@ -258,7 +258,7 @@ public partial class OpsDashboardViewModel : ObservableObject
         // The record loads for both new and reused windows, then Activate brings the editor to the
         // front.
         await _serFloatVm!.LoadAsync(code, no1);
-        _serFloat.Activate();
+        _serFloat?.Activate();
     }
 
     // ── 공지 팝업 창 열기 ────────────────────────────────────
@@ -280,7 +280,7 @@ public partial class OpsDashboardViewModel : ObservableObject
         // code and no1 select the record: EditNotice passes code 0, and memo rows pass their own
         // code.
         await _umemoFloatVm!.LoadRecordAsync(code, no1);
-        _umemoFloat.Activate();
+        _umemoFloat?.Activate();
     }
 
     // ── 패널 확대/축소 ──────────────────────────────────────
