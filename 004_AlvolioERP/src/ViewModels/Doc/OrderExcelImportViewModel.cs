@@ -243,6 +243,11 @@ public partial class OrderExcelImportViewModel : ObservableObject
                 $"  (A 신규={NewBoxes}, U-OK={MatchBoxes}, U 주의={MismatchBoxes})" +
                 $"  | 수신 {fetchMs}ms / 매칭+생성 {matchMs - fetchMs}ms";
         }
+        catch (Exception ex)
+        {
+            StatusText = $"❌ 매칭 실패: {ex.Message}";
+            MessageBox.Show(ex.Message, "DB 조회 오류", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
         finally
         {
             IsBusy = false;
@@ -358,7 +363,7 @@ public partial class OrderExcelImportViewModel : ObservableObject
                 foreach (DataRow r in dt.Rows)
                     map[Calriren.CalrirenNull(r["okey"])] = (Calriren.CalrirenNull(r["scode"]), Calriren.CalrirenNull(r["sg1"]));
             }
-            catch { /* 누락분은 매핑 없음 처리 */ }
+            catch { /* 조회 실패는 호출자에게 전달 */ throw; }
         }
         return map;
     }
@@ -381,7 +386,7 @@ public partial class OrderExcelImportViewModel : ObservableObject
                     map[sc] = (Calriren.CalrirenNull(r["sname"]), Calriren.CalrirenNull(r["kug"]), Calriren.CalrirenNull(r["unit"]), Calriren.CalrirenNull(r["gc1"]));
                 }
             }
-            catch { /* 누락분은 매핑 없음 처리 */ }
+            catch { /* 조회 실패는 호출자에게 전달 */ throw; }
         }
         return map;
     }
@@ -412,7 +417,7 @@ public partial class OrderExcelImportViewModel : ObservableObject
                     };
                 }
             }
-            catch { /* 누락분은 신규 주문으로 처리 */ }
+            catch { /* 조회 실패는 호출자에게 전달 */ throw; }
         }
         return map;
     }
@@ -629,10 +634,11 @@ public partial class OrderExcelImportViewModel : ObservableObject
     {
         if (_pendingTcs == null) return;
 
-        // 형식 (구분자 \x11): ORD | 410 | O | xkey        (성공)
-        //                     ORD | 410 | E | xkey | msg  (실패)
+        // 형식 (구분자 \x11): ORD | 410 | O | gu␒xkey␒…   (성공)
+        //                     ORD | 410 | E | gu | msg    (실패)
         var parts = plain.Split('\x11');
         if (parts.Length < 3 || parts[0] != "ORD") return;
+        if (parts[2] == "O" && parts.ElementAtOrDefault(3)?.Split('\x12').ElementAtOrDefault(1) != _pendingXkey) return;
 
         var flag = parts[2];
         if (flag == "O")
