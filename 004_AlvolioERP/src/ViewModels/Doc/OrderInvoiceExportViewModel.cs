@@ -511,7 +511,7 @@ public partial class OrderInvoiceExportViewModel : ObservableObject
             // Text fields go through CsvText. Zip and order number are written as ="..." so that a
             // spreadsheet keeps them as text with their leading zeros.
             sb.Append($"{CsvText(o.Bname)},{CsvText(addr1)},{CsvText(addr2)},=\"{o.Bzip:00000}\",=\"{o.Xkey}\"");
-            sb.Append($",,{CsvText(o.Btel)},{CsvText(o.Jtel)},{CsvText(o.Bgu1)},{CsvText(o.Sname)},{o.Bsu},{CsvText(o.Bgu2)}");
+            sb.Append($",,,{CsvText(o.Btel)},{CsvText(o.Jtel)},{CsvText(o.Bgu1)},{CsvText(o.Sname)},{o.Bsu},{CsvText(o.Bgu2)}");
             // Fixed values and empty fields fill the columns that have no source field; Bsgem,
             // like Bsu above, is written unquoted.
             sb.Append($",{o.Bsgem},0,,,10,0,100,,,");
