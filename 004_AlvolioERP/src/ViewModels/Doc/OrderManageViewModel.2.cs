@@ -93,12 +93,14 @@ namespace Alvolio.ERP.ViewModels.Doc
                         Bigo    = Calriren.CalrirenNull(r["bigo"]),
                     });
             }
-            catch { }
+            catch (Exception ex) { StatusText = $"❌ 매출전표 로드 오류: {ex.Message}"; }
         }
 
         private async Task LoadOsansAsync()
         {
             _suppressOsanModified = true;
+            try
+            {
             Osans.Clear();
             var dt = await CalrirenDB.DtAsync(
                 @"SELECT T.*, S.sname, S.kug, S.unit, S.gc1, C.cjg
@@ -133,7 +135,8 @@ namespace Alvolio.ERP.ViewModels.Doc
                     Ogu   = SafeStr(r, "ogu"),
                 });
             }
-            _suppressOsanModified = false;
+            }
+            finally { _suppressOsanModified = false; }
             HasProductModified    = false;
             OnPropertyChanged(nameof(IsAutoGenerateAvailable));
         }
@@ -172,7 +175,7 @@ namespace Alvolio.ERP.ViewModels.Doc
                     });
                 }
             }
-            catch { }
+            catch (Exception ex) { StatusText = $"❌ 소모자재 로드 오류: {ex.Message}"; }
             _iObgChg  = 0;
             _iObnoChg = 0;
         }
@@ -279,7 +282,7 @@ namespace Alvolio.ERP.ViewModels.Doc
                 IsEditMode     = false;
                 IsCheck5Locked = false;
             }
-            catch { }
+            catch (Exception ex) { StatusText = $"❌ 출고 이력 로드 오류: {ex.Message}"; HasOsp = false; IsEditMode = false; IsCheck5Locked = true; }
         }
 
         /// <summary>
