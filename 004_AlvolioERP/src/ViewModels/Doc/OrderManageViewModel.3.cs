@@ -140,6 +140,7 @@ public partial class OrderManageViewModel : ObservableObject
         // ── DB 조회 ──
         decimal baseGem = 0, obwGem = 0;
         string ofname = "";
+        string? lookupWarning = null;
         try
         {
             // The query owbw>=@v ORDER BY owbw LIMIT 1 picks the smallest bracket that reaches the
@@ -191,15 +192,16 @@ public partial class OrderManageViewModel : ObservableObject
                 if (r2.Rows.Count > 0) obwGem = Calriren.CalrirenDec(r2.Rows[0]["owgem"]);
             }
         }
-        catch (Exception ex) { StatusText = $"⚠ 배송비 요율 조회 실패: {ex.Message} (0원으로 처리)"; }
+        catch (Exception ex) { lookupWarning = $"⚠ 배송비 요율 조회 실패: {ex.Message} (0원으로 처리)"; StatusText = lookupWarning; }
 
         // If a lookup failed, both rates stay 0 and the rows are still added at 0. With base 5000
         // and weight rate 6000, each box costs 6000.
         decimal gem = Math.Max(baseGem, obwGem);
 
-        // Fee rows must be filled in Ock order: Ock 3 is accepted only when exactly two rows
-        // exist. The check comes after the lookup, so nothing is added on a mismatch.
-        if (Ordbgs.Count != ock - 1) { StatusText = $"⚠ No.{ock} 처리 순서 오류 — 먼저 No.{Ordbgs.Count + 1}을 처리하세요."; return; }
+        // Fee rows must be filled in Ock order: Ock 3 is accepted only when the highest existing
+        // No is 2. The check comes after the lookup, so nothing is added on a mismatch.
+        int lastNo = Ordbgs.Count > 0 ? Ordbgs.Max(x => x.No) : 0;
+        if (lastNo != ock - 1) { StatusText = $"⚠ No.{ock} 처리 순서 오류 — 먼저 No.{lastNo + 1}을 처리하세요."; return; }
         string name = ShipKindCode.All().FirstOrDefault(s => s.Code == sg1)?.Name ?? sg1;
         var now = DateTime.Now; var timeStr = now.ToString("yyyy-MM-dd");
 
@@ -213,7 +215,7 @@ public partial class OrderManageViewModel : ObservableObject
             bool isFirst = Ordbgs.Count == 0 && i == 0;
             var row = new OrdbgItem
             {
-                No = Ordbgs.Count + 1,
+                No = ock,
                 Gcode = sg1,
                 GName = name,
                 Bsgem = gem,
@@ -244,7 +246,7 @@ public partial class OrderManageViewModel : ObservableObject
         UpdateObg1();
         SelectedTabIndex = 1;
 
-        StatusText = $"✅ No.{ock} {name} — 상자 {n}개 × {gem:N0}원 = {gem * n:N0}원 추가";
+        StatusText = lookupWarning ?? $"✅ No.{ock} {name} — 상자 {n}개 × {gem:N0}원 = {gem * n:N0}원 추가";
     }
 
     [RelayCommand]
