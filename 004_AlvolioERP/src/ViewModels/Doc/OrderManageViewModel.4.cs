@@ -103,9 +103,9 @@ public partial class OrderManageViewModel : ObservableObject
             }
             else
             {
-                // The whole quantity fits no box, so this looks for the first box that holds a
+                // The whole quantity fits no box, so this looks for the largest box that holds a
                 // single unit; that box's obulk then caps how many units go into each box.
-                var maxBox = await FindBestBoxAsync(sg1, sang.Bulk, sang.Weight, sang.Bkx, sang.Bky, sang.Bkz);
+                var maxBox = await FindBestBoxForSplitAsync(sg1, sang.Bulk, sang.Weight, sang.Bkx, sang.Bky, sang.Bkz);
                 // Items that fit no box even as a single unit still go to smallItems, where
                 // BinPackBestFitAsync can fall back to the largest box.
                 if (maxBox != null)
