@@ -265,10 +265,11 @@ public partial class OrderManageViewModel : ObservableObject
                 Math.Ceiling((double)ownVl / madaeVolLimit)));
 
             int osanTotal = (int)osan.Osu;
+            madaeCount = Math.Max(1, Math.Min(madaeCount, osanTotal));
             int basePerMadae = osanTotal / madaeCount;
             // Units are spread so that the first remainder sacks get one extra: Osu 10 over 3
-            // sacks gives 4, 3, 3. When the truncated Osu is below madaeCount, the later sacks get
-            // 0 units but still get rows.
+            // sacks gives 4, 3, 3. The sack count never exceeds the truncated Osu, so no sack
+            // is left empty.
             int remainder = osanTotal % madaeCount;
 
             osan.Sg1 = "221";
