@@ -376,9 +376,9 @@ public partial class OrderManageViewModel : ObservableObject
                 );
             }
 
-            // no1 is still 0 only when no row was added and bar had no earlier numbers. Nothing is
-            // sent in that case.
-            if (no1 == 0)
+            // No insert is in the list only when the order has no packed item with a product code.
+            // Nothing is sent in that case.
+            if (sqls.Count == (clearAll ? 1 : 0))
             {
                 StatusText = "⚠ 포장 데이터가 없습니다 (osp ksc=0 스킵됨).";
                 return;
@@ -463,7 +463,7 @@ public partial class OrderManageViewModel : ObservableObject
                 newGc1 = ""; cjg = 0;
             }
         }
-        catch { newGc1 = ""; cjg = 0; }
+        catch (Exception ex) { newGc1 = ""; cjg = 0; StatusText = "❌ 상품 정보 조회 실패: " + ex.Message; }
 
         // sangc.cjg → osan.Cjg, sang.gc1 → osan.Gc1
         // 신규주문·GereCode=30: otg 자동 입력, Sg1 비어 있으면 gc1
