@@ -86,11 +86,13 @@ public partial class OrderManageViewModel : ObservableObject
     partial void OnOSguChanged(long value)
     {
         // A code with no match selects LossKinds[0], so LossKinds must not be empty. That fallback
-        // then sets OSgu to the first entry's code through OnSelectedLossKindChanged, so 99
+        // then sets OSgu to the first entry's code, so 99
         // becomes that code. IsObg1Manual is true only for code 1.
-        var match = LossKinds.FirstOrDefault(l => l.Code == value);
+        var match = LossKinds.FirstOrDefault(l => l.Code == value) ?? LossKinds[0];
         if (SelectedLossKind != match)
-            SelectedLossKind = match ?? LossKinds[0];
+            SelectedLossKind = match;
+        else if (match.Code != value)
+            OSgu = match.Code;
         IsObg1Manual = value == 1;
     }
 
