@@ -261,6 +261,7 @@ namespace Alvolio.ERP.ViewModels.Doc
                 // Remove, Move and Reset all set the flag.
                 if (e.Action != System.Collections.Specialized.NotifyCollectionChangedAction.Replace)
                     _iObgChg = 1;
+                if (e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Remove && Ordbgs.Count == 0) { Obg1 = 0; Obg2 = 0; }
                 UpdateObg1();
                 OnPropertyChanged(nameof(CustomerShipFee));
             };
@@ -358,8 +359,8 @@ namespace Alvolio.ERP.ViewModels.Doc
         /// </summary>
         public void UpdateObg1()
         {
-            // With no lines the method returns early, so Obg1 and Obg2 keep the values they held
-            // before the last line was removed. ResetForNew zeroes them itself.
+            // With no lines the method returns early, so Obg1 and Obg2 keep the values loaded
+            // from the order; removing the last line zeroes them first. ResetForNew zeroes them itself.
             if (Ordbgs.Count == 0) return;
             Obg1 = Ordbgs.Sum(x => x.Bgem);
             Obg2 = Ordbgs.Sum(x => x.Bgem2);
