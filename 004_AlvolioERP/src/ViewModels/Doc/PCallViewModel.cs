@@ -334,8 +334,10 @@ public partial class PCallViewModel : ObservableObject
                         GROUP BY mgu, mday, no1
                     ) AS W ON M.mgu = W.mgu AND M.mday = W.mday AND M.no1 = W.no1
                     WHERE M.mgu = 21
+                      AND M.code = @code
                       AND M.mday BETWEEN @sdate AND @edate
                     ORDER BY M.mday, M.no1",
+            ("@code", Gcode),
             ("@sdate", Sdate.ToString("yyyy-MM-dd")), ("@edate", Edate.ToString("yyyy-MM-dd")));
         return dt;
     }
