@@ -155,9 +155,12 @@ public partial class ProductOrderViewModel : ObservableObject
         finally { IsBusy = false; }
     }
 
+    private int _detailLoadVersion;
+
     /// <summary>상품내역 로드 (선택한 매입처).</summary>
     public async Task LoadDetailAsync(ProductOrderMasterRow row)
     {
+        var version = ++_detailLoadVersion;
         try
         {
             // DetailRows is cleared before the query, so the grid is empty while loading and stays
@@ -191,6 +194,8 @@ public partial class ProductOrderViewModel : ObservableObject
                  ORDER BY {sort}
                 """);
 
+            if (version != _detailLoadVersion) return;
+
             // A null result adds nothing, and the title then reports 0 items.
             if (dt is not null)
             {
@@ -215,6 +220,7 @@ public partial class ProductOrderViewModel : ObservableObject
         catch (Exception ex)
         {
             // Nothing is rethrown; the failure text in the title is the only sign of the error.
+            if (version != _detailLoadVersion) return;
             DetailTitle = "상품내역 로드 실패: " + ex.Message;
         }
     }
