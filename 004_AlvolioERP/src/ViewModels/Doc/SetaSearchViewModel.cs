@@ -131,6 +131,11 @@ public partial class SetaSearchViewModel : ObservableObject
     [RelayCommand]
     public async Task SearchAsync()
     {
+        if (!(_perm?.Has("세금.조회") ?? true))
+        {
+            StatusText = "면세계산서 조회 권한 없음";
+            return;
+        }
         if (IsBusy) return;
         // Empty or whitespace-only text falls back to the recent list instead of running an
         // unfiltered 500-row search; IsBusy is still false here, so LoadInitialAsync applies its
