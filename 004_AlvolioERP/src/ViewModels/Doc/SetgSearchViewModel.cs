@@ -95,6 +95,11 @@ public partial class SetgSearchViewModel : ObservableObject
     [RelayCommand]
     public async Task SearchAsync()
     {
+        if (!(_perm?.Has("세금.조회") ?? true))
+        {
+            StatusText = "세금계산서 조회 권한 없음";
+            return;
+        }
         if (IsBusy) return;
         var raw = (SearchText ?? "").Trim();
         // Falls back before IsBusy is set; otherwise LoadInitialAsync would see the flag and
