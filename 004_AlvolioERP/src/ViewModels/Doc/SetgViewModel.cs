@@ -102,7 +102,7 @@ public partial class SetgSearchRow : ObservableObject
     public string Bg         { get; set; } = "";
     public int    Gu         { get; set; }
     /// <summary>1=영수, 3=카드, 그 외=청구</summary>
-    public string GuLabel    => Gu == 1 ? "영수" : "청구";
+    public string GuLabel    => Gu == 1 ? "영수" : Gu == 3 ? "카드" : "청구";
     public bool   IsCard     => Gu == 3;
     public int    Tbcy       { get; set; }
     public string TbcyLabel  => Tbcy == 1 ? "영세율" : "일반";
