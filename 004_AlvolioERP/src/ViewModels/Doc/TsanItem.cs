@@ -29,7 +29,7 @@ public partial class TsanItem : ObservableObject
     public string MasterSname { get; set; } = "";
     public string MasterKug { get; set; } = "";
     public string MasterUnit { get; set; } = "";
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(Tgem))] private decimal _su;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(Tgem)), NotifyPropertyChangedFor(nameof(Igem))] private decimal _su;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(Tgem))] private decimal _tg;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(Igem))] private decimal _ig;
     [ObservableProperty] private int    _cno;
