@@ -84,12 +84,21 @@ public partial class UmemoSearchViewModel : ObservableObject
     }
 
     // 행 선택 시 편집 패널 로드
+    private Task _loadTask = Task.CompletedTask;
+
     partial void OnSelectedRowChanged(UmemoSearchRow? value)
     {
         if (value == null) return;
-        // The load is discarded rather than awaited, so the property setter stays synchronous and
-        // the list does not wait for the editor.
-        _ = Editor.LoadRecordAsync(UserCode, value.No1);
+        // Loads run one after another and are not awaited here, so the property setter stays
+        // synchronous and the list does not wait for the editor.
+        _loadTask = LoadSelectedAsync(_loadTask, value.No1);
+    }
+
+    private async Task LoadSelectedAsync(Task previous, long no1)
+    {
+        try { await previous; } catch { }
+        if (SelectedRow?.No1 != no1) return;
+        await Editor.LoadRecordAsync(UserCode, no1);
     }
 
     // ── 조회 ─────────────────────────────────────────────────────────────
