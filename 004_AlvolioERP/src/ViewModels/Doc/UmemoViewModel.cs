@@ -134,7 +134,7 @@ namespace Alvolio.ERP.ViewModels.Doc
                 var txt = (Txt ?? "").Replace("'", "''");
                 var gcode = (Gcode ?? "").Replace("'", "''");
                 sbRecv.Append('(').Append('\x12').Append(code).Append('\x12').Append(no1Use).Append('\x12')
-                      .Append(mdayUse).Append('\x12').Append(jek).Append('\x12')
+                      .Append(mdayUse.Replace("'", "''")).Append('\x12').Append(jek).Append('\x12')
                       .Append(txt).Append('\x12').Append(Gu).Append('\x12').Append(gcode)
                       .Append('\x12').Append(')').Append('\x0E');
 
