@@ -76,6 +76,21 @@ public partial class VserEditorViewModel : DirtyTrackingViewModel
         SaveCommand.NotifyCanExecuteChanged();
     }
 
+    partial void OnCodeChanged(int value)
+    {
+        DeleteCommand.NotifyCanExecuteChanged();
+    }
+
+    partial void OnNo1Changed(int value)
+    {
+        DeleteCommand.NotifyCanExecuteChanged();
+    }
+
+    partial void OnIsNewChanged(bool value)
+    {
+        DeleteCommand.NotifyCanExecuteChanged();
+    }
+
     /// <summary>
     /// Every user-editable property below marks the record dirty; Code, No1, GereName and UTm do
     /// not.
