@@ -107,6 +107,7 @@ public partial class OrderStatsViewModel : ObservableObject
     // ═══════════════════════════════════════════════════════════
     [ObservableProperty] private bool _showDetail;
     public ObservableCollection<OrderDetailRow> DetailRows { get; } = new();
+    private int _detailLoadVersion;
     [ObservableProperty] private string _detailTitle = "세부내역";
     [ObservableProperty] private string _statusText = "대기중";
 
@@ -173,9 +174,9 @@ public partial class OrderStatsViewModel : ObservableObject
 
             // 1) 담당자별 집계
             var sbOrd = new StringBuilder();
-            // COUNT on the owner column skips NULL, so the group of orders with no owner has cn 0
-            // while its price sums still add up.
-            sbOrd.Append($"SELECT {ownerCol} AS code, COUNT({ownerCol}) AS cn,");
+            // COUNT(*) counts every order, so the group of orders with no owner also gets its
+            // real cn alongside its price sums.
+            sbOrd.Append($"SELECT {ownerCol} AS code, COUNT(*) AS cn,");
             sbOrd.Append(" SUM(osg) AS tsg, SUM(obg1) AS tbg1, SUM(obg2) AS tbg2");
             sbOrd.Append(" FROM ord");
             sbOrd.Append($" WHERE jdate BETWEEN '{d1}' AND '{d2} 99'");
@@ -282,6 +283,7 @@ public partial class OrderStatsViewModel : ObservableObject
 
     public async Task LoadDetailAsync(OrderStatsRow row)
     {
+        int version = ++_detailLoadVersion;
         try
         {
             DetailRows.Clear();
@@ -316,6 +318,7 @@ public partial class OrderStatsViewModel : ObservableObject
             sb.Append(" ORDER BY jdate DESC");
 
             var dt = await CalrirenDB.DtAsync(sb.ToString());
+            if (version != _detailLoadVersion) return;
             foreach (DataRow dr in dt.Rows)
             {
                 // Labels follow the StatusItems values; any other gu gives an empty label.
@@ -347,6 +350,7 @@ public partial class OrderStatsViewModel : ObservableObject
         catch (Exception ex)
         {
             // The error shows in the title, and rows added before the failure stay in the list.
+            if (version != _detailLoadVersion) return;
             DetailTitle = "세부내역 로드 실패: " + ex.Message;
         }
     }
