@@ -101,18 +101,23 @@ public partial class HouseViewModel : ObservableObject
     // ── 치수 로드 ────────────────────────────────────────
     private async Task LoadHouseHeaderAsync(int code)
     {
-        // A missing code returns null and leaves the previous dimensions unchanged.
-        var row = await _house.QueryFirstOrDefaultAsync<dynamic>(
-            "SELECT width, length, height, hg1, hg2, bigo FROM hname WHERE code = @c",
-            new { c = code });
-        if (row is null) return;
-        // A NULL column falls back to zero through ?? on the dynamic value before the cast.
-        Width  = (decimal)(row.width  ?? decimal.Zero);
-        Length = (decimal)(row.length ?? decimal.Zero);
-        Height = (decimal)(row.height ?? decimal.Zero);
-        Hg1    = (decimal)(row.hg1    ?? decimal.Zero);
-        Hg2    = (decimal)(row.hg2    ?? decimal.Zero);
-        Bigo   = (string?)(row.bigo   ?? "");
+        try
+        {
+            // A missing code returns null and leaves the previous dimensions unchanged.
+            var row = await _house.QueryFirstOrDefaultAsync<dynamic>(
+                "SELECT width, length, height, hg1, hg2, bigo FROM hname WHERE code = @c",
+                new { c = code });
+            // A result for a type that is no longer selected is ignored.
+            if (row is null || SelectedHouseType?.Code != code) return;
+            // A NULL column falls back to zero through ?? on the dynamic value before the cast.
+            Width  = (decimal)(row.width  ?? decimal.Zero);
+            Length = (decimal)(row.length ?? decimal.Zero);
+            Height = (decimal)(row.height ?? decimal.Zero);
+            Hg1    = (decimal)(row.hg1    ?? decimal.Zero);
+            Hg2    = (decimal)(row.hg2    ?? decimal.Zero);
+            Bigo   = (string?)(row.bigo   ?? "");
+        }
+        catch (Exception ex) { Message = $"치수 조회 오류: {ex.Message}"; }
     }
 
     // ── 조회 — hsan + gs LEFT JOIN ───────────────────────
@@ -364,22 +369,30 @@ ORDER BY H.n1
         int saved = 0;
         int uCode = UserMCode;
         string bg  = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-        foreach (var m in Materials)
+        try
         {
-            // Rows with no positive store code are not saved; each saved row carries the mall code
-            // and the same current timestamp in bg.
-            if (m.Scode is null or <= 0) continue;
-            await _house.ExecuteAsync(
-                """
+            foreach (var m in Materials)
+            {
+                // Rows with no positive store code are not saved; each saved row carries the mall code
+                // and the same current timestamp in bg.
+                if (m.Scode is null or <= 0) continue;
+                await _house.ExecuteAsync(
+                    """
 REPLACE INTO gs (gcode, sn, ku, un, scode, sname, kug, unit, tg, ig, bg)
 VALUES (@gcode, @sn, @ku, @un, @scode, @sname, @kug, @unit, @tg, @ig, @bg)
 """,
-                new { gcode = uCode, sn = m.Sn, ku = m.Ku, un = m.Un,
-                      scode = m.Scode, sname = m.Sname, kug = m.Kug,
-                      unit = m.Unit, tg = m.Tg, ig = m.Ig, bg });
-            // Rows are written one at a time, so an exception stops the loop with earlier rows
-            // already written and no completion message.
-            saved++;
+                    new { gcode = uCode, sn = m.Sn, ku = m.Ku, un = m.Un,
+                          scode = m.Scode, sname = m.Sname, kug = m.Kug,
+                          unit = m.Unit, tg = m.Tg, ig = m.Ig, bg });
+                // Rows are written one at a time, so an exception stops the loop with earlier rows
+                // already written and an error message naming how many were saved.
+                saved++;
+            }
+        }
+        catch (Exception ex)
+        {
+            Message = $"단가 저장 오류 — {saved}행 저장 후 중단: {ex.Message}";
+            return;
         }
         Message = $"단가 저장 완료 — {saved}행";
     }
@@ -660,35 +673,44 @@ VALUES (@gcode, @sn, @ku, @un, @scode, @sname, @kug, @unit, @tg, @ig, @bg)
         if (dlg.ShowDialog() != true) return;
 
         string savedPath = dlg.FileName;
-        // The table and workbook are built off the UI thread, reading the current Materials as
-        // they stand.
-        await Task.Run(() =>
+        // The table and workbook are built off the UI thread, reading a copy of Materials taken
+        // before it starts.
+        var rows = Materials.ToList();
+        try
         {
-            var dt = new System.Data.DataTable("비닐하우스");
-            dt.Columns.Add("코드", typeof(int));
-            dt.Columns.Add("순서", typeof(int));
-            dt.Columns.Add("자재명", typeof(string));
-            dt.Columns.Add("규격", typeof(string));
-            dt.Columns.Add("단위", typeof(string));
-            dt.Columns.Add("수량", typeof(decimal));
-            dt.Columns.Add("단가", typeof(decimal));
-            dt.Columns.Add("금액", typeof(decimal));
-            dt.Columns.Add("상품명", typeof(string));
-            dt.Columns.Add("매장규격", typeof(string));
-            dt.Columns.Add("매장단위", typeof(string));
+            await Task.Run(() =>
+            {
+                var dt = new System.Data.DataTable("비닐하우스");
+                dt.Columns.Add("코드", typeof(int));
+                dt.Columns.Add("순서", typeof(int));
+                dt.Columns.Add("자재명", typeof(string));
+                dt.Columns.Add("규격", typeof(string));
+                dt.Columns.Add("단위", typeof(string));
+                dt.Columns.Add("수량", typeof(decimal));
+                dt.Columns.Add("단가", typeof(decimal));
+                dt.Columns.Add("금액", typeof(decimal));
+                dt.Columns.Add("상품명", typeof(string));
+                dt.Columns.Add("매장규격", typeof(string));
+                dt.Columns.Add("매장단위", typeof(string));
 
-            // Values are added in the same order as the columns above; section header rows export
-            // their subtotal as the amount.
-            foreach (var m in Materials)
-                dt.Rows.Add(m.Code, m.N1, m.Sn, m.Ku, m.Un,
-                            m.Su, m.Tg, m.Gem, m.Sname, m.Kug, m.Unit);
+                // Values are added in the same order as the columns above; section header rows export
+                // their subtotal as the amount.
+                foreach (var m in rows)
+                    dt.Rows.Add(m.Code, m.N1, m.Sn, m.Ku, m.Un,
+                                m.Su, m.Tg, m.Gem, m.Sname, m.Kug, m.Unit);
 
-            using var wb = new ClosedXML.Excel.XLWorkbook();
-            var ws = wb.AddWorksheet("비닐하우스");
-            // The DataTable column names become the header row of an Excel table named "T".
-            ws.Cell(1, 1).InsertTable(dt, "T", true);
-            wb.SaveAs(savedPath);
-        });
+                using var wb = new ClosedXML.Excel.XLWorkbook();
+                var ws = wb.AddWorksheet("비닐하우스");
+                // The DataTable column names become the header row of an Excel table named "T".
+                ws.Cell(1, 1).InsertTable(dt, "T", true);
+                wb.SaveAs(savedPath);
+            });
+        }
+        catch (Exception ex)
+        {
+            Message = $"Excel 저장 오류: {ex.Message}";
+            return;
+        }
         Message = $"Excel 저장 완료 — {savedPath}";
     }
 }
