@@ -60,15 +60,18 @@ namespace Alvolio.ERP.ViewModels
                 return;
             }
 
+            string code = CompanyNo;
             try
             {
                 string val = await CalrirenDB.ScalarAsync(
-                    "SELECT cname FROM company WHERE com = @com", ("@com", (object)CompanyNo));
+                    "SELECT cname FROM company WHERE com = @com", ("@com", (object)code));
+                if (code != CompanyNo) return;
                 // A null or empty query result counts as an unknown code.
                 CompanyName = string.IsNullOrEmpty(val) ? "(없음)" : val;
             }
             catch
             {
+                if (code != CompanyNo) return;
                 // Any exception from the query lands here, not only a lost connection.
                 CompanyName = "(DB 연결 대기)";
             }
@@ -82,14 +85,17 @@ namespace Alvolio.ERP.ViewModels
                 return;
             }
 
+            string code = StorageNo;
             try
             {
                 string val = await CalrirenDB.ScalarAsync(
-                    "SELECT cname FROM scc WHERE cno = @cno", ("@cno", (object)StorageNo));
+                    "SELECT cname FROM scc WHERE cno = @cno", ("@cno", (object)code));
+                if (code != StorageNo) return;
                 StorageName = string.IsNullOrEmpty(val) ? "(없음)" : val;
             }
             catch
             {
+                if (code != StorageNo) return;
                 StorageName = "(DB 연결 대기)";
             }
         }
