@@ -32,6 +32,7 @@ public partial class BsuReportViewModel : ObservableObject
     // 분리된 채로 동일 기간 상세 거래내역을 조회하기 위함)
     private DateTime _qStart;
     private DateTime _qEnd;
+    private int _detailVersion;
     [ObservableProperty] private bool _isPurchase;
     [ObservableProperty] private DealType _deal;
     /// <summary>
@@ -65,6 +66,7 @@ public partial class BsuReportViewModel : ObservableObject
     /// </summary>
     private async Task LoadDetailAsync(DataRowView drv)
     {
+        var ver = ++_detailVersion;
         try
         {
             var scode = Calriren.CalrirenInt(drv["scode"]);
@@ -97,6 +99,7 @@ public partial class BsuReportViewModel : ObservableObject
  {dealW}
  ORDER BY T.mday, M.no1, T.no2";
             var dt = await CalrirenDB.DtAsync(sql);
+            if (ver != _detailVersion) return;
             // Cleared only after the query succeeds, so the previous lines stay visible while
             // loading.
             DetailRows.Clear();
@@ -117,6 +120,7 @@ public partial class BsuReportViewModel : ObservableObject
         }
         catch (Exception ex)
         {
+            if (ver != _detailVersion) return;
             // The error is shown in the title because the detail panel has no separate status
             // field.
             DetailTitle = $"거래내역 — 조회 실패: {ex.Message}";
@@ -124,7 +128,7 @@ public partial class BsuReportViewModel : ObservableObject
         }
         finally
         {
-            IsLoadingDetail = false;
+            if (ver == _detailVersion) IsLoadingDetail = false;
         }
     }
 
@@ -184,7 +188,10 @@ public partial class BsuReportViewModel : ObservableObject
             // pick.
             if (GubunItems.Count == 0) UseGubunFilter = false;
         }
-        catch { }
+        catch (Exception ex)
+        {
+            StatusText = $"구분 목록 조회 실패: {ex.Message}";
+        }
     }
 
     /// <summary>
