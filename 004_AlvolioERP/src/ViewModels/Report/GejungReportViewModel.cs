@@ -89,7 +89,16 @@ public partial class GejungReportViewModel : ObservableObject
     private async Task InitializeAsync()
     {
         // 계정 목록
-        var accoDt = await CalrirenDB.DtAsync("SELECT Code, Name FROM acco ORDER BY Code");
+        System.Data.DataTable accoDt;
+        try
+        {
+            accoDt = await CalrirenDB.DtAsync("SELECT Code, Name FROM acco ORDER BY Code");
+        }
+        catch (Exception ex)
+        {
+            StatusText = "계정 목록 조회 실패: " + ex.Message;
+            return;
+        }
         // The code is converted with CalrirenVal and cast to int so it can later be formatted with D3
         // for the CHAR(3) comparison.
         var accoList = accoDt.Rows.Cast<System.Data.DataRow>()
@@ -111,6 +120,9 @@ public partial class GejungReportViewModel : ObservableObject
     {
         // jeak.code는 CHAR(3) 'XXX' 형식이므로 quote 필수.
         var jeakDt = await CalrirenDB.DtAsync($"SELECT id, jname FROM jeak WHERE code = '{accoCode:D3}' ORDER BY id");
+        // 조회 중 계정이 바뀌었거나 전체계정으로 전환되었으면 결과를 버린다.
+        if (AllAcco || SelectedAcco?.Code != accoCode)
+            return;
         var jeakList = jeakDt.Rows.Cast<System.Data.DataRow>()
             .Select(r => new JeakItem(
                 Calriren.CalrirenNull(r["id"]),
