@@ -76,7 +76,10 @@ public partial class GemiReportViewModel : ObservableObject
             // filter as having no code.
             if (GubunItems.Count > 0) SelectedGubun = GubunItems[0];
         }
-        catch { }
+        catch (Exception ex)
+        {
+            StatusText = "거래처구분 조회 실패: " + ex.Message;
+        }
     }
 
     // ── 결과 데이터 ──────────────────────────────
@@ -90,6 +93,7 @@ public partial class GemiReportViewModel : ObservableObject
     [ObservableProperty] private bool _showDetail;
     [ObservableProperty] private string _detailTitle = "내역조회";
     public ObservableCollection<GemiDetailRow> DetailRows { get; } = new();
+    private int _detailSeq;
 
     partial void OnIsPurchaseChanged(bool value)
     {
@@ -335,6 +339,7 @@ public partial class GemiReportViewModel : ObservableObject
     // ═══════════════════════════════════════════════
     private async Task LoadDetailAsync(DataRowView row)
     {
+        int seq = ++_detailSeq;
         try
         {
             // If the row has no usable code, the code stays 0 and the method returns before it
@@ -354,6 +359,7 @@ public partial class GemiReportViewModel : ObservableObject
                 + " order by mday desc, no1 desc limit 100";
 
             var dt = await CalrirenDB.DtAsync(sql);
+            if (seq != _detailSeq) return;
             DetailRows.Clear();
             foreach (DataRow r in dt.Rows)
             {
@@ -372,7 +378,7 @@ public partial class GemiReportViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            DetailTitle = "내역조회 실패: " + ex.Message;
+            if (seq == _detailSeq) DetailTitle = "내역조회 실패: " + ex.Message;
         }
     }
 
