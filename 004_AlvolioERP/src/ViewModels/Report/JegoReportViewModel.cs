@@ -47,6 +47,7 @@ public partial class JegoReportViewModel : ObservableObject
     [ObservableProperty] private string _detailTitle = "거래내역";
     [ObservableProperty] private bool _isLoadingDetail;
     public ObservableCollection<JegoDetailRow> DetailRows { get; } = new();
+    private int _detailVersion;
 
     /// <summary>
     /// Paired with OnShowDetailChanged so the history loads whichever of the two conditions becomes
@@ -66,6 +67,7 @@ public partial class JegoReportViewModel : ObservableObject
 
     private async Task LoadDetailAsync(DataRowView row)
     {
+        var version = ++_detailVersion;
         try
         {
             // The warehouse is read at load time, so changing SelectedStorage later does not
@@ -88,6 +90,7 @@ public partial class JegoReportViewModel : ObservableObject
                 "LEFT JOIN gere G ON M.code=G.code" +
                 $" WHERE T.scode={scode} AND T.cno={cno}" +
                 " ORDER BY T.mday DESC, M.no1 DESC LIMIT 200");
+            if (version != _detailVersion) return;
 
             // Cleared only after the query succeeds, so the previous product's lines stay visible
             // while loading.
@@ -107,12 +110,13 @@ public partial class JegoReportViewModel : ObservableObject
         }
         catch (Exception ex)
         {
+            if (version != _detailVersion) return;
             // On failure the title carries the error text and the list is emptied, so no lines
             // from another product remain.
             DetailTitle = $"입출고 내역 — 조회 실패: {ex.Message}";
             DetailRows.Clear();
         }
-        finally { IsLoadingDetail = false; }
+        finally { if (version == _detailVersion) IsLoadingDetail = false; }
     }
 
     // 창고 목록
