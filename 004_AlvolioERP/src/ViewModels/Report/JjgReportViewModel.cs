@@ -113,7 +113,7 @@ public partial class JjgReportViewModel : ObservableObject
             foreach (DataRow r in dt.Rows)
             {
                 var cno  = Convert.ToInt32(r["cno"]);
-                var name = r["cbo2"]?.ToString() ?? $"{cno:00}창고";
+                var name = r["cbo2"] is DBNull ? $"{cno:00}창고" : r["cbo2"]?.ToString() ?? $"{cno:00}창고";
                 StorageList.Add(new StorageItem(cno, name));
             }
             // 기본 선택값에 맞는 이름 표시
@@ -283,8 +283,11 @@ public partial class JjgReportViewModel : ObservableObject
     }
 
     // ── 입출고 내역 조회 ────────────────────────────────────────
+    private int _detailVersion;
+
     private async Task LoadDetailAsync(DataRowView row)
     {
+        var version = ++_detailVersion;
         try
         {
             // The product code is converted to an int and placed in the SQL without quotes, next
@@ -315,6 +318,7 @@ public partial class JjgReportViewModel : ObservableObject
                 ORDER BY T.mday DESC, M.no1 DESC
                 LIMIT 200
                 """);
+            if (version != _detailVersion) return;
 
             // The old rows stay visible until the new query has returned; the catch clears them on
             // failure.
@@ -337,10 +341,11 @@ public partial class JjgReportViewModel : ObservableObject
         catch (Exception ex)
         {
             // The error is shown in the title because this path shows no message box.
+            if (version != _detailVersion) return;
             DetailTitle = $"입출고 내역 — 조회 실패: {ex.Message}";
             DetailRows.Clear();
         }
-        finally { IsLoadingDetail = false; }
+        finally { if (version == _detailVersion) IsLoadingDetail = false; }
     }
 
     partial void OnShowDetailChanged(bool value)
@@ -352,8 +357,8 @@ public partial class JjgReportViewModel : ObservableObject
 
     partial void OnSelectedRowChanged(DataRowView? value)
     {
-        // Each new selection starts another load while the panel is open, and each load clears and
-        // refills DetailRows when it finishes.
+        // Each new selection starts another load while the panel is open, and only the latest load
+        // clears and refills DetailRows when it finishes.
         if (value != null && ShowDetail) _ = LoadDetailAsync(value);
     }
 }
