@@ -116,6 +116,7 @@ public partial class SuReportViewModel : ObservableObject {
     [RelayCommand]
     private async Task SearchAsync() {
         try {
+            var prevStatus = StatusText;
             StatusText = "조회중...";
             var baseDate = BaseDate;
 
@@ -230,7 +231,7 @@ public partial class SuReportViewModel : ObservableObject {
                 });
             // When the dialog gives no table, the method returns before any shown state changes,
             // so the previous result stays on screen.
-            if (dt is null) return;
+            if (dt is null) { StatusText = prevStatus; return; }
 
             // ③ 재고 계산: 역산 → 차감/가산
             // 즉, js에 hs로 시작해서 순차적으로 빼고 더함
