@@ -34,6 +34,7 @@ public partial class SiguReportViewModel : ObservableObject
     [ObservableProperty] private DataRowView _selectedRow;
     [ObservableProperty] private string _detailTitle = "거래내역";
     [ObservableProperty] private bool _isLoadingDetail;
+    private int _detailVersion;
     public ObservableCollection<SiguDetailRow> DetailRows { get; } = new();
 
     public SiguReportViewModel()
@@ -164,6 +165,7 @@ ORDER BY S.gcode";
 
     private async Task LoadDetailAsync(DataRowView row)
     {
+        int ver = ++_detailVersion;
         try
         {
             string gcode = Calriren.CalrirenNull(row["gcode"]);
@@ -194,6 +196,7 @@ LEFT JOIN gere G ON M.code=G.code"
 
             // gcode is passed as a parameter, while the dates are inlined as formatted strings.
             DataTable dt = await CalrirenDB.DtAsync(sql, ("@gcode", (object)gcode));
+            if (ver != _detailVersion) return;
             // The list is cleared only after the query returns, so old lines stay visible while
             // loading.
             DetailRows.Clear();
@@ -217,13 +220,14 @@ LEFT JOIN gere G ON M.code=G.code"
         }
         catch (Exception ex)
         {
-            // The finally block resets the loading flag on both the success and failure paths.
+            // The finally block resets the loading flag for the latest load on both paths.
+            if (ver != _detailVersion) return;
             DetailTitle = "거래내역 — 조회 실패: " + ex.Message;
             DetailRows.Clear();
         }
         finally
         {
-            IsLoadingDetail = false;
+            if (ver == _detailVersion) IsLoadingDetail = false;
         }
     }
 }
