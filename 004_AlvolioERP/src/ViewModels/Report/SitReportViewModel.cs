@@ -46,6 +46,9 @@ public partial class SitReportViewModel : ObservableObject
     public ObservableCollection<SitDetailRow> DetailRows { get; } = new();
     [ObservableProperty] private string _detailTitle = "거래내역";
     [ObservableProperty] private bool _isLoadingDetail;
+    private SitPeriodType _rowsPeriodType = SitPeriodType.Daily;
+    private SitReportType _rowsReportType = SitReportType.Sum;
+    private int _detailSeq;
 
     /// <summary>
     /// For a daily report the row's key must equal mday exactly; for a monthly report the yyyy-MM
@@ -53,16 +56,17 @@ public partial class SitReportViewModel : ObservableObject
     /// </summary>
     private async Task LoadDetailAsync(DataRowView row)
     {
+        var seq = ++_detailSeq;
         try
         {
             var dayKey = Calriren.CalrirenNull(row["mday"]);     // yyyy-MM-dd(일별) 또는 yyyy-MM(월별)
             IsLoadingDetail = true;
             DetailTitle = $"거래내역 — {dayKey}";
-            var dayCond = PeriodType == SitPeriodType.Monthly
+            var dayCond = _rowsPeriodType == SitPeriodType.Monthly
                 ? "M.mday LIKE CONCAT(@day,'%')"
                 : "M.mday = @day";
             // 합계 탭은 매입·매출 전체, 매입/매출 탭은 해당 구분만 조회한다.
-            var typeFilter = ReportType switch
+            var typeFilter = _rowsReportType switch
             {
                 SitReportType.Purchase => "AND M.mgu=11",
                 SitReportType.Sales => "AND M.mgu=21",
@@ -75,6 +79,7 @@ public partial class SitReportViewModel : ObservableObject
                     FROM mtig M LEFT JOIN gere G ON M.code=G.code
                     WHERE {dayCond} {typeFilter}
                     ORDER BY M.mday, M.no1", ("@day", (object)dayKey));
+            if (seq != _detailSeq) return;
             // The list is cleared only after the query succeeds, so the previous rows stay visible
             // while loading; on failure the catch clears it instead.
             DetailRows.Clear();
@@ -91,13 +96,14 @@ public partial class SitReportViewModel : ObservableObject
         }
         catch (Exception ex)
         {
+            if (seq != _detailSeq) return;
             DetailTitle = $"거래내역 — 조회 실패: {ex.Message}";
             DetailRows.Clear();
         }
         finally
         {
-            // Runs after both success and failure, so the loading flag is always reset.
-            IsLoadingDetail = false;
+            // Runs after both success and failure; the most recent load resets the loading flag.
+            if (seq == _detailSeq) IsLoadingDetail = false;
         }
     }
 
@@ -217,6 +223,8 @@ public partial class SitReportViewModel : ObservableObject
                 });
             // A cancelled search leaves the earlier RowsView and RecordCount in place.
             if (dt == null) { StatusText = "취소됨"; return; }
+            _rowsPeriodType = PeriodType;
+            _rowsReportType = ReportType;
             RowsView = dt.DefaultView;
             RecordCount = dt.Rows.Count;
             StatusText = RecordCount == 0 ? $"조회완료 — 결과 없음 · {d1} ~ {d2} · {ReportTitle}" : $"조회완료 — {RecordCount}건 · {d1} ~ {d2} · {ReportTitle}";
