@@ -60,7 +60,7 @@ public partial class VatReportViewModel : ObservableObject
     private DataView? _rowsView;
 
     /// <summary>
-    /// A row of RowsView, so its "code" and "name" columns come from G.code and G.name in the
+    /// A row of RowsView, so its "code" and "name" columns come from Q.code and G.name in the
     /// search query.
     /// </summary>
     [ObservableProperty]
@@ -97,6 +97,8 @@ public partial class VatReportViewModel : ObservableObject
     /// </summary>
     public ObservableCollection<VatDetailRow> DetailRows { get; } = new();
 
+    private int _detailVersion;
+
     public VatReportViewModel()
     {
         // The load is started without being awaited; its catch keeps any error from reaching the
@@ -128,8 +130,9 @@ public partial class VatReportViewModel : ObservableObject
             if (GubunItems.Count > 0)
                 SelectedGubun = GubunItems[0];
         }
-        catch
+        catch (Exception ex)
         {
+            StatusText = $"거래처구분 조회 실패: {ex.Message}";
         }
     }
 
@@ -161,6 +164,7 @@ public partial class VatReportViewModel : ObservableObject
     /// </summary>
     private async Task LoadDetailAsync(DataRowView row)
     {
+        int version = ++_detailVersion;
         try
         {
             int code = Calriren.CalrirenInt(row["code"]);
@@ -186,6 +190,7 @@ public partial class VatReportViewModel : ObservableObject
                          "ORDER BY mday, no1";
 
             var dt = await CalrirenDB.DtAsync(sql);
+            if (version != _detailVersion) return;
 
             // Cleared only after the query has succeeded; the catch clears it on failure.
             DetailRows.Clear();
@@ -205,13 +210,15 @@ public partial class VatReportViewModel : ObservableObject
         {
             // The error goes into the pane title rather than a message box, so a failed detail
             // load does not block the screen.
+            if (version != _detailVersion) return;
             DetailTitle = $"거래내역 — 조회 실패: {ex.Message}";
             DetailRows.Clear();
         }
         finally
         {
             // Runs on success and on failure, so the loading state never stays on.
-            IsLoadingDetail = false;
+            if (version == _detailVersion)
+                IsLoadingDetail = false;
         }
     }
 
@@ -278,7 +285,7 @@ public partial class VatReportViewModel : ObservableObject
 
             // == 전체 SQL ==
             var sqlB = new StringBuilder();
-            sqlB.Append("SELECT G.code, G.name");
+            sqlB.Append("SELECT Q.code AS code, G.name");
             for (int i = 0; i < 12; i++)
                 sqlB.Append($", Q.tgs{i + 1}, V.tvat{i + 1}");
             // Q drives the join, so only partners with mtig rows in the window appear. A partner
