@@ -18,6 +18,7 @@ public partial class DuplicateFormDialogViewModel : ObservableObject
     [ObservableProperty] private int _targetCode;
     [ObservableProperty] private string _targetName = "";
     [ObservableProperty] private bool _isLoading;
+    private int _loadVersion;
 
     public string SourceLabel { get; }
     public IReadOnlyList<PrintFormTypeRegistry.Entry> AvailableTypes { get; }
@@ -49,10 +50,11 @@ public partial class DuplicateFormDialogViewModel : ObservableObject
 
     private async Task LoadNextCodeAsync(string pfType)
     {
+        var version = ++_loadVersion;
         IsLoading = true;
-        try   { TargetCode = await PrintFormRepository.GetNextPfCodeAsync(pfType); }
-        catch { TargetCode = 0; }
-        finally { IsLoading = false; }
+        try   { var code = await PrintFormRepository.GetNextPfCodeAsync(pfType); if (version == _loadVersion) TargetCode = code; }
+        catch { if (version == _loadVersion) TargetCode = 0; }
+        finally { if (version == _loadVersion) IsLoading = false; }
     }
 
     public async Task InitAsync()
