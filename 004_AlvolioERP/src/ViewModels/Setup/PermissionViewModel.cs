@@ -146,6 +146,11 @@ public partial class PermissionViewModel : ObservableObject
     public ObservableCollection<UserRow>        Users   { get; } = [];
     [ObservableProperty] private UserRow? _selectedUser;
 
+    partial void OnSelectedUserChanged(UserRow? value)
+    {
+        DeleteUserCommand.NotifyCanExecuteChanged();
+    }
+
     // ── 역할 목록 ─────────────────────────────────────────────────────
     public ObservableCollection<RoleRow>        Roles   { get; } = [];
     [ObservableProperty] private RoleRow? _selectedRole;
@@ -263,14 +268,15 @@ public partial class PermissionViewModel : ObservableObject
     {
         _deletedUserIds.Clear();
         // The LEFT JOINs keep users that have no role, and GROUP BY folds a user with several
-        // roles into one row; role_id and role_name are each taken with MIN, so a user holding
-        // role ids 2 and 5 shows role 2.
+        // roles into one row; the derived table keeps only the lowest role id per user, so a user
+        // holding role ids 2 and 5 shows role 2 with its own name.
         var dt = await CalrirenDB.DtAsync("""
             SELECT u.user_id, u.user_code, u.name, u.is_master, u.enabled,
                    MIN(ur.role_id) AS role_id,
                    MIN(r.name)     AS role_name
               FROM rbac_users u
-              LEFT JOIN rbac_user_roles ur ON u.user_id = ur.user_id
+              LEFT JOIN (SELECT user_id, MIN(role_id) AS role_id
+                           FROM rbac_user_roles GROUP BY user_id) ur ON u.user_id = ur.user_id
               LEFT JOIN rbac_roles r       ON ur.role_id = r.role_id
              GROUP BY u.user_id, u.user_code, u.name, u.is_master, u.enabled
              ORDER BY u.user_code
@@ -333,6 +339,7 @@ public partial class PermissionViewModel : ObservableObject
              ORDER BY p.category, p.perm_id
             """);
 
+        if (SelectedRoleForMapping?.RoleId != roleId) return;
         PermissionGroups.Clear();
         // Groups are keyed by category without regard to case, so "MTIG" and "mtig" share one
         // group, and groups are added in the order the category-sorted query first meets them.
@@ -403,13 +410,18 @@ public partial class PermissionViewModel : ObservableObject
             var tm = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             var n  = u.Name;
             // A UserId of 0 marks a row added in the grid and not yet saved; such rows are
-            // inserted, and any role picked for them is not written in this pass.
+            // inserted, and any role picked for them is mapped to the new row.
             if (u.UserId == 0)
             {
                 await CalrirenDB.ExecuteAsync(
                     $"INSERT INTO rbac_users (user_code, name, is_master, enabled, a_tm) " +
                     $"VALUES ({u.UserCode}, @n, {(u.IsMaster ? 1 : 0)}, {(u.Enabled ? 1 : 0)}, '{tm}')",
                     ("@n", (object)n));
+                if (u.RoleId.HasValue)
+                    await CalrirenDB.ExecuteAsync(
+                        $"INSERT IGNORE INTO rbac_user_roles (user_id, role_id, a_tm) " +
+                        $"SELECT user_id, {u.RoleId.Value}, '{tm}' FROM rbac_users " +
+                        $"WHERE user_code={u.UserCode} ORDER BY user_id DESC LIMIT 1");
             }
             else
             {
@@ -642,7 +654,7 @@ public partial class PermissionViewModel : ObservableObject
 
         StatusText = "카탈로그 생성 중...";
 
-        // 역할 3종
+        // 역할 3종 + 포장 역할
         await CalrirenDB.ExecuteAsync(GetCatalogV2RolesSql());
 
         // 92개 권한 등록
@@ -657,8 +669,7 @@ public partial class PermissionViewModel : ObservableObject
         await CalrirenDB.ExecuteAsync(GetCatalogV2MappingViewSql());
         await CalrirenDB.ExecuteAsync(GetCatalogV2MappingGeneralOrderSql());
         await CalrirenDB.ExecuteAsync(GetCatalogV2MappingViewOrderSql());
-        // Matches a role named 포장, which the roles statement above does not create; rows are added
-        // only if such a role already exists.
+        // Matches the role named 포장, which the roles statement above creates.
         await CalrirenDB.ExecuteAsync(GetCatalogV2MappingPackagingSql());
 
         // 일자잠금 기준일 row (PC 날짜 우회 방어 — VB6 mst.mday 대응)
@@ -737,12 +748,13 @@ public partial class PermissionViewModel : ObservableObject
     // V2 헬퍼 — 권한 체계 (`.추가/.수정/.삭제/.조회/.인쇄/.엑셀저장/.일자수정/.등록/.작업`)
     // 관리자 = 모든 권한 / 일반 = 기초정보 조회·인쇄·엑셀저장 + 업무 추가·수정·조회·인쇄·엑셀저장 / 조회 = 조회·인쇄·엑셀저장만
 
-    /// <summary>일괄: 3역할 INSERT (관리자/일반/조회).</summary>
+    /// <summary>일괄: 3역할 + 포장 역할 INSERT (관리자/일반/조회/포장).</summary>
     private static string GetCatalogV2RolesSql() => @"
 INSERT IGNORE INTO rbac_roles (name, description, enabled, a_tm) VALUES
   ('관리자', '매장 사장급 - 모든 권한 + 권한 설정 가능', 1, NOW()),
   ('일반',   '입력 담당 직원 - 매출/매입 등 CRUD (삭제 제외)', 1, NOW()),
-  ('조회',   '직원 중 권한 낮은 등급 - 모든 화면 조회+인쇄+엑셀저장만', 1, NOW())";
+  ('조회',   '직원 중 권한 낮은 등급 - 모든 화면 조회+인쇄+엑셀저장만', 1, NOW()),
+  ('포장',   '포장 담당 직원 - 주문배송 조회 + 포장 작업만', 1, NOW())";
 
     /// <summary>일자잠금 기준일 기본 row (VB6 mst.mday 대응 — PC 날짜 우회 방어).</summary>
     private static string GetLockBaseDateRowSql() => @"
