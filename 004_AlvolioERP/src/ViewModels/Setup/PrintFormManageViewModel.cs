@@ -318,6 +318,7 @@ public partial class PrintFormManageViewModel : DirtyTrackingViewModel
         try
         {
             var form = await PrintFormRepository.LoadAsync(pfType, pfCode);
+            if (SelectedRow is null || SelectedRow.PfType != pfType || SelectedRow.PfCode != pfCode) return;
             // When the repository returns no form, the detail pane is cleared instead of keeping
             // the previous form's values.
             if (form is null) { ClearDetail(); return; }
@@ -597,6 +598,7 @@ public partial class PrintFormManageViewModel : DirtyTrackingViewModel
                 // The plain path updates the existing row objects in place instead of reloading
                 // the list.
                 await PrintFormRepository.UpdateMetaAsync(form);
+                CurrentForm = form;
 
                 // UI 반영
                 SelectedRow.PfName      = PfName;
@@ -667,8 +669,16 @@ public partial class PrintFormManageViewModel : DirtyTrackingViewModel
         var it    = dlg.ResultItem;
         // The item number comes from the repository for this form and area before the insert,
         // outside the busy guard.
-        it.PiNo   = await PrintFormRepository.GetNextPiNoAsync(
-                        SelectedRow.PfType, SelectedRow.PfCode, area);
+        try
+        {
+            it.PiNo   = await PrintFormRepository.GetNextPiNoAsync(
+                            SelectedRow.PfType, SelectedRow.PfCode, area);
+        }
+        catch (Exception ex)
+        {
+            StatusText = $"추가 실패: {ex.Message}";
+            return;
+        }
 
         IsBusy = true;
         try
@@ -831,7 +841,9 @@ public partial class PrintFormManageViewModel : DirtyTrackingViewModel
     private FixedDocument BuildSampleDoc()
     {
         var form      = CurrentForm!;
-        // Orientation comes from CurrentForm, the object as loaded, not from unsaved edits to
+        form.Items.Clear();
+        form.Items.AddRange(AllItems);
+        // Orientation comes from CurrentForm, the object as loaded or last saved, not from unsaved edits to
         // PfOxIndex; any value other than 2 gives portrait 210×297 mm.
         var (pw, ph)  = form.PfOx == 2 ? (297.0, 210.0) : (210.0, 297.0);
 
