@@ -320,8 +320,9 @@ public partial class TrendWindow : Window
 
     private Style MakeColumnStyle(Brush brush, bool showLabel)
     {
-        // The base style is the same whichever value showLabel has.
-        var baseStyle = TryFindResource("ColPointNoLabel") as Style;
+        // The base style follows showLabel, as it does for line points.
+        var keyName = showLabel ? "ColPointWithLabel" : "ColPointNoLabel";
+        var baseStyle = TryFindResource(keyName) as Style;
         var style = new Style(typeof(ColumnDataPoint), baseStyle);
         style.Setters.Add(new Setter(BackgroundProperty, brush));
         return style;
