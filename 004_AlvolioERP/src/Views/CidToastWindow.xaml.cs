@@ -106,7 +106,7 @@ namespace Alvolio.ERP.Views
                 int idx = _openList.IndexOf(this);
                 // Example: the third toast (index 2) sits 2 × (148 + 8) = 312 units above the
                 // first, so its Top is the work-area bottom minus 148, 312 and 8. Positions are
-                // set once, when the toast is shown.
+                // set when the toast is shown and set again whenever another toast closes.
                 double offset = idx * (ToastH + Margin);
                 Width = ToastW;
                 Left = area.Right - ToastW - Margin;
@@ -124,10 +124,14 @@ namespace Alvolio.ERP.Views
 
         private void OnToastClosed(object? sender, EventArgs e)
         {
-            // Stops the timer so it no longer ticks for a closed window, and drops the window from
-            // the stacking list.
+            // Stops the timer so it no longer ticks for a closed window, drops the window from
+            // the stacking list, and restacks the toasts still open.
             _timer.Stop();
-            lock (_lock) _openList.Remove(this);
+            lock (_lock)
+            {
+                _openList.Remove(this);
+                foreach (var w in _openList) w.PositionSelf();
+            }
         }
 
         private void Toast_MouseEnter(object sender, MouseEventArgs e) { _mouseOver = true; _timer.Stop(); }
