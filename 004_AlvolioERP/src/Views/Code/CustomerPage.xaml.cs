@@ -25,6 +25,11 @@ public partial class CustomerPage : UserControl
 
         // 화면 열릴 때 무조건 로드 (명시적 Load 버튼 폐지)
         Loaded += OnLoaded;
+        Unloaded += (_, _) =>
+        {
+            if (DataContext is CustomerViewModel vm)
+                vm.Rows.CollectionChanged -= Rows_CollectionChanged;
+        };
 
         // 글로벌 단축키 핸들러 — F9 = 인쇄 창.
         PreviewKeyDown += (_, e) =>
@@ -47,6 +52,7 @@ public partial class CustomerPage : UserControl
         {
             // Subscribed before LoadAsync so that rows added during the load also schedule a
             // scroll.
+            vm.Rows.CollectionChanged -= Rows_CollectionChanged;
             vm.Rows.CollectionChanged += Rows_CollectionChanged;
             await vm.LoadAsync();
             // This explicit scroll covers a load that leaves the collection unchanged and so
