@@ -23,6 +23,7 @@ public partial class DamPage : UserControl
         InitializeComponent();
 
         Loaded += OnLoaded;
+        Unloaded += OnUnloaded;
 
         PreviewKeyDown += (_, e) =>
         {
@@ -42,10 +43,17 @@ public partial class DamPage : UserControl
         {
             // Subscribing before the await means additions made while loading also trigger a
             // scroll.
+            vm.Rows.CollectionChanged -= Rows_CollectionChanged;
             vm.Rows.CollectionChanged += Rows_CollectionChanged;
             await vm.LoadAsync();
             ScrollToLast();
         }
+    }
+
+    private void OnUnloaded(object sender, RoutedEventArgs e)
+    {
+        if (DataContext is DamViewModel vm)
+            vm.Rows.CollectionChanged -= Rows_CollectionChanged;
     }
 
     /// <summary>마지막 행(신규로 생긴 가장 큰 code) 자동 스크롤.</summary>
