@@ -125,7 +125,7 @@ public partial class AccoPrintWindow : Window
         {
             // LEFT JOIN keeps accounts that have no memo rows, and each memo adds one more row for
             // its account. J.id last orders those memo rows after the account sort key.
-            string ob = (byGroup ? "A.gubu1, " : "") + nameOrder + ", J.id";
+            string ob = (byGroup ? "A.gubu1, " : "") + nameOrder + ", A.code, J.id";
             sql = "SELECT A.code, A.name, A.name1, A.gubu, A.gubu1, A.gubu2, " +
                   "       J.id AS jid, J.jname " +
                   "FROM acco AS A LEFT JOIN jeak AS J ON A.code = J.code " +
