@@ -56,6 +56,8 @@ public partial class BankLookupDialog : Window
 
         // Runs before ShowDialog so the grid already holds the results for initialQuery.
         await dlg.SearchAsync();
+        // Closed unshown: a created window stays in Application.Windows, where the check above looks.
+        if (dlg.Selected != null) { dlg.Close(); return dlg.Selected; }
         return dlg.ShowDialog() == true ? dlg.Selected : null;
     }
 
@@ -110,8 +112,11 @@ public partial class BankLookupDialog : Window
             if (list.Count == 1)
             {
                 Selected = list[0];
-                DialogResult = true;
-                Close();
+                if (IsVisible)
+                {
+                    DialogResult = true;
+                    Close();
+                }
             }
         }
         catch (Exception ex)
