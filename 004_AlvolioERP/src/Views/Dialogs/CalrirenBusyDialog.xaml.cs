@@ -47,16 +47,19 @@ namespace Alvolio.ERP.Views.Dialogs
                     // The same token goes to Task.Run and to the work itself, so cancelling can
                     // stop the work before it starts or while it runs.
                     result = await Task.Run(() => work(progress, subProgress, vm.Cts.Token), vm.Cts.Token);
-                    dlg.DialogResult = true;
+                    if (dlg.IsVisible)
+                        dlg.DialogResult = true;
                 }
                 catch (OperationCanceledException)
                 {
-                    dlg.DialogResult = false;
+                    if (dlg.IsVisible)
+                        dlg.DialogResult = false;
                 }
                 catch (Exception ex)
                 {
                     error = ex;
-                    dlg.DialogResult = false;
+                    if (dlg.IsVisible)
+                        dlg.DialogResult = false;
                 }
             };
 
