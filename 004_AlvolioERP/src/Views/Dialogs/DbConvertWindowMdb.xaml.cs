@@ -123,7 +123,7 @@ public partial class DbConvertWindowMdb : Window
         }
 
         // Each step runs when the stored version is at or below its threshold. For example, a
-        // database at 8.5 skips DB80 through DB84 and runs DB85 through DB97, then DB99. The step
+        // database at 8.5 skips DB80 through DB84 and runs DB85 through DB98, then DB99. The step
         // equal to the stored version runs again, and its already-existing objects count as skips.
         // Steps are awaited one after another, and the bar is set before each one starts.
         if (dbVer <= 1.0) { SetProgress(1); await RunDB10Async(); }
@@ -145,6 +145,7 @@ public partial class DbConvertWindowMdb : Window
         if (dbVer <= 9.5) { SetProgress(84); await RunDB95Async(); }
         if (dbVer <= 9.6) { SetProgress(85); await RunDB96Async(); }
         if (dbVer <= 9.7) { SetProgress(85); await RunDB97Async(); }
+        if (dbVer <= 9.8) { SetProgress(85); await RunDB98Async(); }
 
         // Runs unconditionally, so the ver row is stamped 9.9 whenever control reaches here,
         // however many statements failed.
