@@ -1,7 +1,8 @@
 /*
  * Lets the user pick one jumu row, optionally limited to rows whose code equals the gcode passed
  * to the constructor. The combo box sets _field, which SearchAsync reads to filter by customer
- * name, order number or report name; results are newest jcode first, at most 200. Unlike the jeak
+ * name, order number or report name; results are newest jcode first (in order-number mode, from
+ * the searched number upward), at most 200. Unlike the jeak
  * picker, a single result does not close the dialog: Confirm sets Selected and DialogResult from
  * the selected row. The focus helpers work the same way as in JeakPickerWindow.
  */
@@ -72,7 +73,7 @@ public partial class JumuPickerWindow : Window
         if (!string.IsNullOrEmpty(q))
         {
             // Order-number mode ignores the LIKE pattern. It lists jcodes at or above the number
-            // taken from the input, so the newest orders come first.
+            // taken from the input in ascending order, so the searched order comes first.
             string cond = _field switch
             {
                 1 => $"AND J.jcode >= {Calriren.CalrirenInt(q)} ",
@@ -81,8 +82,8 @@ public partial class JumuPickerWindow : Window
             };
             where += cond;
         }
-        // The grid shows the highest jcode first, capped at 200 rows.
-        var dt = await CalrirenDB.DtAsync("SELECT J.jcode, J.jday, J.code, G.name, J.gs, J.vx, J.bg2 FROM jumu J LEFT JOIN gere G ON J.code = G.code " + where + "ORDER BY J.jcode DESC LIMIT 200", ("@q", like));
+        // The grid shows the highest jcode first (the lowest in order-number mode), capped at 200 rows.
+        var dt = await CalrirenDB.DtAsync("SELECT J.jcode, J.jday, J.code, G.name, J.gs, J.vx, J.bg2 FROM jumu J LEFT JOIN gere G ON J.code = G.code " + where + "ORDER BY J.jcode " + (_field == 1 && q.Length > 0 ? "ASC" : "DESC") + " LIMIT 200", ("@q", like));
         var items = new System.Collections.Generic.List<Row>();
         foreach (System.Data.DataRow t in dt.Rows)
             items.Add(new Row
