@@ -42,7 +42,7 @@ public partial class LabelPrintWindow : Window
         PreviewKeyDown += (_, e) =>
         {
             // Goes through the button handler so the same re-entry guard applies to the shortcut.
-            if (e.Key == Key.F9) { BtnPrint_Click(this, new RoutedEventArgs()); e.Handled = true; }
+            if (e.Key == Key.F9) { if (TxtDate.IsKeyboardFocusWithin) TxtDate_LostFocus(TxtDate, new RoutedEventArgs()); BtnPrint_Click(this, new RoutedEventArgs()); e.Handled = true; }
             else if (e.Key == Key.F12) { Close(); e.Handled = true; }
         };
     }
