@@ -46,9 +46,9 @@ public partial class BarPrintPage : UserControl
 
         switch (e.Key)
         {
-            // Unlike the reset button, F3 resets without asking for confirmation.
+            // Like the reset button, F3 asks for confirmation before resetting.
             case Key.F3:
-                await vm.ResetViewAsync();
+                Reset_Click(this, new RoutedEventArgs());
                 e.Handled = true;
                 break;
             case Key.F5:
