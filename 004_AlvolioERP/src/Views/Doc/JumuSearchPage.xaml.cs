@@ -90,6 +90,11 @@ public partial class JumuSearchPage : UserControl
 
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
+        if (_subscribedVm is null && DataContext is JumuSearchViewModel loadedVm)
+        {
+            _subscribedVm = loadedVm;
+            loadedVm.Editor.CloseRequested += OnEditorCompleted;
+        }
         if (_initialized) return;  // 탭 재붙임 시 재실행 방지
         _initialized = true;
 
@@ -116,8 +121,8 @@ public partial class JumuSearchPage : UserControl
     }
 
     /// <summary>
-    /// After this, the auto re-search resumes only when DataContextChanged fires again; OnLoaded
-    /// does not subscribe a second time because of _initialized.
+    /// After this, the auto re-search resumes when DataContextChanged fires again or when OnLoaded
+    /// runs on re-attach and subscribes again.
     /// </summary>
     private void OnUnloaded(object sender, RoutedEventArgs e)
     {
