@@ -70,6 +70,7 @@ public partial class KenfPage : System.Windows.Controls.UserControl
                     }
                     // ok is passed inverted as isNew, so a false result opens the price dialog in
                     // new-entry mode with whatever price and memo came back.
+                    e.Handled = true;
                     var (ok, price, memo) = await vm.LoadGgssAsync(code, scode);
                     var ggssVm = App.GetService<Alvolio.ERP.ViewModels.Code.GgssEditViewModel>();
                     bool saved = Views.Code.GgssEditWindow.ShowDialog(
@@ -97,8 +98,8 @@ public partial class KenfPage : System.Windows.Controls.UserControl
             switch (e.Key)
             {
                 case Key.F3: // F3 = 신규
-                    await vm.NewAsync();
                     e.Handled = true;
+                    await vm.NewAsync();
                     break;
 
                 case Key.F4: // F4 = 행 삭제
@@ -126,6 +127,7 @@ public partial class KenfPage : System.Windows.Controls.UserControl
                 case Key.F6: // F6 = 행 복사
                     // CopyRow returns the row that gets focus on its "수량" column, and a null
                     // result skips the focus move.
+                    e.Handled = true;
                     var copy = vm.CopyRow();
                     if (copy != null)
                     {
@@ -137,8 +139,8 @@ public partial class KenfPage : System.Windows.Controls.UserControl
                     break;
 
                 case Key.F8: // F8 = 저장
-                    await vm.SaveAsync();
                     e.Handled = true;
+                    await vm.SaveAsync();
                     break;
 
                 case Key.F9: // F9 = 견적서 출력
