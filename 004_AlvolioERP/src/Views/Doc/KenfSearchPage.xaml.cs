@@ -99,6 +99,11 @@ public partial class KenfSearchPage : UserControl
     /// </summary>
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
+        if (_subscribedVm == null && DataContext is KenfSearchViewModel cur)
+        {
+            _subscribedVm = cur;
+            cur.Editor.CloseRequested += OnEditorCompleted;
+        }
         if (_initialized) return;
         _initialized = true;
 
@@ -211,7 +216,7 @@ public partial class KenfSearchPage : UserControl
 
     /// <summary>
     /// Drops the CloseRequested subscription so the editor keeps no handler pointing at this page.
-    /// OnDataContextChanged is the only place that attaches it.
+    /// OnDataContextChanged and OnLoaded attach it.
     /// </summary>
     private void OnUnloaded(object sender, RoutedEventArgs e)
     {
