@@ -40,6 +40,10 @@ public partial class LookupMainPage : UserControl
     /// </summary>
     private Window? _editorWindow;
     /// <summary>
+    /// True while a slip editor's record is being loaded, before its window exists.
+    /// </summary>
+    private bool _editorOpening;
+    /// <summary>
     /// Kept across float and dock: false stacks master over detail in rows, true puts them side by
     /// side in columns. It is only read when the panel is docked and visible.
     /// </summary>
@@ -516,6 +520,7 @@ public partial class LookupMainPage : UserControl
         // A second request while an editor is open brings that window forward instead of opening
         // another, even when a different row is now selected.
         if (_editorWindow is not null) { _editorWindow.Activate(); return; }
+        if (_editorOpening) return;
 
         // Editor view models are built directly from services resolved through App, with
         // IsEmbeddedEditor set before any load.
@@ -527,6 +532,7 @@ public partial class LookupMainPage : UserControl
         UserControl? page = null;
         string winTitle = "";
 
+        _editorOpening = true;
         try
         {
             switch (Vm.SelectedMode)
@@ -594,6 +600,10 @@ public partial class LookupMainPage : UserControl
             // exception message.
             MessageBox.Show("전표 로드 오류: " + ex.Message, "오류", MessageBoxButton.OK, MessageBoxImage.Error);
             return;
+        }
+        finally
+        {
+            _editorOpening = false;
         }
 
         // The size is 75% of the owner but never less than 1100 by 700: an owner of 1920 by 1040
