@@ -155,8 +155,8 @@ public static class MitgPrintRenderer
                 {
                     if (fixedPage.Children.Count > 0 && fixedPage.Children[0] is Canvas c)
                     {
-                        Canvas.SetLeft(c, PrintMm.Dip(offsetX));
-                        Canvas.SetTop(c, PrintMm.Dip(offsetY));
+                        FixedPage.SetLeft(c, PrintMm.Dip(offsetX));
+                        FixedPage.SetTop(c, PrintMm.Dip(offsetY));
                     }
                 }
                 var pc = new PageContent();
@@ -177,8 +177,8 @@ public static class MitgPrintRenderer
                 {
                     if (fixedPage.Children.Count > 0 && fixedPage.Children[0] is Canvas c)
                     {
-                        Canvas.SetLeft(c, PrintMm.Dip(offsetX));
-                        Canvas.SetTop(c, PrintMm.Dip(offsetY));
+                        FixedPage.SetLeft(c, PrintMm.Dip(offsetX));
+                        FixedPage.SetTop(c, PrintMm.Dip(offsetY));
                     }
                 }
                 var pc = new PageContent();
