@@ -29,9 +29,14 @@ public partial class MsccPage : System.Windows.Controls.UserControl
     {
         if (DataContext is MsccViewModel vm && !vm.IsEmbeddedEditor)
         {
-            // A failed initial load is swallowed, so the page still opens and still gets its key
+            // A failed initial load is reported, and the page still opens and still gets its key
             // handler.
-            try { await vm.LoadInitialAsync(); } catch { }
+            try { await vm.LoadInitialAsync(); }
+            catch (Exception ex)
+            {
+                MsgBox.Show($"데이터를 불러오지 못했습니다.\n{ex.Message}", "오류",
+                    MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
         // Loaded can fire more than once, for example when a tab is shown again, so removing the
         // handler first keeps F8 or F12 from running twice.
@@ -272,15 +277,15 @@ public partial class MsccPage : System.Windows.Controls.UserControl
             case Key.F8 when !shift:   // F8: 전표 저장
                 // Save and delete run only when their command allows it, but the key is marked
                 // handled either way.
+                e.Handled = true;
                 if (vm.SaveCommand.CanExecute(null))
                     await vm.SaveCommand.ExecuteAsync(null);
-                e.Handled = true;
                 break;
 
             case Key.F12 when !shift:  // F12: 전표 삭제
+                e.Handled = true;
                 if (vm.DeleteCommand.CanExecute(null))
                     await vm.DeleteCommand.ExecuteAsync(null);
-                e.Handled = true;
                 break;
 
             case Key.F5 when !shift:   // F5: 전표 닫기
