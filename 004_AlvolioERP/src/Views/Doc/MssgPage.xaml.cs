@@ -29,6 +29,8 @@ public partial class MssgPage : UserControl
         Loaded += OnLoaded;
     }
 
+    private bool _keysBound;
+
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
         // Without a MssgViewModel the page neither loads data nor binds shortcut keys.
@@ -37,9 +39,10 @@ public partial class MssgPage : UserControl
         // 임베드 편집기는 초기 로드를 생략
         if (vm.IsEmbeddedEditor) return;
 
-        // Load failures are swallowed, so focusing and key binding still run with whatever items
+        // Load failures are reported, and focusing and key binding still run with whatever items
         // exist.
-        try { await vm.LoadInitialAsync(); } catch (Exception) { }
+        try { await vm.LoadInitialAsync(); }
+        catch (Exception ex) { MessageBox.Show(ex.Message, "로드 실패", MessageBoxButton.OK, MessageBoxImage.Error); }
 
         // Deferred to Loaded priority so the grid has rows for the loaded items before a cell is
         // selected.
@@ -59,6 +62,8 @@ public partial class MssgPage : UserControl
 
         // Preview at page level lets shortcuts fire whatever has focus. F5, F12, F9 and F8 act
         // only without Shift, F4 only with Shift, and PageUp/PageDown regardless of modifiers.
+        if (_keysBound) return;
+        _keysBound = true;
         PreviewKeyDown += async (s, e) =>
         {
             if (DataContext is not ViewModels.Doc.MssgViewModel vm) return;
@@ -70,19 +75,19 @@ public partial class MssgPage : UserControl
                     // prompt.
                     if (!shift) { CloseBtn_Click(s, new RoutedEventArgs()); e.Handled = true; } break;
                 case Key.F12:
-                    if (!shift) { if (vm.DeleteCommand.CanExecute(null)) await vm.DeleteCommand.ExecuteAsync(null); e.Handled = true; } break;
+                    if (!shift) { e.Handled = true; if (vm.DeleteCommand.CanExecute(null)) await vm.DeleteCommand.ExecuteAsync(null); } break;
                 case Key.F9:
                     if (!shift) { new MssgPrintWindow(vm) { Owner = Window.GetWindow(this) }.ShowDialog(); e.Handled = true; } break;
                 case Key.F8:
-                    if (!shift) { if (vm.SaveCommand.CanExecute(null)) await vm.SaveCommand.ExecuteAsync(null); e.Handled = true; } break;
+                    if (!shift) { e.Handled = true; if (vm.SaveCommand.CanExecute(null)) await vm.SaveCommand.ExecuteAsync(null); } break;
                 case Key.F4:
                     if (shift) { vm.NewCommand.Execute(null); e.Handled = true; } break;
                 case Key.PageUp:
                     // PageUp/PageDown are marked handled even when the command cannot run, so the
                     // grid never scrolls on them.
-                    if (vm.PrevRecordCommand.CanExecute(null)) await vm.PrevRecordCommand.ExecuteAsync(null); e.Handled = true; break;
+                    e.Handled = true; if (vm.PrevRecordCommand.CanExecute(null)) await vm.PrevRecordCommand.ExecuteAsync(null); break;
                 case Key.PageDown:
-                    if (vm.NextRecordCommand.CanExecute(null)) await vm.NextRecordCommand.ExecuteAsync(null); e.Handled = true; break;
+                    e.Handled = true; if (vm.NextRecordCommand.CanExecute(null)) await vm.NextRecordCommand.ExecuteAsync(null); break;
             }
         };
     }
