@@ -88,7 +88,7 @@ namespace Alvolio.ERP.Views.Doc
             // Example: 20 production plus 9 consumption rows (29) fit one page, but 30 do not.
             int page1MaxRows = (int)((availH - footerH) / RH);        // 29
 
-            if (prodLines.Count + consLines.Count <= page1MaxRows)
+            if (Math.Max(prodLines.Count, 5) + Math.Max(consLines.Count, 5) <= page1MaxRows)
             {
                 AddPage(doc, pageSize, vm, prodLines, consLines, showPrice, true);
             }
@@ -167,7 +167,7 @@ namespace Alvolio.ERP.Views.Doc
             // Example with 50 production and 10 consumption rows: page one (cap 35) draws rows
             // 1–35 and is committed. Page two (cap 40) draws rows 36–50 with the total, so
             // prodLeft is 15 and the loop breaks with page two still open. Consumption then gets
-            // max(1, 40 − 15 − 4) = 21 rows, all 10 fit, and 10 + 4 ≤ 37, so the difference and
+            // max(1, 40 − 15 − 4) = 21 rows, all 10 fit, and 15 + 10 + 4 ≤ 37, so the difference and
             // remarks close page two.
             while (true)
             {
@@ -202,24 +202,26 @@ namespace Alvolio.ERP.Views.Doc
             // 생산 표 나머지 + 소모 표를 같은 페이지에 이어붙임 (소모가 아직 남아 있을 때만)
             int consLeft = consLines.Count - consRendered;
             // Consumption joins the last production page only when that page holds at most maxRows
-            // − 5 production rows, for example at most 35 on a 40-row page. Otherwise the code
+            // − 9 production rows, for example at most 31 on a 40-row page. Otherwise the code
             // goes straight to the continuation pages below.
-            if (consLeft > 0 && prodLeft <= maxRows - 5)
+            if (consLeft > 0 && prodLeft <= maxRows - 9)
             {
                 // 생산 행과 합계·여백(4행)을 뺀 나머지 → 소모 배치 가능 행 수
-                int consBudget = Math.Max(1, maxRows - prodLeft - 4);
+                // A production table on this page is drawn at least five rows high.
+                int prodRows = prodLeft > 0 ? Math.Max(prodLeft, 5) : 0;
+                int consBudget = Math.Max(1, maxRows - prodRows - 4);
                 // Example: with 15 production rows on a 40-row page the budget is 21, so 30
                 // remaining consumption rows place 21 here and leave 9 for a continuation page.
                 int consRowsAdded = Math.Min(consLeft, consBudget);
                 var (consEnd, n) = DrawSection(c, y, "소  모  내  역", consLines, vm.Gsy, showPrice, consRendered, consRowsAdded, showTitle: true);
                 consRendered += n;
-                int consFooter = n + 4; // 합계 + 여백
+                int consFooter = prodRows + Math.Max(n, 5) + 4; // 합계 + 여백
                 y = consEnd + HGap;
                 if (consRendered >= consLines.Count)
                 {
                     // The difference and remarks stay on this page when consFooter ≤ maxRows − 3.
-                    // That allows at most 33 consumption rows drawn here on a 40-row page, or 28
-                    // on the first page.
+                    // That allows at most 33 production and consumption rows together here on a
+                    // 40-row page, or 28 on the first page.
                     if (consFooter <= maxRows - 3)
                     {
                         // 소모도 마저 넣고 차이+비고까지 같은 페이지
@@ -285,10 +287,18 @@ namespace Alvolio.ERP.Views.Doc
             else
             {
                 // 소모가 모두 끝났으면 현재 페이지에 차이/비고
-                DrawDiffAndBigo(c, vm, y);
-                // This branch is also taken when there were no consumption rows at all, since
-                // consLeft is then 0 and the joining block is skipped.
-                CommitPage(doc, fp);
+                if (prodLeft + 4 <= maxRows - 3)
+                {
+                    DrawDiffAndBigo(c, vm, y);
+                    // This branch is also taken when there were no consumption rows at all, since
+                    // consLeft is then 0 and the joining block is skipped.
+                    CommitPage(doc, fp);
+                }
+                else
+                {
+                    CommitPage(doc, fp);
+                    AddFinalPage(doc, pageSize, vm);
+                }
             }
         }
 
