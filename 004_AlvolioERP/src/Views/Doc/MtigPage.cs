@@ -39,8 +39,9 @@ public partial class MtigPage : UserControl
             switch (e.Key)
             {
                 case Key.F2:
+                    e.Handled = true;
                     await OpenCustomerPickerAsync(forcePopup: true);
-                    e.Handled = true; break;
+                    break;
                 case Key.F3:
                     await vm.NewAsync(); e.Handled = true; break;
                 case Key.F4:
