@@ -1632,7 +1632,7 @@ public static class MtigPrintRenderer
         PrintDraw.DrawText(canvas, xMm: xx + 140, yMm: 190, text: fmtTotal, fontSize: 9,
             align: "R", boxH: 4.5, fontBIU: "", color: null, fontFamily: FamG);
 
-        if (vm.PrintShowPrevBalance)
+        if (isLast && vm.PrintShowPrevBalance)
         {
             // Same derived previous balance as the portrait forms; the payment figure always
             // prints here, including 0.
@@ -1985,7 +1985,7 @@ public static class MtigPrintRenderer
         PrintDraw.DrawTextW(c: c, xMm: 29, yMm: rowY, text: sname, fontSize: 9, boxW: 34, boxH: 5, minFont: 5, fontBIU: "", align: "L",
              color: null, fontFamily: FamG);
         string kug;
-        if (string.IsNullOrEmpty(item.Sname))
+        if (string.IsNullOrEmpty(item.Kug))
         {
             kug = item.MasterKug ?? "";
         }
@@ -1996,7 +1996,7 @@ public static class MtigPrintRenderer
         
         PrintDraw.DrawTextW(c: c, xMm: 65, yMm: rowY, text: kug, fontSize: 9, boxW: 34, boxH: 5, minFont: 5, fontBIU: "", align: "L", color: null, fontFamily: FamG);
         string unit;
-        if (string.IsNullOrEmpty(item.Sname))
+        if (string.IsNullOrEmpty(item.Unit))
         {
             unit = item.MasterUnit ?? "";
         }
