@@ -29,6 +29,7 @@ public partial class MtigPrintWindow : Window
     /// settled.
     /// </summary>
     private bool _suppressComboEvent;
+    private int _detailLoadSeq;
 
     // ComboBox 인덱스 매핑 (순서: 레거시 고정 7개 + DB 양식)
     // 인덱스 0~6 = 레거시, 7 = 구분자, 8~ = DB 양식
@@ -178,15 +179,17 @@ public partial class MtigPrintWindow : Window
 
     private async Task LoadSelectedFormDetailAsync(int pfCode)
     {
+        int seq = ++_detailLoadSeq;
         try
         {
             // Fills the view model's form from the stored detail, and any failure leaves it null
             // so the built-in template is used.
-            _vm.SelectedPrintForm = await PrintFormRepository.LoadAsync("T", pfCode);
+            var form = await PrintFormRepository.LoadAsync("T", pfCode);
+            if (seq == _detailLoadSeq) _vm.SelectedPrintForm = form;
         }
         catch
         {
-            _vm.SelectedPrintForm = null;
+            if (seq == _detailLoadSeq) _vm.SelectedPrintForm = null;
         }
     }
 
@@ -337,6 +340,7 @@ public partial class MtigPrintWindow : Window
         else
         {
             // 레거시 고정 폼 또는 구분자 선택 → DB 폼 제거해서 폴백
+            _detailLoadSeq++;
             _vm.SelectedPrintForm = null;
 
             // Index 4 is the "M7" entry, whose two options get different labels; any other
