@@ -183,14 +183,21 @@ public static class OrderManagePrintRenderer
         var pages    = PrintPaginator.Plan(srtRows, 36, 44);
 
         // 5) 페이지별 FixedPage 생성
-        for (int pi = 0; pi < pages.Count; pi++)
+        var carry = new List<LogicRow>();
+        for (int pi = 0; pi < pages.Count || carry.Count > 0; pi++)
         {
-            var pg      = pages[pi];
+            var inPlan  = pi < pages.Count;
+            var isFirst = inPlan && pages[pi].IsFirst;
+            var pageNo  = inPlan ? pages[pi].PageNo : pages[^1].PageNo + (pi - pages.Count + 1);
+            var total   = inPlan ? pages[pi].TotalPages : pages[^1].TotalPages;
+            var slice   = inPlan ? carry.Concat(pages[pi].Rows).ToList() : carry;
+            // Rows that do not fit under BuildPage's cursor move on to the next page.
+            int fit     = CountFitRows(slice, isFirst ? NcGap : NcEul);
+            carry       = slice.Skip(fit).ToList();
             // Only the final page gets the end-of-list marker.
-            var isLast  = pi == pages.Count - 1;
-            var slice   = pg.Rows.ToList();
+            var isLast  = pi >= pages.Count - 1 && carry.Count == 0;
 
-            var fp = BuildPage(r1, slice, pg.IsFirst, pg.PageNo, pg.TotalPages, tit, printForm, pageSize, isLast);
+            var fp = BuildPage(r1, slice, isFirst, pageNo, total, tit, printForm, pageSize, isLast);
 
             // offsetX/offsetY 조정
             if ((offsetX != 0 || offsetY != 0) && fp.Children.Count > 0)
@@ -209,6 +216,28 @@ public static class OrderManagePrintRenderer
             ((System.Windows.Markup.IAddChild)pc).AddChild(fp);
             doc.Pages.Add(pc);
         }
+    }
+
+    // Counts how many leading rows of slice BuildPage draws with Nc table rows.
+    private static int CountFitRows(List<LogicRow> slice, int Nc)
+    {
+        int li = 0;
+        for (int i = 0; i < slice.Count; i++)
+        {
+            if (li >= Nc) return i;
+            if (slice[i].Kind == RowKind.GroupHeader)
+            {
+                if (li > 1) li += 2;
+                if (li >= Nc) return i;
+                li++;
+            }
+            else
+            {
+                li++;
+                if (slice[i].Kind != RowKind.Data && li + 4 >= Nc) li = Nc;
+            }
+        }
+        return slice.Count;
     }
 
     // ===== 행 리스트 구축 =====
