@@ -179,6 +179,7 @@ public static class PCallRenderer
             // Records whether this transaction has already used a line, so that each later summary
             // line moves down one line instead of overwriting it.
             bool drewTsan = false;
+            lastY = n * 5 + yn;
             for (int ti = 0; ti < listI.Count; ti++)
             {
                 var m1 = listI[ti];
