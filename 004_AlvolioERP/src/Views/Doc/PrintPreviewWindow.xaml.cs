@@ -69,6 +69,24 @@ public partial class PrintPreviewWindow : Window
         // The viewer gets the paginator's source document, falling back to the FixedDocument
         // itself.
         Viewer.Document = _doc.DocumentPaginator.Source ?? (IDocumentPaginatorSource)_doc;
+
+        // A preview event tunnels from the window first, so F9 and F12 are caught before the
+        // DocumentViewer handles keys itself.
+        PreviewKeyDown += (_, e) =>
+        {
+            // F9 = 인쇄
+            if (e.Key == System.Windows.Input.Key.F9)
+            {
+                OnPrintClick(this, new RoutedEventArgs());
+                e.Handled = true;
+            }
+            // F12 = 닫기
+            else if (e.Key == System.Windows.Input.Key.F12)
+            {
+                Close();
+                e.Handled = true;
+            }
+        };
     }
 
     /// <param name="repeatHeader">모든 페이지에 반복해서 그릴 머리글(DrawingGroup). null 이면 반복하지 않음.</param>
@@ -159,7 +177,7 @@ public partial class PrintPreviewWindow : Window
         };
     }
 
-    private void OnPrintClick(object sender, RoutedEventArgs e)
+    private async void OnPrintClick(object sender, RoutedEventArgs e)
     {
         try
         {
@@ -175,14 +193,14 @@ public partial class PrintPreviewWindow : Window
                     writer.Write(_doc.DocumentPaginator);
                     // The callback runs only after a job was sent, never when the dialog is
                     // cancelled.
-                    _onPrinted?.Invoke();
+                    if (_onPrinted != null) await _onPrinted();
                     return;
                 }
 
                 PrintDialog dlg = new PrintDialog();
                 if (dlg.ShowDialog() != true) return;
                 dlg.PrintDocument(_doc.DocumentPaginator, TitleText);
-                _onPrinted?.Invoke();
+                if (_onPrinted != null) await _onPrinted();
                 return;
             }
 
