@@ -187,9 +187,10 @@ public static class ProductOrderPrintRenderer
                 var next = dt.Rows[k + 1];
                 long nsc = Calriren.CalrirenInt(next["scode"]);
                 var nmday = Calriren.CalrirenNull(next["mday"]);
+                int nic = Calriren.CalrirenInt(next["icode"]);
                 // A row is its product's last when it is the final row, or when the next row has
-                // another scode or mday. The total is then drawn on this row's line.
-                totEnd = preScode != nsc || preDate != nmday;
+                // another icode, scode or mday. The total is then drawn on this row's line.
+                totEnd = preScode != nsc || preDate != nmday || preIcode != nic;
             }
             if (totEnd)
             {
