@@ -3,6 +3,7 @@
  * in both directions. A customer chosen by search or picker is applied through ApplyGere. Every
  * handler re-checks DataContext and does nothing without the view model.
  */
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Input;
 using Alvolio.ERP.ViewModels;
@@ -17,6 +18,7 @@ public partial class SetaPage
     {
         InitializeComponent();
         Loaded += OnLoaded;
+        Unloaded += OnUnloaded;
         // PreviewKeyDown sees keys before the focused control does. F1 and F9 run without checking
         // CanExecute, while F4 and F8 run only when it allows them. F2 fires only when no modifier
         // key is held.
@@ -68,11 +70,24 @@ public partial class SetaPage
         // Companies load before the first sync, and later changes to Mgu or Gu resync the combos.
         await vm.LoadCompaniesAsync();
         SyncCombos(vm);
-        vm.PropertyChanged += (s, pe) =>
-        {
-            if (pe.PropertyName is nameof(SetaViewModel.Mgu) or nameof(SetaViewModel.Gu))
-                SyncCombos(vm);
-        };
+        if (_subscribedVm != null) _subscribedVm.PropertyChanged -= OnVmPropertyChanged;
+        _subscribedVm = vm;
+        vm.PropertyChanged += OnVmPropertyChanged;
+    }
+
+    private SetaViewModel? _subscribedVm;
+
+    private void OnVmPropertyChanged(object? sender, PropertyChangedEventArgs pe)
+    {
+        if (sender is SetaViewModel vm && pe.PropertyName is (nameof(SetaViewModel.Mgu) or nameof(SetaViewModel.Gu)))
+            SyncCombos(vm);
+    }
+
+    private void OnUnloaded(object sender, RoutedEventArgs e)
+    {
+        if (_subscribedVm is null) return;
+        _subscribedVm.PropertyChanged -= OnVmPropertyChanged;
+        _subscribedVm = null;
     }
 
     private void SyncCombos(SetaViewModel vm)
