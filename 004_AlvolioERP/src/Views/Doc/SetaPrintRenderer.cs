@@ -89,8 +89,8 @@ public static class SetaPrintRenderer {
     if (offsetX != 0 || offsetY != 0) {
       // Skipped when both offsets are zero. Otherwise the mm offsets go through Dip before they
       // are set as the canvas position.
-      Canvas.SetLeft(canvas, Dip(offsetX));
-      Canvas.SetTop(canvas, Dip(offsetY));
+      FixedPage.SetLeft(canvas, Dip(offsetX));
+      FixedPage.SetTop(canvas, Dip(offsetY));
     }
 
     var pageContent = new PageContent();
@@ -309,10 +309,10 @@ public static class SetaPrintRenderer {
       // Blank count is 10 minus the digit count. For 1234500, len is 7, so "03" is printed in bold
       // at x 53.
       DrawText(c, 53, yy + 83, (10 - len).ToString("D2"), 12, "L", 0, "B", null, FamG);
-      // Each character i is drawn at x = 61 + (9 − len + i) × 4. For len 7 the digits land at x
-      // 69, 73, …, 93.
+      // Each character i is drawn at x = 61 + (10 − len + i) × 4. For len 7 the digits land at x
+      // 73, 77, …, 97.
       for (int i = 0; i < len; i++)
-        DrawText(c, 61 + (9 - len + i) * 4, yy + 83, total[i].ToString(), 12, "L", 0, "B", null, FamG);
+        DrawText(c, 61 + (10 - len + i) * 4, yy + 83, total[i].ToString(), 12, "L", 0, "B", null, FamG);
     }
 
     // Reads exactly the first four entries of Items. Row i is drawn at y yy+96+i×8, which gives
