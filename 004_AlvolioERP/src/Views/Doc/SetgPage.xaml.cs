@@ -28,6 +28,9 @@ public partial class SetgPage : UserControl
     /// </summary>
     private bool _suppressComboSync;
 
+    /// <summary>The view model whose events were last subscribed in OnLoaded.</summary>
+    private SetgViewModel? _hookedVm;
+
     public SetgPage()
     {
         InitializeComponent();
@@ -72,6 +75,8 @@ public partial class SetgPage : UserControl
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
         if (DataContext is not SetgViewModel vm) return;
+        if (ReferenceEquals(_hookedVm, vm)) return;
+        _hookedVm = vm;
         await vm.LoadCompaniesAsync();
         SyncCombos(vm);
         vm.PropertyChanged += (s, pe) =>
