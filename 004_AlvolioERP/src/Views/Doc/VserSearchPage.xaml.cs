@@ -86,6 +86,13 @@ public partial class VserSearchPage : UserControl
         // ShowDetail have settled. It runs on every load, unlike the data load below.
         Dispatcher.BeginInvoke(ApplyDockState, System.Windows.Threading.DispatcherPriority.Loaded);
 
+        // Restores the editor subscription that Unloaded dropped when the page is re-attached.
+        if (_subscribedVm is null && DataContext is VserSearchViewModel loadedVm)
+        {
+            _subscribedVm = loadedVm;
+            loadedVm.Editor.CloseRequested += OnEditorCompleted;
+        }
+
         if (_initialized) return;
         _initialized = true;
 
