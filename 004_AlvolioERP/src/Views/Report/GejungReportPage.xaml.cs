@@ -128,7 +128,7 @@ public static class GejungPrintRenderer
             // A detail row whose key differs from the previous detail row's starts a new page, but
             // the very first row never does because lastGroup is still unset; subtotals never
             // break, e.g. A, A, subtotal, B puts the first three on page 1 and starts page 2 at B.
-            if (!isSub && gk != lastGroup && lastGroup != "")
+            if (!isSub && gk != lastGroup && lastGroup != "" && current.Count > 0)
             {
                 current = new List<DataRowView>();
                 pages.Add(current);
