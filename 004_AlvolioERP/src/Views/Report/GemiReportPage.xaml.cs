@@ -232,7 +232,7 @@ namespace Alvolio.ERP.Views.Report
 
             TrendDataSource ds = new TrendDataSource
             {
-                Title = $"{modeTitle} 추이 ({selected.Count}개 거래처 × 13개월)",
+                Title = $"{modeTitle} 추이 ({series.Count}개 거래처 × 13개월)",
                 XAxisTitle = "",
                 YAxisTitle = "잔액",
                 Y2AxisTitle = null,
