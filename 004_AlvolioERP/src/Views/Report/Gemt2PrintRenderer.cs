@@ -3,7 +3,7 @@
  * DataView rows once, splits them into pages of RowsPerPage through PrintPaginator.Plan, and has
  * BuildPage draw each page on a Canvas at absolute positions. Each page also receives the full
  * sorted list so the grand total can be computed on the last page. A page holds the title, period,
- * page number, headers, row text, a fixed 27-row grid, optional totals, a continuation notice and
+ * page number, headers, row text, a fixed 27-row grid (26 with per-page totals), optional totals, a continuation notice and
  * the print time. Missing or non-numeric amounts count as zero throughout, through GetDec.
  */
 using System;
@@ -25,7 +25,7 @@ namespace Alvolio.ERP.Views.Report
     {
         /// <summary>
         /// Governs both page breaking and the row grid height: 27 rows of 6 units make 162, the
-        /// offset BuildPage uses to place the total box below the rows.
+        /// offset BuildPage uses to place the total box below the rows; per-page totals use one row fewer.
         /// </summary>
         private const int RowsPerPage = 27;
 
@@ -42,7 +42,7 @@ namespace Alvolio.ERP.Views.Report
             // of it, not just the last page.
             List<DataRowView> rows = ExtractAndSortRows(rowsView, options.Sort);
             IReadOnlyList<PrintPaginator.PrintPage<DataRowView>> pages =
-                PrintPaginator.Plan(rows, RowsPerPage);
+                PrintPaginator.Plan(rows, options.SumPos == Gemt2PrintOptionDialogViewModel.SumPosition.EachPage ? RowsPerPage - 1 : RowsPerPage);
 
             for (int i = 0; i < pages.Count; i++)
             {
@@ -151,15 +151,16 @@ namespace Alvolio.ERP.Views.Report
                 ri++;
             }
 
-            // 행 영역 박스 — 항상 RowsPerPage 만큼
+            // 행 영역 박스 — 페이지당 행 수 만큼
+            int gridRows = sumPos == Gemt2PrintOptionDialogViewModel.SumPosition.EachPage ? RowsPerPage - 1 : RowsPerPage;
             double[] dLines = { 2, 0.5, 1 };
             string[] emptyStrs = new string[widths.Length];  // 빈 헤더 — 단지 라인 용
-            // The grid is drawn for RowsPerPage rows with empty headers even on a short last page,
+            // The grid is drawn for gridRows rows with empty headers even on a short last page,
             // so every page shows the same frame.
-            PrintDraw.DrawBoxB(cv, 10, yHeader, 6, RowsPerPage, dLines, widths, emptyStrs, 8.5);
+            PrintDraw.DrawBoxB(cv, 10, yHeader, 6, gridRows, dLines, widths, emptyStrs, 8.5);
 
             // 합계 위치 — 행 영역 바로 아래
-            double ySum = dy + 162;
+            double ySum = dy + gridRows * 6;
 
             // 합계 출력: Top 모드에서는 매 페이지(페이지 합계), LastPage 모드에서는 마지막 페이지에만(전체 합계)
             if (sumPos == Gemt2PrintOptionDialogViewModel.SumPosition.EachPage || (sumPos == Gemt2PrintOptionDialogViewModel.SumPosition.LastPage && isLastPage))
@@ -208,7 +209,7 @@ namespace Alvolio.ERP.Views.Report
                 }
 
                 // This moves the continuation notice below the total box when a total was drawn,
-                // putting it at 209 instead of 203 (202 + 1).
+                // putting it at 203 (202 + 1) below a total box that starts at 196.
                 ySum += 6;
             }
 
