@@ -192,7 +192,7 @@ public static class PnlPrintRenderer
             new string[ColW.Length], 9);
 
         // 인쇄일시 footer
-        PrintDraw.DrawText(canvas, Lx, 292, "인쇄일: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm"), 8, "R");
+        PrintDraw.DrawText(canvas, Lx, 292, "인쇄일: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm"), 8, "L");
 
         return page;
     }
