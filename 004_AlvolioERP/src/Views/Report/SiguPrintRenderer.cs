@@ -221,7 +221,7 @@ public static class SiguPrintRenderer
         }
 
         // ── 하단 인쇄일 ──
-        PrintDraw.DrawText(cvs, 200, 207,
+        PrintDraw.DrawText(cvs, 200, 287,
             "인쇄일: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm"),
             8, "R");
 
