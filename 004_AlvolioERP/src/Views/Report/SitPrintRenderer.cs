@@ -213,8 +213,8 @@ public static class SitPrintRenderer
                                new[] { 277d }, contVals, 9);
         }
 
-        // ── 하단 인쇄일 (8pt) ──
-        PrintDraw.DrawText(cvs, 10d, 205,
+        // ── 상단 인쇄일 (8pt) ──
+        PrintDraw.DrawText(cvs, 257, 9,
             "인쇄일: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm"),
             8, "R");
 
