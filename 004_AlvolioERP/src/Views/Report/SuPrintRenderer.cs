@@ -80,9 +80,9 @@ namespace Alvolio.ERP.Views.Report
                     var pg = pages[p];
                     bool isLastOfGroup = pg.IsLast;
                     bool isLastPage = isLastGroup && isLastOfGroup;
-                    // With per-page sums every page gets a subtotal; otherwise only the very last
-                    // page of the last group shows the grand total.
-                    bool drawSum = sumEachPage || isLastPage;
+                    // With per-page sums every page gets a subtotal; otherwise the last page of
+                    // each group shows the grand total for that group's periods.
+                    bool drawSum = sumEachPage || isLastOfGroup;
 
                     var fp = BuildPage(pg.Rows.ToList(), sumDrv, colIdx, colLabels, ps.Title, layout,
                         jsStartOffset, baseDate, pg.PageNo, pg.TotalPages, drawSum, isLastOfGroup, options.SumPos, isDaily);
