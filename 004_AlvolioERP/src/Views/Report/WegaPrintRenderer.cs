@@ -286,7 +286,7 @@ namespace Alvolio.ERP.Views.Report
             }
 
             // 인쇄일시
-            PrintDraw.DrawText(canvas, 10, 205, "인쇄일: " + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm"), 8, "R");
+            PrintDraw.DrawText(canvas, 257, 9, "인쇄일: " + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm"), 8, "R");
 
             return fp;
         }
@@ -713,7 +713,7 @@ namespace Alvolio.ERP.Views.Report
             }
 
             // 인쇄일시
-            PrintDraw.DrawText(canvas, lx, 288, "인쇄일: " + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm"), 8, "R");
+            PrintDraw.DrawText(canvas, lx + uw, 288, "인쇄일: " + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm"), 8, "R");
 
             return fp;
         }
