@@ -293,7 +293,7 @@ public partial class PrintFormItemEditDialog : Window
             else
             {
                 var m = Regex.Match(GuNoCombo.Text.Trim(), @"^\d+");
-                if (!m.Success || !int.TryParse(m.Value, out parsedCode) || parsedCode < 0)
+                if (!m.Success || !int.TryParse(m.Value, out parsedCode) || parsedCode < 0 || parsedCode > byte.MaxValue)
                 {
                     MessageBox.Show("바인드코드는 0 이상의 정수여야 합니다.\n목록에서 선택하거나 숫자를 입력하세요.",
                         "입력 오류", MessageBoxButton.OK, MessageBoxImage.Warning);
