@@ -43,6 +43,7 @@ namespace Alvolio.ERP.Views.Splash
         /// </summary>
         private bool   _useA = true;
         private List<string> _photoFiles = new();
+        private bool   _closed;
 
         public SplashWindow(
             SplashViewModel vm,
@@ -65,6 +66,7 @@ namespace Alvolio.ERP.Views.Splash
             string shortVer = ver is not null ? $"{ver.Major}.{ver.Minor}.{ver.Build}" : "?";
             _vm.VersionText = $"v{shortVer} ({updateSvc.GetCurrentVersion()})";
             Loaded += SplashWindow_Loaded;
+            Closed += (_, _) => _closed = true;
         }
 
         private async void SplashWindow_Loaded(object sender, RoutedEventArgs e)
@@ -97,7 +99,7 @@ namespace Alvolio.ERP.Views.Splash
 
         private void ShowNextPhoto()
         {
-            if (_photoFiles.Count == 0) return;
+            if (_photoFiles.Count == 0 || _closed) return;
             // The modulo wraps the index: with three files the sequence runs 0, 1, 2, 0, and so
             // on.
             var file = _photoFiles[_photoIndex % _photoFiles.Count];
