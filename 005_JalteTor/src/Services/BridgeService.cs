@@ -25,6 +25,7 @@ public sealed class BridgeService
     private readonly Dictionary<int, IReadOnlyList<HsanRow>> _hsan = new();
     private int _version;                          // 느린 DB 응답 무력화
     private bool _linkDimsApplied;                 // 동기화 치수는 최초 catalog 때만
+    private DimsRequest? _linkDimsRequest;         // 연결 치수로 만든 마지막 요청
     private readonly List<Task> _work = new();     // 진행 중 DB 작업 (닫기 대기용)
     private readonly System.Windows.Threading.DispatcherTimer _dimsTimer;
     private DimsRequest? _pendingDims;             // 마지막 디바운스 요청 (dims 만)
@@ -76,7 +77,7 @@ public sealed class BridgeService
                     {
                         tDims = new DimsRequest(tCode, _link.Width, _link.Length,
                                                 _link.Hg1, _link.Hg2);
-                        _linkDimsApplied = true;      // 연결 치수는 최초 1회
+                        _linkDimsRequest = tDims;     // 연결 치수는 최초 1회 (장면 성공 시 확정)
                     }
                     Track(SendSceneAsync(tCode, tDims, tSeq));
                     break;
@@ -199,6 +200,7 @@ public sealed class BridgeService
                 : HouseSceneBuilder.BuildJson(type, hs, dims.W, dims.L,
                                               dims.Hg1 + dims.Hg2, dims.Hg1, dims.Hg2, seq);
             _postJson(json);                          // 빌드 성공 시에만 _lastScene 갱신
+            if (dims != null && ReferenceEquals(dims, _linkDimsRequest)) _linkDimsApplied = true;
             // Recorded only after the JSON is posted, so Apply always writes the shape and
             // dimensions the viewer actually shows.
             _lastScene = dims == null
