@@ -98,7 +98,7 @@ public static class DxfR12Writer
         if (!string.IsNullOrWhiteSpace(bigo)) lines.Add(bigo);
         lines.Add($"작성 {today:yyyy-MM-dd}   단위 mm   {sheet.RulesNote}   수량: {sheet.QtySource}");
         lines.Add("본 도면은 자재 산출용 개념도이며 구조 안전성 검토·인허가 도면이 아닙니다.");
-        for (int i = 0; i < lines.Count; i++) WriteText(sb, "TEXT", tx, ty - i * h, 250, lines[i], "L");
+        for (int i = 0; i < lines.Count; i++) WriteText(sb, "TEXT", tx, ty - i * h, 250, lines[i].Replace("\n", " ").Replace("\r", ""), "L");
 
         // The footer text is written inside the ENTITIES section, so this ENDSEC must come after
         // it.
