@@ -114,9 +114,9 @@ public static class HtmlViewerWriter
             label = row.Label,
             lines = row.Lines.Select(m => new { n = m.Name, s = m.Spec, q = m.Qty.ToString("0"), u = m.Unit }).ToArray()
         }).ToArray();
-        // Relaxed escaping keeps Hangul readable in the page, but the labels are later put into
-        // innerHTML unescaped.
-        return JsonSerializer.Serialize(data, _jsonOpts);
+        // Relaxed escaping keeps Hangul readable in the page; '<' is written as a unicode escape so
+        // the data cannot end the inline script block.
+        return JsonSerializer.Serialize(data, _jsonOpts).Replace("<", "\\u003c");
     }
 
     private static readonly JsonSerializerOptions _jsonOpts = new()
@@ -286,8 +286,9 @@ function applySel(){
   coverMesh.material.opacity=(sel<0||sel===7)?0.3:0.06;
   document.querySelectorAll('#parts .p').forEach((el,i)=>el.classList.toggle('on',i===sel));}
 const partsEl=document.getElementById('parts');
+const esc=s=>String(s).replace(/[&<>]/g,c=>'&#'+c.charCodeAt(0)+';');
 PARTS.forEach((p,i)=>{const d=document.createElement('div'); d.className='p';
-  d.innerHTML='<b>'+p.label+'</b>'+(p.lines.length?p.lines.map(l=>l.n+' '+l.s+' '+l.q+l.u).join('<br>'):'—');
+  d.innerHTML='<b>'+esc(p.label)+'</b>'+(p.lines.length?p.lines.map(l=>esc(l.n+' '+l.s+' '+l.q+l.u)).join('<br>'):'—');
   d.onclick=()=>{sel=(sel===i)?-1:i; applySel();}; partsEl.appendChild(d);});
 document.getElementById('all').onclick=()=>{sel=-1; applySel(); T=0; document.getElementById('ex').value=0; applyExplode();};
 let asmT0=0,asmOn=false;
