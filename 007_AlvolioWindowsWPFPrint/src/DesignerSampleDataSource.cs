@@ -51,7 +51,7 @@ public sealed class DesignerSampleDataSource : IPrintFormDataSource
             21 => pageNo.ToString(),
             22 => "토",
             26 => t.Replace("@@", DateTime.Today.ToString("yyyy년 MM월 dd일")),
-            27 => t.Replace("@@", t.Length > 0 ? t : "거래명세서"),
+            27 => t.Replace("@@", "거래명세서"),
             41 => $"{DateTime.Today:yyyy년 MM월 dd일} (토)",
             42 => DateTime.Now.ToString("HH:mm"),
             51 => $"{DateTime.Today:yy}-0001",
