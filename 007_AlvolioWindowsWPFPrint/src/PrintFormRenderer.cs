@@ -128,9 +128,9 @@ public static class PrintFormRenderer
             {
                 if (!string.IsNullOrWhiteSpace(item.PiWi))
                 {
-                    // Grid rows drawn equal the form's row counts including the header row, so the
+                    // Grid rows drawn equal this page's row count plus the header row, so the
                     // grid has one header row plus the data rows computed above.
-                    int gridColumnCount = pageNo == 1 ? form.PfAc : form.PfBc;
+                    int gridColumnCount = curAc + 1;
                     DrawBoxGrid(canvas, curAx, curAy, rowHi, gridColumnCount,
                         ParseSeries(item.PiBs), ParseSeries(item.PiWi),
                         (item.PiTxt ?? "").Split(',').Select(s => s.Trim()).ToArray(),
