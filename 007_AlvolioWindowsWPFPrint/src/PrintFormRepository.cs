@@ -141,6 +141,14 @@ public static class PrintFormRepository
             throw;
         }
 
+        // 기본양식 지정 시 같은 type의 다른 폼 기본양식 해제.
+        if (form.PfDf == 1)
+        {
+            await CalrirenDB.ExecuteAsync(
+                "UPDATE printform SET pf_df=0 WHERE pf_type=@t AND pf_id<>@id",
+                ("@t", form.PfType), ("@id", form.PfId));
+        }
+
         return form;
     }
 
