@@ -205,8 +205,8 @@ public static class CalrirenText
             boldFont ? FontWeights.Bold : FontWeights.Normal,
             FontStretches.Normal);
 
-        // Shrinks in whole-point steps from maxFontPt. The size left when the loop stops below
-        // minFontPt is never measured and is used even if it is still too wide.
+        // Shrinks in whole-point steps from maxFontPt. The last step stops at minFontPt, which
+        // is used even if it is still too wide.
         double sz = maxFontPt;
         while (sz > minFontPt)
         {
@@ -214,7 +214,7 @@ public static class CalrirenText
                 System.Globalization.CultureInfo.GetCultureInfo("ko-KR"),
                 FlowDirection.LeftToRight, tf, sz * DipPerPt, Brushes.Black, PrintPixelsPerDip).Width;
             if (w <= Dip(boxWmm)) break;
-            sz -= 1.0;
+            sz = Math.Max(sz - 1.0, minFontPt);
         }
         // sz is still in points, and PutText converts it.
         PutText(c, xMm, yMm, text, sz, bold, align, boxHmm, color, fontBIU, boxWmm, fontFamily);
