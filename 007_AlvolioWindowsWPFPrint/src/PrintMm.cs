@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Windows;
 
 namespace Alvolio.Windows.WPF.Print;
@@ -87,12 +88,12 @@ public static class PrintMm
         if (!string.IsNullOrWhiteSpace(csv))
         {
             string[] parts = csv.Split(',');
-            // A failed TryParse sets its out value to 0, not back to 8. So "abc,5" gives L=0, R=5.
-            // Parsing uses the current culture, and an entry after the fourth comma is ignored.
-            if (parts.Length >= 1) _ = double.TryParse(parts[0], out l);
-            if (parts.Length >= 2) _ = double.TryParse(parts[1], out r);
-            if (parts.Length >= 3) _ = double.TryParse(parts[2], out t);
-            if (parts.Length >= 4) _ = double.TryParse(parts[3], out b);
+            // An entry that fails to parse keeps its 8 mm default. So "abc,5" gives L=8, R=5.
+            // Parsing uses the invariant culture, and an entry after the fourth comma is ignored.
+            if (parts.Length >= 1 && double.TryParse(parts[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double v0)) l = v0;
+            if (parts.Length >= 2 && double.TryParse(parts[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double v1)) r = v1;
+            if (parts.Length >= 3 && double.TryParse(parts[2], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double v2)) t = v2;
+            if (parts.Length >= 4 && double.TryParse(parts[3], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double v3)) b = v3;
         }
 
         return (l, r, t, b);
