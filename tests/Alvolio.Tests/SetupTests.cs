@@ -171,6 +171,23 @@ public class SetupTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Permissions_NewUserKeepsPickedRoleAfterSave()
+    {
+        await CalrirenDB.ExecuteAsync("DELETE FROM rbac_users WHERE user_code=9105");
+        await CalrirenDB.ExecuteAsync("INSERT IGNORE INTO rbac_roles (name) VALUES ('신규사용자역할')");
+        int roleId = Calriren.CalrirenInt(await CalrirenDB.ScalarAsync("SELECT role_id FROM rbac_roles WHERE name='신규사용자역할'"));
+        var vm = new PermissionViewModel(new AppState { UserCode = "1", IsMaster = true });
+
+        vm.AddUserCommand.Execute(null);
+        vm.Users[^1].UserCode = 9105;
+        vm.Users[^1].RoleId = roleId;
+        await vm.SaveCommand.ExecuteAsync(null);
+
+        var u = vm.Users.Single(x => x.UserCode == 9105);
+        Assert.Equal((roleId, "신규사용자역할"), (u.RoleId, u.RoleName));
+    }
+
+    [Fact]
     public async Task PrintForm_DuplicateCopiesItems_AndListShowsBoth()
     {
         foreach (var c in new[] { 901, 902 })
