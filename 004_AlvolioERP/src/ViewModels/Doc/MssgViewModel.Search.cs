@@ -271,8 +271,9 @@ public partial class MssgSearchViewModel : ObservableObject
         {
             if (Rows[i].Mday == mday && Rows[i].No1 == no1)
             {
-                // The replacement is a new object, so the row's check mark is cleared and
+                // The replacement is a new object, so the row's check mark is carried over and
                 // RecordCount stays the same.
+                row.IsChecked = Rows[i].IsChecked;
                 Rows[i] = row;
                 SelectedRow = row;
                 return;
@@ -306,6 +307,7 @@ public partial class MssgSearchViewModel : ObservableObject
         if (target is null) return;
         Rows.Remove(target);
         RecordCount = Rows.Count;
+        RefreshCheckedCount();
     }
 
     /// <summary>
