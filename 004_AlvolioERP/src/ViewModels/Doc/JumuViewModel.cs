@@ -821,6 +821,7 @@ public partial class JumuViewModel : DirtyTrackingViewModel
     public async Task InitFromKenfAsync(long kcode)
     {
         await NewAsync();   // 신규 초안 생성
+        if (!CanNewPerm()) return;
         Loading = true;
         try
         {
