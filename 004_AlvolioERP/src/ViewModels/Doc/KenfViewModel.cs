@@ -1025,6 +1025,7 @@ public partial class KenfViewModel : DirtyTrackingViewModel
     public async Task InitFromJumuAsync(long jcode)
     {
         await NewAsync();   // 신규 초안 생성
+        if (!CanNewPerm()) return;
         Loading = true;
         try
         {
