@@ -311,6 +311,24 @@ public class DocTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task InvoiceSearches_ShowNothingToAUserWithoutTheViewRight()
+    {
+        await CalrirenDB.ExecuteAsync("REPLACE INTO gere (code,name) VALUES (991523,'조회권한고객')");
+        await CalrirenDB.ExecuteAsync("REPLACE INTO tvat (mgu,kno,sno,mday,code,xgu) VALUES (21,'0101',991523,'2001-01-05',991523,0)");
+        await CalrirenDB.ExecuteAsync("REPLACE INTO tva (mgu,kno,sno,mday,code) VALUES (21,'0101',991523,'2001-01-05',991523)");
+        // perm_mode base with no granted codes: 세금.조회 is refused
+        var perm = new PermissionService(new AppState { PermMode = "base" });
+
+        var tax = new SetgSearchViewModel(new SetgViewModel(_tcp, _conn, _app), perm) { SearchText = "조회권한고객" };
+        await tax.SearchAsync();
+        Assert.Empty(tax.Rows);
+
+        var exempt = new SetaSearchViewModel(new SetaViewModel(_tcp, _conn, _app), perm) { SearchText = "조회권한고객" };
+        await exempt.SearchAsync();
+        Assert.Empty(exempt.Rows);
+    }
+
+    [Fact]
     public async Task WarehouseTransfer_SavedAsReceiptAndIssueAndDeleted()
     {
         var vm = new MsccViewModel(_tcp, _conn) { Cna = "본사→창고2" };
