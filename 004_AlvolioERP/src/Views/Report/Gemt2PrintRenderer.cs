@@ -224,7 +224,7 @@ namespace Alvolio.ERP.Views.Report
             }
 
             // 인쇄일
-            PrintDraw.DrawText(cv, 10, 205,
+            PrintDraw.DrawText(cv, 257, 9,
                 "인쇄일: " + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm"),
                 8, "R");
 
