@@ -362,7 +362,7 @@ namespace Alvolio.ERP.Views.Report
             }
 
             // Stamps the current clock time, not the query base date.
-            PrintDraw.DrawText(c, 10, 288, "인쇄일: " + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm"), 8, "R");
+            PrintDraw.DrawText(c, 200, 288, "인쇄일: " + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm"), 8, "R");
 
             return fp;
         }
