@@ -244,7 +244,7 @@ public static class GejungPrintRenderer
         }
 
         // Stamps the time the document was rendered, not the time it is sent to a printer.
-        PrintDraw.DrawText(cv, 10, 294, $"인쇄일: {DateTime.Now:yyyy-MM-dd HH:mm}", 8, "R");
+        PrintDraw.DrawText(cv, 200, 294, $"인쇄일: {DateTime.Now:yyyy-MM-dd HH:mm}", 8, "R");
         return page;
     }
 }
