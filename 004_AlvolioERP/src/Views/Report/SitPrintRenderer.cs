@@ -50,7 +50,7 @@ public static class SitPrintRenderer
         // 행을 List로 변환 및 정렬
         var rows = ExtractRows(rowsView, options.Sort);
         // Sorting happens before pagination, so page breaks follow the chosen date order.
-        var pages = PrintPaginator.Plan(rows, RowsPerPage);
+        var pages = PrintPaginator.Plan(rows, options.SumPos == SitPrintOptionDialogViewModel.SumPosition.EachPage ? RowsPerPage - 1 : RowsPerPage);
 
         for (int i = 0; i < pages.Count; i++)
         {
@@ -164,13 +164,14 @@ public static class SitPrintRenderer
             rowIdx++;
         }
 
-        // 데이터 영역 사각 박스 — 고정 RowsPerPage(27) 기준
-        double lastDataBottomY = dataY + RowsPerPage * 6;   // 마지막 열 하단선 y좌표
+        // 데이터 영역 사각 박스 — 고정 RowsPerPage(27) 기준, 페이지 합계 시 26행
+        int gridRows = sumPos == SitPrintOptionDialogViewModel.SumPosition.EachPage ? RowsPerPage - 1 : RowsPerPage;
+        double lastDataBottomY = dataY + gridRows * 6;   // 마지막 열 하단선 y좌표
         double schedRow = 0.5;
         double schedSide = 1.0;
-        // The grid box is always 27 rows tall, even on a shorter last page, so the total row sits
-        // at the same height on every page: 40 + 27 × 6 = 202 mm.
-        PrintDraw.DrawBoxB(cvs, 10d, dataY, 6, RowsPerPage,
+        // The grid box is always 27 rows tall (26 with page sums), even on a shorter last page, so
+        // the total row sits at the same height on every page: 40 + 27 × 6 = 202 mm.
+        PrintDraw.DrawBoxB(cvs, 10d, dataY, 6, gridRows,
                            new[] { 2d, schedRow, schedSide }, colW, new string[colW.Length], 8.5);
         // 합계행은 데이터 영역 박스 바로 아래 6mm에 인쇄한다.
         double sumY = lastDataBottomY;
@@ -200,7 +201,7 @@ public static class SitPrintRenderer
                 lx += colW[i];
             }
             // Moving down by the total row's 6 mm keeps the continuation band clear of it: the
-            // band sits at 203 mm without a total and at 209 mm with one.
+            // band sits at 203 mm, below a page sum that starts at 196 mm.
             sumY += 6;
         }
         // 연속 표시
