@@ -87,7 +87,7 @@ namespace Alvolio.ERP.Views.Report
             // Plan is given the 27-row limit, which matches the fixed 27-row grid
             // BuildLandscapePage draws; each slice carries its page number and a last-page flag,
             // which drive the header, the sum row and the continuation marker.
-            int maxRows = RowsPerPageLandscape;
+            int maxRows = opts.SumPos == WegaPrintOptionDialogViewModel.SumPosition.EachPage ? RowsPerPageLandscape - 1 : RowsPerPageLandscape;
             var pages = PrintPaginator.Plan(allRows, maxRows);
 
             for (int pi = 0; pi < pages.Count; pi++)
@@ -229,13 +229,14 @@ namespace Alvolio.ERP.Views.Report
 
             // 데이터 표 테두리
             var cs2 = new[] { 2.0, 0.50, 1.0 };
-            // The grid is always drawn for the full 27 rows, however many rows the page holds, so
+            // The grid is always drawn for the full 27 rows (26 with page sums), however many rows the page holds, so
             // every page has the same frame and the sum row has a fixed place at 40 + 27 * 6 =
             // 202.
-            PrintDraw.DrawBoxB(canvas, 10, dataTop, 6, RowsPerPageLandscape, cs2, cw, new string[cw.Length], 8.5, "");
+            int gridRows = opts.SumPos == WegaPrintOptionDialogViewModel.SumPosition.EachPage ? RowsPerPageLandscape - 1 : RowsPerPageLandscape;
+            PrintDraw.DrawBoxB(canvas, 10, dataTop, 6, gridRows, cs2, cw, new string[cw.Length], 8.5, "");
 
             // 합계행
-            y = dataTop + RowsPerPageLandscape * 6;
+            y = dataTop + gridRows * 6;
             // Each prints totals on every page; LastPage prints them only on the final page. Any
             // other setting prints no sum row, and the continuation marker then sits straight
             // under the grid.
