@@ -142,7 +142,7 @@ namespace Alvolio.ERP.Views.Doc
             }
 
             // 인쇄일시 footer
-            PrintDraw.DrawText(bg, 10, 294, "인쇄일: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm"),
+            PrintDraw.DrawText(bg, 200, 294, "인쇄일: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm"),
                 8, "R");
 
             return page;
