@@ -194,7 +194,7 @@ public static class JjgPrintRenderer
         }
 
         // ⑦ 작업 일시
-        PrintDraw.DrawText(canvas, 10, 293, "인쇄일: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm"), 8, "R");
+        PrintDraw.DrawText(canvas, 202, 293, "인쇄일: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm"), 8, "R");
         return fp;
     }
 
@@ -345,7 +345,7 @@ public static class JjgPrintRenderer
         }
 
         // ⑦ 작업 일시
-        PrintDraw.DrawText(canvas, 10, 207, "인쇄일: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm"), 8, "R");
+        PrintDraw.DrawText(canvas, 286, 207, "인쇄일: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm"), 8, "R");
         return fp;
     }
 
