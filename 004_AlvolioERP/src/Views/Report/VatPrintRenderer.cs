@@ -277,7 +277,7 @@ namespace Alvolio.ERP.Views.Report
 
             // The print timestamp comes from DateTime.Now at the moment the page is built, not
             // from baseDate.
-            PrintDraw.DrawText(c, LX, 288,
+            PrintDraw.DrawText(c, LX + UW, 288,
                 "인쇄일: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm"),
                 8, "R");
 
