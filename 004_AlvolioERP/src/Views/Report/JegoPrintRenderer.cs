@@ -174,7 +174,7 @@ public static class JegoPrintRenderer
         }
 
         // 인쇄일 우측 하단
-        PrintDraw.DrawText(canvas, 10, 207,
+        PrintDraw.DrawText(canvas, 287, 207,
             "인쇄일: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm"), 8, "R");
 
         return page;
@@ -261,7 +261,7 @@ public static class JegoPrintRenderer
         }
 
         // 인쇄일 우측 하단
-        PrintDraw.DrawText(canvas, 10, 293,
+        PrintDraw.DrawText(canvas, 202, 293,
             "인쇄일: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm"), 7, "R");
 
         return page;
