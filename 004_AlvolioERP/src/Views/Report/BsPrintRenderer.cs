@@ -218,7 +218,7 @@ namespace Alvolio.ERP.Views.Report
             PrintDraw.DrawBoxB(c, Lx, dy, Rh, LiMax, rw, ColW, new string[ColW.Length], 9, "");
 
             // 인쇄일
-            PrintDraw.DrawText(c, Lx, 292, "인쇄일: " + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm"), 8, "R");
+            PrintDraw.DrawText(c, Lx + Uw, 292, "인쇄일: " + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm"), 8, "R");
 
             return fp;
         }
