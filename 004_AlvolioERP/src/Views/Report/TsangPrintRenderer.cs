@@ -348,7 +348,7 @@ public static class TsangPrintRenderer
         }
 
         // The print time is read from the clock as each page is drawn.
-        AppDraw.DrawText(canvas, 10, 288, "인쇄일: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm"), 8, "R");
+        AppDraw.DrawText(canvas, 200, 288, "인쇄일: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm"), 8, "R");
 
         return fp;
     }
@@ -452,7 +452,7 @@ public static class TsangPrintRenderer
                 new double[] { 3, 1, 1 }, contW, contH, 9, "");
         }
 
-        AppDraw.DrawText(canvas, 10, 288, "인쇄일: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm"), 8, "R");
+        AppDraw.DrawText(canvas, 200, 288, "인쇄일: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm"), 8, "R");
 
         return fp;
     }
