@@ -326,7 +326,7 @@ public static class SgemPrintRenderer
         }
 
         // 인쇄일시
-        PrintDraw.DrawText(cv, 10, 288, "인쇄일: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm"), 8, "R", 0, "");
+        PrintDraw.DrawText(cv, 200, 288, "인쇄일: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm"), 8, "R", 0, "");
 
         return fp;
     }
@@ -435,7 +435,7 @@ public static class SgemPrintRenderer
         }
 
         // The timestamp comes from DateTime.Now while the page is built, not from baseDate.
-        PrintDraw.DrawText(cv, 10, 288, "인쇄일: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm"), 8, "R", 0, "");
+        PrintDraw.DrawText(cv, 200, 288, "인쇄일: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm"), 8, "R", 0, "");
 
         return fp;
     }
