@@ -210,7 +210,7 @@ public static class OrderStatsPrintRenderer
         }
 
         // 인쇄일 푸터
-        PrintDraw.DrawText(cv, 10, 288, "인쇄일: " + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm"), 8, "R");
+        PrintDraw.DrawText(cv, 200, 288, "인쇄일: " + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm"), 8, "R");
 
         return page;
     }
