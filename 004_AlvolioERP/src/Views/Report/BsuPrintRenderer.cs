@@ -38,7 +38,7 @@ namespace Alvolio.ERP.Views.Report
             doc.DocumentPaginator.PageSize = PrintMm.A4Landscape;
 
             var sortedRows = ExtractAndSortRows(rowsView, options.Sort);
-            var pages = PrintPaginator.Plan(sortedRows, RowsPerPage);
+            var pages = PrintPaginator.Plan(sortedRows, options.SumPos == BsuPrintOptionDialogViewModel.SumPosition.EachPage ? RowsPerPage - 1 : RowsPerPage);
 
             for (int p = 0; p < pages.Count; p++)
             {
@@ -151,12 +151,13 @@ namespace Alvolio.ERP.Views.Report
 
             // 테두리/구분선
             double[] rw = { 2, 0.5, 1 };
-            // The grid is always RowsPerPage rows, so a short last page still shows empty bordered
-            // rows.
-            PrintDraw.DrawBoxB(c, 10, dy, 6, RowsPerPage, rw, colW, new string[colW.Length], 8.5);
+            // The grid is always RowsPerPage rows (one fewer with page sums), so a short last page
+            // still shows empty bordered rows.
+            int gridRows = sumPos == BsuPrintOptionDialogViewModel.SumPosition.EachPage ? RowsPerPage - 1 : RowsPerPage;
+            PrintDraw.DrawBoxB(c, 10, dy, 6, gridRows, rw, colW, new string[colW.Length], 8.5);
 
             // 합계/페이지계속
-            y = dy + RowsPerPage * 6;
+            y = dy + gridRows * 6;
 
             // Totals print on every page for EveryPage, only on the last page for LastPage, and
             // never for any other option. The totals row sits right below the grid at y = 40 + 162
@@ -202,7 +203,7 @@ namespace Alvolio.ERP.Views.Report
                 PrintDraw.DrawBoxB(c, 10, y + 1, 6, 1, new double[] { 3, 1, 1 }, colWx, cs, 9);
             }
 
-            PrintDraw.DrawText(c, 10, 205, "인쇄일: " + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm"), 8, "R");
+            PrintDraw.DrawText(c, 257, 9, "인쇄일: " + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm"), 8, "R");
 
             return fp;
         }
