@@ -88,6 +88,7 @@ public partial class Gemt2ReportViewModel : ObservableObject
     }
 
     public ObservableCollection<Gemt2DetailRow> DetailRows { get; } = [];
+    private int _detailVersion;
 
     /// <summary>
     /// Reads code and name from the selected summary row and queries that partner's lines in the
@@ -96,6 +97,7 @@ public partial class Gemt2ReportViewModel : ObservableObject
     /// </summary>
     private async Task LoadDetailAsync(DataRowView row)
     {
+        var version = ++_detailVersion;
         try
         {
             var code = Calriren.CalrirenInt(row["code"]);
@@ -116,6 +118,7 @@ public partial class Gemt2ReportViewModel : ObservableObject
                 + " ORDER BY T.mday, T.no1, T.no2";
 
             var dt = await CalrirenDB.DtAsync(sql);
+            if (version != _detailVersion) return;
 
             // Cleared only after the query returns, so the old lines stay visible while loading.
             DetailRows.Clear();
@@ -138,13 +141,14 @@ public partial class Gemt2ReportViewModel : ObservableObject
         }
         catch (Exception ex)
         {
+            if (version != _detailVersion) return;
             // A failure is shown only in the title, with no dialog, and it leaves the list empty.
             DetailTitle = $"거래내역 — 조회 실패: {ex.Message}";
             DetailRows.Clear();
         }
         finally
         {
-            IsLoadingDetail = false;
+            if (version == _detailVersion) IsLoadingDetail = false;
         }
     }
 
@@ -184,7 +188,7 @@ public partial class Gemt2ReportViewModel : ObservableObject
                 GubunTo = GubunItems[^1];
             }
         }
-        catch { }
+        catch (Exception ex) { StatusText = "거래처구분 조회 실패: " + ex.Message; }
     }
 
     private bool CanSearch() => IsPurchase ? CanPurchase : CanSales;
