@@ -219,7 +219,7 @@ public partial class JegoReportViewModel : ObservableObject
                 GubunTo = GubunList.Last().Gcode;
             }
         }
-        catch { }
+        catch (Exception ex) { StatusText = "구분 목록 조회 실패: " + ex.Message; }
     }
 
     // ── SQL 조건 빌더 ────────────────────────────────────────────
