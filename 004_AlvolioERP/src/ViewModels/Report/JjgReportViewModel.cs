@@ -143,7 +143,7 @@ public partial class JjgReportViewModel : ObservableObject
                 GubunTo   = GubunList.Last().Gcode;
             }
         }
-        catch { /* 로드 실패 시 무시 */ }
+        catch (Exception ex) { StatusText = "구분 목록 조회 실패: " + ex.Message; }
     }
 
     // ── 쿼리 빌더 ──────────────────────────────────────────
