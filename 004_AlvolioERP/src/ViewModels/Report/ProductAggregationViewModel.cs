@@ -107,10 +107,10 @@ public partial class SuReportViewModel : ObservableObject {
                     GCode = Calriren.CalrirenNull(r["gcode"]),
                     GName = Calriren.CalrirenNull(r["gname"])
                 });
-            // The first group is preselected. If the query throws, the exception is discarded and
-            // SelectedSagu stays unset.
+            // The first group is preselected. If the query throws, the error goes to the status
+            // line and SelectedSagu stays unset.
             if (SaguItems.Count > 0) SelectedSagu = SaguItems[0];
-        } catch { }
+        } catch (Exception ex) { StatusText = "구분 목록 조회 실패: " + ex.Message; }
     }
 
     [RelayCommand]
