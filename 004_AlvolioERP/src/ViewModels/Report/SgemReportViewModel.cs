@@ -90,7 +90,7 @@ public partial class SgemReportViewModel : ObservableObject
             // category even if the user picks nothing.
             if (GeguItems.Count > 0) SelectedGegu = GeguItems[0];
         }
-        catch { }
+        catch (Exception ex) { StatusText = "거래처구분 조회 실패: " + ex.Message; }
     }
 
     /// <summary>pv_Sagu — 상품 구분 로드</summary>
@@ -104,7 +104,7 @@ public partial class SgemReportViewModel : ObservableObject
                 SaguItems.Add(new GubunGItem { GCode = Calriren.CalrirenNull(r["gcode"]), GName = Calriren.CalrirenNull(r["gname"]) });
             if (SaguItems.Count > 0) SelectedSagu = SaguItems[0];
         }
-        catch { }
+        catch (Exception ex) { StatusText = "구분 목록 조회 실패: " + ex.Message; }
     }
 
     /// <summary>
