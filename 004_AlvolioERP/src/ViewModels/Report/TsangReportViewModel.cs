@@ -73,8 +73,8 @@ public partial class TsangReportViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Reads the groups ordered by gcode and selects the first one. Any failure is swallowed,
-    /// leaving the list empty or partly filled after the Clear.
+    /// Reads the groups ordered by gcode and selects the first one. A failure is shown in the
+    /// status line, leaving the list empty or partly filled after the Clear.
     /// </summary>
     private async Task LoadGubunAsync()
     {
@@ -86,7 +86,7 @@ public partial class TsangReportViewModel : ObservableObject
                 GubunItems.Add(new GubunGItem { GCode = Calriren.CalrirenNull(r["gcode"]), GName = Calriren.CalrirenNull(r["gname"]) });
             if (GubunItems.Count > 0) SelectedGubun = GubunItems[0];
         }
-        catch { }
+        catch (Exception ex) { StatusText = "거래처구분 조회 실패: " + ex.Message; }
     }
 
     /// <summary>
