@@ -222,4 +222,34 @@ public class ReportTests
             Directory.Delete(home, true);
         }
     }
+
+    [Fact]
+    public async Task DailySums_Detail_FollowsTheTypeOfTheRowsShown()
+    {
+        await ResetAsync("mtig", "gere");
+        await Exec("INSERT INTO mtig (mgu,mday,no1,code,gs) VALUES (11,'2026-03-20',1,0,800),(21,'2026-03-20',2,0,500)");
+        // A day row of the default (daily, all types) result; the type is then switched to sales
+        // without searching again, so the grid still shows the rows of both types.
+        var rows = new DataTable();
+        rows.Columns.Add("mday");
+        rows.Rows.Add("2026-03-20");
+        var vm = new SitReportViewModel { ReportType = SitReportType.Sales };
+
+        await (Task)Call(vm, "LoadDetailAsync", rows.DefaultView[0])!;
+
+        Assert.Equal(new[] { "매입", "매출" }, vm.DetailRows.Select(r => r.MguText));
+    }
+
+    [Fact]
+    public async Task StockLevels_Storages_NameAnUnnamedStorageByItsNumber()
+    {
+        await ResetAsync("sangc");
+        await Exec("INSERT INTO sangc (scode,cno,cbo2) VALUES (1,1,NULL),(1,2,'본점')");
+
+        var vm = new JjgReportViewModel();
+        await (Task)Call(vm, "LoadStorageAsync")!;
+
+        Assert.Contains(vm.StorageList, s => s.Cno == 1 && s.Name == "01창고");
+        Assert.Contains(vm.StorageList, s => s.Cno == 2 && s.Name == "본점");
+    }
 }
