@@ -102,8 +102,8 @@ public static class SetgPrintRenderer
         // position.
         if (offsetX != 0 || offsetY != 0)
         {
-            Canvas.SetLeft(c, Alvolio.Windows.WPF.Print.PrintMm.Dip(offsetX));
-            Canvas.SetTop(c, Alvolio.Windows.WPF.Print.PrintMm.Dip(offsetY));
+            FixedPage.SetLeft(c, Alvolio.Windows.WPF.Print.PrintMm.Dip(offsetX));
+            FixedPage.SetTop(c, Alvolio.Windows.WPF.Print.PrintMm.Dip(offsetY));
         }
 
         // A FixedDocument accepts pages only inside a PageContent, and the IAddChild call attaches
