@@ -203,12 +203,12 @@ public static class OrderManagePrintRenderer
             if ((offsetX != 0 || offsetY != 0) && fp.Children.Count > 0)
             {
                 // The offsets are in millimetres. They are converted to device-independent pixels
-                // and set as Canvas.Left/Top on the page's one canvas; a pair of zeros skips this
+                // and set as FixedPage.Left/Top on the page's one canvas; a pair of zeros skips this
                 // step.
                 if (fp.Children[0] is Canvas cv)
                 {
-                    Canvas.SetLeft(cv, PrintMm.Dip(offsetX));
-                    Canvas.SetTop(cv, PrintMm.Dip(offsetY));
+                    FixedPage.SetLeft(cv, PrintMm.Dip(offsetX));
+                    FixedPage.SetTop(cv, PrintMm.Dip(offsetY));
                 }
             }
 
