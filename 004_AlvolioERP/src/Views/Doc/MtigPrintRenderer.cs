@@ -164,8 +164,8 @@ public static class MtigPrintRenderer
                 {
                     if (fixedPage.Children.Count > 0 && fixedPage.Children[0] is Canvas c)
                     {
-                        Canvas.SetLeft(c, PrintMm.Dip(offsetX));
-                        Canvas.SetTop(c, PrintMm.Dip(offsetY));
+                        FixedPage.SetLeft(c, PrintMm.Dip(offsetX));
+                        FixedPage.SetTop(c, PrintMm.Dip(offsetY));
                     }
                 }
                 // IAddChild.AddChild attaches the FixedPage as the PageContent's content before
@@ -200,11 +200,11 @@ public static class MtigPrintRenderer
             // Children[0] is that canvas.
             if (offsetX != 0 || offsetY != 0)
             {
-                // BuildPage는 Canvas 하나(Children[0])를 넣으므로 그것에 Canvas.Left/Top 오프셋 적용
+                // BuildPage는 Canvas 하나(Children[0])를 넣으므로 그것에 FixedPage.Left/Top 오프셋 적용
                 if (fixedPage.Children.Count > 0 && fixedPage.Children[0] is Canvas c)
                 {
-                    Canvas.SetLeft(c, PrintMm.Dip(offsetX));
-                    Canvas.SetTop(c, PrintMm.Dip(offsetY));
+                    FixedPage.SetLeft(c, PrintMm.Dip(offsetX));
+                    FixedPage.SetTop(c, PrintMm.Dip(offsetY));
                 }
             }
             var page = new PageContent();
