@@ -83,17 +83,17 @@ public partial class KenfPickerWindow : Window
         if (!string.IsNullOrEmpty(q))
         {
             // The number search is a lower bound, not equality: entering 1500 lists quotations
-            // with kcode 1500 or above, and with the descending order and limit that means the
-            // newest 200 of them; only the name and detail searches use the @q parameter.
+            // with kcode 1500 or above in ascending order, so 1500 comes first and the limit cuts
+            // the newest; only the name and detail searches use the @q parameter.
             var match = _field == 1 ? $"AND K.kcode >= {Calriren.CalrirenInt(q)} "
                       : _field == 2 ? "AND K.bg2 LIKE @q "
                       : "AND G.name LIKE @q ";  // 상호 = 거래처(gere.name)
             where += match;
         }
-        // Descending kcode plus LIMIT 200 keeps the latest 200 matches; the LEFT JOIN keeps
+        // Descending kcode (ascending in number mode) plus LIMIT 200 keeps 200 matches; the LEFT JOIN keeps
         // quotations that have no matching gere row.
         var dt = await CalrirenDB.DtAsync("SELECT K.kcode, K.kday, K.code, G.name, K.gs, K.vx, K.bg2, K.bigo2 FROM kenf K LEFT JOIN gere G ON K.code = G.code " + where +
-            "ORDER BY K.kcode DESC LIMIT 200", ("@q", like));
+            "ORDER BY K.kcode " + (_field == 1 && q.Length > 0 ? "ASC" : "DESC") + " LIMIT 200", ("@q", like));
         var rows = new List<Row>();
         foreach (System.Data.DataRow r in dt.Rows)
             rows.Add(new Row
