@@ -357,7 +357,7 @@ public partial class JumuViewModel : DirtyTrackingViewModel
         if (SearchMode == 0)   // 전표번호 이상
         {
             long no = Calriren.CalrirenInt(txt);
-            return base_ + $"WHERE K.jcode >= {no} ORDER BY K.jcode DESC LIMIT 200";
+            return base_ + $"WHERE K.jcode >= {no} ORDER BY K.jcode ASC LIMIT 200";
         }
         else if (SearchMode == 2)   // 프로젝트 명
         {
