@@ -430,7 +430,7 @@ public partial class KenfViewModel : DirtyTrackingViewModel
         if (SearchMode == 0)   // 전표번호 이상
         {
             long no = Calriren.CalrirenInt(txt);
-            return base_ + $"WHERE K.kcode >= {no} ORDER BY K.kcode DESC LIMIT 200";
+            return base_ + $"WHERE K.kcode >= {no} ORDER BY K.kcode ASC LIMIT 200";
         }
         else if (SearchMode == 2)   // 프로젝트 명
         {
