@@ -476,6 +476,7 @@ namespace Alvolio.ERP.ViewModels.Doc
 
             Xkey = xkey;
             IsNew = false;
+            StatusText = $"수정 모드 — {Xkey}";
 
             // The five loaders run strictly one after another: the header first, then Mtigs,
             // Osans, Ordbgs and Osps. None starts before the previous one has finished.
@@ -484,8 +485,6 @@ namespace Alvolio.ERP.ViewModels.Doc
             await LoadOsansAsync();
             await LoadOrdbgsAsync();
             await LoadOspsAsync();
-
-            StatusText = $"수정 모드 — {Xkey}";
         }
 
         /// <summary>Load the shipping classification (gcode, gname) from sag1.</summary>
