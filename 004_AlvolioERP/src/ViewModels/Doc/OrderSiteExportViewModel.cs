@@ -479,6 +479,7 @@ public partial class OrderSiteExportViewModel : ObservableObject
 
         // The window is shown before the load, and the title and focus are set once loading ends.
         await _floatingVm!.LoadAsync(row.Xkey);
+        if (_floatingWin == null) return;
         _floatingWin.Title = $"주문배송 — {row.Xkey}";
         _floatingWin.Activate();
     }
