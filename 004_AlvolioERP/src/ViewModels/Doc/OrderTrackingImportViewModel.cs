@@ -241,6 +241,7 @@ public partial class OrderTrackingImportViewModel : ObservableObject
         // Short or foreign packets are ignored, and the pending request keeps waiting for a
         // matching reply or the timeout.
         if (parts.Length < 3 || parts[0] != "ORD") return;
+        if (parts[2] == "O" && parts.ElementAtOrDefault(3)?.Split('\x12').ElementAtOrDefault(1) != _pendingXkey) return;
         // TrySetResult makes any second reply for the same request harmless.
         if (parts[2] == "O") _pendingTcs.TrySetResult("O:");
         else if (parts[2] == "E")
