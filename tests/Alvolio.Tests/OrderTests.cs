@@ -115,6 +115,11 @@ public class OrderTests : IAsyncLifetime
         Assert.Equal(("211", 6000m, Today), (box.Gcode, box.Bgem, box.Bdate));
         Assert.All(vm.Osans, o => Assert.Equal(1, o.Ock));
         Assert.Equal(6000m, vm.Obg1);
+
+        // removing the last box clears the running-cost totals
+        vm.SelectedOrdbg = box;
+        vm.DeleteOrdbg();
+        Assert.Equal((0m, 0m), (vm.Obg1, vm.Obg2));
     }
 
     [Fact]
@@ -165,6 +170,17 @@ public class OrderTests : IAsyncLifetime
             // the same file again: its lines are known orders now (U)
             await (Task)Call(vm, "BatchMatchAndBuildAsync", parse())!;
             Assert.All(vm.Boxes.SelectMany(b => b.Items), r => Assert.Equal("U", r.Ck));
+
+            // the order screen keeps the imported fee of an order without boxes
+            var order = new OrderManageViewModel(_link.App, _link.Tcp);
+            await order.LoadAsync(x1);
+            Assert.Equal(3000m, order.Obg1);
+            // saved again: the screen's own reply handling takes the reply for the box it waits on
+            var pending = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+            vm.GetType().GetField("_pendingXkey", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(vm, x2);
+            vm.GetType().GetField("_pendingTcs", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(vm, pending);
+            await _link.Tcp.SendAsync((string)Call(vm, "BuildOrdPacket", vm.Boxes[1], vm.CurrentGereCode)!);
+            Assert.Equal("O:", await pending.Task.WaitAsync(TimeSpan.FromSeconds(5)));
         }
         finally { File.Delete(path); }
     }
@@ -200,6 +216,9 @@ public class OrderTests : IAsyncLifetime
                 Assert.Contains("받는분", cells);
                 Assert.Contains(cells, c => c.Contains("서울시 중구 1"));
             }
+            // the Kyongdong CSV: one value under each of its 24 headers
+            var csv = ((IEnumerable<string>)Call(vm, "BuildCsvByCode", "211", vm.Rows.ToList())!).ToList();
+            Assert.All(csv, l => Assert.Equal(24, l.Split(',').Length));
         }
         finally { File.Delete(path); }
 
