@@ -375,4 +375,16 @@ public class DocTests : IAsyncLifetime
         await back.LoadAsync();
         Assert.Equal([("라벨상품", 3m), ("직접입력", 1m)], back.Items.Select(i => (i.Sname, i.Su)));
     }
+
+    [Fact]
+    public async Task ProfitStatement_ListsTheCustomersSalesOnly()
+    {
+        await CalrirenDB.ExecuteAsync("DELETE FROM mtig WHERE code IN (991561,991562)");
+        await CalrirenDB.ExecuteAsync("REPLACE INTO mtig (mgu,mday,no1,code,gs,vat,tgs) VALUES " +
+            "(21,@d,9961,991561,1000,100,1100),(21,@d,9962,991562,500,50,550)", ("@d", Today));
+        var vm = new PCallViewModel(_tcp, _app);
+        await vm.LoadAsync(991561);
+        var dt = await vm.GetWegatDataAsync();
+        Assert.Equal([9961], dt.Rows.Cast<System.Data.DataRow>().Select(r => Calriren.CalrirenInt(r["no1"])));
+    }
 }
