@@ -47,11 +47,10 @@ public static class DbV10Schema
     /// This minimal Access set creates only the ver table. Its plain CREATE TABLE and INSERT have
     /// no existence checks. Running them on a file that already has the table fails: the CREATE
     /// errors, and the INSERT would break the code primary key. The seed row here records version
-    /// '1.1', while the MySQL set records '1.0'. Any code that compares ver.ver to detect the
-    /// schema level will therefore see different values for the two back ends.
+    /// '1.0', the same value the MySQL set records.
     /// </summary>
     public static readonly string[] Mdb = new [] {
         "CREATE TABLE ver (  code INTEGER NOT NULL,  vname TEXT(50),  ver TEXT(4),  CONSTRAINT pk_ver PRIMARY KEY (code))",
-        "INSERT INTO ver (code, vname, ver) VALUES (1, '데이타표준버전', '1.1')"
+        "INSERT INTO ver (code, vname, ver) VALUES (1, '데이타표준버전', '1.0')"
     };
 }
