@@ -30,14 +30,10 @@ public static class DbV94Schema
         + $"  Primary Key(okey,scode,sn)) {EG} COMMENT = '세트구성품'",
     };
 
-    /// <summary>
-    /// The Access table omits the xkey and no1 columns that the MySQL osp has, so code using those
-    /// columns works only against MySQL.
-    /// </summary>
     public static readonly string[] Mdb = new[]
     {
         "CREATE TABLE osp ("
-        + "  okey TEXT(25) NOT NULL, scode INTEGER NOT NULL, sn INTEGER NOT NULL,"
+        + "  okey TEXT(25) NOT NULL, xkey TEXT(20), no1 INTEGER, scode INTEGER NOT NULL, sn INTEGER NOT NULL,"
         + "  ksc INTEGER, ss DOUBLE, osu DOUBLE, psu DOUBLE,"
         + "  bg TEXT(255), pck INTEGER,"
         + "  a_code INTEGER, a_tm TEXT(80), u_code INTEGER, u_tm TEXT(80),"
