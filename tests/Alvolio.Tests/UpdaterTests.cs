@@ -46,6 +46,27 @@ public class UpdaterTests
     }
 
     [Fact]
+    public void ProgramStillRunningAfterTheWait_LeavesTheInstallAlone()
+    {
+        var root = Directory.CreateTempSubdirectory("upd").FullName;
+        var install = Directory.CreateDirectory(Path.Combine(root, "app")).FullName;
+        var src = Directory.CreateDirectory(Path.Combine(root, "src")).FullName;
+        File.WriteAllText(Path.Combine(src, "a.txt"), "new a");
+        File.WriteAllText(Path.Combine(install, "a.txt"), "old a");
+        var zip = Path.Combine(root, "pkg.zip");
+        ZipFile.CreateFromDirectory(src, zip);
+        using var running = Process.Start("sleep", "60");
+        try
+        {
+            var (code, _) = RunUpdater(zip, install, Path.Combine(install, "run.sh"), running.Id.ToString());
+
+            Assert.Equal(1, code);
+            Assert.Equal("old a", File.ReadAllText(Path.Combine(install, "a.txt")));
+        }
+        finally { running.Kill(); }
+    }
+
+    [Fact]
     public void MissingZip_ExitsWithOne()
     {
         var root = Directory.CreateTempSubdirectory("upd").FullName;
