@@ -59,4 +59,16 @@ public class MallParserTests
         }
         finally { File.Delete(path); }
     }
+
+    [Fact]
+    public void Cafe24Json_OrderWithNullBuyerStillGivesItsRows()
+    {
+        var rows = new Cafe24ApiParser().ParseJson("""
+            {"orders":[{"order_id":"A1","buyer":null,"items":[{"product_name":"사과","quantity":2}]},
+                       {"order_id":"A2","buyer":{"cellphone":"010-1111-2222"},"items":[{"product_name":"배","quantity":1}]}]}
+            """);
+
+        Assert.Equal(new[] { "A1_001", "A2_001" }, rows.Select(r => r.Okey));
+        Assert.Equal(("", "010-1111-2222"), (rows[0].Jtel, rows[1].Jtel));
+    }
 }
