@@ -110,6 +110,15 @@ public class ShellTests
 
             Assert.Equal(("G01", "0212345678", "주문 A/B"), await kenf.Task.WaitAsync(TimeSpan.FromSeconds(5)));
             Assert.Equal(("S10", "1"), await item.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+
+            // A Korean name split across two reads arrives whole.
+            var split = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+            cmd.OpenKenfRequested += (_, _, n) => split.TrySetResult(n);
+            bytes = Encoding.UTF8.GetBytes("//CMD/OPEN_KENF/G01/02/주문\n");
+            await client.GetStream().WriteAsync(bytes.AsMemory(0, bytes.Length - 3));
+            await Task.Delay(300);
+            await client.GetStream().WriteAsync(bytes.AsMemory(bytes.Length - 3));
+            Assert.Equal("주문", await split.Task.WaitAsync(TimeSpan.FromSeconds(5)));
         }
         finally { cmd.Stop(); }
     }
