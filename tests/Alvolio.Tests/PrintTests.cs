@@ -80,6 +80,11 @@ public class PrintFormRepositoryTests
         Assert.Equal(("A7", 3), (moved!.PfName, moved.Items.Count));
         Assert.Equal(7, (await PrintFormRepository.LoadDefaultAsync(Type))!.PfCode); // a is still flagged default
         Assert.Equal(new[] { 2, 7 }, (await PrintFormRepository.LoadListAsync(Type)).Select(f => f.PfCode));
+
+        // A new form saved as the default takes the flag from the others.
+        await PrintFormRepository.InsertFormAsync(NewForm(3, "C", df: 1));
+        Assert.Equal("1", await CalrirenDB.ScalarAsync("SELECT COUNT(*) FROM printform WHERE pf_type=@t AND pf_df=1", ("@t", Type)));
+        Assert.Equal(3, (await PrintFormRepository.LoadDefaultAsync(Type))!.PfCode);
     }
 
     [Fact]
