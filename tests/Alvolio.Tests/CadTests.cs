@@ -86,6 +86,15 @@ public class CadTests
     }
 
     [Fact]
+    public void Sheet_dxf_keeps_a_multi_line_remark_in_one_text_value()
+    {
+        var text = DxfR12Writer.Build(SheetBuilder.Build(P, "t", Mats), P, "t", "첫째 줄\r\n둘째 줄", DateTime.Today);
+        var lines = text.Split("\r\n");
+        Assert.Contains("첫째 줄 둘째 줄", lines);
+        Assert.All(Enumerable.Range(0, lines.Length / 2), i => Assert.Matches("^ *-?[0-9]+$", lines[2 * i]));   // group codes stay on the even lines
+    }
+
+    [Fact]
     public void Layout_places_views_without_overlap_left_aligned_and_downwards()
     {
         var sheet = SheetBuilder.Build(P, "t", Mats);
