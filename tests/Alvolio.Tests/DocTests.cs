@@ -311,6 +311,24 @@ public class DocTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task InvoiceSearches_ShowNothingToAUserWithoutTheViewRight()
+    {
+        await CalrirenDB.ExecuteAsync("REPLACE INTO gere (code,name) VALUES (991523,'조회권한고객')");
+        await CalrirenDB.ExecuteAsync("REPLACE INTO tvat (mgu,kno,sno,mday,code,xgu) VALUES (21,'0101',991523,'2001-01-05',991523,0)");
+        await CalrirenDB.ExecuteAsync("REPLACE INTO tva (mgu,kno,sno,mday,code) VALUES (21,'0101',991523,'2001-01-05',991523)");
+        // perm_mode base with no granted codes: 세금.조회 is refused
+        var perm = new PermissionService(new AppState { PermMode = "base" });
+
+        var tax = new SetgSearchViewModel(new SetgViewModel(_tcp, _conn, _app), perm) { SearchText = "조회권한고객" };
+        await tax.SearchAsync();
+        Assert.Empty(tax.Rows);
+
+        var exempt = new SetaSearchViewModel(new SetaViewModel(_tcp, _conn, _app), perm) { SearchText = "조회권한고객" };
+        await exempt.SearchAsync();
+        Assert.Empty(exempt.Rows);
+    }
+
+    [Fact]
     public async Task WarehouseTransfer_SavedAsReceiptAndIssueAndDeleted()
     {
         var vm = new MsccViewModel(_tcp, _conn) { Cna = "본사→창고2" };
@@ -356,5 +374,17 @@ public class DocTests : IAsyncLifetime
         var back = new BarPrintViewModel(_tcp, _conn);
         await back.LoadAsync();
         Assert.Equal([("라벨상품", 3m), ("직접입력", 1m)], back.Items.Select(i => (i.Sname, i.Su)));
+    }
+
+    [Fact]
+    public async Task ProfitStatement_ListsTheCustomersSalesOnly()
+    {
+        await CalrirenDB.ExecuteAsync("DELETE FROM mtig WHERE code IN (991561,991562)");
+        await CalrirenDB.ExecuteAsync("REPLACE INTO mtig (mgu,mday,no1,code,gs,vat,tgs) VALUES " +
+            "(21,@d,9961,991561,1000,100,1100),(21,@d,9962,991562,500,50,550)", ("@d", Today));
+        var vm = new PCallViewModel(_tcp, _app);
+        await vm.LoadAsync(991561);
+        var dt = await vm.GetWegatDataAsync();
+        Assert.Equal([9961], dt.Rows.Cast<System.Data.DataRow>().Select(r => Calriren.CalrirenInt(r["no1"])));
     }
 }

@@ -430,7 +430,7 @@ public partial class KenfViewModel : DirtyTrackingViewModel
         if (SearchMode == 0)   // 전표번호 이상
         {
             long no = Calriren.CalrirenInt(txt);
-            return base_ + $"WHERE K.kcode >= {no} ORDER BY K.kcode DESC LIMIT 200";
+            return base_ + $"WHERE K.kcode >= {no} ORDER BY K.kcode ASC LIMIT 200";
         }
         else if (SearchMode == 2)   // 프로젝트 명
         {
@@ -1025,6 +1025,7 @@ public partial class KenfViewModel : DirtyTrackingViewModel
     public async Task InitFromJumuAsync(long jcode)
     {
         await NewAsync();   // 신규 초안 생성
+        if (!CanNewPerm()) return;
         Loading = true;
         try
         {

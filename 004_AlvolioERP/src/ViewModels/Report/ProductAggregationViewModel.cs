@@ -107,15 +107,16 @@ public partial class SuReportViewModel : ObservableObject {
                     GCode = Calriren.CalrirenNull(r["gcode"]),
                     GName = Calriren.CalrirenNull(r["gname"])
                 });
-            // The first group is preselected. If the query throws, the exception is discarded and
-            // SelectedSagu stays unset.
+            // The first group is preselected. If the query throws, the error goes to the status
+            // line and SelectedSagu stays unset.
             if (SaguItems.Count > 0) SelectedSagu = SaguItems[0];
-        } catch { }
+        } catch (Exception ex) { StatusText = "구분 목록 조회 실패: " + ex.Message; }
     }
 
     [RelayCommand]
     private async Task SearchAsync() {
         try {
+            var prevStatus = StatusText;
             StatusText = "조회중...";
             var baseDate = BaseDate;
 
@@ -230,7 +231,7 @@ public partial class SuReportViewModel : ObservableObject {
                 });
             // When the dialog gives no table, the method returns before any shown state changes,
             // so the previous result stays on screen.
-            if (dt is null) return;
+            if (dt is null) { StatusText = prevStatus; return; }
 
             // ③ 재고 계산: 역산 → 차감/가산
             // 즉, js에 hs로 시작해서 순차적으로 빼고 더함
