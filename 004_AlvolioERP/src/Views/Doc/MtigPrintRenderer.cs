@@ -1613,7 +1613,7 @@ public static class MtigPrintRenderer
         {
             // The marker sits in the first unused row: with 10 rows it is at 10 × 4.5 + 67.5 =
             // 112.5 mm; a full page of 27 rows gets none.
-            var afterY = (slice.Count * 4.5) + (double)67.5;
+            var afterY = (slice.Count * 4.5) + 67.5;
             PrintDraw.DrawTextCenter(canvas, xx + 48, 60, afterY, "※ 이  하  여  백 ※", 8, "", FamG, 4.5, null);
         }
         if (!isLast)
