@@ -461,8 +461,8 @@ namespace Alvolio.ERP.Views.Doc
             double ry = HeaderH;
             double gridH = HeaderH + RH * minRows;
 
-            PrintDraw.DrawRect(c, 8, y, fullBodyW, gridH, 1.3);
-            PrintDraw.DrawLine(c, 8, y + HeaderH, 202, y + HeaderH, 1.3);
+            PrintDraw.DrawRect(c, 8, y, fullBodyW, gridH, STR_THIN);
+            PrintDraw.DrawLine(c, 8, y + HeaderH, 202, y + HeaderH, STR_THIN);
 
             double lx = 8;
             foreach (var col in col_arr)
@@ -472,7 +472,7 @@ namespace Alvolio.ERP.Views.Doc
                 // The divider at x = 202 is skipped because the outer rectangle already draws that
                 // edge; the 0.01 tolerance absorbs rounding in the summed widths.
                 if (lx < 202 - 0.01)
-                    PrintDraw.DrawLine(c, lx, y, lx, y + gridH, 1.3);
+                    PrintDraw.DrawLine(c, lx, y, lx, y + gridH, STR_THIN);
             }
 
             for (int i = 0; i < minRows; i++)
@@ -481,7 +481,7 @@ namespace Alvolio.ERP.Views.Doc
 
                 // The last row needs no separator, since the rectangle's bottom edge closes it.
                 if (i < minRows - 1)
-                    PrintDraw.DrawLine(c, 8, py + RH, 202, py + RH, 1.3);
+                    PrintDraw.DrawLine(c, 8, py + RH, 202, py + RH, STR_THIN);
 
                 int dataIdx = startIndex + i;
                 if (dataIdx < lines.Count)
@@ -542,7 +542,7 @@ namespace Alvolio.ERP.Views.Doc
             bool isLastPage = (startIndex + drawCount >= lines.Count);
             if (isLastPage)
             {
-                PrintDraw.DrawRect(c, 8, y, fullBodyW, 6, 1.3);
+                PrintDraw.DrawRect(c, 8, y, fullBodyW, 6, STR_THIN);
                 // 합계 라벨 "합  계"를 x=165mm 위치
                 PrintDraw.DrawText(c, 165, y + 0.8, "합  계",
                     9.5, "R", fontBIU: "B");
