@@ -1,1 +1,0 @@
-namespace Alvolio.ERP.ViewModels.Doc;
