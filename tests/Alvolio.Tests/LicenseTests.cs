@@ -67,7 +67,7 @@ public sealed class LicenseServerFixture : IAsyncLifetime
     }
 }
 
-/// <summary>ERP licence check and update (issue 7) through LicenseCheckService and UpdateService against the stand-in.</summary>
+/// <summary>ERP licence check and update through LicenseCheckService and UpdateService against the stand-in.</summary>
 [Collection("db")]
 public class LicenseTests(LicenseServerFixture server) : IClassFixture<LicenseServerFixture>
 {

@@ -8,7 +8,7 @@ using Alvolio.ERP.ViewModels.Report;
 namespace Alvolio.Tests;
 
 /// <summary>
-/// ERP reports (issue 16) on seeded rows, through the report view models as the pages use them.
+/// ERP reports on seeded rows, through the report view models as the pages use them.
 /// Searches that run inside the busy dialog are followed through the query and the reshaping
 /// they run (private methods, reached by reflection); no WPF type is on any path.
 /// </summary>

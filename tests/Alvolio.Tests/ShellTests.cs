@@ -10,7 +10,7 @@ using Alvolio.ERP.ViewModels;
 
 namespace Alvolio.Tests;
 
-/// <summary>ERP start-up and shell jobs (issue 9), through the program's own services, no WPF type on the path.</summary>
+/// <summary>ERP start-up and shell jobs, through the program's own services, no WPF type on the path.</summary>
 [Collection("db")]
 public class ShellTests
 {
