@@ -60,21 +60,21 @@ public static class HouseQuantityCalculator
 
             // 계산필드 토큰 "@A0"/"@B1"/"@C0" → 코드명 길이 치환
             string ku = row.Ku, gs = row.Gs;
-            bool vbon = false;
+            bool kuChanged = false;
             string gk0 = row.Gk.Trim();
             switch (gk0)
             {
                 case "@A0":
                     ku = ReplaceLastKuToken(row.Ku, Rr);
-                    vbon = true;
+                    kuChanged = true;
                     break;
                 case "@B1":
                     ku = ReplaceLastKuToken(row.Ku, Rro);
-                    vbon = true;
+                    kuChanged = true;
                     break;
                 case "@C0":
                     ku = ReplaceLastKuToken(row.Ku, Rt);
-                    vbon = true;
+                    kuChanged = true;
                     break;
             }
 
@@ -128,7 +128,7 @@ public static class HouseQuantityCalculator
             // it.
             decimal su = Compute(gs);
             vals[row.N1] = su;
-            results.Add(new HouseQuantityResult(row.N1, ku, vbon, gk, su));
+            results.Add(new HouseQuantityResult(row.N1, ku, kuChanged, gk, su));
         }
 
         return results;
