@@ -89,10 +89,10 @@ public static class HouseQuantityCalculator
             }
 
             // Bracket pass: "[expr]" becomes a rounded or C/T/R value inline; with three parts the
-            // middle text and the part after the second '[' are held in folmout and, once a block
+            // middle text and the part after the second '[' are held in pendingExpr and, once a block
             // without '[' arrives, that text is appended and all of it is evaluated.
             var kBlocks = gs.Split(']');
-            string folmout = "";
+            string pendingExpr = "";
             if (kBlocks.Length > 1)
             {
                 gs = "";
@@ -102,8 +102,8 @@ public static class HouseQuantityCalculator
                     if (qTokens.Length > 2)
                     {
                         gs += qTokens[0];
-                        folmout += qTokens[1];
-                        folmout += Computestr(qTokens[2]);
+                        pendingExpr += qTokens[1];
+                        pendingExpr += Computestr(qTokens[2]);
                         continue;
                     }
                     if (qTokens.Length == 2)
@@ -112,11 +112,11 @@ public static class HouseQuantityCalculator
                         gs += Computestr(qTokens[1]);
                         continue;
                     }
-                    if (folmout != "")
+                    if (pendingExpr != "")
                     {
-                        folmout += kBlocks[k];
-                        gs += Computestr(folmout);
-                        folmout = "";
+                        pendingExpr += kBlocks[k];
+                        gs += Computestr(pendingExpr);
+                        pendingExpr = "";
                         continue;
                     }
                     gs += kBlocks[k];
