@@ -163,7 +163,6 @@ public static class HouseGeometry
         {
             throw new ArgumentException("arcPerSpan 은 2 이상", nameof(arcPerSpan));
         }
-        const int wallN = 8;
         var B = SpanWidth(p, r);
         var h = p.Hg1;
         var rise = p.Hg2;
@@ -173,7 +172,7 @@ public static class HouseGeometry
         {
             // The left wind wall runs k = 0..8 and ends at (0, Hg1), which stands in for the
             // (0,0),(0,h) pair used when there is no wall.
-            for (int i = 0; i <= wallN; i++) list.Add(WindWallLeft(p, r, i));
+            for (int i = 0; i <= PlacementRules.WindWallSegments; i++) list.Add(WindWallLeft(p, r, i));
         }
         else
         {
@@ -196,7 +195,7 @@ public static class HouseGeometry
         if (r.WindWall > 0)
         {
             // Starts at 1 because WindWallRight k=0 is (Width, Hg1), which is already added.
-            for (int i = 1; i <= wallN; i++) list.Add(WindWallRight(p, r, i));
+            for (int i = 1; i <= PlacementRules.WindWallSegments; i++) list.Add(WindWallRight(p, r, i));
         }
         else
         {
@@ -211,7 +210,6 @@ public static class HouseGeometry
     /// </summary>
     public static IReadOnlyList<IReadOnlyList<Pt>> GablePieces(HouseParams p, PlacementRules r, int arcPerSpan = 24)
     {
-        const int wallN = 8;
         var B = SpanWidth(p, r);
         var h = p.Hg1;
         var rise = p.Hg2;
@@ -221,7 +219,7 @@ public static class HouseGeometry
         if (r.WindWall > 0)
         {
             var tri = new List<Pt> { new(0, 0) };
-            for (int k = 0; k <= wallN; k++) tri.Add(WindWallLeft(p, r, k));
+            for (int k = 0; k <= PlacementRules.WindWallSegments; k++) tri.Add(WindWallLeft(p, r, k));
             list.Add(Ccw(tri));
         }
         for (int i = 0; i < r.Spans; i++)
@@ -241,7 +239,7 @@ public static class HouseGeometry
         if (r.WindWall > 0)
         {
             var tri = new List<Pt> { new(W, 0) };
-            for (int k = 0; k <= wallN; k++) tri.Add(WindWallRight(p, r, k));
+            for (int k = 0; k <= PlacementRules.WindWallSegments; k++) tri.Add(WindWallRight(p, r, k));
             list.Add(Ccw(tri));
         }
         return list;
