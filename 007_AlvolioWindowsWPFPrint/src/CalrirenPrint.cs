@@ -86,7 +86,7 @@ public static class CalrirenPrint
     /// <summary>다중 행 텍스트 (각 행 높이 = CalrirenHeight(size)). '\n' 구분자.</summary>
     public static void CalrirenTextM(Canvas c, double x, double y, string text,
         double mSize = 9, string mLRMT = "L", Brush mColor = null, string mFontBIU = "",
-        double mHeigh = 0, string fontFamily = null)
+        double mHeight = 0, string fontFamily = null)
     {
         if (string.IsNullOrEmpty(text)) return;
         var lines = text.Split('\n');
@@ -95,9 +95,9 @@ public static class CalrirenPrint
         // every line gets the same spacing whatever it contains.
         double lineH = Print.CalrirenText.PxToMm(Print.CalrirenText.CalrirenHeight("가", sz, false, false, null));
         double totalH = lineH * lines.Length;
-        // A positive mHeigh centres the whole block vertically in that height; the block can start
-        // above y if it is taller than mHeigh.
-        double curY = mHeigh > 0 ? y + (mHeigh - totalH) / 2 : y;
+        // A positive mHeight centres the whole block vertically in that height; the block can start
+        // above y if it is taller than mHeight.
+        double curY = mHeight > 0 ? y + (mHeight - totalH) / 2 : y;
         string align = AlignStr(mLRMT);
         foreach (string ln in lines)
         {
