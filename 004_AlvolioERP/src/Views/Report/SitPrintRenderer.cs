@@ -170,7 +170,7 @@ public static class SitPrintRenderer
         double schedRow = 0.5;
         double schedSide = 1.0;
         // The grid box is always 27 rows tall (26 with page sums), even on a shorter last page, so
-        // the total row sits at the same height on every page: 40 + 27 × 6 = 202 mm.
+        // the total row sits at the same height on every page: 40 + 27 × 6 = 202 mm, or 196 mm with page sums.
         PrintDraw.DrawBoxB(cvs, 10d, dataY, 6, gridRows,
                            new[] { 2d, schedRow, schedSide }, colW, new string[colW.Length], 8.5);
         // 합계행은 데이터 영역 박스 바로 아래 6mm에 인쇄한다.
