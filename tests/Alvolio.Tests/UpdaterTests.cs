@@ -17,18 +17,28 @@ public class UpdaterTests
         return (p.ExitCode, output);
     }
 
-    [Fact]
-    public void Update_CopiesFiles_RemovesZip_RestartsProgram()
+    /// <summary>An install folder holding an old a.txt and a package zip with a new a.txt, plus what <paramref name="more"/> adds to the package.</summary>
+    private static (string Root, string Install, string Zip) Package(Action<string>? more = null)
     {
         var root = Directory.CreateTempSubdirectory("upd").FullName;
         var install = Directory.CreateDirectory(Path.Combine(root, "app")).FullName;
         var src = Directory.CreateDirectory(Path.Combine(root, "src")).FullName;
         File.WriteAllText(Path.Combine(src, "a.txt"), "new a");
-        Directory.CreateDirectory(Path.Combine(src, "sub"));
-        File.WriteAllText(Path.Combine(src, "sub", "b.txt"), "new b");
+        more?.Invoke(src);
         File.WriteAllText(Path.Combine(install, "a.txt"), "old a");
         var zip = Path.Combine(root, "pkg.zip");
         ZipFile.CreateFromDirectory(src, zip);
+        return (root, install, zip);
+    }
+
+    [Fact]
+    public void Update_CopiesFiles_RemovesZip_RestartsProgram()
+    {
+        var (root, install, zip) = Package(src =>
+        {
+            Directory.CreateDirectory(Path.Combine(src, "sub"));
+            File.WriteAllText(Path.Combine(src, "sub", "b.txt"), "new b");
+        });
 
         var marker = Path.Combine(root, "restarted.txt");
         var exe = Path.Combine(install, "run.sh");
@@ -48,13 +58,7 @@ public class UpdaterTests
     [Fact]
     public void ProgramStillRunningAfterTheWait_LeavesTheInstallAlone()
     {
-        var root = Directory.CreateTempSubdirectory("upd").FullName;
-        var install = Directory.CreateDirectory(Path.Combine(root, "app")).FullName;
-        var src = Directory.CreateDirectory(Path.Combine(root, "src")).FullName;
-        File.WriteAllText(Path.Combine(src, "a.txt"), "new a");
-        File.WriteAllText(Path.Combine(install, "a.txt"), "old a");
-        var zip = Path.Combine(root, "pkg.zip");
-        ZipFile.CreateFromDirectory(src, zip);
+        var (_, install, zip) = Package();
         using var running = Process.Start("sleep", "60");
         try
         {
