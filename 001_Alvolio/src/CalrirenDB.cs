@@ -112,8 +112,8 @@ namespace Alvolio
             _connStr = $"Server={DB_Host};Port={portUsed};Database={DB_DB};" +
                        $"Uid={dbUser};Pwd={dbPw};" +
                        $"CharSet=utf8;" +
-                       $"AllowPublicKeyRetrieval=true;" +
-                       $"SslMode=None;" +
+                       $"AllowPublicKeyRetrieval=false;" +
+                       $"SslMode=Preferred;" +
                        $"OldGuids=true;";
             CalrirenLog.Write($"CalrirenDB.Init: ver={DB_Ver} host={DB_Host} db={DB_DB} fields={IniFieldCount} port={PortUsed} defaultAccount={UsedDefaultAccount}");
         }
