@@ -25,8 +25,8 @@ public static class HouseMasterDb
                 Password = f.Length > 4 ? f[4] : defaultAcc[1],
                 Port = f.Length > 5 && uint.TryParse(f[5], out var port) ? port : 3306,
                 CharacterSet = "utf8",
-                AllowPublicKeyRetrieval = true,
-                SslMode = MySqlSslMode.None,
+                AllowPublicKeyRetrieval = false,
+                SslMode = MySqlSslMode.Preferred,
             }.ConnectionString;
         }
     }
