@@ -55,7 +55,8 @@ public static class DbV90Schema
     };
 
     /// <summary>
-    /// Access counterpart. prtset only gains the com column, and its primary key is left unchanged.
+    /// Access counterpart. prtset gains the com column, its rows take com 0 and its primary key is
+    /// rebuilt as (pgn, com, nn).
     /// The kenf and jumu com columns start as NULL on existing rows.
     /// </summary>
     public static readonly string[] Mdb = new[]
@@ -69,6 +70,9 @@ public static class DbV90Schema
         "ALTER TABLE kenf ADD COLUMN com INTEGER",
         "ALTER TABLE jumu ADD COLUMN com INTEGER",
         "ALTER TABLE prtset ADD COLUMN com INTEGER",
+        "UPDATE prtset SET com = 0 WHERE com IS NULL",
+        "ALTER TABLE prtset DROP CONSTRAINT pk_prtset",
+        "ALTER TABLE prtset ADD CONSTRAINT pk_prtset PRIMARY KEY (pgn, com, nn)",
         "CREATE TABLE mscc (  mday TEXT(10) NOT NULL, no1 INTEGER NOT NULL,  cna TEXT(200), bigo TEXT(255),  CONSTRAINT pk_mscc PRIMARY KEY (mday, no1))",
     };
 }

@@ -26,7 +26,8 @@ public static class DbV90Schema
     /// <summary>
     /// Appended to the MySQL CREATE TABLE statements. The Access ALTERs add plain nullable cno and
     /// com columns with no default, so existing Access rows hold NULL where MySQL rows hold 0. A
-    /// query matching com = 0 or cno = 0 will therefore not find those Access rows.
+    /// query matching com = 0 or cno = 0 will therefore not find those Access rows. prtset's rows
+    /// are the exception: they take com 0 before its Access key is rebuilt as (pgn, com, nn).
     /// </summary>
     const string EG = "ENGINE=MyISAM DEFAULT CHARSET=utf8";
 
@@ -84,6 +85,9 @@ public static class DbV90Schema
         "ALTER TABLE kenf ADD COLUMN com INTEGER",
         "ALTER TABLE jumu ADD COLUMN com INTEGER",
         "ALTER TABLE prtset ADD COLUMN com INTEGER",
+        "UPDATE prtset SET com = 0 WHERE com IS NULL",
+        "ALTER TABLE prtset DROP CONSTRAINT pk_prtset",
+        "ALTER TABLE prtset ADD CONSTRAINT pk_prtset PRIMARY KEY (pgn, com, nn)",
 
         "CREATE TABLE mscc (" +
         "  mday TEXT(10) NOT NULL, no1 INTEGER NOT NULL," +
