@@ -358,6 +358,24 @@ public class DocTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task WarehouseTransfer_KeepsTheQuotesOfItsName()
+    {
+        var vm = new MsccViewModel(_tcp, _conn) { Cna = "2'' 관 이동" };
+        vm.Items.Clear();
+        vm.Items.Add(new MsccItem { No1 = 1, Sname = "관", Su = 1, Tg = 100, Tgem = 100 });
+        string Lines(string mgu, string cno) => Build(vm, "BuildMguPacket", mgu, Today, 0L, Today.Replace("-", ""), 0L, "01", cno, vm.Cna);
+        string head = string.Join('\x12', "15", Today, "0", "01", "01", "01", "02") + "\x0E"
+            + "insert into mscc (mday,no1,cna,bigo)\x0E" + string.Join('\x12', "(", Today, "0", vm.Cna.Replace("'", "''"), "", ")");
+        string reply = await ThroughAsync(vm, "A", string.Join('\x11', "MSCC", "150", "A", head, Lines("15", "02"), Lines("25", "01")));
+        Assert.StartsWith("O:", reply);
+        int no1 = int.Parse(reply[2..], CultureInfo.InvariantCulture);
+
+        Assert.Equal("입고:2'' 관 이동", await CalrirenDB.ScalarAsync("SELECT bigo FROM mtig WHERE mgu=15 AND mday=@d AND no1=@n", ("@d", Today), ("@n", no1)));
+        Assert.StartsWith("O:", await ThroughAsync(vm, "D",
+            string.Join('\x11', "MSCC", "150", "D", string.Join('\x12', Today, no1, "01", "01", "01", "02"))));
+    }
+
+    [Fact]
     public async Task BarcodeLabels_SavedOverThePreviousListAndReloaded()
     {
         await CalrirenDB.ExecuteAsync("REPLACE INTO sang (scode,sname,kug,unit) VALUES (991531,'라벨상품','500g','EA')");

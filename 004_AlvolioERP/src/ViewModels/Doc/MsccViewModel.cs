@@ -421,7 +421,7 @@ public partial class MsccViewModel : DirtyTrackingViewModel
             msccSb.Append("insert into mscc (mday,no1,cna,bigo)");
             msccSb.Append('\x0E');
             msccSb.Append('(').Append('\x12').Append(mday).Append('\x12').Append(no1)
-                  .Append('\x12').Append(Cna).Append('\x12').Append(Bigo).Append('\x12').Append(')');
+                  .Append('\x12').Append(EscQ(Cna)).Append('\x12').Append(EscQ(Bigo)).Append('\x12').Append(')');
 
             // mgu=15 (도착 = 입고): com=도착회사, cno=도착창고
             string pkt15 = BuildMguPacket("15", mday, no1, mdayN, no1, tc2, tn2, Cna);
@@ -493,7 +493,7 @@ public partial class MsccViewModel : DirtyTrackingViewModel
         sb.Append('(').Append('\x12').Append(mgu).Append('\x12').Append(mday).Append('\x12').Append(no1).Append('\x12')
           .Append(key).Append('\x12').Append(0).Append('\x12').Append(0).Append('\x12').Append(0).Append('\x12').Append(0).Append('\x12')
           .Append(0).Append('\x12').Append(0).Append('\x12').Append(0).Append('\x12').Append(0).Append('\x12').Append(0).Append('\x12')
-          .Append(comment + cna).Append('\x12').Append(0).Append('\x12').Append(0).Append('\x12').Append(comStr).Append('\x12').Append(cnoStr).Append('\x12')
+          .Append(EscQ(comment + cna)).Append('\x12').Append(0).Append('\x12').Append(0).Append('\x12').Append(comStr).Append('\x12').Append(cnoStr).Append('\x12')
           .Append(')').Append('\x0E');
 
         sb.Append("insert into tsan (mgu,mday,no1,no2,mkey,scode,sname,kug,unit,su,tg,tgem,ig,igem,prt,pbg,idno,icode,bg,cno)").Append('\x0E');
