@@ -376,6 +376,18 @@ public class DocTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task TransferAndProductionSlips_KeepTheDayPickedInTheDatePicker()
+    {
+        var day = new DateTime(2001, 3, 5);
+        await CalrirenDB.ExecuteAsync("DELETE FROM mscc WHERE mday='2001-03-05'");
+        await CalrirenDB.ExecuteAsync("DELETE FROM mssg WHERE mday='2001-03-05'");
+        var mscc = new MsccViewModel(_tcp, _conn) { Mday = day };
+        var mssg = new MssgViewModel(_tcp, _conn, _app) { Mday = day };
+        for (int i = 0; i < 100 && (mscc.StatusText != "신규" || mssg.StatusText != "신규"); i++) await Task.Delay(50);
+        Assert.Equal((day, day), (mscc.Mday, mssg.Mday));
+    }
+
+    [Fact]
     public async Task BarcodeLabels_SavedOverThePreviousListAndReloaded()
     {
         await CalrirenDB.ExecuteAsync("REPLACE INTO sang (scode,sname,kug,unit) VALUES (991531,'라벨상품','500g','EA')");

@@ -274,10 +274,10 @@ public partial class MsccViewModel : DirtyTrackingViewModel
         UpdateTotals();
     }
 
-    private void PrepareNew()
+    private void PrepareNew(DateTime? day = null)
     {
         No1        = 0;
-        Mday       = DateTime.Today;
+        Mday       = day ?? DateTime.Today;
         Cna        = "";
         Bigo       = "";
         TotalAmount = 0m;
@@ -296,7 +296,7 @@ public partial class MsccViewModel : DirtyTrackingViewModel
     private async Task OnDateChangedAsync()
     {
         await LoadRecordListAsync();
-        PrepareNew();
+        PrepareNew(Mday);
     }
 
     partial void OnMdayChanged(DateTime value)

@@ -304,13 +304,13 @@ public partial class MssgViewModel : DirtyTrackingViewModel
         UpdateTotals();
     }
 
-    private void PrepareNew()
+    private void PrepareNew(DateTime? day = null)
     {
         Loading = true;
         try
         {
             No1       = 0;
-            Mday      = DateTime.Today;
+            Mday      = day ?? DateTime.Today;
             Jna       = "";
             Bigo      = "";
             Gss  = 0m;
@@ -366,7 +366,7 @@ public partial class MssgViewModel : DirtyTrackingViewModel
         }
         else
         {
-            PrepareNew();
+            PrepareNew(Mday);
         }
     }
 
