@@ -527,14 +527,14 @@ public partial class MssgViewModel : DirtyTrackingViewModel
             "처리확인", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
             return;
 
-        // Pbg stores production order link e.g. /1/0190/
+        // Consumption Pbg starts with its production row number, e.g. 10=수율95 or 3*skk (CalcConsumption)
         // Group consumption costs by production index from Pbg prefix
         var costsByProd = new Dictionary<int, decimal>();
         int prevPrcNo = 1;
         foreach (var c in ConsumptionItems.Where(c => !c.IsEmpty))
         {
             int prcNo;
-            if (string.IsNullOrEmpty(c.Pbg) || !int.TryParse(c.Pbg.AsSpan(0, 1), out prcNo) || prcNo == 0)
+            if (string.IsNullOrEmpty(c.Pbg) || !int.TryParse(string.Concat(c.Pbg.TakeWhile(char.IsDigit)), out prcNo) || prcNo == 0)
                 prcNo = prevPrcNo;
             if (!costsByProd.ContainsKey(prcNo)) costsByProd[prcNo] = 0m;
             costsByProd[prcNo] += c.Tgem;
