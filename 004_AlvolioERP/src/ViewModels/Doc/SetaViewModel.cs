@@ -411,9 +411,14 @@ public partial class SetaViewModel : DirtyTrackingViewModel
         if (_isNewMode)
         {
             string knoCalc = string.IsNullOrEmpty(Kno) ? Mday.ToString("yyMM") : Kno;
-            string maxSno = await CalrirenDB.ScalarAsync(
-                "SELECT COALESCE(MAX(sno),0) FROM tva WHERE mgu=@m AND kno=@k",
-                ("@m", Mgu), ("@k", knoCalc));
+            string maxSno;
+            try
+            {
+                maxSno = await CalrirenDB.ScalarAsync(
+                    "SELECT COALESCE(MAX(sno),0) FROM tva WHERE mgu=@m AND kno=@k",
+                    ("@m", Mgu), ("@k", knoCalc));
+            }
+            catch (Exception ex) { StatusText = $"저장 예외: {ex.Message}"; return; }
             Sno = (int.TryParse(maxSno, out int ms) ? ms : 0) + 1;
         }
 
