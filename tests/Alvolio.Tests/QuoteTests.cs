@@ -95,6 +95,20 @@ public class QuoteTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Quote_ManualVatReloaded()
+    {
+        var vm = NewQuote();
+        vm.Vx = 4;      // 수정: the VAT is typed in
+        vm.Vat = 5000m;
+        long kcode = await SendAsync(Build(vm, "BuildSavePacket", "A", 0L, (long)Code));
+
+        var back = new KenfViewModel(_link.Tcp, _link.Conn, _link.App);
+        await back.LoadRecordAsync(kcode);
+        Assert.Equal((4, 53000m, 5000m, 58000m), (back.Vx, back.Gs, back.Vat, back.Hap));
+        await SendAsync(Build(back, "BuildDeletePacket", kcode));
+    }
+
+    [Fact]
     public async Task OrderForm_SavedWithDeliveryDateAndReloaded()
     {
         var vm = new JumuViewModel(_link.Tcp, _link.Conn, _link.App)

@@ -493,6 +493,7 @@ public partial class KenfViewModel : DirtyTrackingViewModel
             Bg          = Calriren.CalrirenNull(hr["bg"]);
             Gubu        = Calriren.CalrirenInt(hr["gubu"]);
             Vx          = Calriren.CalrirenInt(hr["vx"]);
+            Vat         = Calriren.CalrirenDec(hr["vat"]);
             IsPrintLocked = dtH.Columns.Contains("prtck") && Calriren.CalrirenInt(hr["prtck"]) == 1;
 
             // 회사(sup) 콤보 — 견적서의 com 으로 매칭
