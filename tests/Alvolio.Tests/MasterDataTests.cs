@@ -125,6 +125,28 @@ public class MasterDataTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task ProductEdit_KeepsItsCategoryWhenTheCategoryListLoadsLast()
+    {
+        await CalrirenDB.ExecuteAsync("DELETE FROM sagu WHERE gcode='986'");
+        await CalrirenDB.ExecuteAsync("DELETE FROM sang WHERE scode=980403");
+        await CalrirenDB.ExecuteAsync("INSERT INTO sagu (gcode, gname) VALUES ('986', '분류986')");
+        await CalrirenDB.ExecuteAsync("INSERT INTO sang (scode, gcode, sname) VALUES (980403, '986', '분류상품')");
+        // the category list's query waits on the table until the product has had its chance to load
+        await using var lockConn = CalrirenDB.NewConn();
+        await lockConn.OpenAsync();
+        await new MySqlConnector.MySqlCommand("LOCK TABLES sagu WRITE", lockConn).ExecuteNonQueryAsync();
+        var vm = new ProductEditViewModel(_link.App, _link.Tcp, _link.Conn);
+        var init = vm.InitializeAsync("수정", 980403);
+        await Task.WhenAny(init, Task.Delay(1000));
+        await new MySqlConnector.MySqlCommand("UNLOCK TABLES", lockConn).ExecuteNonQueryAsync();
+        await init;
+        for (int i = 0; i < 50 && !vm.GubunItems.Any(g => g.Gcode == 986); i++) await Task.Delay(50);
+
+        Assert.Equal(986, vm.SelectedGubun?.Gcode);
+        Assert.False(vm.IsDirty);
+    }
+
+    [Fact]
     public async Task CategoryCode_AddedThroughTheServerAndListed_ServerErrorShown()
     {
         await CalrirenDB.ExecuteAsync("DELETE FROM sagu WHERE gcode='987'");

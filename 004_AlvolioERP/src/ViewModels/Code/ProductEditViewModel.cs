@@ -77,6 +77,7 @@ public partial class ProductEditViewModel : DirtyTrackingViewModel
 
     private TaskCompletionSource<string>? _pendingTcs;
     private string _pendingGu = "";
+    private readonly Task _gubunLoad;
 
     public ProductEditViewModel(AppState appState, TcpClientService tcp, ConnectionService connection)
     {
@@ -85,7 +86,7 @@ public partial class ProductEditViewModel : DirtyTrackingViewModel
         _connection = connection;
         _tcp.PacketReceived += OnTcpPacket;
 
-        _ = LoadGubunAsync();
+        _gubunLoad = LoadGubunAsync();
         _ = LoadCodeTablesAsync();
 
         WeakReferenceMessenger.Default.Register<ProductCjjUpdatedMessage>(this, (_, m) =>
@@ -190,6 +191,7 @@ public partial class ProductEditViewModel : DirtyTrackingViewModel
     {
         try
         {
+            await _gubunLoad;
             int sno = StorageNo;
             // legacy: sang + sangc(현재창고)와 LEFT JOIN -> 창고 재고 바인딩
             var dt = await CalrirenDB.DtAsync(
