@@ -147,6 +147,17 @@ public class MasterDataTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task CustomerTradeCount_CountsTheCustomersSlips()
+    {
+        await CalrirenDB.ExecuteAsync("DELETE FROM mtig WHERE mgu=21 AND mday='2026-01-06' AND no1=980204");
+        await CalrirenDB.ExecuteAsync("INSERT INTO mtig (mgu, mday, no1, code) VALUES (21, '2026-01-06', 980204, 980204)");
+        var vm = new CustomerEditViewModel(_link.App, _link.Tcp, _link.Conn);
+
+        // DeleteAsync refuses a customer whose count is above 0
+        Assert.Equal(1, await (Task<int>)Call(vm, "GetTradeCountAsync", 980204L)!);
+    }
+
+    [Fact]
     public async Task CategoryCode_AddedThroughTheServerAndListed_ServerErrorShown()
     {
         await CalrirenDB.ExecuteAsync("DELETE FROM sagu WHERE gcode='987'");

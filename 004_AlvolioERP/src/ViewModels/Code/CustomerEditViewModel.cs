@@ -411,8 +411,9 @@ namespace Alvolio.ERP.ViewModels.Code
 
             if (!RequireServer()) return;
 
-            // 거래 존재 체크: mtig, kenf, jumu, ssg
+            // 거래 존재 체크: mtig, kenf, jumu (확인 실패 -1 이면 삭제 안 함)
             int tradeCount = await GetTradeCountAsync(curCode);
+            if (tradeCount < 0) { StatusText = "거래 확인 실패 — 삭제 불가합니다."; return; }
             if (tradeCount > 0)
             {
                 MessageBox.Show($"거래 {tradeCount}건 존재 — 삭제 불가합니다.",
@@ -647,11 +648,10 @@ namespace Alvolio.ERP.ViewModels.Code
                 SELECT
                   (SELECT COUNT(*) FROM mtig WHERE code={code}) +
                   (SELECT COUNT(*) FROM kenf WHERE code={code}) +
-                  (SELECT COUNT(*) FROM jumu WHERE code={code}) +
-                  (SELECT COUNT(*) FROM ssg  WHERE code={code}) AS cnt");
+                  (SELECT COUNT(*) FROM jumu WHERE code={code}) AS cnt");
                 return Calriren.CalrirenInt(v);
             }
-            catch { return 0; }
+            catch { return -1; }
         }
 
         // ── TCP 응답 처리 ─────────────────────────────────────────
