@@ -125,6 +125,23 @@ public class MasterDataTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task ProductDelete_RemovesTheProductAndItsStorageRows()
+    {
+        await CalrirenDB.ExecuteAsync("DELETE FROM sang WHERE scode IN (980401, 980402)");
+        await CalrirenDB.ExecuteAsync("DELETE FROM sangc WHERE scode IN (980401, 980402)");
+        await CalrirenDB.ExecuteAsync("INSERT INTO sang (scode, sname) VALUES (980401, '삭제상품1'), (980402, '삭제상품2')");
+        await CalrirenDB.ExecuteAsync("INSERT INTO sangc (scode, cno, cjg) VALUES (980401, 1, 3), (980402, 1, 5)");
+        var edit = new ProductEditViewModel(_link.App, _link.Tcp, _link.Conn);
+        var hub = new ProductHubViewModel(_link.App, _link.Tcp, _link.Conn, new ImgSangRepository(), new FileService(_link.Tcp));
+
+        // the replies OnTcpPacket takes for a delete: SANG␑rc␑O␑D␒code…
+        Assert.StartsWith("SANG\u0011320\u0011O\u0011D\u0012980401", await SendAndWaitAsync((string)Call(edit, "BuildDeletePacket", 980401L)!, "SANG"));
+        Assert.StartsWith("SANG\u0011320\u0011O\u0011D\u0012980402", await SendAndWaitAsync((string)Call(hub, "BuildDeletePacket", 980402L)!, "SANG"));
+        Assert.Equal("0", await CalrirenDB.ScalarAsync("SELECT COUNT(*) FROM sang WHERE scode IN (980401, 980402)"));
+        Assert.Equal("0", await CalrirenDB.ScalarAsync("SELECT COUNT(*) FROM sangc WHERE scode IN (980401, 980402)"));
+    }
+
+    [Fact]
     public async Task ProductEdit_KeepsItsCategoryWhenTheCategoryListLoadsLast()
     {
         await CalrirenDB.ExecuteAsync("DELETE FROM sagu WHERE gcode='986'");
