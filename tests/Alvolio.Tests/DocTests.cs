@@ -118,6 +118,31 @@ public class DocTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task CashSlipAndBook_DateChangedDuringALoad_ShowTheNewDate()
+    {
+        var next = DateTime.Today.AddDays(1);
+        await CalrirenDB.ExecuteAsync("DELETE FROM jepo WHERE jdate IN (@d,@n)", ("@d", Today), ("@n", next.ToString("yyyy-MM-dd")));
+        await CalrirenDB.ExecuteAsync("INSERT INTO jepo (jdate,gu,no1,no2,gu1,code,id,tg,ig) VALUES (@d,'9',1,0,'0','411','01',0,5000)", ("@d", Today));
+        var book = new Hen2ViewModel(_tcp, _conn);
+        var slip = new HenViewModel(_tcp, _conn);
+
+        // another session holds jepoh, so both loads of today are still running when the date changes
+        await using var hold = CalrirenDB.NewConn();
+        await hold.OpenAsync();
+        await new MySqlConnector.MySqlCommand("LOCK TABLES jepoh WRITE", hold).ExecuteNonQueryAsync();
+        var loads = new[] { book.LoadAsync(), slip.LoadAsync() };
+        book.Jdate = next;
+        // the cash slip: the date set as the date picker sets it, then loaded as OnJdateChanged loads it
+        typeof(HenViewModel).GetField("_jdate", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(slip, next);
+        await slip.LoadAsync();
+        await new MySqlConnector.MySqlCommand("UNLOCK TABLES", hold).ExecuteNonQueryAsync();
+        await Task.WhenAll(loads);
+
+        Assert.DoesNotContain(book.Items, i => i.CodeId != "");
+        Assert.DoesNotContain(slip.Items, i => i.CodeId != "");
+    }
+
+    [Fact]
     public async Task ServiceRecord_SavedWithNewNumberAndReloaded()
     {
         await CalrirenDB.ExecuteAsync("REPLACE INTO gere (code,name) VALUES (991501,'서비스고객')");

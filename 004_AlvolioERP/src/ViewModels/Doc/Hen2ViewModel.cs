@@ -46,6 +46,7 @@ public partial class Hen2ViewModel : ObservableObject
 
     private TaskCompletionSource<string>? _pendingTcs;   // "O:" 또는 "E:msg"
     private string _pendingGu = "";   // "A"=저장, "D"=삭제
+    private bool _reloadPending;      // 조회 중 날짜 변경 → 조회가 끝난 뒤 다시 조회
 
     // ── 생성자 ───────────────────────────────────────
 
@@ -109,7 +110,7 @@ public partial class Hen2ViewModel : ObservableObject
             }
             await p.RefreshLockBaseDateAsync();
         }
-        if (IsBusy) return;
+        if (IsBusy) { _reloadPending = true; return; }
         IsBusy = true;
         try
         {
@@ -176,6 +177,7 @@ public partial class Hen2ViewModel : ObservableObject
             StatusText = $"조회 오류: {ex.Message}";
         }
         finally { IsBusy = false; }
+        if (_reloadPending) { _reloadPending = false; await LoadAsync(); }
     }
 
     // ── 2. 행 추가 / 삽입 (InsRow) ───────────────────

@@ -40,6 +40,7 @@ public partial class HenViewModel : DirtyTrackingViewModel
     // ── 완료 대기 상태 ────────────────────────────────────
     private TaskCompletionSource<string>? _pendingTcs;
     private string _pendingGu = "";
+    private bool _reloadPending;      // 조회 중 날짜 변경 → 조회가 끝난 뒤 다시 조회
 
     public HenViewModel(TcpClientService tcp, ConnectionService connection, PermissionService? permissionService = null)
     {
@@ -95,7 +96,7 @@ public partial class HenViewModel : DirtyTrackingViewModel
     [RelayCommand]
     public async Task LoadAsync()
     {
-        if (IsBusy) return;
+        if (IsBusy) { _reloadPending = true; return; }
         IsBusy = true;
         try
         {
@@ -173,6 +174,7 @@ public partial class HenViewModel : DirtyTrackingViewModel
         }
         catch (Exception ex) { StatusText = "조회 오류: " + ex.Message; }
         finally { IsBusy = false; }
+        if (_reloadPending) { _reloadPending = false; await LoadAsync(); }
     }
 
     // ═══════════════════════════════════════════════════════
