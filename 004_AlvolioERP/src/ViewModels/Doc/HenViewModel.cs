@@ -41,6 +41,7 @@ public partial class HenViewModel : DirtyTrackingViewModel
     private TaskCompletionSource<string>? _pendingTcs;
     private string _pendingGu = "";
     private bool _reloadPending;      // 조회 중 날짜 변경 → 조회가 끝난 뒤 다시 조회
+    private bool _isRestoringJdate;   // 변경 취소(No) → 이전 날짜로 되돌리는 중
 
     public HenViewModel(TcpClientService tcp, ConnectionService connection, PermissionService? permissionService = null)
     {
@@ -51,10 +52,12 @@ public partial class HenViewModel : DirtyTrackingViewModel
         Items.CollectionChanged += OnItemsChanged;
     }
 
-    partial void OnJdateChanged(DateTime value)
+    partial void OnJdateChanged(DateTime oldValue, DateTime newValue)
     {
+        if (_isRestoringJdate) return;
         if (IsDirty && MessageBox.Show("저장하지 않은 변경사항이 있습니다. 다른 날짜로 이동하시겠습니까?", "확인",
-                MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.No) return;
+                MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.No)
+        { _isRestoringJdate = true; Jdate = oldValue; _isRestoringJdate = false; return; }
         _ = LoadAsync();
     }
 
