@@ -714,9 +714,14 @@ public partial class SetgViewModel : DirtyTrackingViewModel
         if (_isNewMode)
         {
             string kno = string.IsNullOrEmpty(Kno) ? Mday.ToString("yyMM") : Kno;
-            var maxSnoRaw = await CalrirenDB.ScalarAsync(
-                "SELECT COALESCE(MAX(sno),0) FROM tvat WHERE mgu=@m AND kno=@k",
-                ("@m", Mgu), ("@k", kno));
+            string maxSnoRaw;
+            try
+            {
+                maxSnoRaw = await CalrirenDB.ScalarAsync(
+                    "SELECT COALESCE(MAX(sno),0) FROM tvat WHERE mgu=@m AND kno=@k",
+                    ("@m", Mgu), ("@k", kno));
+            }
+            catch (Exception ex) { StatusText = "저장 예외: " + ex.Message; return; }
             Sno = (int.TryParse(maxSnoRaw, out var maxSno) ? maxSno : 0) + 1;
         }
 
