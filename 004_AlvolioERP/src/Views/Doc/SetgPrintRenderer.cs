@@ -438,24 +438,24 @@ public static class SetgPrintRenderer
             int tens = 10 - gemLen;
             PrintDraw.DrawText(c, 53, yy + 83, tens.ToString("D2"), 12, fontFamily: FamG, fontBIU: "B");
 
-            // Digit k goes to x = 61 + (9 − len + k)·4 mm. For "1234500" the first digit lands at
-            // 69 mm and the last at 93 mm, so shorter amounts shift right and leave their leading
-            // cells empty.
+            // Digit k goes to x = 61 + (10 − len + k)·4 mm. For "1234500" the first digit lands at
+            // 73 mm and the last at 97 mm, in the ones cell, so shorter amounts shift right and
+            // leave their leading cells empty.
             for (int k = 0; k < gemLen; k++)
-                PrintDraw.DrawText(c, 61 + ((9 - gemLen + k) * 4), yy + 83, gemStr[k].ToString(), 12, fontFamily: FamG, fontBIU: "B");
+                PrintDraw.DrawText(c, 61 + ((10 - gemLen + k) * 4), yy + 83, gemStr[k].ToString(), 12, fontFamily: FamG, fontBIU: "B");
         }
 
         // Only tax invoices get tax digits, matching the cells that DrawAmountGrid adds.
         if (ed.IsVatDoc)
         {
-            // Tax digits follow the same scheme from 101 mm with a base of 8. A six-digit tax such
-            // as 123450 puts its first digit at 109 mm and its last at 129 mm.
+            // Tax digits follow the same scheme from 101 mm with a base of 9. A six-digit tax such
+            // as 123450 puts its first digit at 113 mm and its last at 133 mm.
             string vatStr = ((long)ed.TotalVat).ToString();
             int vatLen = vatStr.Length;
             if (vatLen > 0)
             {
                 for (int k = 0; k < vatLen; k++)
-                    PrintDraw.DrawText(c, 101 + ((8 - vatLen + k) * 4), yy + 83, vatStr[k].ToString(), 12, fontFamily: FamG, fontBIU: "B");
+                    PrintDraw.DrawText(c, 101 + ((9 - vatLen + k) * 4), yy + 83, vatStr[k].ToString(), 12, fontFamily: FamG, fontBIU: "B");
             }
         }
 
