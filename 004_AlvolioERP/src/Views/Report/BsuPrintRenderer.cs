@@ -185,10 +185,10 @@ namespace Alvolio.ERP.Views.Report
                 // gives 168 for the amount column, matching the data rows.
                 double accX = 10 + colWs[0] + colWs[1] + colWs[2];
                 PrintDraw.DrawText(c, accX + 1, y + 1.2, PrintAmount.NumOrBlank(sumAll),
-                    8.5, "R", fontBIU: "B");
+                    8.5, "R", fontBIU: "B", boxW: colWs[3] - 2);
                 accX += colWs[3];
                 PrintDraw.DrawText(c, accX + 1, y + 1.2, PrintAmount.NumOrBlank(sumAmt),
-                    8.5, "R", fontBIU: "B");
+                    8.5, "R", fontBIU: "B", boxW: colWs[4] - 2);
 
                 y += 6;
             }
