@@ -197,7 +197,7 @@ public static class SitPrintRenderer
                 // Each column's sum is recomputed through GetDec, so a missing value adds 0; rows
                 // holding 1,000, blank and 2,500 give 3,500.
                 decimal s = sumRows.Sum(r => GetDec(r, aliases[i]));
-                PrintDraw.DrawText(cvs, lx + 1, sumY + 1.2, PrintAmount.NumOrBlank(s), 8.5, "R", fontBIU: "B");
+                PrintDraw.DrawText(cvs, lx + 1, sumY + 1.2, PrintAmount.NumOrBlank(s), 8.5, "R", fontBIU: "B", boxW: colW[i] - 2);
                 lx += colW[i];
             }
             // Moving down by the total row's 6 mm keeps the continuation band clear of it: the
