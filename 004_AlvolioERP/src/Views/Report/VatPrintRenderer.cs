@@ -257,7 +257,7 @@ namespace Alvolio.ERP.Views.Report
                 double sx = LX + 46;
                 foreach (var sv in new[] { s1, s2, s3, s4, s5, s6 })
                 {
-                    PrintDraw.DrawText(c, sx + 1, y + 1.2, PrintAmount.NumOrBlank(sv), 8.5, "R", 0, "B");
+                    PrintDraw.DrawText(c, sx + 1, y + 1.2, PrintAmount.NumOrBlank(sv), 8.5, "R", 0, "B", boxW: 22);
                     sx += 24;
                 }
                 // Moving y past the totals row keeps the continuation box below it when both
