@@ -161,7 +161,7 @@ namespace Alvolio.ERP.Views.Report
 
             // Totals print on every page for EveryPage, only on the last page for LastPage, and
             // never for any other option. The totals row sits right below the grid at y = 40 + 162
-            // = 202.
+            // = 202, or at 196 with EveryPage's one row shorter grid.
             bool showSum = sumPos == BsuPrintOptionDialogViewModel.SumPosition.EachPage
                          || (sumPos == BsuPrintOptionDialogViewModel.SumPosition.LastPage && isLastPage);
 
