@@ -204,7 +204,7 @@ namespace Alvolio.ERP.Views.Report
                 double cxs = 90;
                 for (int si = 0; si < sums.Length; si++)
                 {
-                    PrintDraw.DrawText(cv, cxs + 1, ySum + 1.2, PrintAmount.NumOrBlank(sums[si]), 8.5, "R", 0, "B");
+                    PrintDraw.DrawText(cv, cxs + 1, ySum + 1.2, PrintAmount.NumOrBlank(sums[si]), 8.5, "R", 0, "B", boxW: sumWidths[si + 1] - 2);
                     cxs += sumWidths[si + 1];
                 }
 

@@ -155,11 +155,11 @@ public static class JegoPrintRenderer
 
             // 재고/재고금액 컬럼만 숫자
             double tx = 10 + cols[0] + cols[1] + cols[2] + cols[3];
-            PrintDraw.DrawText(canvas, tx + 1, yTotal + 1.2, PrintAmount.NumOrBlank(totalHjg), 8.5, "R", 0, "B");
+            PrintDraw.DrawText(canvas, tx + 1, yTotal + 1.2, PrintAmount.NumOrBlank(totalHjg), 8.5, "R", 0, "B", boxW: cols[4] - 2);
             tx += cols[4];
             tx += cols[5];
             PrintDraw.DrawText(canvas, tx + 1, yTotal + 1.2,
-                totalJgem != 0 ? $"{(long)totalJgem:#,##0}" : "", 8.5, "R", 0, "B");
+                totalJgem != 0 ? $"{(long)totalJgem:#,##0}" : "", 8.5, "R", 0, "B", boxW: cols[6] - 2);
 
             yTotal += 6;
         }

@@ -179,7 +179,7 @@ public static class JjgPrintRenderer
             // The first seven widths sum to 174 mm, so the total starts at 184 mm, the left edge
             // of the shortage column.
             double sumX = 10; for (int i = 0; i < 7; i++) sumX += sumColW[i];
-            PrintDraw.DrawText(canvas, sumX + 1, sumY + 1.2, PrintAmount.NumOrBlank(totalShortage), 8.5, "R", 0, "B", null, null, 0d, 0d);
+            PrintDraw.DrawText(canvas, sumX + 1, sumY + 1.2, PrintAmount.NumOrBlank(totalShortage), 8.5, "R", 0, "B", null, null, 0d, sumColW[7] - 2);
             sumY += 6;
         }
 
@@ -330,7 +330,7 @@ public static class JjgPrintRenderer
             // The same 174 mm sum puts the total in the shortage column, since the supplier
             // columns come after it.
             for (int i = 0; i < 7; i++) sumX += sumColW[i];
-            PrintDraw.DrawText(canvas, sumX + 1, sumY + 1.2, PrintAmount.NumOrBlank(totalShortage), 8.5, "R", 0, "B", null, null, 0d, 0d);
+            PrintDraw.DrawText(canvas, sumX + 1, sumY + 1.2, PrintAmount.NumOrBlank(totalShortage), 8.5, "R", 0, "B", null, null, 0d, sumColW[7] - 2);
             sumY += 6;
         }
 

@@ -338,12 +338,12 @@ namespace Alvolio.ERP.Views.Report
                 // Figures are drawn over the empty cells of the box, bold and right-aligned, in
                 // red when negative.
                 PrintDraw.DrawText(c, 10 + layout.LeftFixedMm + 1, sumY + 1.2,
-                    PrintAmount.NumOrBlank(totalJs), 8.5, "R", 0, "B", totalJs < 0 ? Brushes.Red : null);
+                    PrintAmount.NumOrBlank(totalJs), 8.5, "R", 0, "B", totalJs < 0 ? Brushes.Red : null, boxW: layout.JsColMm - 2);
                 double sumTx = 10 + layout.LeftFixedMm + layout.JsColMm;
                 foreach (var sv in sums)
                 {
                     PrintDraw.DrawText(c, sumTx + 1, sumY + 1.2,
-                        PrintAmount.NumOrBlank(sv), 8.5, "R", 0, "B", sv < 0 ? Brushes.Red : null);
+                        PrintAmount.NumOrBlank(sv), 8.5, "R", 0, "B", sv < 0 ? Brushes.Red : null, boxW: layout.DataColMm - 2);
                     sumTx += layout.DataColMm;
                 }
                 // Moves the continuation box down by one row when a sum row was drawn.

@@ -329,7 +329,7 @@ public static class TsangPrintRenderer
                 for (int i = 0; i < sumVals.Length; i++)
                 {
                     AppDraw.DrawText(canvas, sx + 1, currentY + 1.2, AppAmt.NumOrBlank(sumVals[i]), 8.5,
-                        "R", 0, "B", null, null, 0, 0);
+                        "R", 0, "B", null, null, 0, 16);
                     sx += 18;
                 }
                 // Moves down one row so the continuation note lands under the totals instead of
@@ -438,7 +438,7 @@ public static class TsangPrintRenderer
             for (int i = 0; i < quarterSum.Length; i++)
             {
                 AppDraw.DrawText(canvas, sx + 1, currentY + 1.2, AppAmt.NumOrBlank(quarterSum[i]), 8.5,
-                    "R", 0, "B", null, null, 0, 0);
+                    "R", 0, "B", null, null, 0, 16);
                 sx += 18;
             }
             currentY += 6;

@@ -270,7 +270,7 @@ namespace Alvolio.ERP.Views.Report
                     string f = fields[ci];
                     // Text columns such as name, mday and tel get no total and stay blank.
                     if (f != "mday" && f != "name" && f != "tel")
-                        PrintDraw.DrawText(canvas, sx + 1, y + 1.2, PrintAmount.NumOrBlank(totals[ci]), 8.5, "R", 0, "B");
+                        PrintDraw.DrawText(canvas, sx + 1, y + 1.2, PrintAmount.NumOrBlank(totals[ci]), 8.5, "R", 0, "B", boxW: cw[ci] - 2);
                     sx += cw[ci];
                 }
                 y += 6;
@@ -697,7 +697,7 @@ namespace Alvolio.ERP.Views.Report
                     // than listed columns.
                     if (sumColIndices.Contains(ci) && si < sums.Length)
                         PrintDraw.DrawText(canvas, x + 1, y + 1.2,
-                            PrintAmount.NumOrBlank(sums[si++]), 8.5, "R", 0, "B");
+                            PrintAmount.NumOrBlank(sums[si++]), 8.5, "R", 0, "B", boxW: cw[ci] - 2);
                     x += cw[ci];
                 }
                 y += 6;
