@@ -246,8 +246,9 @@ public class ReportTests
         await ResetAsync("sangc");
         await Exec("INSERT INTO sangc (scode,cno,cbo2) VALUES (1,1,NULL),(1,2,'본점')");
 
+        // The constructor loads the storages; a second load beside it would fill the list from two threads.
         var vm = new JjgReportViewModel();
-        await (Task)Call(vm, "LoadStorageAsync")!;
+        for (int i = 0; i < 100 && vm.StorageList.Count < 2; i++) await Task.Delay(50);
 
         Assert.Contains(vm.StorageList, s => s.Cno == 1 && s.Name == "01창고");
         Assert.Contains(vm.StorageList, s => s.Cno == 2 && s.Name == "본점");
