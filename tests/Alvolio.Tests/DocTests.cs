@@ -170,13 +170,18 @@ public class DocTests : IAsyncLifetime
     {
         await CalrirenDB.ExecuteAsync("DELETE FROM umemo WHERE code=1");
         var vm = new UmemoViewModel(_tcp, _conn, _app);
+        var search = new UmemoSearchViewModel(vm);
         await vm.NewAsync();
+        (vm.Jek, vm.Txt) = ("거래처 연락", "내일 오전 전화");
         // the packet SaveAsync builds for a new memo of user 1 (next no1 = 1)
         string packet = string.Join('\x11', "UMEMO", "312", "A", "1\x12" + "1\x12" + "0\x12" + "0\x12" + "0\x0E"
             + "insert into umemo (code,no1,mday,jek,txt,gu,gcode)\x0E"
-            + string.Join('\x12', "(", "1", "1", vm.Mday, "거래처 연락", "내일 오전 전화", "0", "", ")") + "\x0E");
+            + string.Join('\x12', "(", "1", "1", vm.Mday, vm.Jek, vm.Txt, "0", "", ")") + "\x0E");
 
         Assert.Equal("O:1", await ThroughAsync(vm, "A", packet));
+        // SaveAsync's success hands the memo to the search list, which shows its text
+        vm.OnRecordSaved!(1, vm.Mday, vm.Jek, vm.Gu);
+        Assert.Equal(("거래처 연락", "내일 오전 전화"), (search.Rows.Single().Jek, search.Rows.Single().Txt));
 
         var back = new UmemoViewModel(_tcp, _conn, _app);
         await back.LoadRecordAsync(1, 1);

@@ -193,7 +193,7 @@ public partial class UmemoSearchViewModel : ObservableObject
         // The row properties have plain setters that raise no change notifications, so a matching
         // row is replaced with a new object instead of being edited in place.
         var existing = Rows.FirstOrDefault(r => r.No1 == no1);
-        var item = new UmemoSearchRow { No1 = no1, Mday = mday, Jek = jek, Gu = gu };
+        var item = new UmemoSearchRow { No1 = no1, Mday = mday, Jek = jek, Txt = Editor.Txt ?? "", Gu = gu };
 
         if (existing != null)
         {
