@@ -250,6 +250,13 @@ public class DocTests : IAsyncLifetime
         vm.OnGereRowChecked(ga);
         await vm.SearchAsync();
         Assert.Equal(["가1", "가2"], vm.MatsulList.Select(r => r.Bigo).Order());
+        // a slip picked while the last one's lines still load lists only its own lines
+        await CalrirenDB.ExecuteAsync("DELETE FROM tsan WHERE mgu=21 AND mday=@d AND no1 IN (9901,9902)", ("@d", Today));
+        await CalrirenDB.ExecuteAsync("INSERT INTO tsan (mgu,mday,no1,no2,scode,sname) VALUES (21,@d,9901,1,0,'가1품목'),(21,@d,9902,1,0,'가2품목')", ("@d", Today));
+        var earlier = vm.LoadDetailAsync(1, Today, "9901", "", "");
+        await vm.LoadDetailAsync(1, Today, "9902", "", "");
+        await earlier;
+        Assert.Equal(["가2품목"], vm.DetailItems.Select(d => d.Sname));
 
         // purchases (mgu 11) only in mode 0
         vm.SelectedMode = 0;

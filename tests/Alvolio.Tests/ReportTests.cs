@@ -145,9 +145,16 @@ public class ReportTests
         Assert.Single(byCustomer.DetailRows);
         await byCustomer.LoadDetailAsync(501, "가나상사");
         Assert.Equal(2, byCustomer.DetailRows.Count);
+        // a cell picked while the last one's lines still load lists only its own lines
+        var earlier = byCustomer.LoadDetailAsync(501, "가나상사", "2026-03");
+        await byCustomer.LoadDetailAsync(501, "가나상사");
+        await earlier;
+        Assert.Equal(2, byCustomer.DetailRows.Count);
 
         var byProduct = new SgemReportViewModel { BaseDate = new DateTime(2026, 4, 30) };
+        earlier = byProduct.LoadDetailAsync(7, "볼트", "2026-04");
         await byProduct.LoadDetailAsync(7, "볼트", "2026-03");
+        await earlier;
         var line = Assert.Single(byProduct.DetailRows);
         Assert.Equal(("가나상사", "M8", 3m, 300m), (line.GereName, line.Kug, line.Su, line.Gem));
     }

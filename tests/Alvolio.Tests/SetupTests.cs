@@ -258,5 +258,10 @@ public class SetupTests : IAsyncLifetime
         await packs.LoadDetailAsync(new Alvolio.ERP.ViewModels.Etc.PackStatsRow { Code = 987, Name = "포장자" });
         var line = Assert.Single(packs.DetailRows);
         Assert.Equal(("ST-1", "통계상품", 3m, "완료"), (line.Xkey, line.Sname, line.Osu, line.PckLabel));
+        // a packer picked while another's lines still load lists only the picked packer's lines
+        var earlier = packs.LoadDetailAsync(new Alvolio.ERP.ViewModels.Etc.PackStatsRow { Code = 988, Name = "타인" });
+        await packs.LoadDetailAsync(new Alvolio.ERP.ViewModels.Etc.PackStatsRow { Code = 987, Name = "포장자" });
+        await earlier;
+        Assert.Equal(["ST-1"], packs.DetailRows.Select(r => r.Xkey));
     }
 }

@@ -631,8 +631,11 @@ public partial class LookupMainViewModel : ObservableObject
     }
 
     // ── 품목내역 로드 ─────────────────────────────────────────
+    private int _detailLoadVersion;
+
     public async Task LoadDetailAsync(int mode, string mday, string no1Str, string kcodeStr, string jcodeStr)
     {
+        int version = ++_detailLoadVersion;
         // Cleared first, so a key that fails to parse returns with an empty list and the default
         // title.
         DetailItems.Clear();
@@ -655,6 +658,7 @@ public partial class LookupMainViewModel : ObservableObject
                         + " ORDER BY T.no2",
                         ("mday", mday), ("no1", no1_0));
                     // tsan keeps its remark in bg and its line order in no2.
+                    if (version != _detailLoadVersion) return;
                     FillDetail(dt, "bg", "no2");
                     break;
                 case 1:
@@ -667,6 +671,7 @@ public partial class LookupMainViewModel : ObservableObject
                         + " WHERE T.mgu=21 AND T.mday=@mday AND T.no1=@no1"
                         + " ORDER BY T.no2",
                         ("mday", mday), ("no1", no1_1));
+                    if (version != _detailLoadVersion) return;
                     FillDetail(dt, "bg", "no2");
                     break;
                 case 2:
@@ -680,6 +685,7 @@ public partial class LookupMainViewModel : ObservableObject
                         + " ORDER BY K.sno",
                         ("kcode", kcode));
                     // ksan and jsan keep the remark in pbg and the line order in sno.
+                    if (version != _detailLoadVersion) return;
                     FillDetail(dt, "pbg", "sno");
                     break;
                 case 3:
@@ -692,6 +698,7 @@ public partial class LookupMainViewModel : ObservableObject
                         + " WHERE K.jcode=@jcode"
                         + " ORDER BY K.sno",
                         ("jcode", jcode));
+                    if (version != _detailLoadVersion) return;
                     FillDetail(dt, "pbg", "sno");
                     break;
             }

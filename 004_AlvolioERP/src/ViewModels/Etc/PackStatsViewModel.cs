@@ -244,8 +244,11 @@ public partial class PackStatsViewModel : ObservableObject
         win.Show();
     }
 
+    private int _detailLoadVersion;
+
     public async System.Threading.Tasks.Task LoadDetailAsync(PackStatsRow row)
     {
+        int version = ++_detailLoadVersion;
         try
         {
             DetailRows.Clear();
@@ -289,6 +292,7 @@ public partial class PackStatsViewModel : ObservableObject
 
             // Unlike SearchAsync, this query runs without the busy dialog.
             var dt = await CalrirenDB.DtAsync(sql.ToString(), prms.ToArray());
+            if (version != _detailLoadVersion) return;
             foreach (DataRow r in dt.Rows)
             {
                 var pck = Calriren.CalrirenInt(r["pck"]);
@@ -315,6 +319,7 @@ public partial class PackStatsViewModel : ObservableObject
         catch (Exception ex)
         {
             // Rows added before a failure stay in DetailRows, and the error shows in the title.
+            if (version != _detailLoadVersion) return;
             DetailTitle = "세부내역 로드 실패: " + ex.Message;
         }
     }

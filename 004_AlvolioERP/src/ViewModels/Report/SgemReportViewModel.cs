@@ -248,11 +248,14 @@ public partial class SgemReportViewModel : ObservableObject
     /// </summary>
     private static decimal ToDec(object? v) => v == null || v is DBNull ? 0 : Calriren.CalrirenDec(v);
 
+    private int _detailLoadVersion;
+
     /// <summary>
     /// sgem_Sa_Click — 상품코드의 1년간(또는 선택한 월) 매출/매입 내역
     /// </summary>
     public async Task LoadDetailAsync(long scode, string sname, string? ymMonth = null)
     {
+        int version = ++_detailLoadVersion;
         try
         {
             DetailRows.Clear();
@@ -304,6 +307,7 @@ public partial class SgemReportViewModel : ObservableObject
             sb.Append(" ORDER BY T.mday DESC, T.mgu DESC, T.no1 DESC");
 
             var dt = await CalrirenDB.DtAsync(sb.ToString(), prm.ToArray());
+            if (version != _detailLoadVersion) return;
             foreach (DataRow r in dt.Rows)
             {
                 DetailRows.Add(new SgemDetailRow
@@ -327,6 +331,7 @@ public partial class SgemReportViewModel : ObservableObject
         catch (Exception ex)
         {
             // DetailRows keeps any rows added before the failure.
+            if (version != _detailLoadVersion) return;
             DetailTitle = "내역조회 실패: " + ex.Message;
         }
     }

@@ -299,7 +299,10 @@ public partial class SuReportViewModel : ObservableObject {
     //   코드 행 클릭 → 상품코드 필터
     //   라벨 행 클릭 → 기간 필터
 
+    private int _detailLoadVersion;
+
     public async Task LoadDetailAsync(long scode, string labelRange = null) {
+        int version = ++_detailLoadVersion;
         try {
             DetailRows.Clear();
 
@@ -346,6 +349,7 @@ public partial class SuReportViewModel : ObservableObject {
 
             // @label is always supplied, as an empty string when no label filter is used.
             var dt = await CalrirenDB.DtAsync(sql.ToString(), ("@label", (object)(labelRange ?? "")));
+            if (version != _detailLoadVersion) return;
             foreach (DataRow r in dt.Rows) {
                 // mgu below 20 shows as incoming. Every other value, including 20, shows as
                 // outgoing.
@@ -370,6 +374,7 @@ public partial class SuReportViewModel : ObservableObject {
                 ? _lastD1.Substring(0, 7) + "~" + _lastD2.Substring(0, 7) : "전체");
             DetailTitle = $"{title1}[입출고내역] {title2} ({DetailRows.Count}건)";
         } catch (Exception ex) {
+            if (version != _detailLoadVersion) return;
             DetailTitle = "내역조회 실패: " + ex.Message;
         }
     }

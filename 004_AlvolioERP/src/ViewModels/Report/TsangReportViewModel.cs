@@ -302,9 +302,12 @@ public partial class TsangReportViewModel : ObservableObject
         t.ColumnName = col;
     }
 
+    private int _detailLoadVersion;
+
     /// <summary>상세내역 조회 — 해당 거래처의 기간 내 거래 내역</summary>
     public async Task LoadDetailAsync(long code, string codeName, string? ymMonth = null)
     {
+        int version = ++_detailLoadVersion;
         try
         {
             // Clearing first also hides the detail pane through the page's CollectionChanged
@@ -364,6 +367,7 @@ public partial class TsangReportViewModel : ObservableObject
             sb.Append(" order by T.mday desc, T.mgu desc, T.no1 desc, T.no2 desc");
 
             var dt = await CalrirenDB.DtAsync(sb.ToString(), sqlParams.ToArray());
+            if (version != _detailLoadVersion) return;
             foreach (DataRow r in dt.Rows)
             {
                 string sname = Calriren.CalrirenNull(r["sname"]);
@@ -406,6 +410,7 @@ public partial class TsangReportViewModel : ObservableObject
         {
             // On failure the title carries the message, and any rows added before the error stay
             // in DetailRows.
+            if (version != _detailLoadVersion) return;
             DetailTitle = "내역조회 실패: " + ex.Message;
         }
     }
